@@ -1,0 +1,131 @@
+using Geometry;
+using System;
+using System.Drawing;
+
+namespace Geometry2
+{
+    internal class LineSegment
+    {
+        internal LineSegment(double x1, double y1, double x2, double y2)
+        {
+            start = new Point2(x1, y1);
+            end = new Point2(x2, y2);
+        }
+        internal Point2 StartPoint()
+        {
+            Point2 h = start;
+            return h;
+        }
+        internal Point2 EndPoint()
+        {
+            Point2 h = end;
+            return h;
+        }
+        internal double StartX()
+        {
+            double h = start.X();
+            return h;
+        }
+        internal void SetStartX(double h)
+        {
+            start.SetX(h);
+        }
+        internal double StartY()
+        {
+            double h = start.Y();
+            return h;
+        }
+        internal void SetStartY(double h)
+        {
+            start.SetY(h);
+        }
+        internal double EndX()
+        {
+            double h = end.X();
+            return h;
+        }
+        internal void SetEndX(double h)
+        {
+            end.SetX(h);
+        }
+        internal double EndY()
+        {
+            double h = end.Y();
+            return h;
+        }
+        internal void SetEndY(double h)
+        {
+            end.SetY(h);
+        }
+        internal Rectangle GetBounds()
+        {
+            int h = Math.Min((int)StartX(), (int)EndX());
+            int n = Math.Min((int)StartY(), (int)EndY());
+            int p = Math.Abs((int)StartX() - (int)EndX());
+            int s = Math.Abs((int)StartY() - (int)EndY());
+            Rectangle w = new Rectangle(h, n, p, s);
+            return w;
+        }
+        internal Point2 ProjectPoint(Point2 h)
+        {
+            double n = start.X() - end.X();
+            double p = start.Y() - end.Y();
+            double s = n * n;
+            double w = p * p;
+            double x = (w * start.X() + s * h.X() + n * p * (h.Y() - start.Y())) / (s + w);
+            double y = (s * start.Y() + w * h.Y() + n * p * (h.X() - start.X())) / (s + w);
+            Point2 z = new Point2(x, y);
+            return z;
+        }
+        internal double DistanceTo(Point2 h)
+        {
+            Point2 n = ProjectPoint(h);
+            double p = n.DistanceTo(h);
+            return p;
+        }
+        internal void Translate(int h, int n)
+        {
+            Point2 p = start;
+            p.SetX(p.X() + h);
+            Point2 s = start;
+            s.SetY(s.Y() + n);
+            Point2 w = end;
+            w.SetX(w.X() + h);
+            Point2 x = end;
+            x.SetY(x.Y() + n);
+        }
+        internal void ExtendWith(LineSegment h)
+        {
+            ExtendToPoint(h.StartPoint());
+            ExtendToPoint(h.EndPoint());
+        }
+        private void ExtendToPoint(Point2 h)
+        {
+            Point2 n = ProjectPoint(h);
+            double p = n.DistanceTo(start);
+            double s = n.DistanceTo(end);
+            double w = start.DistanceTo(end);
+            
+            bool x = !(p > w) || !(p > s);
+            
+            if (!x)
+            {
+                end.SetX(n.X());
+                end.SetY(n.Y());
+            }
+            else
+            {
+                x = !(s > w) || !(s > p);
+                
+                if (!x)
+                {
+                    start.SetX(n.X());
+                    start.SetY(n.Y());
+                }
+            }
+        }
+
+        Point2 start;
+        Point2 end;
+    }
+}

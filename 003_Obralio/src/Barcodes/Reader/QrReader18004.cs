@@ -1,0 +1,366 @@
+using System;
+using System.Collections;
+using System.Drawing;
+using System.Text.RegularExpressions;
+using Obralio.Bars;
+using Bars.Scanning;
+using Diagnostics;
+using Analysis.Histogram;
+using Barcodes2;
+using V5sG67biVl6PqvVQHU4;
+using XAVB6XmimtHMlcAQnjM;
+using NiiXP5m1DG7S5ki3Fo5;
+using e;
+
+namespace Scanners {
+
+// ---------------------------------------------------------------------------
+// Very fast QR barcode reader
+// ---------------------------------------------------------------------------
+	internal class QrScanner: SymbolDecoder {
+		static int finderMatch = 1;
+		int width, height; // Size of scanned area (in pixels - dots on page)
+		int[] history = new int[9];
+		int[] ahistory = new int[4];
+
+		internal QrScanner (int width, int height, int scanInterval,
+					 DecoderDebugger debugger)
+					 : base (debugger) {
+			this.width = width;
+			this.height = height;
+		}
+
+
+		// -----------------------------------------------------------------------
+		// Id
+		internal override Symbologies GetSymbology () {
+			return Obralio.Bars.Symbologies.Qr;
+		}
+
+
+		// -----------------------------------------------------------------------
+		// Quiet zone required
+		internal override bool HasQuietZone () {
+			return true;
+		}
+
+
+		// -----------------------------------------------------------------------
+		// Bar unit
+		internal override double GetBarUnit () {
+			return 0;
+		}
+
+
+		// -----------------------------------------------------------------------
+		// Space unit
+		internal override double GetSpaceUnit () {
+			return 0.0;
+		}
+
+
+		// -----------------------------------------------------------------------
+		// No fixed module width
+		internal override int GetModuleWidth (int p) {
+			return -1;
+		}
+
+
+		// -----------------------------------------------------------------------
+		// Strict edges
+		internal override bool IsStrictEdges () {
+			return true;
+		}
+
+
+		// -----------------------------------------------------------------------
+		// No text conversion for this symbology
+		internal override string ConvertText (string s) {
+			return "";
+		}
+
+
+		// -----------------------------------------------------------------------
+		// Scan a line across the barcode
+		internal override int CalculateRun (int x, int y, int n, int[] data,
+						int dir, int thresh) {
+			int maxSize = int.MaxValue;
+
+			// Sum of a window of five runs
+			int i = data [0] != 0 ? 1 : 3;
+			int size = data [i];
+			for (int k = 1; k < 5; k++)
+				size += data [i + k];
+
+			while (i + 5 <= n) {
+				if (!(i != 1 && data [i - 1] < size / 7
+					&& i + 5 != n - 1 && data [i + 5] < size / 7)) {
+                
+					// Check the QR code proportions
+					int dsize;
+					if ((dsize = CheckFinderPattern (data, i, 5, 7)) == finderMatch) {
+						CreateEdge (x, y, data, i, 5, dir, dsize,
+							   dir == 90, thresh);
+                        
+						// Remember the smallest pattern size
+						if (size < maxSize)
+							maxSize = size;
+					}
+				}
+
+				// Move the window two runs forward
+				size -= data [i] + data [i + 1];
+				i += 2;
+				size += data [i + 3] + data [i + 4];
+			}
+
+			return maxSize;
+		}
+
+		// -----------------------------------------------------------------------
+		// No edge linking for this symbology
+		internal override bool LinkEdges (int flags, int[] line, BarEdge data,
+						BarEdge results) {
+			return false;
+		}
+
+
+		// -----------------------------------------------------------------------
+		// Main QR code recognition routine
+		internal void Decode (BarReader readerObject, int thresh,
+				      BarcodeAccumulator checker, FrequencyModel imgUtils, string pattern, int minBarLen) {
+			int[] data = new int [width + height > 100
+					     ? width + height : 100];
+			int[] b = new int [Math.Max (width, height)];
+
+			int y = 0;
+			while (y < height) {
+				// Scan line from left to right
+				int n = readerObject.BuildRunLengths (0, y, data, thresh, 90, b);
+				int size = CalculateRun (0, y, n, data, 90, thresh);
+
+				// Update edges of this line
+				RemoveEdges (y, true);
+
+				// Give up on too many candidates
+				if (GetEdges ().Count > 100000)
+					return;
+
+				y ++;
+			}
+
+			if (!imgUtils.IsAnalyzed ()) {
+				imgUtils.Analyze ();
+				if (imgUtils.HasTwoSymbols () && imgUtils.NarrowToMidpoint (thresh) != thresh) {
+					thresh = imgUtils.NarrowToMidpoint (thresh);
+					for (y = 0; y < height; y++) {
+						int n = readerObject.BuildRunLengths (0, y, data, thresh, 90, b);
+						int size = CalculateRun (0, y, n, data, 90, thresh);
+						RemoveEdges (y, true);
+					}
+				}
+			}
+
+			// Build a row lookup table of finder pattern candidates
+			ArrayList[] lut = new ArrayList [height];
+			ArrayList rawPatterns = new ArrayList ();
+            
+			// Load up lookup table
+			foreach (BarEdge pattern1 in GetEdges ()) {
+				int size = pattern1.KrT0O8Upb (), rows = pattern1.EYjfbsqlM () == null
+								 ? 0 : pattern1.EYjfbsqlM ().Count;
+
+				// Reject anything not within the proportions and
+				// blink filter
+				if (rows < size / 7 || rows > size * 5 / 7) {
+					pattern1.iJ9TL7bau (); // Discard lists as a whole
+					continue;
+				}
+
+				rawPatterns.Add (pattern1);
+				Rectangle roi = pattern1.Sl5ybJRD1 ();
+				for (int i = 0; i < roi.Height; i++) {
+					int yI = roi.Y + i;
+					if (lut [yI] == null)
+						lut [yI] = new ArrayList ();
+					lut [yI].Add (pattern1);
+				}
+			}
+			Edges = rawPatterns;
+            
+			// Now look into X direction
+			for (int x = 0; x < width; x++) {
+				// Scan column from top to bottom
+				int n = readerObject.BuildRunLengths (x, 0, data, thresh, 180, b);
+				int size = CalculateRun (x, 0, n, data, 180, thresh);
+
+				// Update edges of this column
+				RemoveEdges (x, false);
+			}
+
+			rawPatterns = new ArrayList ();
+			foreach (BarEdge pattern1 in GetOtherEdges ()) {
+				int size = pattern1.KrT0O8Upb (), rows = pattern1.EYjfbsqlM () == null
+								 ? 0 : pattern1.EYjfbsqlM ().Count;
+
+				// Reject anything not within the proportions and
+				// blink filter
+				if (rows < size / 7 || rows > size * 5 / 7) {
+					pattern1.iJ9TL7bau ();
+					continue;
+				}
+
+				// Find concurrences within found Y points
+				ArrayList matches = new ArrayList ();
+				Rectangle roi = pattern1.Sl5ybJRD1 ();
+				for (int yI = roi.Y; yI < roi.Y + roi.Height; yI++) {
+					if (lut [yI] == null)
+						continue;
+					foreach (BarEdge pattern2 in
+						lut [yI]) {
+						// Skip already checked ones
+						if (matches.Contains (pattern2))
+							continue;
+						matches.Add (pattern2);
+                        
+						Rectangle proi = pattern2.Sl5ybJRD1 ();
+						int osize = pattern2.KrT0O8Upb ();
+						if (Math.Abs (osize - size) >=
+							(osize + size) / 8
+							|| !proi.IntersectsWith (roi))
+							continue;
+                        
+						Rectangle inter =
+							Rectangle.Intersect (proi, roi);
+						int interlvl = inter.Width *
+								  inter.Height * 6;
+						int rarea = roi.Width * roi.Height;
+						int parea = proi.Width * proi.Height;
+
+						if ((interlvl > rarea && interlvl > parea)) {
+							// Stick to this pattern
+							pattern1.t0ieTnb0R (pattern2);
+
+							// And add to the lineset
+							if (!rawPatterns.Contains (pattern1))
+								rawPatterns.Add (pattern1);
+						}
+					}
+				}
+			}
+			OtherEdges = rawPatterns;
+
+			// Now find the arrangements of finder patterns possible
+			// Do a flat search, and try to find a fit by elimination
+			ArrayList cand = new ArrayList ();
+			foreach (BarEdge pattern1 in GetOtherEdges ()) {
+				ArrayList centers = pattern1.ExdGfA4bf ();
+
+				foreach (BarEdge point1 in centers) {
+					cand.Add (new CandidateGroup (point1,
+									   pattern1, Diagnostics));
+				}
+			}
+
+			int candCount = cand.Count;
+			if (candCount >= 3) {
+				for (int i1 = 0; i1 < candCount; i1++) {
+					CandidateGroup pattern1 =
+						(CandidateGroup)cand [i1];
+					if (pattern1.NdPmF4yvw ())
+						continue;
+
+					// Now try to find a sqare triplet out of
+					// components
+					for (int i2 = 0; i2 < candCount; i2++) {
+						if (i1 == i2)
+							continue;
+						CandidateGroup p2 =
+							(CandidateGroup)cand [i2];
+						if (p2.NdPmF4yvw ())
+							continue;
+
+						if (candCount > 64 && !pattern1.tLc120TLs (p2, cand))
+							continue;
+
+						int i3;
+						for (i3 = 0; i3 < candCount; i3++)
+						{
+							if (i1 == i3 || i2 == i3)
+								continue;
+							CandidateGroup p3 =
+								(CandidateGroup)cand [i3];
+							if (p3.NdPmF4yvw ())
+								 continue;
+							int ver = pattern1.Sl5ybJRD1 (p2, p3);
+							if (ver != 1)
+								continue;
+							try {
+								BarCodeBuilder m =
+										new BarCodeBuilder (readerObject,
+													thresh, pattern1, p2, p3,
+													Diagnostics);
+								try {
+									if (pattern != null && pattern.Length > 0
+										&& !System.Text.RegularExpressions.Regex.IsMatch(m.xc().DataString, pattern))
+									{
+										continue;
+									}
+								}
+								catch (Exception) { continue; }
+
+								pattern1.TpHbvZZ61 ();
+								p2.TpHbvZZ61 ();
+								p3.TpHbvZZ61 ();
+
+								BarCode symbol = m.xc ();
+
+								if (checker.TryAddBar (symbol))
+									readerObject.ReadListener (symbol);
+							} catch (DecodeException) {
+								continue;
+							}
+							break;
+						}
+
+						// Triplet found, go on with the next candidate
+						if (i3 < candCount)
+							break;
+					}
+				}
+			}
+			OtherEdges.Clear ();
+			Edges.Clear ();
+		}
+
+		// -----------------------------------------------------------------------
+		int CheckFinderPattern (int[] h, int n, int p, int s) {
+			int w = 0;
+			for (int X = 0; X < 5; X ++) {
+				history [X] = h [n + X];
+				w += h [n + X];
+			}
+
+			int t = 0;
+			for (int pass = 0; pass < 4; pass++) {
+				for (int x = 1; x < 9; x++) {
+					if (history [x] > history [t])
+						t = x;
+				}
+			}
+
+			int nc;
+			int wide = w * 2 / 7, narrow = w / 14;
+			if (t != 2 || history [2] < wide || history [2] > wide * 2
+				|| (history [0] > wide || history [1] > wide
+				|| history [3] > wide || history [4] > wide)
+				|| (history [0] < narrow || history [1] < narrow
+				|| history [3] < narrow || history [4] < narrow)) {
+				nc = -1;
+			} else {
+				nc = finderMatch;
+			}
+			return nc;
+		}
+	}
+}

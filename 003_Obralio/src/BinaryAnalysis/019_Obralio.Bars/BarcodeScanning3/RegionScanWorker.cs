@@ -1,0 +1,260 @@
+using System.Collections;
+using System.Windows.Forms;
+
+namespace BarcodeScanning3{
+	internal class RegionScanWorker
+	{
+		int width;
+		int height;
+		int startRow;
+		int endRow;
+		Obralio.Bars.BarReader reader = null;
+		int threshold;
+		int threadNumber = 0;
+		BarcodeScanning.ScanRowMerger merger = null;
+		byte[][] visited;
+		byte[,] blockFlags;
+		Obralio.Bars.Symbologies symbology;
+		ArrayList regions = null;
+		Diagnostics.DecoderDebugger debugger = null;
+		//used to hold edge detection points before we are sure we have a barcode
+		Stack pendingPoints = null;
+		internal RegionScanWorker ( int xWidth, int xHeight, int yStartRow, int yEndRow, Obralio.Bars.BarReader parser, int bwBound, int threadNumber, BarcodeScanning.ScanRowMerger collider, byte[,] blackFlag, Obralio.Bars.Symbologies symbology, ArrayList roiSettee, Diagnostics.DecoderDebugger debugger )
+		{
+			width = xWidth;
+			height = xHeight;
+			startRow = yStartRow;
+			endRow = yEndRow;
+			reader = parser;
+			threshold = bwBound;
+			this.threadNumber = threadNumber;
+			merger = collider;
+			blockFlags = blackFlag;
+			this.symbology = symbology;
+			regions = roiSettee;
+			this.debugger = debugger;
+
+			pendingPoints = new Stack ();
+
+			//create one byte[] per row that we are processing
+			visited = new byte[yEndRow-yStartRow][];
+			for ( int i = 0 ; i < yEndRow-yStartRow ; ++i )
+				visited[i] = new byte[xWidth];
+		}
+
+		public void Run ()
+		{
+			Barcodes.Localization.SymbolLocator locator = null;
+			Barcodes.Tracking.BarEdgeTracker tracker = null;
+
+			//step between the rows scanned by this thread
+			int rowStep = d.ScanConstants.FAwnrJ16w;
+			bool tolerateGaps = true;
+			if ( symbology == Obralio.Bars.Symbologies.Qr )
+			{
+				//use a finer row step for QR codes
+				rowStep /=2;
+				tolerateGaps = false;
+			}
+			for ( int y = startRow ; true ; y = ( ( y + rowStep ) > ( endRow - 1 ) ) ? ( endRow - 1 ) : ( y + rowStep ) )
+			{
+				//assume white at the start of each column, and use previous pixel as comparison to find black/white changes
+				int previousIntensity = 255;
+				for ( int x = 0 ; x < width ; ++x )
+				{
+					//this is the black/white threshold point
+					int intensity = reader.GetSafeIntensity ( x, y );
+
+					//if this unvisited pixel is black and the previous one was white
+					if ( ( previousIntensity >= threshold ) && ( ( intensity < threshold ) && ( visited[y-startRow][x] == 0 ) ) )
+					{
+						//we can only create one of these per thread as
+						//we will reuse it over and over fo detect multiple
+						//barcodes of same symbologies in the same thread
+						if ( tracker == null )
+							tracker = new Barcodes.Tracking.BarEdgeTracker ( startRow , width , endRow - startRow , debugger );
+
+						if ( locator == null )
+							locator = new Barcodes.Localization.SymbolLocator ( tracker , debugger );
+
+						//do the black and white edge-detect from this point
+						FloodFillRun ( x , y , locator , tolerateGaps);
+
+						//from the edge detect point, flood fill outwards iteratively
+						while ( pendingPoints.Count > 0 )
+						{
+							int a = (int) pendingPoints.Pop ();
+
+							int pPoint = a >> 16;
+							int qPoint = a & 0xffff;
+
+							FloodFillRun (  pPoint , qPoint , locator , tolerateGaps );
+						}
+
+						if ( locator.GetMinWidth () > 1 && locator.GetMinHeight () > 1 )
+						{
+							//the height and width are both valid
+							//so we try to add the candidates as the final check
+							if ( locator.TryAddCandidates ( symbology, regions ) )
+								//the candidates were taken, so start a new locator
+								locator = null;
+							else
+								locator.Initialize ();
+
+							tracker.Reset();
+						}
+						else
+						{
+							merger.AddCandidate ( threadNumber, locator);
+							locator = null;
+							tracker = null;
+						}
+					}
+
+					//push onto the previous colum bw comparison pixel
+					previousIntensity = intensity;
+				}
+				if ( y == endRow - 1 )
+					break;
+			}
+		}
+
+		void FloodFillRun (int y, int x, Barcodes.Localization.SymbolLocator scan, bool tolerateGaps)
+		{
+			//check that this pixel is not visited already
+			if ( visited[x-startRow][y] != 0 )
+				return;
+
+			//mark this black run as visited and find where it ends
+			int runEnd = MarkRun ( y, x, scan , tolerateGaps);
+
+			//now collect the black runs on the line above
+			if ( x > startRow )
+			{
+				int foundAbove = CollectNeighbourRow (y, runEnd, x - 1 , tolerateGaps );
+				//nothing found directly above, so look one line further
+				if ( ( foundAbove == 0 ) && ( tolerateGaps ) )
+				{
+					if ( x > startRow + 1 )
+						CollectNeighbourRow ( y, runEnd, x - 2, tolerateGaps );
+					else
+						//we reached the end of a barcode at the top edge
+						scan.SetMinWidth(1);
+				}
+			}
+			else
+			{
+				//we reached the end of a barcode at the top edge
+				if ( x > 0 )
+					scan.SetMinWidth(0);
+			}
+
+			if ( x < endRow-1 )
+			{
+				int foundBelow = CollectNeighbourRow ( y, runEnd, x + 1 , tolerateGaps );
+				//nothing found directly below, so look one line further
+				if ( ( foundBelow == 0 ) && ( tolerateGaps ) )
+				{
+					if ( x < endRow-2 )
+						CollectNeighbourRow ( y , runEnd, x + 2 , tolerateGaps );
+					else
+						//we reached the end of a barcode at the bottom edge
+						scan.SetMinHeight(1);
+				}
+			}
+			else
+			{
+				//we reached the end of a barcode at the bottom edge
+				if ( x < height - 1 )
+					scan.SetMinHeight(0);
+			}
+		}
+
+		int MarkRun ( int y, int row, Barcodes.Localization.SymbolLocator locator, bool tolerateGaps )
+		{
+			visited[row-startRow ][y] = 1;
+
+			int blockRow = row / d.ScanConstants.FAwnrJ16w;
+
+			if ( tolerateGaps )
+				while ( ( blockFlags[blockRow,y/d.ScanConstants.FAwnrJ16w] != 2 ) && ( ( reader.GetSafeIntensity ( y , row )<threshold) || ( reader.GetSafeIntensity ( y+1, row)<threshold) ) )
+				{
+					visited[row-startRow][y] = 1;
+					locator.AddPoint ( y++ , row );
+				}
+			else
+				while ( ( blockFlags[blockRow,y/d.ScanConstants.FAwnrJ16w] != 2 ) && ( reader.GetSafeIntensity ( y , row )<threshold ) )
+				{
+					visited[row-startRow][y] = 1;
+					locator.AddPoint ( y++ , row );
+				}
+			return (y-1);  //last black pixel of the run
+		}
+
+		//collect the unvisited black run starts on a neighbouring row and count them
+		int CollectNeighbourRow ( int y, int runEnd, int x, bool tolerateGaps )
+		{
+			//if we would go outside the current row bounds
+			if ( ( x < startRow ) || ( x >= endRow ) )
+				return -1;
+
+			else
+			{
+				//count the number of pixels meeting the properties
+				int count = 0;
+
+				//move left to the start of the black run
+				if ( tolerateGaps )
+					while ( ( reader.GetSafeIntensity(y - 1,x) < threshold ) || ( reader.GetSafeIntensity(y - 2,x) < threshold ) )
+						y--;
+				else
+					while ( reader.GetSafeIntensity(y - 1,x) < threshold )
+						y--;
+
+				if ( tolerateGaps )
+				{
+					while ( y <= runEnd )
+					{
+						//we only want black with white to the left of it
+						if ( ( reader.GetSafeIntensity(y - 2,x) >= threshold ) && ( reader.GetSafeIntensity(y - 1,x) >= threshold ) && ( reader.GetSafeIntensity(y,x) < threshold ) )
+						{
+							if ( visited[x-startRow][y] == 0 )
+								pendingPoints.Push ( (y<<16) | x );
+
+							//count the colour because it is a correct colour that should
+							//be collected
+							count++;
+						}
+						//move to the next pixel
+						y++;
+					}
+				}
+				else
+				{
+					while ( y <= runEnd )
+					{
+						//we only want black with white to the left of it
+						if ( ( reader.GetSafeIntensity(y - 1,x) >= threshold ) && ( reader.GetSafeIntensity(y,x) < threshold ) )
+						{
+							if ( visited[x-startRow][y] == 0 )
+								pendingPoints.Push ( (y<<16) | x );
+							//count the colour because it is a correct colour that should
+							//be collected
+							count++;
+							}
+						//move to the next pixel
+						y++;
+					}
+				}
+				//return the number of run starts we collected
+				return count;
+			}
+		}
+
+		public string DescribeState ( Barcodes.Localization.SymbolLocator locator )
+		{
+			string result = TextHelpers.DecodeBase64Text("VABoAHIAZQBhAGQAIAA=") + threadNumber + TextHelpers.DecodeBase64Text("IAAgAHIAbwBpACAAPQAgAA==") + locator + TextHelpers.DecodeBase64Text("IAAgAGMAbwBsAGwAaQBkAGUAcgAgAD0AIAA=") + merger.ToString ();
+			return result;
+		}
+	}
+}

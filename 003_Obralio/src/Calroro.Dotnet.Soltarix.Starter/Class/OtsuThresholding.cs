@@ -1,0 +1,173 @@
+using System.Collections;
+using Diagnostics;
+
+namespace Analysis.Histogram
+{
+    internal class FrequencyModel
+    {
+        private bool analyzed = false;
+        internal long[] Counts = new long[256];
+        private long peakCount;
+        private int symbolCount = 0;
+
+        //bi-modal thresholds;
+        private int firstSymbol = 0;
+
+        private int secondSymbol = 0;
+
+        //single threshold (the original)
+        private int meanSymbol = 128;
+
+        internal DecoderDebugger Owner;
+
+        internal FrequencyModel()
+        {
+        }
+
+        internal bool IsAnalyzed()
+        {
+            return analyzed;
+        }
+
+        internal bool HasTwoSymbols()
+        {
+            return (analyzed && (symbolCount == 2));
+        }
+
+        internal int NarrowToMidpoint(int value)
+        {
+            return (HasTwoSymbols()) ? (value > firstSymbol && value < secondSymbol) ? value : (firstSymbol + secondSymbol) / 2 : value;
+        }
+
+        internal void Analyze()
+        {
+            if (!analyzed)
+            {
+                symbolCount = 0;
+
+                peakCount = -1;
+                long weightedSum = 0;
+                long total = 0;
+
+                for (int level = 0; level < 256; level++)
+                {
+                    if (Counts[level] != 0)
+                    {
+                        if (symbolCount == 0)
+                        {
+                            firstSymbol = level;
+                        }
+
+                        if (symbolCount == 1)
+                        {
+                            secondSymbol = level;
+                        }
+                        symbolCount++;
+
+                        if (Counts[level] > peakCount)
+                        {
+                            peakCount = Counts[level];
+                        }
+
+                        weightedSum += (level * Counts[level]);
+                        total += Counts[level];
+                    }
+                }
+
+                if (total > 0)
+                {
+                    meanSymbol = (int) (weightedSum / total);
+                }
+
+                analyzed = true;
+            }
+        }
+
+        internal int GetMeanSymbol()
+        {
+            if (!analyzed)
+            {
+                Analyze();
+            }
+
+            return meanSymbol;
+        }
+
+        private bool HasPeakBetween(int target, int start, long minimum)
+        {
+            if (target > start)
+            {
+                for (int level = (start + 1); level <= target; level++)
+                {
+                    if (Counts[level] > minimum)
+                    {
+                        return true;
+                    }
+                }
+            }
+            else
+            {
+                for (int level = (start - 1); level >= target; level--)
+                {
+                    if (Counts[level] > minimum)
+                    {
+                        return true;
+                    }
+                }
+            }
+            return false;
+        }
+
+        internal int[] BuildCandidates()
+        {
+            if (!analyzed)
+            {
+                Analyze();
+            }
+
+            long minimum = peakCount / 1024;
+            ArrayList candidates = new ArrayList();
+
+            //adding the single threshold
+            int step = 16;
+
+            if (HasPeakBetween(meanSymbol, 128, minimum))
+            {
+                candidates.Add(meanSymbol);
+            }
+
+            int[] upper = new int[(128 / step)];
+            for (int i = 0; i < upper.Length; i++)
+            {
+                upper[i] = (128 + (step * i));
+            }
+            int[] lower = new int[upper.Length];
+            for (int i = 0; i < upper.Length; i++)
+            {
+                lower[i] = (128 - (step * i));
+            }
+
+            for (int i = 1; i < upper.Length; i++)
+            {
+                if (HasPeakBetween(upper[i], upper[(i - 1)], minimum))
+                {
+                    candidates.Add(upper[i]);
+                }
+
+                if (HasPeakBetween(lower[i], lower[(i - 1)], minimum))
+                {
+                    candidates.Add(lower[i]);
+                }
+            }
+
+            int[] result = new int[candidates.Count];
+
+            for (int j = 0; j < candidates.Count; j++)
+            {
+                result[j] = (int) candidates[j];
+            }
+
+            return result;
+        }
+    }
+}

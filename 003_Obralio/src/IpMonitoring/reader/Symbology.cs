@@ -1,0 +1,110 @@
+using Geometry.Regions;
+using System;
+
+namespace Scanning.Shapes
+{
+    internal class PolygonShape : PolygonRegion
+    {
+        internal PolygonShape(int[] x, int[] y, int n) : base(x, y, n) { }
+
+        internal bool Overlaps(PolygonShape h)
+        {
+            int num = 0;
+            if (GetBounds().IntersectsWith(h.GetBounds()))
+            {
+                for (num = 0; num < PointCount; num++)
+                {
+                    if (h.IsPointVisible(XCoords[num], YCoords[num]))
+                    {
+                        return true;
+                    }
+                }
+                for (num = 0; num < h.PointCount; num++)
+                {
+                    if (IsPointVisible(h.XCoords[num], h.YCoords[num]))
+                    {
+                        return true;
+                    }
+                }
+                if (h.IsPointVisible((XCoords[0] + XCoords[2]) / 2, (YCoords[0] + YCoords[2]) / 2))
+                {
+                    return true;
+                }
+                if (IsPointVisible((h.XCoords[0] + h.XCoords[2]) / 2, (h.YCoords[0] + h.YCoords[2]) / 2))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        public override bool Equals(object h)
+        {
+            if (!(h is PolygonShape))
+            {
+                return false;
+            }
+            PolygonShape shape = (PolygonShape)h;
+            if (!shape.GetBounds().Equals(GetBounds()))
+            {
+                return false;
+            }
+            if (shape.PointCount != PointCount)
+            {
+                return false;
+            }
+            int i;
+            for (i = 0; i < PointCount; i++)
+            {
+                if (shape.XCoords[i] == XCoords[0] && shape.YCoords[i] == YCoords[0])
+                {
+                    break;
+                }
+            }
+            if (i == PointCount)
+            {
+                return false;
+            }
+            int j;
+            for (j = 1; j < PointCount; j++)
+            {
+                int num = i + j;
+                if (num >= PointCount)
+                {
+                    num -= PointCount;
+                }
+                if (shape.XCoords[num] != XCoords[j] || shape.YCoords[num] != YCoords[j])
+                {
+                    break;
+                }
+            }
+            if (j == PointCount)
+            {
+                return true;
+            }
+            for (j = PointCount - 1; j >= 0; j--)
+            {
+                int num2 = i + j;
+                if (num2 >= PointCount)
+                {
+                    num2 -= PointCount;
+                }
+                if (shape.XCoords[num2] != XCoords[j] || shape.YCoords[num2] != YCoords[j])
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        public override int GetHashCode()
+        {
+            return base.GetHashCode();
+        }
+
+        public int GetOriginProduct()
+        {
+            return XCoords[0] * YCoords[0];
+        }
+    }
+}

@@ -1,0 +1,75 @@
+using System;
+
+namespace Obralio.Bars
+{
+    internal class BarCursor
+    {
+        BarCursor(DebugLog debugger, int[] barWidth, int barsTotal)
+        {
+            log = debugger;
+            position = 0;
+            int totalPixels = 0, maxBar = -1, minBar = int.MaxValue;
+            for (int x = 0; x < barsTotal; x++)
+            {
+                int w = barWidth[x];
+                totalPixels += w;
+                if (w > maxBar) maxBar = w;
+                if (w < minBar) minBar = w;
+            }
+            int avBar = totalPixels / barsTotal;
+            if (debug)
+            {
+                debugger.vl("barsTotal = " + barsTotal +
+                    "   totalPixels = " + totalPixels +
+                    "   minBar = " + minBar +
+                    "   maxBar = " + maxBar +
+                    "   avBar = " + avBar);
+                for (int x = 0; x < barsTotal; x++) debugger.e4adcc92e7ba92e8("\t" + barWidth[x]);
+                debugger.vl();
+            }
+
+            barWidths = new int[barsTotal];
+            Array.Copy(barWidth, 0, barWidths, 0, barsTotal);
+
+            barGroups = new BarGroup[(barWidths.Length - 9) / 2 + 1];
+        }
+
+        int[] GetBarWidths() { return barWidths; }
+        void SetMark(int n) { mark = n; }
+        int GetMark() { return mark; }
+        void SetPosition(int n) { position = n; }
+        int GetPosition() { return position; }
+
+        void SkipWidth(int n)
+        {
+            int f = 0, specifiedLetterWidth = 0;
+            do
+            {
+                specifiedLetterWidth += barWidths[position + f];
+                f++;
+            } while (specifiedLetterWidth < n);
+            if (f % 2 == 0) 
+                f += 2;
+            else
+                f++;
+            position += f;
+        }
+        DebugLog log;
+        BarGroup[] barGroups;
+        int[] barWidths;
+        static bool debug = true;
+        int position, mark;
+    }
+
+    internal class BarGroup
+    {
+        BarGroup(int code, int pos, int w) 
+        { 
+            this.code = code;
+            position = pos;
+            width = w;
+        }
+        int code, position, width;
+    }
+
+}

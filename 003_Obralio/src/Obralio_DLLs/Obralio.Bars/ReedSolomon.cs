@@ -1,0 +1,477 @@
+namespace ErrorCorrection
+{
+    internal class GaloisField
+    {
+        private static int[] dataCodewords; //data codewords
+        private static int[] eccCodewords; //ecc codewords
+        private static int[] blockCounts; //no. of blocks
+
+        private int[] alphaTo;
+        private int[] indexOf;
+        private int primitivePoly;
+        private int maxLog;
+        private int fieldOrder;
+        private int fieldSize;
+        private int bufferSize;
+        private int matrixStride;
+        private int[] logTerms;
+        private int[] syndromes;
+        private int[] matrix;
+        private int[] errorValues;
+        private int[] errorLocations;
+        private int blockLength;
+
+        static GaloisField()
+        {
+            dataCodewords = new int[] { 3, 5, 8, 12, 18, 22, 30, 36,
+                                  44, 62, 86, 114, 144, 174,
+                                  102, 140,
+                                  92, 114, 144, 174,
+                                  136, 175, 163, 156,
+                                  5, 10, 16, 22, 32, 49 };
+
+            eccCodewords = new int[] { 5, 7, 10, 12, 14, 18, 20, 24, 28,
+                                  36, 42, 48, 56, 68,
+                                  42, 56,
+                                  36, 48, 56, 68,
+                                  56, 68, 62, 62,
+                                  7, 11, 14, 18, 24, 28 };
+
+            blockCounts = new int[] { 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1,
+                          2, 2, 4, 4, 4, 4, 6, 6, 8, 10,
+                          1, 1, 1, 1, 1, 1 };
+        }
+
+        internal GaloisField(Obralio.Bars.Symbologies barcodeType)
+        {
+            int i, j;
+
+            if (barcodeType == Obralio.Bars.Symbologies.Datamatrix)
+            {
+                primitivePoly = 301;
+                maxLog = 254;
+                fieldOrder = 255;
+                fieldSize = 256;
+                matrixStride = 37;
+            }
+            else if (barcodeType == Obralio.Bars.Symbologies.Qr)
+            {
+                primitivePoly = 285;
+                maxLog = 254;
+                fieldOrder = 255;
+                fieldSize = 256;
+                matrixStride = 37;
+            }
+            else //Maxicode
+            {
+                primitivePoly = 67;
+                maxLog = 62;
+                fieldOrder = 63;
+                fieldSize = 64;
+                matrixStride = 4;
+            }
+
+            bufferSize = fieldSize;
+
+            alphaTo = new int[fieldOrder];
+            indexOf = new int[fieldSize];
+
+            for (j = 0; j < fieldSize; j++)
+            {
+                indexOf[j] = 0;
+            }
+
+            for (i = 1, j = 0; j < fieldOrder; j++)
+            {
+                alphaTo[j] = i;
+                indexOf[i] = j;
+                i <<= 1;
+
+                if (i > fieldOrder)
+                {
+                    i ^= primitivePoly;
+                }
+            } // j
+
+            logTerms = new int[bufferSize];
+            syndromes = new int[bufferSize];
+
+            matrix = new int[matrixStride * (matrixStride + 10)];
+            errorValues = new int[matrixStride];
+            errorLocations = new int[matrixStride];
+        }
+
+        internal int Decode(int[] codewords, int sizeIndex)
+        {
+            int p;
+
+            p = DecodeBlocks(codewords, sizeIndex);
+
+            int s = p;
+            return s;
+        }
+
+        private int Multiply(int left, int right)
+        {
+            int i, ret;
+
+            if ((left == 0) || (right == 0))
+            {
+                ret = 0;
+            }
+            else
+            {
+                i = indexOf[left] + indexOf[right];
+
+                if (i > maxLog)
+                {
+                    i -= fieldOrder;
+                }
+
+                i = alphaTo[i];
+                ret = i;
+            }
+
+            return ret;
+        }
+
+        private int Divide(int dividend, int divisor)
+        {
+            int i, ret;
+
+            if (divisor == 0)
+            {
+                ret = 0;
+            }
+            else if (dividend == 0)
+            {
+                ret = 0;
+            }
+            else
+            {
+                i = indexOf[dividend] - indexOf[divisor];
+
+                if (i < 0)
+                {
+                    i += fieldOrder;
+                }
+
+                if (i > maxLog)
+                {
+                    i -= fieldOrder;
+                }
+
+                i = alphaTo[i];
+                ret = i;
+            }
+
+            return ret;
+        }
+
+        private int DecodeBlocks(int[] codewords, int sizeIndex)
+        {
+            int i, l, m, is_sub_h;
+            int data_cw = dataCodewords[sizeIndex];
+            int ecc_cw = eccCodewords[sizeIndex];
+            int num_blocks = blockCounts[sizeIndex];
+            int status = 0;
+            int ret;
+
+            is_sub_h = data_cw;
+
+            for (m = 0; m < num_blocks; m++)
+            {
+                if (m == 8)
+                {
+                    is_sub_h--;
+                }
+
+                blockLength = is_sub_h + ecc_cw;
+
+                ComputeSyndromes(codewords, blockLength, ecc_cw / 2, num_blocks, m);
+
+                l = Eliminate(ecc_cw / 2);
+
+                if (l > 0)
+                {
+                    if (matrix[0] == 0)
+                    {
+                        ret = -1;
+                        return ret;
+                    }
+
+                    BackSubstitute(l);
+
+                    if (FindErrorLocations(l) == 0)
+                    {
+                        ret = -1;
+                        return ret;
+                    }
+
+                    BuildValueMatrix(l);
+
+                    if (Eliminate(l) != l)
+                    {
+                        ret = -1;
+                        return ret;
+                    }
+
+                    BackSubstitute(l);
+
+                    for (i = 0; i < l; i++)
+                    {
+                        codewords[m + ((blockLength - (errorLocations[i] == 0 ? fieldOrder : errorLocations[i])) * num_blocks)] ^= errorValues[i];
+                    } // i
+
+                } // l > 0
+
+                status += l;
+
+            } // m
+
+            ret = status;
+            return ret;
+        }
+
+
+        internal int CorrectErrorsAt(int[] codewords, int dataCount, int eccCount)
+        {
+            int s = 1;
+            int i, m, l, ret;
+
+            int is_sub_h = dataCount;
+
+            int status = 0;
+
+            for (m = 0; m < s; m++)
+            {
+                if (m == 8)
+                {
+                    is_sub_h--;
+                }
+
+                blockLength = is_sub_h + eccCount;
+
+                ComputeSyndromes(codewords, blockLength, eccCount / 2, s, m);
+
+                l = Eliminate(eccCount / 2);
+
+                if (l > 0)
+                {
+                    if (matrix[0] == 0)
+                    {
+                        ret = -1;
+                        return ret;
+                    }
+
+                    BackSubstitute(l);
+
+                    if (FindErrorLocations(l) == 0)
+                    {
+                        ret = -1;
+                        return ret;
+                    }
+
+                    BuildValueMatrix(l);
+
+                    if (Eliminate(l) != l)
+                    {
+                        ret = -1;
+                        return ret;
+                    }
+
+                    BackSubstitute(l);
+
+
+                    for (i = 0; i < l; i++)
+                    {
+                        codewords[m + ((blockLength - (errorLocations[i] == 0 ? fieldOrder : errorLocations[i])) * s)] ^= errorValues[i];
+                    } // i
+
+                } // l > 0
+
+                status += l;
+            } // m
+
+            ret = status;
+
+            return ret;
+        }
+
+
+        private void ComputeSyndromes(int[] codewords, int length, int eccHalf, int stride, int offset)
+        {
+            int i, j, k;
+
+            for (i = 0; i < length; i++)
+            {
+                int log=(codewords[offset + i * stride] == 0 ? fieldOrder : indexOf[codewords[offset + i * stride]]);
+
+                if (log != fieldOrder)
+                {
+                    log += length - i;
+                    log = (log > maxLog ? log - fieldOrder : log);
+                }
+                logTerms[i] = log;
+            } // i
+
+            for (j = 0; j < 2 * eccHalf; j++)
+            {
+                syndromes[j] = 0;
+
+                for (i = 0; i < length; i++)
+                {
+                    if (logTerms[i] != fieldOrder)
+                    {
+                        syndromes[j] ^= alphaTo[logTerms[i]];
+                        k = logTerms[i] + (length - i);
+                        logTerms[i] = (k > maxLog ? k - fieldOrder : k);
+                    }
+                } // i
+            } // j
+
+            for (j = 0, k = 0; j < matrixStride * eccHalf; j += matrixStride, k++)
+            {
+                for (i = 0; i <= eccHalf; i++)
+                {
+                    matrix[j + i] = syndromes[k + i];
+                } // i
+            } // j
+        }
+
+        private int Eliminate(int count)
+        {
+            int i, j, l1, l;
+
+            for (i = j = 0; i < count; i++, j++)
+            {
+                if (matrix[i + (matrixStride * j)] == 0)
+                {
+                    for (l = j + 1; l < count; l++)
+                    {
+                        if (matrix[i + (matrixStride * l)] != 0)
+                        {
+                            for (l1 = i; l1 <= count; l1++)
+                            {
+                                int k = matrix[l1 + (matrixStride * l)];
+                                matrix[l1 + (matrixStride * l)] = matrix[l1 + (matrixStride * j)];
+                                matrix[l1 + (matrixStride * j)] = k;
+                            }
+                            break;
+                        }
+                    }
+
+                    if (l == count)
+                    {
+                        j--;
+                        continue;
+                    }
+                }
+
+                for (l = j + 1; l < count; l++)
+                {
+                    if (matrix[i + (matrixStride * l)] != 0)
+                    {
+                        int t = Divide(matrix[i + (matrixStride * l)], matrix[i + (matrixStride * j)]);
+                        matrix[i + (matrixStride * l)] = 0;
+
+                        for (l1 = i + 1; l1 <= count; l1++)
+                        {
+                            matrix[l1 + (matrixStride * l)] ^= Multiply(t, matrix[l1 + (matrixStride * j)]);
+                        } // l1
+                    }
+                } // l
+            } // i
+
+            int ret = j;
+            return ret;
+        }
+
+        private void BackSubstitute(int count)
+        {
+            int j, k;
+
+            for (k = count - 1; k >= 0; k--)
+            {
+                int q = matrix[count + (matrixStride * k)];
+
+                for (j = count - 1; j > k; j--)
+                {
+                    q ^= Multiply(errorValues[j], matrix[j + (matrixStride * k)]);
+                } // j
+
+                errorValues[k] = Divide(q, matrix[k + (matrixStride * k)]);
+            } // k
+        }
+
+        private int FindErrorLocations(int count)
+        {
+            int i, j, l;
+            int errors = 0;
+            int[] ext_syn = new int[matrixStride];
+
+            for (i = 0; i < count; i++)
+            {
+                ext_syn[i] = indexOf[errorValues[count - 1 - i]];
+            } // i
+
+            for (i = 1; i <= blockLength; i++)
+            {
+                l = 1;
+
+                for (j = 0; j < count; j++)
+                {
+                    ext_syn[j] -= (j + 1);
+
+                    if (ext_syn[j] < 0)
+                    {
+                        ext_syn[j] += fieldOrder;
+                    }
+
+                    l ^= alphaTo[ext_syn[j]];
+                } // j
+
+                if (l == 0)
+                {
+                    errorLocations[errors] = (i < fieldOrder ? i : 0);
+                    errors++;
+
+                    if (errors >= count)
+                    {
+                        break;
+                    }
+                }
+            } // i
+
+            return ((errors < count) ? 0 : 1);
+        }
+
+        private void BuildValueMatrix(int count)
+        {
+            int i, j;
+            int[] elp_x = new int[matrixStride];
+            int[] elp_stop = new int[matrixStride];
+
+            for (i = 0; i < count; i++)
+            {
+                elp_x[i] = elp_stop[i] = errorLocations[i];
+            } // i
+
+            for (j = 0; j < count; j++)
+            {
+                for (i = 0; i < count; i++)
+                {
+                    matrix[i + (matrixStride * j)] = alphaTo[elp_stop[i]];
+                    elp_stop[i] = elp_stop[i] + elp_x[i];
+
+                    if (elp_stop[i] > maxLog)
+                    {
+                        elp_stop[i] -= fieldOrder;
+                    }
+                }
+
+                matrix[i + (matrixStride * j)] = syndromes[j];
+            }
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using Obralio.Bars ;
+
+namespace Constants
+{
+	internal class Options2
+	{
+		internal const bool				DebugMode = false ;
+	}
+}
