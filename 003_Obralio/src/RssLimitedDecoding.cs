@@ -121,7 +121,7 @@ namespace RssLimitedDecoding {
 		internal override bool LinkEdges(int line, int[] runs, BarEdge left, BarEdge right) {
 			int check = left.Value % 100 + right.Value % 100;
 			check %= 89;
-			if (check != left.GetFinderValue() || check != right.GetFinderValue()) {
+			if (check != left.Function() || check != right.Function()) {
 				return false;
 			}
 			long leftValue = left.Value / 100;
@@ -156,8 +156,8 @@ namespace RssLimitedDecoding {
 
 		private void OffsetEdge(BarEdge edge, bool isStart) {
 			double slope = edge.GetSlope();
-			int width = edge.GetWidth() * 28 / 18;
-			int direction = edge.GetDirection();
+			int width = edge.Length() * 28 / 18;
+			int direction = edge.GetOrientation();
 			double length = Math.Sqrt(slope * slope + 1d);
 			double sine = slope / length;
 			double cosine = 1d / length;
@@ -207,11 +207,11 @@ namespace RssLimitedDecoding {
 		}
 
 		private bool ReadEdgeValue(BarEdge edge, bool isStart, BarReader reader) {
-			int offset = edge.GetWidth();
+			int offset = edge.Length();
 			if (!isStart) {
 				offset = -offset;
 			}
-			int direction = edge.GetDirection();
+			int direction = edge.GetOrientation();
 			Point2 start = edge.GetLine().StartPoint();
 			Point2 end = edge.GetLine().EndPoint();
 			double startX = start.GetX();
@@ -249,7 +249,7 @@ namespace RssLimitedDecoding {
 		}
 
 		private int SampleAlongLine(Point2 from, Point2 to, bool isStart, BarEdge edge, BarReader reader) {
-			int direction = edge.GetDirection();
+			int direction = edge.GetOrientation();
 			FrequencyCounter counter = new FrequencyCounter();
 			double fromX = from.GetX();
 			double fromY = from.GetY();
@@ -293,7 +293,7 @@ namespace RssLimitedDecoding {
 
 		private int ReadCharacterAt(int x, int stepX, int y, int stepY, bool isStart, BarReader reader, BarEdge edge) {
 			int threshold = edge.GetThreshold();
-			int width = edge.GetWidth();
+			int width = edge.Length();
 			int target = isStart ? 0 : 255;
 			int steps = 0;
 			int color = reader.GetSafeIntensity(x, y) < threshold ? 0 : 255;

@@ -10,7 +10,7 @@ namespace Barcodes.Code93
 	#region __Usings__
 	
 	using Debugger = Diagnostics.DecoderDebugger;
-	using MiscUtils = V5sG67biVl6PqvVQHU4;
+	using MiscUtils = Obralio.Bars;
 	
 	#endregion
 	

@@ -5,6 +5,7 @@ using System.Collections;
 using System.Text;
 
 using _Debug = Diagnostics.DecoderDebugger;
+using Obralio.Bars;
 
 #endregion
 

@@ -5,7 +5,7 @@ using System.Text;
 namespace Symbology {
 	internal class MatrixSymbolDecoder {
 
-		internal MatrixSymbolDecoder(Geometry.Regions.PolygonRegion poly, byte[][] polyPixels, bool isRectangularSymbol, f.DecoderDebugger debugger)
+		internal MatrixSymbolDecoder(Geometry.Regions.PolygonRegion poly, byte[][] polyPixels, bool isRectangularSymbol, Diagnostics.DecoderDebugger debugger)
 		{
 			polygon = poly;
 			Bounds = poly.GetBounds();
@@ -104,7 +104,7 @@ namespace Symbology {
 			}
 			if (errorCorrector == null)
 			{
-				errorCorrector = new c.GaloisField(Obralio.Bars.Symbologies.Datamatrix);
+				errorCorrector = new ErrorCorrection.GaloisField(Obralio.Bars.Symbologies.Datamatrix);
 			}
 			int[] codewords = this.ReadCodewords(sizeIndex, regionColumns, regionRows, false);
 			int corrected = errorCorrector.Decode(codewords, sizeIndex);
@@ -1574,9 +1574,9 @@ namespace Symbology {
 
 		internal int[] StructuredAppend;
 
-		private c.GaloisField errorCorrector;
+		private ErrorCorrection.GaloisField errorCorrector;
 
-		internal f.DecoderDebugger Trace;
+		internal Diagnostics.DecoderDebugger Trace;
 
 		private static int AsciiMode = 0;
 

@@ -51,7 +51,7 @@ namespace Barcode.Decoding
       return result;
     }
 
-    internal override bool LinkEdges(int index, int[] runs, V5sG67biVl6PqvVQHU4.BarEdge first, V5sG67biVl6PqvVQHU4.BarEdge second)
+    internal override bool LinkEdges(int index, int[] runs, Obralio.Bars.BarEdge first, Obralio.Bars.BarEdge second)
     {
       bool linked = false;
       return linked;
@@ -105,11 +105,11 @@ namespace Barcode.Decoding
     {
       char[] parities = new char[digitCount];
       Obralio.Bars.Directions direction = barCode.ReadDirection;
-      Geometry.Point2 startPoint = barCode.GetEndEdge().tLc120TLs();
-      Geometry.Point2 endPoint = barCode.GetEndEdge().aD5YoMJMo();
-      double slope = barCode.GetEndEdge().L5tAUWhsv();
-      double intercept = barCode.GetEndEdge().nJ0srlB0G();
-      int edgeLength = barCode.GetEndEdge().KrT0O8Upb();
+      Geometry.Point2 startPoint = barCode.GetEndEdge().GetStartPoint();
+      Geometry.Point2 endPoint = barCode.GetEndEdge().GetEndPoint();
+      double slope = barCode.GetEndEdge().GetSlope();
+      double intercept = barCode.GetEndEdge().GetIntercept();
+      int edgeLength = barCode.GetEndEdge().Length();
       System.Drawing.Rectangle bounds = barCode.BoundingRect;
       int maxSize = System.Math.Max(bounds.Width, bounds.Height);
       double norm = System.Math.Sqrt(slope * slope + 1);
@@ -119,7 +119,7 @@ namespace Barcode.Decoding
       int stepY = (int)(maxSize * cosine * sine);
       bool alongY = true;
       edgeLength = (int)(edgeLength * cosine);
-      int edgeThreshold = barCode.GetEndEdge().PDpHunWrS();
+      int edgeThreshold = barCode.GetEndEdge().GetThreshold();
       int angle = 90;
       int temp;
       switch (direction)
@@ -155,13 +155,13 @@ namespace Barcode.Decoding
       int last;
       if (alongY)
       {
-        first = (int)startPoint.PDpHunWrS();
-        last = (int)endPoint.PDpHunWrS();
+        first = (int)startPoint.GetY();
+        last = (int)endPoint.GetY();
       }
       else
       {
-        first = (int)startPoint.iJ9TL7bau();
-        last = (int)endPoint.iJ9TL7bau();
+        first = (int)startPoint.GetX();
+        last = (int)endPoint.GetX();
       }
 
       for (int position = first; position <= last; position++)
@@ -376,7 +376,7 @@ namespace Barcode.Decoding
       int bestIndex = 0;
       for (int index = 0; index < GetEdges().Count; index++)
       {
-        int count = ((V5sG67biVl6PqvVQHU4.BarEdge)GetEdges()[index]).EYjfbsqlM().Count;
+        int count = ((Obralio.Bars.BarEdge)GetEdges()[index]).GetRectangles().Count;
         if (count > maxCount)
         {
           maxCount = count;
@@ -384,13 +384,13 @@ namespace Barcode.Decoding
         }
       }
 
-      V5sG67biVl6PqvVQHU4.BarEdge bestEdge = (V5sG67biVl6PqvVQHU4.BarEdge)GetEdges()[bestIndex];
+      Obralio.Bars.BarEdge bestEdge = (Obralio.Bars.BarEdge)GetEdges()[bestIndex];
       GetEdges().Clear();
       GetEdges().Add(bestEdge);
-      bestEdge.Ws5PxXwCl();
-      bestEdge.wvjMTG7rw(reader, runs, false, debugger);
-      V5sG67biVl6PqvVQHU4.BarEdge endEdge = new V5sG67biVl6PqvVQHU4.BarEdge(digitCount, bestEdge);
-      string text = ConvertText("" + bestEdge.wu());
+      bestEdge.GetLine();
+      bestEdge.Retrace(reader, runs, false, debugger);
+      Obralio.Bars.BarEdge endEdge = new Obralio.Bars.BarEdge(digitCount, bestEdge);
+      string text = ConvertText("" + bestEdge.Function());
       Obralio.Bars.BarCode supplement = new Obralio.Bars.BarCode(text, -1, -1, bestEdge, endEdge, GetSymbology(), debugger);
       supplement.SetDataString(text);
       supplement.SetEntryCount(maxCount);

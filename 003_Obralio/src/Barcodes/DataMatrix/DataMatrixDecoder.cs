@@ -252,7 +252,7 @@ namespace Barcodes.DataMatrix
 				{
 					for (int j = 0; j < CellMatrix[0].Length; j++)
 					{
-						CellMatrix[i][j].Dispose();
+						CellMatrix[i][j].Clear();
 						CellMatrix[i][j] = null;
 					}
 				}
@@ -288,8 +288,8 @@ namespace Barcodes.DataMatrix
 			size1 = alignmentPositions[bestFit.SymbolIndex][1];
 			size2 = alignmentPositions[bestFit.SymbolIndex][0];
 			{
-				double diagonalLength1 = Math.Abs(c[0][0].corners[0].X - c[0][0].corners[1].X);
-				double diagonalLength2 = Math.Abs(c[0][0].corners[0].Y - c[0][0].corners[1].Y);
+				double diagonalLength1 = Math.Abs(c[0][0].Corners[0].X - c[0][0].Corners[1].X);
+				double diagonalLength2 = Math.Abs(c[0][0].Corners[0].Y - c[0][0].Corners[1].Y);
 
 				int squareness = (int)Math.Max(diagonalLength1, diagonalLength2) / size1;
 				for (int j = 0; j < c.Length; j++)
@@ -297,36 +297,36 @@ namespace Barcodes.DataMatrix
 					for (int i = 0; i < c[0].Length; i++)
 					{
 						RegionGrid here = c[j][i];
-						here.Forecast(size1, size2, squareness);
+						here.AdjustCorners(size1, size2, squareness);
 						if (i < c[0].Length - 1 && j < c.Length - 1)
 						{
 							RegionGrid diag0 = c[j + 1][i + 1];
-							diag0.corners[0].X = here.corners[2].X;
-							diag0.corners[0].Y = here.corners[2].Y;
+							diag0.Corners[0].X = here.Corners[2].X;
+							diag0.Corners[0].Y = here.Corners[2].Y;
 							if (j == 0)
 							{
 								diag0 = c[0][i + 1];
-								diag0.corners[0].X = here.corners[1].X;
-								diag0.corners[0].Y = here.corners[1].Y;
+								diag0.Corners[0].X = here.Corners[1].X;
+								diag0.Corners[0].Y = here.Corners[1].Y;
 							}
 							if (i == 0)
 							{
 								diag0 = c[j + 1][0];
-								diag0.corners[0].X = here.corners[3].X;
-								diag0.corners[0].Y = here.corners[3].Y;
+								diag0.Corners[0].X = here.Corners[3].X;
+								diag0.Corners[0].Y = here.Corners[3].Y;
 							}
 						}
 						if (i < c[0].Length - 1)
 						{
 							RegionGrid rt = c[j][i + 1];
-							rt.corners[3].X = here.corners[2].X;
-							rt.corners[3].Y = here.corners[2].Y;
+							rt.Corners[3].X = here.Corners[2].X;
+							rt.Corners[3].Y = here.Corners[2].Y;
 						}
 						if (j < c.Length - 1)
 						{
 							RegionGrid dn = c[j + 1][i];
-							dn.corners[1].X = here.corners[2].X;
-							dn.corners[1].Y = here.corners[2].Y;
+							dn.Corners[1].X = here.Corners[2].X;
+							dn.Corners[1].Y = here.Corners[2].Y;
 						}
 					}
 				}
@@ -339,8 +339,8 @@ namespace Barcodes.DataMatrix
 				for (int i = 0; i < c[0].Length; i++)
 				{
 					RegionGrid here = c[j][i];
-					here.Square(true, size1, size2);
-					here.Square(false, size1, size2);
+					here.TraceTimingPattern(true, size1, size2);
+					here.TraceTimingPattern(false, size1, size2);
 				}
 			}
 			// Recalculate number of columns and rows
@@ -389,7 +389,7 @@ namespace Barcodes.DataMatrix
 					}
 					int l = (k / 10);
 					int i1 = k % 10;	// bit number
-					int test = CellMatrix[i / size1][j / size2].Value(j % size2, i % size1, size1, size2, reversed);
+					int test = CellMatrix[i / size1][j / size2].ReadModule(j % size2, i % size1, size1, size2, reversed);
 					if (test == 1)
 					{
 						codewords[l - 1] |= 256 >> i1;		// mask = 2^(8-i1)

@@ -118,7 +118,7 @@ namespace Barcodes.Code32Decoding
 		}
 
 
-		internal override bool LinkEdges(int barEnd, int [] widths, V5sG67biVl6PqvVQHU4.BarEdge errorColumn, V5sG67biVl6PqvVQHU4.BarEdge intBarCode)
+		internal override bool LinkEdges(int barEnd, int [] widths, Obralio.Bars.BarEdge errorColumn, Obralio.Bars.BarEdge intBarCode)
 		{
 			int	start = 0;
 			int	stop;

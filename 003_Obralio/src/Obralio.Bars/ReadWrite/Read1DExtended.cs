@@ -6,7 +6,6 @@ using Obralio.Bars;
 using Bars.Scanning;
 using App.Barcodes.Polynomials;
 using App.Statistics.Regression;
-using V5sG67biVl6PqvVQHU4;
 
 namespace Barcodes {
 
@@ -251,28 +250,28 @@ namespace Barcodes {
 		}
 
 		internal bool ScanProfiles( int find, int[] runs, BarEdge edge1, BarEdge edge2 ) {
-			int num = edge1.PDpHunWrS();
-			int num2 = edge2.PDpHunWrS();
+			int num = edge1.GetThreshold();
+			int num2 = edge2.GetThreshold();
 			int threshold = num;
 			bool equalAddr = ( num == num2 );
 			bool fourState = this.symbology == Obralio.Bars.Symbologies.Rm4scc ||
 				this.symbology == Obralio.Bars.Symbologies.AustraliaPost ||
 				this.symbology == Obralio.Bars.Symbologies.IntelligentMail;
 
-			Rectangle rectangle = new Rectangle( edge1.wv().X,
-									   edge1.wv().Y,
-									   edge1.wv().Width,
-									   edge1.wv().Height );
-			Rectangle rectangle2 = new Rectangle( edge2.wv().X,
-									    edge2.wv().Y,
-									    edge2.wv().Width,
-									    edge2.wv().Height );
+			Rectangle rectangle = new Rectangle( edge1.GetBounds().X,
+									   edge1.GetBounds().Y,
+									   edge1.GetBounds().Width,
+									   edge1.GetBounds().Height );
+			Rectangle rectangle2 = new Rectangle( edge2.GetBounds().X,
+									    edge2.GetBounds().Y,
+									    edge2.GetBounds().Width,
+									    edge2.GetBounds().Height );
 			int[] sizes;
 			int[] sizes2 = null;
 
 			Rectangle arectangle = Rectangle.Empty;
 			Rectangle arectangle2 = Rectangle.Empty;
-			int num3 = edge1.GcDr7DYcf();
+			int num3 = edge1.GetOrientation();
 			if ( num3 == 90 || num3 == 270 ) {
 				int num5 = 2 * rectangle.Height;
 				if ( fourState ) {
@@ -463,20 +462,20 @@ namespace Barcodes {
 		}
 
 		internal override bool LinkEdges( int find, int[] runs, BarEdge edge1, BarEdge edge2 ) {
-			int num = edge1.PDpHunWrS();
-			int num2 = edge2.PDpHunWrS();
+			int num = edge1.GetThreshold();
+			int num2 = edge2.GetThreshold();
 			int threshold = num;
 			bool equalAddr = ( num == num2 );
-			int num3 = edge1.GcDr7DYcf();
+			int num3 = edge1.GetOrientation();
 
-			Rectangle rectangle = new Rectangle( edge1.wv().X,
-									   edge1.wv().Y,
-									   edge1.wv().Width,
-									   edge1.wv().Height );
-			Rectangle rectangle2 = new Rectangle( edge2.wv().X,
-									    edge2.wv().Y,
-									    edge2.wv().Width,
-									    edge2.wv().Height );
+			Rectangle rectangle = new Rectangle( edge1.GetBounds().X,
+									   edge1.GetBounds().Y,
+									   edge1.GetBounds().Width,
+									   edge1.GetBounds().Height );
+			Rectangle rectangle2 = new Rectangle( edge2.GetBounds().X,
+									    edge2.GetBounds().Y,
+									    edge2.GetBounds().Width,
+									    edge2.GetBounds().Height );
 			if ( !this.ExtendBounds( ref rectangle, ref rectangle2, num3, runs, num, num2 ) ) {
 				return false;
 			}
@@ -512,13 +511,13 @@ namespace Barcodes {
 							( ( rectangle.Y + rectangle.Height - rectangle2.Y - rectangle2.Height ) * ( num7 - i ) ) / num7;
 						for ( int j = min; j < max; j++ ) {
 							if ( this.reader.GetSafeIntensity( num6 + ( ( num3 == 90 ) ? i : -i ), j ) < threshold ) {
-								hasher.TpHbvZZ61( i, j );
+								hasher.Add( i, j );
 							}
 						}
 					}
 
-					rnd = hasher.NdPmF4yvw();
-					devRnd = hasher.Ws5PxXwCl();
+					rnd = hasher.GetSlope();
+					devRnd = hasher.GetIntercept();
 				}
 
 				for ( int num9 = 0; num9 < num7; num9++ ) {
@@ -579,13 +578,13 @@ namespace Barcodes {
 							( ( rectangle.X + rectangle.Width - rectangle2.X - rectangle2.Width ) * ( num7 - i ) ) / num7;
 						for ( int j = min; j < max; j++ ) {
 							if ( this.reader.GetSafeIntensity( j, num8 + ( ( num3 == 180 ) ? i : -i ) ) < threshold ) {
-								hasher.TpHbvZZ61( i, j );
+								hasher.Add( i, j );
 							}
 						}
 					}
 
-					rnd = hasher.NdPmF4yvw();
-					devRnd = hasher.Ws5PxXwCl();
+					rnd = hasher.GetSlope();
+					devRnd = hasher.GetIntercept();
 				}
 
 				for ( int num15 = 0; num15 < num7; num15++ ) {
@@ -1179,13 +1178,13 @@ namespace Barcodes {
 			BinaryPolynomial den = new BinaryPolynomial( 1365 );
 			int num6 = 1;
 			while ( num6 < 9 ) {
-				sum = sum.PDpHunWrS( den );
-				sum = sum.TpHbvZZ61( new BinaryPolynomial( values[num6] ), 0 );
+				sum = sum.Multiply( den );
+				sum = sum.AddShifted( new BinaryPolynomial( values[num6] ), 0 );
 				num6++;
 			}
-			sum = sum.PDpHunWrS( new BinaryPolynomial( 636 ) );
-			sum = sum.TpHbvZZ61( new BinaryPolynomial( values[9] ), 0 );
-			if ( !sum.GcDr7DYcf( num ) ) {
+			sum = sum.Multiply( new BinaryPolynomial( 636 ) );
+			sum = sum.AddShifted( new BinaryPolynomial( values[9] ), 0 );
+			if ( !sum.CheckCrc( num ) ) {
 				return null;
 			}
 			char[] chArray = new char[20];
@@ -1197,14 +1196,14 @@ namespace Barcodes {
 			BinaryPolynomial[] parts = new BinaryPolynomial[2];
 			parts[0] = sum;
 			for ( num6 = 0; num6 < 18; num6++ ) {
-				parts = parts[0].NdPmF4yvw( 10 );
-				chArray[19 - num6] = (char) ( 0x30 + parts[1].Ws5PxXwCl() );
+				parts = parts[0].Split( 10 );
+				chArray[19 - num6] = (char) ( 0x30 + parts[1].ToNibble() );
 			}
-			parts = parts[0].NdPmF4yvw( 5 );
-			chArray[1] = (char) ( 0x30 + parts[1].Ws5PxXwCl() );
-			parts = parts[0].NdPmF4yvw( 10 );
-			chArray[0] = (char) ( 0x30 + parts[1].Ws5PxXwCl() );
-			long routing = parts[0].iJ9TL7bau();
+			parts = parts[0].Split( 5 );
+			chArray[1] = (char) ( 0x30 + parts[1].ToNibble() );
+			parts = parts[0].Split( 10 );
+			chArray[0] = (char) ( 0x30 + parts[1].ToNibble() );
+			long routing = parts[0].ToLong();
 			int exponent;
 			if ( routing >= 1000100001L ) {
 				routing -= 1000100001L;

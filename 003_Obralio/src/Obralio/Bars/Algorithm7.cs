@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using Bars.Scanning;
-using Edges;
 using Obralio.Bars;
 
 #pragma warning disable 1591

@@ -6,7 +6,7 @@ namespace ScanGeometry
     internal class ScanLine 
     {
         private Diagnostics.DecoderDebugger debugOutput;
-        private Edges.BarEdge startEdge;
+        private Obralio.Bars.BarEdge startEdge;
 
         private int angle;
         private int rows;
@@ -33,14 +33,14 @@ namespace ScanGeometry
         /// <param name="rowGradient">This barcode's row gradient</param>
         /// <param name="rowIntercept">This barcode's row Y intercept</param>
         /// <param name="parser">Parser that extracts text from this barcode</param>
-        internal ScanLine(Diagnostics.DecoderDebugger debugger, Edges.BarEdge edge,
+        internal ScanLine(Diagnostics.DecoderDebugger debugger, Obralio.Bars.BarEdge edge,
             int numbRows, int numbColsData, int errorCorrectionLevel,
             double edgeGradient, double edgeIntercept, int inFromGuard, 
             double rowGradient, double rowIntercept, Obralio.Bars.BarReader parser)
         {
             debugOutput = debugger;
             startEdge = edge;
-            angle = edge.GetAngle();
+            angle = edge.GetOrientation();
             rows = numbRows;
             dataColumns = numbColsData;
             eccLevel = errorCorrectionLevel;

@@ -23,7 +23,7 @@ namespace Geometry2
         }
         internal double StartX()
         {
-            double h = start.X();
+            double h = start.GetX();
             return h;
         }
         internal void SetStartX(double h)
@@ -32,7 +32,7 @@ namespace Geometry2
         }
         internal double StartY()
         {
-            double h = start.Y();
+            double h = start.GetY();
             return h;
         }
         internal void SetStartY(double h)
@@ -41,7 +41,7 @@ namespace Geometry2
         }
         internal double EndX()
         {
-            double h = end.X();
+            double h = end.GetX();
             return h;
         }
         internal void SetEndX(double h)
@@ -50,7 +50,7 @@ namespace Geometry2
         }
         internal double EndY()
         {
-            double h = end.Y();
+            double h = end.GetY();
             return h;
         }
         internal void SetEndY(double h)
@@ -68,12 +68,12 @@ namespace Geometry2
         }
         internal Point2 ProjectPoint(Point2 h)
         {
-            double n = start.X() - end.X();
-            double p = start.Y() - end.Y();
+            double n = start.GetX() - end.GetX();
+            double p = start.GetY() - end.GetY();
             double s = n * n;
             double w = p * p;
-            double x = (w * start.X() + s * h.X() + n * p * (h.Y() - start.Y())) / (s + w);
-            double y = (s * start.Y() + w * h.Y() + n * p * (h.X() - start.X())) / (s + w);
+            double x = (w * start.GetX() + s * h.GetX() + n * p * (h.GetY() - start.GetY())) / (s + w);
+            double y = (s * start.GetY() + w * h.GetY() + n * p * (h.GetX() - start.GetX())) / (s + w);
             Point2 z = new Point2(x, y);
             return z;
         }
@@ -86,13 +86,13 @@ namespace Geometry2
         internal void Translate(int h, int n)
         {
             Point2 p = start;
-            p.SetX(p.X() + h);
+            p.SetX(p.GetX() + h);
             Point2 s = start;
-            s.SetY(s.Y() + n);
+            s.SetY(s.GetY() + n);
             Point2 w = end;
-            w.SetX(w.X() + h);
+            w.SetX(w.GetX() + h);
             Point2 x = end;
-            x.SetY(x.Y() + n);
+            x.SetY(x.GetY() + n);
         }
         internal void ExtendWith(LineSegment h)
         {
@@ -110,8 +110,8 @@ namespace Geometry2
             
             if (!x)
             {
-                end.SetX(n.X());
-                end.SetY(n.Y());
+                end.SetX(n.GetX());
+                end.SetY(n.GetY());
             }
             else
             {
@@ -119,8 +119,8 @@ namespace Geometry2
                 
                 if (!x)
                 {
-                    start.SetX(n.X());
-                    start.SetY(n.Y());
+                    start.SetX(n.GetX());
+                    start.SetY(n.GetY());
                 }
             }
         }

@@ -2,10 +2,9 @@ using System;
 using System.Collections;
 using System.Text;
 using Obralio.Bars;
-using V5sG67biVl6PqvVQHU4;
-using f;
+using Diagnostics;
 using Bars.Scanning;
-using DOeMYgbTiOBNHn0WlQm;
+using Geometry2;
 using Point2 = Geometry.Point2;
 using FrequencyCounter = FrequencyCounting.FrequencyCounter;
 
@@ -119,17 +118,17 @@ namespace Rss14Decoding
 
 		internal override bool LinkEdges(int direction, int[] errorL, BarEdge leftEdge, BarEdge rightEdge)
 		{
-			int sum = leftEdge.CuR2epGB2 % 100 + rightEdge.CuR2epGB2 % 100;
+			int sum = leftEdge.Value % 100 + rightEdge.Value % 100;
 			sum %= 79;
 			if (sum >= 8)
 				sum++;
 			if (sum >= 72)
 				sum++;
-			if (sum / 9 != leftEdge.wu() || sum % 9 != rightEdge.wu())
+			if (sum / 9 != leftEdge.Function() || sum % 9 != rightEdge.Function())
 				return false;
 
-			long leftValue = leftEdge.CuR2epGB2 / 100;
-			long rightValue = rightEdge.CuR2epGB2 / 100;
+			long leftValue = leftEdge.Value / 100;
+			long rightValue = rightEdge.Value / 100;
 			long totalVal = 4537077L * leftValue + rightValue;
 
 			string code = ""+totalVal;
@@ -151,8 +150,8 @@ namespace Rss14Decoding
 
 		private void JoinSegments(BarEdge leftEdge, BarEdge rightEdge)
 		{
-			LineSegment leftSegment = leftEdge.FAwnrJ16w();
-			LineSegment rightSegment = rightEdge.FAwnrJ16w();
+			LineSegment leftSegment = leftEdge.GetLine();
+			LineSegment rightSegment = rightEdge.GetLine();
 			leftSegment.ExtendWith(rightSegment);
 			rightSegment.ExtendWith(leftSegment);
 			SetOffset(leftEdge, true);
@@ -161,9 +160,9 @@ namespace Rss14Decoding
 
 		private void SetOffset(BarEdge edge, bool isLeft)
 		{
-			double slope = edge.L5tAUWhsv();
-			int offset = edge.KrT0O8Upb() * 20 / 15;
-			int unknown1 = edge.GcDr7DYcf();
+			double slope = edge.GetSlope();
+			int offset = edge.Length() * 20 / 15;
+			int unknown1 = edge.GetOrientation();
 
 			// Unit vector perpendicular to slope of the barcode row
 			double perpSlope = Math.Sqrt(slope * slope + 1);
@@ -196,7 +195,7 @@ namespace Rss14Decoding
 				dx = -dx;
 				dy = -dy;
 			}
-			edge.oGJQqCtrm(dx, dy);
+			edge.Offset(dx, dy);
 		}
 
 		/*
@@ -222,17 +221,17 @@ namespace Rss14Decoding
 
 		private bool ReadCharacters(BarEdge edge, bool isLeft, BarReader reader)
 		{
-			int distance = edge.KrT0O8Upb();
+			int distance = edge.Length();
 
 			if (!isLeft)
 				distance = -distance;
 
-			int angle = edge.GcDr7DYcf();
-			Point2 startPoint = edge.FAwnrJ16w().StartPoint();
-			Point2 endPoint = edge.FAwnrJ16w().EndPoint();
+			int angle = edge.GetOrientation();
+			Point2 startPoint = edge.GetLine().StartPoint();
+			Point2 endPoint = edge.GetLine().EndPoint();
 
-			double ypoints1 = startPoint.iJ9TL7bau(), xpoints1 = startPoint.PDpHunWrS();
-			double ypoints2 = endPoint.iJ9TL7bau(), xpoints2 = endPoint.PDpHunWrS();
+			double ypoints1 = startPoint.GetX(), xpoints1 = startPoint.GetY();
+			double ypoints2 = endPoint.GetX(), xpoints2 = endPoint.GetY();
 
 			Point2 probeStart = null;
 			Point2 probeEnd = null;
@@ -255,18 +254,18 @@ namespace Rss14Decoding
 					probeEnd = new Point2(ypoints2, xpoints2 - distance);
 					break;
 			}
-			Point2 projectedStart = edge.FAwnrJ16w().ProjectPoint(probeStart);
-			Point2 projectedEnd = edge.FAwnrJ16w().ProjectPoint(probeEnd);
+			Point2 projectedStart = edge.GetLine().ProjectPoint(probeStart);
+			Point2 projectedEnd = edge.GetLine().ProjectPoint(probeEnd);
 			int firstReading = ReadCharacterAlong(projectedStart, projectedEnd, isLeft, true, edge, reader);
 			if (firstReading == -1)
 				return false;
 			int checksum = firstReading % 100;
 			firstReading = firstReading / 100;
 
-			double xDelta = startPoint.iJ9TL7bau() - projectedStart.iJ9TL7bau(), yDelta = startPoint.PDpHunWrS() - projectedStart.PDpHunWrS();
-			Point2 secondStart = new Point2(probeStart.iJ9TL7bau() + xDelta, probeStart.PDpHunWrS() + yDelta);
-			xDelta = endPoint.iJ9TL7bau() - projectedEnd.iJ9TL7bau(); yDelta = endPoint.PDpHunWrS() - projectedEnd.PDpHunWrS();
-			Point2 secondEnd = new Point2(probeEnd.iJ9TL7bau() + xDelta, probeEnd.PDpHunWrS() + yDelta);
+			double xDelta = startPoint.GetX() - projectedStart.GetX(), yDelta = startPoint.GetY() - projectedStart.GetY();
+			Point2 secondStart = new Point2(probeStart.GetX() + xDelta, probeStart.GetY() + yDelta);
+			xDelta = endPoint.GetX() - projectedEnd.GetX(); yDelta = endPoint.GetY() - projectedEnd.GetY();
+			Point2 secondEnd = new Point2(probeEnd.GetX() + xDelta, probeEnd.GetY() + yDelta);
 			int secondReading = ReadCharacterAlong(secondStart, secondEnd, isLeft, false, edge, reader);
 			if (secondReading == -1)
 				return false;
@@ -275,7 +274,7 @@ namespace Rss14Decoding
 				checksum -= 79;
 			secondReading /= 100;
 
-			edge.CuR2epGB2 = (1597 * firstReading + secondReading) * 100 + checksum;
+			edge.Value = (1597 * firstReading + secondReading) * 100 + checksum;
 
 			return true;
 		}
@@ -284,10 +283,10 @@ namespace Rss14Decoding
 		private int ReadCharacterAlong(Point2 Start, Point2 End, bool isLeft, bool isFirst, 
 				BarEdge edge, BarReader reader)
 		{
-			int angle = edge.GcDr7DYcf();
+			int angle = edge.GetOrientation();
 			FrequencyCounter counter = new FrequencyCounter();
 
-			double xs = Start.iJ9TL7bau(), ys = Start.PDpHunWrS(), xe = End.iJ9TL7bau(), ye = End.PDpHunWrS();
+			double xs = Start.GetX(), ys = Start.GetY(), xe = End.GetX(), ye = End.GetY();
 			if (angle == 90 || angle == 270)
 			{
 				double slp = (xe - xs) / (ye - ys), intercept = xs - ys * slp;
@@ -338,7 +337,7 @@ namespace Rss14Decoding
 		private int ReadCharacterAt(int x, int dx, int y, int dy, bool isLeft, bool isFirst, BarReader reader, BarEdge edge)
 		{
 			int charIndex = isLeft ? (isFirst ? 1 : 2) : (isFirst ? 3 : 4);
-			int threshold = edge.PDpHunWrS(), edgeWidth = edge.KrT0O8Upb();
+			int threshold = edge.GetThreshold(), edgeWidth = edge.Length();
 			int targetColor = isLeft ? 0 : 255;
 			int steps = 0;
 			int color = reader.GetSafeIntensity(x, y) < threshold ? 0 : 255;

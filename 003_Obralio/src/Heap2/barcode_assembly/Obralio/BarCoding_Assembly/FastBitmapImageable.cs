@@ -15,7 +15,7 @@ namespace Bars
 			protected Bitmap Source;
 			protected BitmapData LockedData;
 			private IntPtr iPtr;
-			protected int BaseAddress;
+			protected long BaseAddress;
 			protected int Stride;
 
 			internal  BitmapBarImage(Bitmap image)
@@ -34,7 +34,7 @@ namespace Bars
 
 				Stride = LockedData.Stride;
 
-				BaseAddress = (int)iPtr.ToPointer();
+				BaseAddress = (long)iPtr.ToPointer();
 			}
 
 			/// <summary>

@@ -4,7 +4,6 @@ using System.Text;
 using Bars.Scanning;
 using Diagnostics;
 using Obralio.Bars;
-using V5sG67biVl6PqvVQHU4;
 
 namespace App.Barcodes.Decoding
 {
@@ -177,7 +176,7 @@ namespace App.Barcodes.Decoding
 		{
 			int index = 0;
 			int stopVal;
-			int minMarin = scanData.GetMargin();
+			int minMarin = scanData.Length();
 
 			while(true)
 			{

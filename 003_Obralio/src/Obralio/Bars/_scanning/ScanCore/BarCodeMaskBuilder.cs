@@ -3,7 +3,6 @@ using System.Drawing;
 using Geometry.Regions;
 using Scanning.Shapes;
 using Obralio.Bars;
-using V5sG67biVl6PqvVQHU4;
 
 namespace App.Barcodes.Masks
 {

@@ -4,7 +4,7 @@ namespace Obralio.Bars
 {
     internal class BarCursor
     {
-        BarCursor(DebugLog debugger, int[] barWidth, int barsTotal)
+        BarCursor(Diagnostics.DecoderDebugger debugger, int[] barWidth, int barsTotal)
         {
             log = debugger;
             position = 0;
@@ -19,13 +19,13 @@ namespace Obralio.Bars
             int avBar = totalPixels / barsTotal;
             if (debug)
             {
-                debugger.vl("barsTotal = " + barsTotal +
+                debugger.WriteLine("barsTotal = " + barsTotal +
                     "   totalPixels = " + totalPixels +
                     "   minBar = " + minBar +
                     "   maxBar = " + maxBar +
                     "   avBar = " + avBar);
-                for (int x = 0; x < barsTotal; x++) debugger.e4adcc92e7ba92e8("\t" + barWidth[x]);
-                debugger.vl();
+                for (int x = 0; x < barsTotal; x++) debugger.Write("\t" + barWidth[x]);
+                debugger.WriteLine();
             }
 
             barWidths = new int[barsTotal];
@@ -54,7 +54,7 @@ namespace Obralio.Bars
                 f++;
             position += f;
         }
-        DebugLog log;
+        Diagnostics.DecoderDebugger log;
         BarGroup[] barGroups;
         int[] barWidths;
         static bool debug = true;

@@ -1,0 +1,325 @@
+using System;
+using System.Collections;
+using System.Drawing;
+using System.Drawing.Imaging;
+using Analysis.Histogram;
+using Bars.Scanning;
+using Barcodes2;
+
+namespace Obralio.Bars
+{
+	/// <summary>
+	/// Reads the barcodes in one image.
+	/// </summary>
+	public class BarReader
+	{
+		private readonly BarImageable image;
+		private readonly Diagnostics.DecoderDebugger debugger = new Diagnostics.DecoderDebugger(System.IO.TextWriter.Null);
+		private Rectangle scanArea;
+
+		/// <summary>Decoders divide the quiet zone by this; 1 keeps the symbologies' own quiet zones.</summary>
+		private const int QuietZoneReducer = 1;
+
+		/// <summary>Reads a bitmap through the intensity reader of its pixel format.</summary>
+		public BarReader(Bitmap bitmap) : this(ImageOf(bitmap))
+		{
+		}
+
+		/// <summary>Reads a caller's own image.</summary>
+		public BarReader(BarImageable image)
+		{
+			this.image = image;
+		}
+
+		/// <summary>Told of each code as it is accepted.</summary>
+		public event Action<BarCode> BarCodeRead;
+
+		private static BarImageable ImageOf(Bitmap bitmap)
+		{
+			switch (bitmap.PixelFormat)
+			{
+				case PixelFormat.Format1bppIndexed:
+					return new FcPqMlbSxkxIx1sIfHP.BitmapIntensityReader(bitmap);
+				case PixelFormat.Format4bppIndexed:
+					return new Pixels.FourBitPalette.FourBitPaletteIntensityReader(bitmap);
+				case PixelFormat.Format8bppIndexed:
+					return new PaletteImaging.PaletteIntensityMap(bitmap);
+				case PixelFormat.Format16bppGrayScale:
+					return new Intensity.BitmapIntensityReader(bitmap);
+				case PixelFormat.Format16bppRgb555:
+					return new ImageIntensity.BitmapIntensityReader(bitmap);
+				case PixelFormat.Format16bppRgb565:
+					return new Imaging2.Rgb565IntensitySource(bitmap);
+				case PixelFormat.Format24bppRgb:
+					return new App.Imaging.Grayscale.GrayscaleBitmapSampler(bitmap);
+				case PixelFormat.Format32bppArgb:
+				case PixelFormat.Format32bppRgb:
+				case PixelFormat.Format32bppPArgb:
+					return new BitmapIntensityImage(bitmap);
+				default:
+					throw new ArgumentException("Unsupported pixel format: " + bitmap.PixelFormat);
+			}
+		}
+
+		/// <summary>Reads the first code that the options ask for; null when there is none.</summary>
+		public BarCode ReadBarCode(ReadOpts opts)
+		{
+			BarCode[] codes = ReadBarCodes(opts);
+			return codes.Length == 0 ? null : codes[0];
+		}
+
+		/// <summary>Reads the codes that the options ask for.</summary>
+		public BarCode[] ReadBarCodes(ReadOpts opts)
+		{
+			Security.KeyFiles.KeyFileException key = new Security.KeyFiles.KeyFileException(null, "Obralio.Bars.key", "Obralio.Bars: no valid key file");
+			key.Validate();
+			if (!key.IsErrorEmpty())
+			{
+				throw key;
+			}
+			return Read(opts);
+		}
+
+		/// <summary>The read behind the key check.</summary>
+		internal BarCode[] Read(ReadOpts opts)
+		{
+			ArrayList found = new ArrayList();
+			BarcodeAccumulator monitor = new BarcodeAccumulator(Math.Max(1, opts.ScanBarsToRead), found);
+			Rectangle whole = new Rectangle(0, 0, image.Width, image.Height);
+			scanArea = opts.RectOfInterest.IsEmpty ? whole : Rectangle.Intersect(opts.RectOfInterest, whole);
+			int interval = Math.Max(1, opts.ScanInterval);
+			Symbologies wanted = opts.Symbology == 0 ? (Symbologies)(-1) : opts.Symbology;
+			image.Lock();
+			try
+			{
+				int[] thresholds = Thresholds(interval);
+				foreach (SymbolDecoder decoder in CreateDecoders(wanted, opts))
+				{
+					if (monitor.IsComplete() || scanArea.IsEmpty)
+					{
+						break;
+					}
+					ScanLinear(decoder, thresholds, opts.Direction, interval, monitor);
+				}
+			}
+			finally
+			{
+				image.Unlock();
+			}
+			return (BarCode[])found.ToArray(typeof(BarCode));
+		}
+
+		/// <summary>The decoders of the wanted symbologies.</summary>
+		private ArrayList CreateDecoders(Symbologies wanted, ReadOpts opts)
+		{
+			ArrayList decoders = new ArrayList();
+			if ((wanted & Symbologies.Code39) != 0)
+			{
+				decoders.Add(new Barcodes.Code39.Code39Decoder(debugger, opts.EnforceChecksum, false, false, QuietZoneReducer, false));
+			}
+			return decoders;
+		}
+
+		/// <summary>Grey thresholds from the histogram of the scan lines.</summary>
+		private int[] Thresholds(int interval)
+		{
+			FrequencyModel model = new FrequencyModel();
+			for (int y = scanArea.Top; y < scanArea.Bottom; y += interval)
+			{
+				for (int x = scanArea.Left; x < scanArea.Right; ++x)
+				{
+					++model.Counts[image.GetIntensity(x, y)];
+				}
+			}
+			model.Analyze();
+			int[] thresholds = model.BuildCandidates();
+			return thresholds.Length > 0 ? thresholds : new[] { model.NarrowToMidpoint(128) };
+		}
+
+		/// <summary>
+		/// Scans the lines of every threshold and direction with one decoder, links its edges, and hands on the codes
+		/// that decode.
+		/// </summary>
+		private void ScanLinear(SymbolDecoder decoder, int[] thresholds, Directions directions, int interval, BarcodeAccumulator monitor)
+		{
+			int length = Math.Max(image.Width, image.Height);
+			int[] runs = new int[length + 32];
+			int[] lineBuf = new int[length];
+			foreach (int threshold in thresholds)
+			{
+				foreach (int direction in new[] { 90, 180, 270, 360 })
+				{
+					if ((directions & DirectionOf(direction)) == 0)
+					{
+						continue;
+					}
+					bool rows = direction == 90 || direction == 270;
+					int first = rows ? scanArea.Top : scanArea.Left, end = rows ? scanArea.Bottom : scanArea.Right;
+					for (int line = first; line < end; line += interval)
+					{
+						int x = rows ? (direction == 90 ? scanArea.Left : scanArea.Right - 1) : line;
+						int y = rows ? line : (direction == 180 ? scanArea.Top : scanArea.Bottom - 1);
+						int count = BuildRunLengths(x, y, runs, threshold, direction, lineBuf);
+						decoder.CalculateRun(x, y, count, runs, direction, threshold);
+						decoder.RemoveEdges(line, true);
+						decoder.RemoveEdges(line, false);
+					}
+					decoder.RemoveEdges(int.MaxValue, true);
+					decoder.RemoveEdges(int.MaxValue, false);
+				}
+			}
+
+			decoder.ResolveEdges(BarEdge.Horizontal);
+			foreach (BarEdge start in decoder.GetEdges())
+			{
+				if (start.GetLinkedEdges() != null)
+				{
+					foreach (BarEdge end in start.GetLinkedEdges())
+					{
+						LinkAcross(decoder, start, end, runs);
+					}
+				}
+			}
+			decoder.PruneBarCodes();
+			if (!decoder.AllowsOverlap())
+			{
+				decoder.RemoveOverlaps();
+			}
+			foreach (BarCode code in decoder.GetBarCodes())
+			{
+				if (code != null && monitor.TryAddBar(code))
+				{
+					ReadListener(code);
+				}
+			}
+		}
+
+		private static Directions DirectionOf(int angle)
+		{
+			return angle == 90 ? Directions.East : angle == 180 ? Directions.South : angle == 270 ? Directions.West : Directions.North;
+		}
+
+		/// <summary>
+		/// Reads the runs from the first bar of the start edge to the last bar of the end edge on every line that
+		/// crosses both, and hands them to the decoder.
+		/// </summary>
+		private void LinkAcross(SymbolDecoder decoder, BarEdge start, BarEdge end, int[] runs)
+		{
+			int angle = start.GetOrientation();
+			bool rows = angle == 90 || angle == 270;
+			foreach (Rectangle from in start.GetRectangles())
+			{
+				foreach (Rectangle to in end.GetRectangles())
+				{
+					if ((rows ? to.Y != from.Y : to.X != from.X))
+					{
+						continue;
+					}
+					int count;
+					switch (angle)
+					{
+						case 90:
+							count = TraceLine(from.Left, from.Y, to.Right - 1, to.Y, runs, start.GetThreshold(), end.GetThreshold());
+							break;
+						case 270:
+							count = TraceLine(from.Right - 1, from.Y, to.Left, to.Y, runs, start.GetThreshold(), end.GetThreshold());
+							break;
+						case 180:
+							count = TraceLine(from.X, from.Top, to.X, to.Bottom - 1, runs, start.GetThreshold(), end.GetThreshold());
+							break;
+						default:
+							count = TraceLine(from.X, from.Bottom - 1, to.X, to.Top, runs, start.GetThreshold(), end.GetThreshold());
+							break;
+					}
+					if (runs[0] > 0 && decoder.GetModuleWidth(count) != -1)
+					{
+						decoder.LinkEdges(count, runs, start, end);
+					}
+				}
+			}
+		}
+
+		/// <summary>The intensity of a pixel; off the image reads as light (255).</summary>
+		internal int GetSafeIntensity(int x, int y)
+		{
+			if (x < 0 || y < 0 || x >= image.Width || y >= image.Height)
+			{
+				return 255;
+			}
+			return image.GetIntensity(x, y);
+		}
+
+		/// <summary>
+		/// The run lengths of one scan line inside the scan area, from (x, y) in the direction's angle (90 = +x,
+		/// 180 = +y, 270 = -x, 360 = -y). runs[0] is the leading light run (0 when the line starts dark), so bars are
+		/// at odd indices.
+		/// </summary>
+		/// <returns>The number of runs</returns>
+		internal int BuildRunLengths(int x, int y, int[] runs, int threshold, int direction, int[] lineBuf)
+		{
+			bool rows = direction == 90 || direction == 270;
+			if (rows)
+			{
+				image.GetRowIntensities(y, lineBuf);
+			}
+			else
+			{
+				image.GetColumnIntensities(x, lineBuf);
+			}
+			int low = rows ? scanArea.Left : scanArea.Top, high = rows ? scanArea.Right - 1 : scanArea.Bottom - 1;
+			int step = direction == 90 || direction == 180 ? 1 : -1;
+			int position = Math.Min(Math.Max(rows ? x : y, low), high);
+			int count = 0;
+			runs[0] = 0;
+			bool dark = false;
+			for (; position >= low && position <= high; position += step)
+			{
+				if ((lineBuf[position] < threshold) != dark)
+				{
+					dark = !dark;
+					runs[++count] = 0;
+				}
+				++runs[count];
+			}
+			runs[count + 1] = 0;
+			return count + 1;
+		}
+
+		/// <summary>
+		/// The run lengths along the segment (x0, y0) to (x1, y1), with the threshold blended from start to end.
+		/// runs[0] is the leading dark run (0 when the segment starts light), so spaces are at odd indices.
+		/// </summary>
+		/// <returns>The number of runs</returns>
+		internal int TraceLine(int x0, int y0, int x1, int y1, int[] runs, int thresholdStart, int thresholdEnd)
+		{
+			int steps = Math.Max(Math.Abs(x1 - x0), Math.Abs(y1 - y0));
+			int count = 0;
+			runs[0] = 0;
+			bool dark = true;
+			for (int i = 0; i <= steps && count + 2 < runs.Length; ++i)
+			{
+				int x = x0 + (steps == 0 ? 0 : (int)Math.Round((double)(x1 - x0) * i / steps));
+				int y = y0 + (steps == 0 ? 0 : (int)Math.Round((double)(y1 - y0) * i / steps));
+				int threshold = thresholdStart + (steps == 0 ? 0 : (thresholdEnd - thresholdStart) * i / steps);
+				if ((GetSafeIntensity(x, y) < threshold) != dark)
+				{
+					dark = !dark;
+					runs[++count] = 0;
+				}
+				++runs[count];
+			}
+			runs[count + 1] = 0;
+			return count + 1;
+		}
+
+		/// <summary>Hands an accepted code on to the caller.</summary>
+		internal void ReadListener(BarCode code)
+		{
+			Action<BarCode> listener = BarCodeRead;
+			if (listener != null)
+			{
+				listener(code);
+			}
+		}
+	}
+}
