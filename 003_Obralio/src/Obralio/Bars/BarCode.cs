@@ -1,3 +1,4 @@
+using System.Collections;
 using System.Drawing;
 using Bars.Scanning;
 using Scanning.Shapes;
@@ -160,22 +161,33 @@ namespace Obralio.Bars
 			BoundingRect = endEdge == null ? startEdge.GetBounds() : Rectangle.Union(startEdge.GetBounds(), endEdge.GetBounds());
 		}
 
-		/// <summary>The outline of the code: through its edges' first and last lines.</summary>
+		/// <summary>The outline of the code: from the outer side of its start edge to that of its end edge.</summary>
 		internal PolygonShape GetPolygon()
 		{
-			Rectangle[] corners =
+			ArrayList starts = startEdge.GetRectangles(), ends = endEdge.GetRectangles();
+			Point[] corners =
 			{
-				(Rectangle)startEdge.GetRectangles()[0], (Rectangle)endEdge.GetRectangles()[0],
-				(Rectangle)endEdge.GetRectangles()[endEdge.GetRectangles().Count - 1],
-				(Rectangle)startEdge.GetRectangles()[startEdge.GetRectangles().Count - 1]
+				Corner((Rectangle)starts[0], true, false), Corner((Rectangle)ends[0], false, false),
+				Corner((Rectangle)ends[ends.Count - 1], false, true), Corner((Rectangle)starts[starts.Count - 1], true, true)
 			};
 			int[] x = new int[4], y = new int[4];
 			for (int i = 0; i < 4; ++i)
 			{
-				x[i] = corners[i].Left + corners[i].Width / 2;
-				y[i] = corners[i].Top + corners[i].Height / 2;
+				x[i] = corners[i].X;
+				y[i] = corners[i].Y;
 			}
 			return new PolygonShape(x, y, 4);
+		}
+
+		/// <summary>A corner of a pattern: its leading or trailing side along the scan, on its first or last line.</summary>
+		private Point Corner(Rectangle rect, bool leading, bool lastLine)
+		{
+			int angle = startEdge.GetOrientation();
+			bool forward = angle == 90 || angle == 180;
+			bool low = leading == forward;
+			return angle == 90 || angle == 270
+				? new Point(low ? rect.Left : rect.Right, lastLine ? rect.Bottom : rect.Top)
+				: new Point(lastLine ? rect.Right : rect.Left, low ? rect.Top : rect.Bottom);
 		}
 
 		/// <summary>Whether the outlines of two codes overlap.</summary>

@@ -187,7 +187,7 @@ namespace Obralio.Bars
 			}
 			foreach (BarCode code in decoder.GetBarCodes())
 			{
-				if (code != null && monitor.TryAddBar(code))
+				if (code != null && !monitor.IsComplete() && monitor.TryAddBar(code))
 				{
 					ReadListener(code);
 				}
