@@ -117,6 +117,14 @@ namespace Obralio.Bars
 			{
 				decoders.Add(new Barcodes.Code39.Code39Decoder(debugger, opts.EnforceChecksum, false, false, QuietZoneReducer, false));
 			}
+			// Postal codes; Australia Post customer information is given as its bar values (table "B").
+			foreach (Symbologies postal in new[] { Symbologies.Postnet, Symbologies.Planet, Symbologies.Rm4scc, Symbologies.AustraliaPost, Symbologies.IntelligentMail })
+			{
+				if ((wanted & postal) != 0)
+				{
+					decoders.Add(new Barcodes.BarcodeDecoder(debugger, postal, QuietZoneReducer, this, "B"));
+				}
+			}
 			return decoders;
 		}
 
