@@ -117,6 +117,12 @@ namespace Obralio.Bars
 			{
 				decoders.Add(new Barcodes.Code39.Code39Decoder(debugger, opts.EnforceChecksum, false, false, QuietZoneReducer, false));
 			}
+			if ((wanted & Symbologies.Code128) != 0)
+			{
+				// The plain reader refuses a symbol that starts with FNC1: GS1-128 is the strict decoder's.
+				decoders.Add(new ChecksumDecoding.ChecksumDecoderBase(debugger, !opts.EnforceChecksum, QuietZoneReducer, false));
+				decoders.Add(new StrictEdgeDecoding.StrictEdgeDecoder(debugger, !opts.EnforceChecksum, QuietZoneReducer, false));
+			}
 			return decoders;
 		}
 
