@@ -117,6 +117,12 @@ namespace Obralio.Bars
 			{
 				decoders.Add(new Barcodes.Code39.Code39Decoder(debugger, opts.EnforceChecksum, false, false, QuietZoneReducer, false));
 			}
+			if ((wanted & Symbologies.Code128) != 0)
+			{
+				// The plain reader refuses a symbol that starts with FNC1: GS1-128 is the strict decoder's.
+				decoders.Add(new ChecksumDecoding.ChecksumDecoderBase(debugger, !opts.EnforceChecksum, QuietZoneReducer, false));
+				decoders.Add(new StrictEdgeDecoding.StrictEdgeDecoder(debugger, !opts.EnforceChecksum, QuietZoneReducer, false));
+			}
 			// Postal codes; Australia Post customer information is given as its bar values (table "B").
 			foreach (Symbologies postal in new[] { Symbologies.Postnet, Symbologies.Planet, Symbologies.Rm4scc, Symbologies.AustraliaPost, Symbologies.IntelligentMail })
 			{
