@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Threading;
 using Analysis.Histogram;
 using Bars.Scanning;
 using Barcodes2;
@@ -19,6 +20,9 @@ namespace Obralio.Bars
 
 		/// <summary>Decoders divide the quiet zone by this; 1 keeps the symbologies' own quiet zones.</summary>
 		private const int QuietZoneReducer = 1;
+
+		/// <summary>At most this many region workers (threads) scan a matrix-code pass, each on its own row band.</summary>
+		private const int RegionBands = 4;
 
 		/// <summary>Reads a bitmap through the intensity reader of its pixel format.</summary>
 		public BarReader(Bitmap bitmap) : this(ImageOf(bitmap))
@@ -100,6 +104,15 @@ namespace Obralio.Bars
 						break;
 					}
 					ScanLinear(decoder, thresholds, opts.Direction, interval, monitor);
+				}
+				ArrayList symbologies2D = new ArrayList();
+				if ((wanted & Symbologies.Datamatrix) != 0)
+				{
+					symbologies2D.Add(Symbologies.Datamatrix);
+				}
+				if (symbologies2D.Count > 0 && !scanArea.IsEmpty)
+				{
+					new Barcode.Decoding2.SymbologyScanner(monitor, this, symbologies2D, thresholds, debugger, false).ScanAll();
 				}
 			}
 			finally
@@ -310,6 +323,70 @@ namespace Obralio.Bars
 			}
 			runs[count + 1] = 0;
 			return count + 1;
+		}
+
+		/// <summary>
+		/// Looks for the wanted matrix codes at one threshold; SymbologyScanner.ScanAll calls it once per threshold.
+		/// </summary>
+		/// <param name="embossed">Not used: the embossed-image binariser is not joined</param>
+		internal void ScanTwoDimensional(ArrayList symbologies2D, int threshold, BarcodeAccumulator monitor, bool embossed)
+		{
+			if (symbologies2D.Contains(Symbologies.Datamatrix))
+			{
+				ScanDataMatrix(threshold, monitor);
+			}
+		}
+
+		/// <summary>
+		/// Finds Data Matrix candidates with region workers on row bands of the scan area (one named thread each) and
+		/// the merger of the blobs cut by their borders, then decodes each candidate and hands on the codes.
+		/// </summary>
+		private void ScanDataMatrix(int threshold, BarcodeAccumulator monitor)
+		{
+			int bands = Math.Max(1, Math.Min(RegionBands, scanArea.Height / (8 * d.ScanConstants.RowStep)));
+			int[] starts = new int[bands + 1];
+			for (int i = 0; i <= bands; ++i)
+			{
+				starts[i] = scanArea.Top + scanArea.Height * i / bands;
+			}
+			ArrayList regions = new ArrayList();
+			BarcodeScanning.ScanRowMerger merger = new BarcodeScanning.ScanRowMerger(image.Width, image.Height, starts, regions, debugger);
+			byte[,] blockFlags = new byte[(image.Height - 1) / d.ScanConstants.RowStep + 1, image.Width / d.ScanConstants.RowStep + 1];
+			Thread[] threads = new Thread[bands];
+			for (int i = 0; i < bands; ++i)
+			{
+				BarcodeScanning3.RegionScanWorker worker = new BarcodeScanning3.RegionScanWorker(image.Width, image.Height, starts[i], starts[i + 1], this, threshold, i, merger, blockFlags, Symbologies.Datamatrix, regions, debugger);
+				threads[i] = new Thread(worker.Run) { Name = "Obralio.Bars region " + threshold + "/" + i };
+				threads[i].Start();
+			}
+			foreach (Thread thread in threads)
+			{
+				thread.Join();
+			}
+			merger.TryAddCandidates(Symbologies.Datamatrix);
+			foreach (Barcodes.Localization.SymbolLocator region in regions)
+			{
+				if (monitor.IsComplete())
+				{
+					break;
+				}
+				Barcodes.DataMatrix.DataMatrixDecoder decoder = new Barcodes.DataMatrix.DataMatrixDecoder(region.GetCandidate(), this, threshold, debugger);
+				if (decoder.TryDecodeNextSymbol())
+				{
+					BarEdge outline = new BarEdge(90, 0, decoder.ImageBounds, true, 1, 0, threshold, debugger);
+					BarCode code = new BarCode(decoder.DecodedText, -1, -1, outline, null, Symbologies.Datamatrix, debugger);
+					int[] append = decoder.StructuredAppendInfo;
+					if (append != null)
+					{
+						code.StructuredAppend = new StructuredAppend(append[0], append[1], append[2]);
+					}
+					if (monitor.TryAddBar(code))
+					{
+						ReadListener(code);
+					}
+				}
+				decoder.ReleaseBuffers();
+			}
 		}
 
 		/// <summary>Hands an accepted code on to the caller.</summary>
