@@ -92,6 +92,18 @@ namespace Obralio.Bars.Tests
             Assert.Equal("Rectangular symbol", codes[0].DataString);
         }
 
+        /// <summary>
+        /// Three codewords damaged where the symbol corrects six; their locators add up to zero, so the error-locator
+        /// polynomial has a zero coefficient, which the Chien search once counted as one and refused the symbol.
+        /// </summary>
+        [Fact]
+        public void CorrectsDamagedModules()
+        {
+            var codes = Images.Read(Draw(Ascii("Damaged symbol"), 0, 1, 16), Symbologies.Datamatrix);
+            Assert.Single(codes);
+            Assert.Equal("Damaged symbol", codes[0].DataString);
+        }
+
         [Fact]
         public void ReadsTwoSymbolsAndTellsTheListenerOfEach()
         {

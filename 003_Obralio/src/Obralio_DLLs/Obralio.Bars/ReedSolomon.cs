@@ -412,7 +412,7 @@ namespace ErrorCorrection
 
             for (i = 0; i < count; i++)
             {
-                ext_syn[i] = indexOf[errorValues[count - 1 - i]];
+                ext_syn[i] = errorValues[count - 1 - i] == 0 ? fieldOrder : indexOf[errorValues[count - 1 - i]];
             } // i
 
             for (i = 1; i <= blockLength; i++)
@@ -421,6 +421,10 @@ namespace ErrorCorrection
 
                 for (j = 0; j < count; j++)
                 {
+                    if (ext_syn[j] == fieldOrder)
+                    {
+                        continue;
+                    }
                     ext_syn[j] -= (j + 1);
 
                     if (ext_syn[j] < 0)
