@@ -127,5 +127,12 @@ namespace Obralio.Bars.Tests
             Assert.Equal(7, codes[0].StructuredAppend.Symbols);
             Assert.Equal(12 * 254 + 34, codes[0].StructuredAppend.Identifier);
         }
+
+        [Fact]
+        public void PolygonEqualsItsReverse()
+        {
+            var polygon = new Scanning.Shapes.PolygonShape(new[] { 0, 40, 40, 0 }, new[] { 0, 0, 30, 30 }, 4);
+            Assert.True(polygon.Equals(new Scanning.Shapes.PolygonShape(new[] { 0, 0, 40, 40 }, new[] { 0, 30, 30, 0 }, 4)));
+        }
     }
 }

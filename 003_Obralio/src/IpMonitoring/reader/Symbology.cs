@@ -84,10 +84,10 @@ namespace Scanning.Shapes
             }
             for (j = PointCount - 1; j >= 0; j--)
             {
-                int num2 = i + j;
-                if (num2 >= PointCount)
+                int num2 = i - j;
+                if (num2 < 0)
                 {
-                    num2 -= PointCount;
+                    num2 += PointCount;
                 }
                 if (shape.XCoords[num2] != XCoords[j] || shape.YCoords[num2] != YCoords[j])
                 {
