@@ -521,7 +521,7 @@ namespace Barcodes.Code93
 			{
 				StringBuilder sb = new StringBuilder();
 				int lastDecode = -1;
-				int end = this.enforceChecksum ? text.Length-3 : text.Length-1;
+				int end = text.Length-3;
 				for (int i = 1; i < end; i++)
 				{
 					int d = text[i];

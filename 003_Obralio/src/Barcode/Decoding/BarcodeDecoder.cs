@@ -18,7 +18,7 @@ namespace Barcode.Decoding
       TextHelpers.DecodeBase64Text("TwBPAEUARQBPAA=="),
       TextHelpers.DecodeBase64Text("TwBPAE8ARQBFAA=="),
       TextHelpers.DecodeBase64Text("TwBFAE8ARQBPAA=="),
-      "\\/\\\\/",
+      "OEOOE",
       TextHelpers.DecodeBase64Text("TwBPAEUATwBFAA==")
     };
     private static System.Collections.Hashtable PatternLookup = null;

@@ -52,12 +52,12 @@ namespace Barcodes.Upce
                 TextHelpers.DecodeBase64Text("TwBPAEUATwBFAEUA"),
                 TextHelpers.DecodeBase64Text("TwBPAEUARQBPAEUA"),
                 TextHelpers.DecodeBase64Text("TwBPAEUARQBFAE8A"),
-                "Eoooo",
+                "OEOOEE",
                 TextHelpers.DecodeBase64Text("TwBFAEUATwBPAEUA"),
                 TextHelpers.DecodeBase64Text("TwBFAEUARQBPAE8A"),
                 TextHelpers.DecodeBase64Text("TwBFAE8ARQBPAEUA"),
                 TextHelpers.DecodeBase64Text("TwBFAE8ARQBFAE8A"),
-                "Eoooo"
+                "OEEOEO"
             };
             _htblPatterns = null;
             _htblParity = null;

@@ -207,7 +207,7 @@ namespace Obralio.Bars
 
 		/// <summary>
 		/// Whether this start edge and the end edge can bound one code: same scan angle and threshold, the end
-		/// after the start along the scan, and lines in common.
+		/// after the start along the scan (a Patch code's at the same place), and lines in common.
 		/// </summary>
 		internal bool MatchesEdge(BarEdge other, Symbologies symbology, int type, Diagnostics.DecoderDebugger debugger)
 		{
@@ -216,6 +216,11 @@ namespace Obralio.Bars
 				return false;
 			}
 			Rectangle a = bounds, b = other.bounds;
+			if (symbology == Symbologies.Patch)
+			{
+				// A patch code is one pattern, found as a start and an end edge on the same lines.
+				return a == b;
+			}
 			switch (orientation)
 			{
 				case 90:
@@ -230,18 +235,19 @@ namespace Obralio.Bars
 		}
 
 		/// <summary>
-		/// The edge's own line, through the middle of the pattern on its first and last scan lines
-		/// (fitted through all of them). Callers may extend it.
+		/// The edge's own line, through the middle of a start edge's pattern, and just past the far side of an end
+		/// edge's pattern, on its first and last scan lines (fitted through all of them). Callers may extend it.
 		/// </summary>
 		internal LineSegment GetLine()
 		{
 			if (line == null)
 			{
-				// Fit along = slope * across + intercept through the pattern centres.
+				// Fit along = slope * across + intercept; past an end edge's pattern is where an add-on's gap begins.
 				double n = rectangles.Count, sa = 0, sc = 0, scc = 0, sac = 0;
 				foreach (Rectangle rect in rectangles)
 				{
-					double c = Across(rect), a = Along(rect) + (IsRowEdge() ? rect.Width : rect.Height) / 2.0;
+					int width = IsRowEdge() ? rect.Width : rect.Height;
+					double c = Across(rect), a = Along(rect) + (startEdge ? width / 2.0 : orientation == 90 || orientation == 180 ? width : -1);
 					sa += a; sc += c; scc += c * c; sac += a * c;
 				}
 				double d = n * scc - sc * sc;

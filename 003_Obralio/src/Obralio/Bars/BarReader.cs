@@ -16,6 +16,7 @@ namespace Obralio.Bars
 		private readonly BarImageable image;
 		private readonly Diagnostics.DecoderDebugger debugger = new Diagnostics.DecoderDebugger(System.IO.TextWriter.Null);
 		private Rectangle scanArea;
+		private Symbologies addOns;
 
 		/// <summary>Decoders divide the quiet zone by this; 1 keeps the symbologies' own quiet zones.</summary>
 		private const int QuietZoneReducer = 1;
@@ -89,6 +90,7 @@ namespace Obralio.Bars
 			scanArea = opts.RectOfInterest.IsEmpty ? whole : Rectangle.Intersect(opts.RectOfInterest, whole);
 			int interval = Math.Max(1, opts.ScanInterval);
 			Symbologies wanted = opts.Symbology == 0 ? (Symbologies)(-1) : opts.Symbology;
+			addOns = wanted & (Symbologies.Plus2 | Symbologies.Plus5);
 			image.Lock();
 			try
 			{
@@ -116,6 +118,30 @@ namespace Obralio.Bars
 			if ((wanted & Symbologies.Code39) != 0)
 			{
 				decoders.Add(new Barcodes.Code39.Code39Decoder(debugger, opts.EnforceChecksum, false, false, QuietZoneReducer, false));
+			}
+			if ((wanted & Symbologies.Code32) != 0)
+			{
+				decoders.Add(new Barcodes.Code32Decoding.Code32Reader(debugger, QuietZoneReducer));
+			}
+			if ((wanted & Symbologies.Code93) != 0)
+			{
+				decoders.Add(new Barcodes.Code93.Code93Reader(debugger, opts.EnforceChecksum, QuietZoneReducer));
+			}
+			if ((wanted & (Symbologies.I2of5 | Symbologies.Itf14)) != 0)
+			{
+				decoders.Add(new BarcodeDecoding2.InterleavedDecoder(debugger, opts.EnforceChecksum, (wanted & Symbologies.I2of5) != 0, (wanted & Symbologies.Itf14) != 0, QuietZoneReducer));
+			}
+			if ((wanted & Symbologies.Patch) != 0)
+			{
+				decoders.Add(new Barcodes.Patch.PatchReader(debugger, QuietZoneReducer));
+			}
+			if ((wanted & Symbologies.Telepen) != 0)
+			{
+				decoders.Add(new App.Barcodes.Decoding.TelepenReader(debugger, QuietZoneReducer));
+			}
+			if ((wanted & Symbologies.Upce) != 0)
+			{
+				decoders.Add(new Barcodes.Upce.UpceReader(debugger, QuietZoneReducer));
 			}
 			return decoders;
 		}
@@ -187,9 +213,25 @@ namespace Obralio.Bars
 			}
 			foreach (BarCode code in decoder.GetBarCodes())
 			{
+				if (code != null && code.Symbology == Symbologies.Upce)
+				{
+					ReadAddOns(code, runs);
+				}
 				if (code != null && monitor.TryAddBar(code))
 				{
 					ReadListener(code);
+				}
+			}
+		}
+
+		/// <summary>Reads the wanted 2- and 5-digit add-ons beside a UPC-E code into its Supplemental.</summary>
+		private void ReadAddOns(BarCode code, int[] runs)
+		{
+			foreach (int digits in new[] { 2, 5 })
+			{
+				if ((addOns & (digits == 2 ? Symbologies.Plus2 : Symbologies.Plus5)) != 0)
+				{
+					new Barcode.Decoding.BarcodeDecoder(digits, debugger).DecodeRow(code, this, runs, debugger);
 				}
 			}
 		}

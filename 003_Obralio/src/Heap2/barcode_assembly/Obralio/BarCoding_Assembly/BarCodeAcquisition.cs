@@ -548,7 +548,7 @@ namespace Bars
 					}
 
 					int rghtIdx = leftIdx + 1;
-					while (rghtIdx < potentialCodes.Count)
+					while (rghtIdx < potentialCodes.Count && potentialCodes[leftIdx] != null)
 					{
 						BarCode rightCode = (BarCode)potentialCodes[rghtIdx];
 						if (rightCode == null)

@@ -163,7 +163,7 @@ namespace App.Barcodes.Decoding
 
                 windowSum -= (peaks[start] + peaks[start + 1]);
                 start += 2;
-                windowSum += (peaks[start + 9] + peaks[start + 10]);
+                windowSum += (peaks[start + 7] + peaks[start + 8]);
             }
 
 			return maxReturnValue;
