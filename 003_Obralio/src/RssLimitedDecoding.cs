@@ -439,8 +439,8 @@ namespace RssLimitedDecoding {
 			default:
 				return -1;
 			}
-			int oddValue = GetRssValue(oddWidths, 7, oddMaxWidth, 0);
-			int evenValue = GetRssValue(evenWidths, 7, evenMaxWidth, 1);
+			int oddValue = GetRssValue(oddWidths, 7, oddMaxWidth, 1);
+			int evenValue = GetRssValue(evenWidths, 7, evenMaxWidth, 0);
 			int value = oddValue * multiplier + evenValue + groupOffset;
 			if (value != -1) {
 				int checksum = 0;
@@ -487,14 +487,14 @@ namespace RssLimitedDecoding {
 				total += counts[i];
 				counts[i] *= modules;
 			}
-			for (int i = 0; i < 12; i++) {
+			for (int i = 0; i < 14; i++) {
 				int whole = counts[i] / total;
 				int rest = counts[i] % total;
 				if (whole == 0 || rest > total / 2) {
 					whole++;
 					rest -= total;
 				}
-				if (i < 11) {
+				if (i < 13) {
 					counts[i + 1] += rest;
 				}
 				widths[i] = whole;

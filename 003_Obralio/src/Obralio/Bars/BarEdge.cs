@@ -230,18 +230,20 @@ namespace Obralio.Bars
 		}
 
 		/// <summary>
-		/// The edge's own line, through the middle of the pattern on its first and last scan lines
-		/// (fitted through all of them). Callers may extend it.
+		/// The edge's own line, along the outer side of the pattern from its first to its last scan line (fitted
+		/// through all of them): where a start pattern begins and where an end pattern ends, in scan order. The
+		/// RSS decoders read the characters beside their finders from it. Callers may extend it.
 		/// </summary>
 		internal LineSegment GetLine()
 		{
 			if (line == null)
 			{
-				// Fit along = slope * across + intercept through the pattern centres.
+				// Fit along = slope * across + intercept through the outer sides of the patterns.
+				bool low = startEdge == (orientation == 90 || orientation == 180);
 				double n = rectangles.Count, sa = 0, sc = 0, scc = 0, sac = 0;
 				foreach (Rectangle rect in rectangles)
 				{
-					double c = Across(rect), a = Along(rect) + (IsRowEdge() ? rect.Width : rect.Height) / 2.0;
+					double c = Across(rect), a = Along(rect) + (low ? 0 : IsRowEdge() ? rect.Width : rect.Height);
 					sa += a; sc += c; scc += c * c; sac += a * c;
 				}
 				double d = n * scc - sc * sc;

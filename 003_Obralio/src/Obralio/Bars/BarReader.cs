@@ -117,6 +117,14 @@ namespace Obralio.Bars
 			{
 				decoders.Add(new Barcodes.Code39.Code39Decoder(debugger, opts.EnforceChecksum, false, false, QuietZoneReducer, false));
 			}
+			if ((wanted & Symbologies.Rss14) != 0)
+			{
+				decoders.Add(new Rss14Decoding.Rss14Decoder(debugger));
+			}
+			if ((wanted & Symbologies.RssLimited) != 0)
+			{
+				decoders.Add(new RssLimitedDecoding.RssLimitedDecoder(debugger));
+			}
 			return decoders;
 		}
 
@@ -169,14 +177,25 @@ namespace Obralio.Bars
 				}
 			}
 
-			decoder.ResolveEdges(BarEdge.Horizontal);
+			bool rss = FilterRss(decoder);
+			if (!(decoder is RssLimitedDecoding.RssLimitedDecoder))
+			{
+				decoder.ResolveEdges(BarEdge.Horizontal);
+			}
 			foreach (BarEdge start in decoder.GetEdges())
 			{
 				if (start.GetLinkedEdges() != null)
 				{
 					foreach (BarEdge end in start.GetLinkedEdges())
 					{
-						LinkAcross(decoder, start, end, runs);
+						if (!rss)
+						{
+							LinkAcross(decoder, start, end, runs);
+						}
+						else if (decoder.GetOtherEdges().Contains(end))
+						{
+							decoder.LinkEdges(0, runs, start, end);
+						}
 					}
 				}
 			}
@@ -192,6 +211,27 @@ namespace Obralio.Bars
 					ReadListener(code);
 				}
 			}
+		}
+
+		/// <summary>
+		/// Lets an RSS decoder read the characters beside its finder edges and drop the edges it cannot read. RSS
+		/// decoders link a finder pair from the edges' values alone, with no runs between them (RSS Limited links
+		/// the two sides of its one finder itself, so its edges are not resolved).
+		/// </summary>
+		/// <returns>True for an RSS decoder</returns>
+		private bool FilterRss(SymbolDecoder decoder)
+		{
+			Rss14Decoding.Rss14Decoder rss14 = decoder as Rss14Decoding.Rss14Decoder;
+			RssLimitedDecoding.RssLimitedDecoder limited = decoder as RssLimitedDecoding.RssLimitedDecoder;
+			if (rss14 != null)
+			{
+				rss14.FilterCandidates(this);
+			}
+			else if (limited != null)
+			{
+				limited.FilterCandidates(this);
+			}
+			return rss14 != null || limited != null;
 		}
 
 		private static Directions DirectionOf(int angle)
