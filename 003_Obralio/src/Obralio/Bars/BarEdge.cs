@@ -235,19 +235,20 @@ namespace Obralio.Bars
 		}
 
 		/// <summary>
-		/// The edge's own line, through the middle of a start edge's pattern, and just past the far side of an end
-		/// edge's pattern, on its first and last scan lines (fitted through all of them). Callers may extend it.
+		/// The edge's own line, along the outer side of the pattern from its first to its last scan line (fitted
+		/// through all of them): where a start pattern begins and where an end pattern ends, in scan order. The
+		/// RSS decoders read the characters beside their finders from it. Callers may extend it.
 		/// </summary>
 		internal LineSegment GetLine()
 		{
 			if (line == null)
 			{
-				// Fit along = slope * across + intercept; past an end edge's pattern is where an add-on's gap begins.
+				// Fit along = slope * across + intercept through the outer sides of the patterns.
+				bool low = startEdge == (orientation == 90 || orientation == 180);
 				double n = rectangles.Count, sa = 0, sc = 0, scc = 0, sac = 0;
 				foreach (Rectangle rect in rectangles)
 				{
-					int width = IsRowEdge() ? rect.Width : rect.Height;
-					double c = Across(rect), a = Along(rect) + (startEdge ? width / 2.0 : orientation == 90 || orientation == 180 ? width : -1);
+					double c = Across(rect), a = Along(rect) + (low ? 0 : IsRowEdge() ? rect.Width : rect.Height);
 					sa += a; sc += c; scc += c * c; sac += a * c;
 				}
 				double d = n * scc - sc * sc;
