@@ -20,6 +20,7 @@ namespace ErrorCorrection
         private int[] errorValues;
         private int[] errorLocations;
         private int blockLength;
+        private int firstRoot = 1; //the generator's roots are alpha^firstRoot.., alpha^0.. for QR
 
         static GaloisField()
         {
@@ -61,6 +62,7 @@ namespace ErrorCorrection
                 fieldOrder = 255;
                 fieldSize = 256;
                 matrixStride = 37;
+                firstRoot = 0;
             }
             else //Maxicode
             {
@@ -309,7 +311,7 @@ namespace ErrorCorrection
 
                 if (log != fieldOrder)
                 {
-                    log += length - i;
+                    log += (length - i) * firstRoot;
                     log = (log > maxLog ? log - fieldOrder : log);
                 }
                 logTerms[i] = log;
@@ -454,7 +456,8 @@ namespace ErrorCorrection
 
             for (i = 0; i < count; i++)
             {
-                elp_x[i] = elp_stop[i] = errorLocations[i];
+                elp_x[i] = errorLocations[i];
+                elp_stop[i] = errorLocations[i] * firstRoot;
             } // i
 
             for (j = 0; j < count; j++)
