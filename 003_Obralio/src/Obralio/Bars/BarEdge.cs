@@ -140,14 +140,15 @@ namespace Obralio.Bars
 		}
 
 		/// <summary>
-		/// Whether a pattern found on a later line continues this edge: close to the last line, at about the same place.
+		/// Whether a pattern found on a later line continues this edge: close to the last line (strict edges: within a
+		/// quarter pattern width, so that a like pattern further on starts its own edge), at about the same place.
 		/// </summary>
 		internal bool ConsolidatesWith(Rectangle rect, bool strict)
 		{
 			Rectangle last = Last();
 			int gap = Across(rect) - Across(last);
 			int shift = Math.Abs(Along(rect) - Along(last));
-			return gap > 0 && gap <= Length() && shift <= Length() / (strict ? 8 : 4);
+			return gap > 0 && gap <= Length() / (strict ? 4 : 1) && shift <= Length() / (strict ? 8 : 4);
 		}
 
 		/// <summary>Adds one scan line's pattern to the edge.</summary>
