@@ -41,9 +41,9 @@ namespace GridInterpolation
 			grid[0, 0] = new Detection.PointResult( Barcodes.QrCode.QrMatrixBuilder.GetPatternOrigin(version, 0, 0) );
 			grid[0, count - 1] = new Detection.PointResult( Barcodes.QrCode.QrMatrixBuilder.GetPatternOrigin(version, count - 1, 0) );
 			grid[count - 1, 0] = new Detection.PointResult( Barcodes.QrCode.QrMatrixBuilder.GetPatternOrigin(version, 0, count - 1) );
-			grid[0, 0].SetBar(apex.Ws5PxXwCl());
-			grid[0, count - 1].SetBar(bpex.Ws5PxXwCl());
-			grid[count - 1, 0].SetBar(cpex.Ws5PxXwCl());
+			grid[0, 0].SetBar(apex.GetCenter());
+			grid[0, count - 1].SetBar(bpex.GetCenter());
+			grid[count - 1, 0].SetBar(cpex.GetCenter());
 			if (version < 7)
 			{
 				Interpolate(grid[1, 1], grid[0, 0], grid[0, 1], grid[1, 0], true);
@@ -105,12 +105,12 @@ namespace GridInterpolation
 			double secondDy = second.GetLocation().Y - originY; 
 			double firstDy = first.GetLocation().Y - originY; 
 			double det = secondDx * firstDy - secondDy * firstDx;
-			double originBarX = origin.GetBar().GcDr7DYcf();
-			double originBarY = origin.GetBar().Sl5ybJRD1();
-			double secondBarDx = second.GetBar().GcDr7DYcf() - originBarX;
-			double secondBarDy = second.GetBar().Sl5ybJRD1() - originBarY;
-			double firstBarDx = first.GetBar().GcDr7DYcf() - originBarX;
-			double firstBarDy = first.GetBar().Sl5ybJRD1() - originBarY;
+			double originBarX = origin.GetBar().GetX();
+			double originBarY = origin.GetBar().GetY();
+			double secondBarDx = second.GetBar().GetX() - originBarX;
+			double secondBarDy = second.GetBar().GetY() - originBarY;
+			double firstBarDx = first.GetBar().GetX() - originBarX;
+			double firstBarDy = first.GetBar().GetY() - originBarY;
 			double xPerX = (secondBarDx * firstDy - firstBarDx * secondDy) / det;
 			double xPerY = (firstBarDx * secondDx - secondBarDx * firstDx) / det;
 			double yPerX = (secondBarDy * firstDy - firstBarDy * secondDy) / det;
@@ -147,7 +147,7 @@ namespace GridInterpolation
 					for (int column = -2; column <= 2; column++)
 					{
 						bool dark = reader.GetSafeIntensity(
-							(int) (samples[2 + row, 2 + column].GcDr7DYcf() + shiftX), (int) (samples[2 + row, 2 + column].Sl5ybJRD1() + shiftY)) < blackThreshold;	
+							(int) (samples[2 + row, 2 + column].GetX() + shiftX), (int) (samples[2 + row, 2 + column].GetY() + shiftY)) < blackThreshold;	
 					
 						if (dark  &&  (row == -2  ||  row == 2  ||  column == -2  ||  column == 2  ||  (column == 0  &&  row == 0))  )
 						{
@@ -213,10 +213,10 @@ namespace GridInterpolation
 			scale = System.Math.Max( System.Math.Abs(scale), System.Math.Abs(yPerX) );
 			if (scale > 3)
 			{
-				int top = (int) (best.Sl5ybJRD1() - scale);
-				int bottom = (int) (best.Sl5ybJRD1() + scale);
-				int left = (int) (best.GcDr7DYcf() - scale);
-				int right = (int) (best.GcDr7DYcf() + scale);
+				int top = (int) (best.GetY() - scale);
+				int bottom = (int) (best.GetY() + scale);
+				int left = (int) (best.GetX() - scale);
+				int right = (int) (best.GetX() + scale);
 				int darkCount = 0;
 				int sumX = 0;
 				int sumY = 0;
@@ -238,8 +238,8 @@ namespace GridInterpolation
 					double centerY = sumY;
 					centerX /= darkCount;
 					centerY /= darkCount;
-					best.vo(centerX);
-					best.FAwnrJ16w(centerY);
+					best.SetX(centerX);
+					best.SetY(centerY);
 				}
 			}
 			target.SetBar(best); 
@@ -302,10 +302,10 @@ namespace GridInterpolation
 			double fractionY = (pointY - topY)/(bottomY - topY);
 			double restY = 1 - fractionY;
 			double barX = ( 
-				(topLeft.GetBar().GcDr7DYcf() * restX + topRight.GetBar().GcDr7DYcf() * fractionX) * restY + (bottomLeft.GetBar().GcDr7DYcf() * restX + bottomRight.GetBar().GcDr7DYcf() * fractionX) * fractionY);
+				(topLeft.GetBar().GetX() * restX + topRight.GetBar().GetX() * fractionX) * restY + (bottomLeft.GetBar().GetX() * restX + bottomRight.GetBar().GetX() * fractionX) * fractionY);
 			double barY = 
-				(topLeft.GetBar().Sl5ybJRD1() * restY + bottomLeft.GetBar().Sl5ybJRD1() * fractionY) * restX +
-				(topRight.GetBar().Sl5ybJRD1() * restY + bottomRight.GetBar().Sl5ybJRD1() * fractionY) * fractionX;
+				(topLeft.GetBar().GetY() * restY + bottomLeft.GetBar().GetY() * fractionY) * restX +
+				(topRight.GetBar().GetY() * restY + bottomRight.GetBar().GetY() * fractionY) * fractionX;
 			result.X = (int) barX;
 			result.Y = (int) barY;
 			return result;
@@ -313,28 +313,28 @@ namespace GridInterpolation
 
 		Point ExtrapolateFromFinders(Point module, Point result, Point correction)
 		{
-			double spanX = (apexB.Ws5PxXwCl().GcDr7DYcf() - apexA.Ws5PxXwCl().GcDr7DYcf());
-			double spanY = (apexB.Ws5PxXwCl().Sl5ybJRD1() - apexA.Ws5PxXwCl().Sl5ybJRD1());
+			double spanX = (apexB.GetCenter().GetX() - apexA.GetCenter().GetX());
+			double spanY = (apexB.GetCenter().GetY() - apexA.GetCenter().GetY());
 			bool horizontal = System.Math.Abs(spanX) > System.Math.Abs(spanY);
 			int size = 10 + (codeVersion * 4);
 			double barX, barY, primaryDx, secondaryDy, primaryDy, secondaryDx;
 			if (horizontal)
 			{
-				primaryDx = (apexB.Ws5PxXwCl().GcDr7DYcf() - apexA.Ws5PxXwCl().GcDr7DYcf());
-				primaryDy = (apexB.Ws5PxXwCl().Sl5ybJRD1() - apexA.Ws5PxXwCl().Sl5ybJRD1());
-				secondaryDx = (apexC.Ws5PxXwCl().GcDr7DYcf() - apexA.Ws5PxXwCl().GcDr7DYcf());
-				secondaryDy = (apexC.Ws5PxXwCl().Sl5ybJRD1() - apexA.Ws5PxXwCl().Sl5ybJRD1());
-				barX = apexA.Ws5PxXwCl().GcDr7DYcf() + primaryDx * ((double)(module.X - 3)) / size + ((double) (module.Y - 3)) * secondaryDx / size;
-				barY = apexA.Ws5PxXwCl().Sl5ybJRD1() + ((double) (module.Y - 3)) * secondaryDy / size + primaryDy * ((double)(module.X - 3)) / size;
+				primaryDx = (apexB.GetCenter().GetX() - apexA.GetCenter().GetX());
+				primaryDy = (apexB.GetCenter().GetY() - apexA.GetCenter().GetY());
+				secondaryDx = (apexC.GetCenter().GetX() - apexA.GetCenter().GetX());
+				secondaryDy = (apexC.GetCenter().GetY() - apexA.GetCenter().GetY());
+				barX = apexA.GetCenter().GetX() + primaryDx * ((double)(module.X - 3)) / size + ((double) (module.Y - 3)) * secondaryDx / size;
+				barY = apexA.GetCenter().GetY() + ((double) (module.Y - 3)) * secondaryDy / size + primaryDy * ((double)(module.X - 3)) / size;
 			}
 			else
 			{
-				primaryDx = (apexC.Ws5PxXwCl().GcDr7DYcf() - apexA.Ws5PxXwCl().GcDr7DYcf());
-				primaryDy = (apexC.Ws5PxXwCl().Sl5ybJRD1() - apexA.Ws5PxXwCl().Sl5ybJRD1());
-				secondaryDx = (apexB.Ws5PxXwCl().GcDr7DYcf() - apexA.Ws5PxXwCl().GcDr7DYcf());
-				secondaryDy = (apexB.Ws5PxXwCl().Sl5ybJRD1() - apexA.Ws5PxXwCl().Sl5ybJRD1());
-				barX = apexA.Ws5PxXwCl().GcDr7DYcf() + ((double) (module.Y - 3)) * primaryDx / size + secondaryDx * ((double)(module.X - 3)) / size;
-				barY = apexA.Ws5PxXwCl().Sl5ybJRD1() + secondaryDy * ((double)(module.X - 3)) / size + ((double) (module.Y - 3)) * primaryDy / size;
+				primaryDx = (apexC.GetCenter().GetX() - apexA.GetCenter().GetX());
+				primaryDy = (apexC.GetCenter().GetY() - apexA.GetCenter().GetY());
+				secondaryDx = (apexB.GetCenter().GetX() - apexA.GetCenter().GetX());
+				secondaryDy = (apexB.GetCenter().GetY() - apexA.GetCenter().GetY());
+				barX = apexA.GetCenter().GetX() + ((double) (module.Y - 3)) * primaryDx / size + secondaryDx * ((double)(module.X - 3)) / size;
+				barY = apexA.GetCenter().GetY() + secondaryDy * ((double)(module.X - 3)) / size + ((double) (module.Y - 3)) * primaryDy / size;
 			}
 			if (correction != Point.Empty)
 			{

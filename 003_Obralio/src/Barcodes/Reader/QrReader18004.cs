@@ -7,9 +7,7 @@ using Bars.Scanning;
 using Diagnostics;
 using Analysis.Histogram;
 using Barcodes2;
-using V5sG67biVl6PqvVQHU4;
-using XAVB6XmimtHMlcAQnjM;
-using NiiXP5m1DG7S5ki3Fo5;
+using Barcodes.QrCode;
 using e;
 
 namespace Scanners {
@@ -167,18 +165,18 @@ namespace Scanners {
             
 			// Load up lookup table
 			foreach (BarEdge pattern1 in GetEdges ()) {
-				int size = pattern1.KrT0O8Upb (), rows = pattern1.EYjfbsqlM () == null
-								 ? 0 : pattern1.EYjfbsqlM ().Count;
+				int size = pattern1.Length (), rows = pattern1.GetRectangles () == null
+								 ? 0 : pattern1.GetRectangles ().Count;
 
 				// Reject anything not within the proportions and
 				// blink filter
 				if (rows < size / 7 || rows > size * 5 / 7) {
-					pattern1.iJ9TL7bau (); // Discard lists as a whole
+					pattern1.ClearLinks (); // Discard lists as a whole
 					continue;
 				}
 
 				rawPatterns.Add (pattern1);
-				Rectangle roi = pattern1.Sl5ybJRD1 ();
+				Rectangle roi = pattern1.GetBounds ();
 				for (int i = 0; i < roi.Height; i++) {
 					int yI = roi.Y + i;
 					if (lut [yI] == null)
@@ -200,19 +198,19 @@ namespace Scanners {
 
 			rawPatterns = new ArrayList ();
 			foreach (BarEdge pattern1 in GetOtherEdges ()) {
-				int size = pattern1.KrT0O8Upb (), rows = pattern1.EYjfbsqlM () == null
-								 ? 0 : pattern1.EYjfbsqlM ().Count;
+				int size = pattern1.Length (), rows = pattern1.GetRectangles () == null
+								 ? 0 : pattern1.GetRectangles ().Count;
 
 				// Reject anything not within the proportions and
 				// blink filter
 				if (rows < size / 7 || rows > size * 5 / 7) {
-					pattern1.iJ9TL7bau ();
+					pattern1.ClearLinks ();
 					continue;
 				}
 
 				// Find concurrences within found Y points
 				ArrayList matches = new ArrayList ();
-				Rectangle roi = pattern1.Sl5ybJRD1 ();
+				Rectangle roi = pattern1.GetBounds ();
 				for (int yI = roi.Y; yI < roi.Y + roi.Height; yI++) {
 					if (lut [yI] == null)
 						continue;
@@ -223,8 +221,8 @@ namespace Scanners {
 							continue;
 						matches.Add (pattern2);
                         
-						Rectangle proi = pattern2.Sl5ybJRD1 ();
-						int osize = pattern2.KrT0O8Upb ();
+						Rectangle proi = pattern2.GetBounds ();
+						int osize = pattern2.Length ();
 						if (Math.Abs (osize - size) >=
 							(osize + size) / 8
 							|| !proi.IntersectsWith (roi))
@@ -239,7 +237,7 @@ namespace Scanners {
 
 						if ((interlvl > rarea && interlvl > parea)) {
 							// Stick to this pattern
-							pattern1.t0ieTnb0R (pattern2);
+							pattern1.AddLinkedEdge (pattern2);
 
 							// And add to the lineset
 							if (!rawPatterns.Contains (pattern1))
@@ -254,7 +252,7 @@ namespace Scanners {
 			// Do a flat search, and try to find a fit by elimination
 			ArrayList cand = new ArrayList ();
 			foreach (BarEdge pattern1 in GetOtherEdges ()) {
-				ArrayList centers = pattern1.ExdGfA4bf ();
+				ArrayList centers = pattern1.GetLinkedEdges ();
 
 				foreach (BarEdge point1 in centers) {
 					cand.Add (new CandidateGroup (point1,
@@ -267,7 +265,7 @@ namespace Scanners {
 				for (int i1 = 0; i1 < candCount; i1++) {
 					CandidateGroup pattern1 =
 						(CandidateGroup)cand [i1];
-					if (pattern1.NdPmF4yvw ())
+					if (pattern1.IsUsed ())
 						continue;
 
 					// Now try to find a sqare triplet out of
@@ -277,10 +275,10 @@ namespace Scanners {
 							continue;
 						CandidateGroup p2 =
 							(CandidateGroup)cand [i2];
-						if (p2.NdPmF4yvw ())
+						if (p2.IsUsed ())
 							continue;
 
-						if (candCount > 64 && !pattern1.tLc120TLs (p2, cand))
+						if (candCount > 64 && !pattern1.MayPairWith (p2, cand))
 							continue;
 
 						int i3;
@@ -290,9 +288,9 @@ namespace Scanners {
 								continue;
 							CandidateGroup p3 =
 								(CandidateGroup)cand [i3];
-							if (p3.NdPmF4yvw ())
+							if (p3.IsUsed ())
 								 continue;
-							int ver = pattern1.Sl5ybJRD1 (p2, p3);
+							int ver = pattern1.FormsTriple (p2, p3);
 							if (ver != 1)
 								continue;
 							try {
@@ -302,18 +300,18 @@ namespace Scanners {
 													Diagnostics);
 								try {
 									if (pattern != null && pattern.Length > 0
-										&& !System.Text.RegularExpressions.Regex.IsMatch(m.xc().DataString, pattern))
+										&& !System.Text.RegularExpressions.Regex.IsMatch(m.GetBarCode().DataString, pattern))
 									{
 										continue;
 									}
 								}
 								catch (Exception) { continue; }
 
-								pattern1.TpHbvZZ61 ();
-								p2.TpHbvZZ61 ();
-								p3.TpHbvZZ61 ();
+								pattern1.MarkUsed ();
+								p2.MarkUsed ();
+								p3.MarkUsed ();
 
-								BarCode symbol = m.xc ();
+								BarCode symbol = m.GetBarCode ();
 
 								if (checker.TryAddBar (symbol))
 									readerObject.ReadListener (symbol);

@@ -16,6 +16,8 @@ namespace Obralio.Bars
 		private readonly BarImageable image;
 		private readonly Diagnostics.DecoderDebugger debugger = new Diagnostics.DecoderDebugger(System.IO.TextWriter.Null);
 		private Rectangle scanArea;
+		/// <summary>The grey-level histogram of the scan lines, filled for the thresholds.</summary>
+		private FrequencyModel frequencyModel;
 
 		/// <summary>Decoders divide the quiet zone by this; 1 keeps the symbologies' own quiet zones.</summary>
 		private const int QuietZoneReducer = 1;
@@ -101,6 +103,15 @@ namespace Obralio.Bars
 					}
 					ScanLinear(decoder, thresholds, opts.Direction, interval, monitor);
 				}
+				ArrayList symbologies2D = new ArrayList();
+				if ((wanted & Symbologies.Qr) != 0)
+				{
+					symbologies2D.Add(Symbologies.Qr);
+				}
+				if (symbologies2D.Count > 0 && !scanArea.IsEmpty)
+				{
+					new global::Barcode.Decoding2.SymbologyScanner(monitor, this, symbologies2D, thresholds, debugger, false).ScanAll();
+				}
 			}
 			finally
 			{
@@ -123,7 +134,7 @@ namespace Obralio.Bars
 		/// <summary>Grey thresholds from the histogram of the scan lines.</summary>
 		private int[] Thresholds(int interval)
 		{
-			FrequencyModel model = new FrequencyModel();
+			FrequencyModel model = frequencyModel = new FrequencyModel();
 			for (int y = scanArea.Top; y < scanArea.Bottom; y += interval)
 			{
 				for (int x = scanArea.Left; x < scanArea.Right; ++x)
@@ -237,6 +248,21 @@ namespace Obralio.Bars
 					}
 				}
 			}
+		}
+
+		/// <summary>The 2D search at one threshold, for the symbologies listed (called by SymbologyScanner).</summary>
+		internal void ScanTwoDimensional(ArrayList symbologies2D, int threshold, BarcodeAccumulator monitor, bool embossed)
+		{
+			if (symbologies2D.Contains(Symbologies.Qr))
+			{
+				ScanQr(threshold, monitor);
+			}
+		}
+
+		/// <summary>Finds the QR finder patterns at one threshold and decodes each triple of them.</summary>
+		private void ScanQr(int threshold, BarcodeAccumulator monitor)
+		{
+			new Scanners.QrScanner(image.Width, image.Height, 1, debugger).Decode(this, threshold, monitor, frequencyModel, null, 0);
 		}
 
 		/// <summary>The intensity of a pixel; off the image reads as light (255).</summary>
