@@ -18,6 +18,8 @@ namespace Obralio.Bars
 		private readonly Diagnostics.DecoderDebugger debugger = new Diagnostics.DecoderDebugger(System.IO.TextWriter.Null);
 		private Rectangle scanArea;
 		private Symbologies addOns;
+		/// <summary>The grey-level histogram of the scan lines, filled for the thresholds.</summary>
+		private FrequencyModel frequencyModel;
 
 		/// <summary>Decoders divide the quiet zone by this; 1 keeps the symbologies' own quiet zones.</summary>
 		private const int QuietZoneReducer = 1;
@@ -112,9 +114,13 @@ namespace Obralio.Bars
 				{
 					symbologies2D.Add(Symbologies.Datamatrix);
 				}
+				if ((wanted & Symbologies.Qr) != 0)
+				{
+					symbologies2D.Add(Symbologies.Qr);
+				}
 				if (symbologies2D.Count > 0 && !scanArea.IsEmpty)
 				{
-					new Barcode.Decoding2.SymbologyScanner(monitor, this, symbologies2D, thresholds, debugger, false).ScanAll();
+					new global::Barcode.Decoding2.SymbologyScanner(monitor, this, symbologies2D, thresholds, debugger, false).ScanAll();
 				}
 			}
 			finally
@@ -184,7 +190,7 @@ namespace Obralio.Bars
 		/// <summary>Grey thresholds from the histogram of the scan lines.</summary>
 		private int[] Thresholds(int interval)
 		{
-			FrequencyModel model = new FrequencyModel();
+			FrequencyModel model = frequencyModel = new FrequencyModel();
 			for (int y = scanArea.Top; y < scanArea.Bottom; y += interval)
 			{
 				for (int x = scanArea.Left; x < scanArea.Right; ++x)
@@ -348,6 +354,12 @@ namespace Obralio.Bars
 			}
 		}
 
+		/// <summary>Finds the QR finder patterns at one threshold and decodes each triple of them.</summary>
+		private void ScanQr(int threshold, BarcodeAccumulator monitor)
+		{
+			new Scanners.QrScanner(image.Width, image.Height, 1, debugger).Decode(this, threshold, monitor, frequencyModel, null, 0);
+		}
+
 		/// <summary>The intensity of a pixel; off the image reads as light (255).</summary>
 		internal int GetSafeIntensity(int x, int y)
 		{
@@ -430,6 +442,10 @@ namespace Obralio.Bars
 			if (symbologies2D.Contains(Symbologies.Datamatrix))
 			{
 				ScanDataMatrix(threshold, monitor);
+			}
+			if (symbologies2D.Contains(Symbologies.Qr) && !monitor.IsComplete())
+			{
+				ScanQr(threshold, monitor);
 			}
 		}
 
