@@ -20,7 +20,7 @@ namespace Obralio.Bars.Tests
             };
         }
 
-        private static Bitmap Render(string text, SymbolShapeHint shape, int size)
+        internal static Bitmap Render(string text, SymbolShapeHint shape, int size)
         {
             return Images.To24(Writer(shape, size).Write(text));
         }

@@ -98,5 +98,16 @@ namespace Obralio.Bars.Tests
             Assert.Equal("AB", codes[0].DataString);
             Assert.Equal(new[] { 1, 3, 0x5A }, new[] { codes[0].StructuredAppend.Position, codes[0].StructuredAppend.Symbols, codes[0].StructuredAppend.Identifier });
         }
+
+        [Fact]
+        public void ReadsAQrAndADataMatrixTogether()
+        {
+            var image = Images.Join(Qr("QR beside", ErrorCorrectionLevel.M, 2, 150),
+                DataMatrixTests.Render("Matrix beside", ZXing.Datamatrix.Encoder.SymbolShapeHint.FORCE_SQUARE, 150));
+            var codes = new BarReader(image).Read(new ReadOpts { Symbology = Symbologies.Qr | Symbologies.Datamatrix, ScanBarsToRead = 2 });
+            Assert.Equal(2, codes.Length);
+            Assert.Contains(codes, c => c.Symbology == Symbologies.Qr && c.DataString == "QR beside");
+            Assert.Contains(codes, c => c.Symbology == Symbologies.Datamatrix && c.DataString == "Matrix beside");
+        }
     }
 }
