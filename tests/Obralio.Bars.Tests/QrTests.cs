@@ -100,11 +100,11 @@ namespace Obralio.Bars.Tests
         }
 
         [Fact]
-        public void ReadsAQrAndADataMatrixTogether()
+        public void ReadsAQrAndADataMatrixTogetherWithEverySymbology()
         {
             var image = Images.Join(Qr("QR beside", ErrorCorrectionLevel.M, 2, 150),
                 DataMatrixTests.Render("Matrix beside", ZXing.Datamatrix.Encoder.SymbolShapeHint.FORCE_SQUARE, 150));
-            var codes = new BarReader(image).Read(new ReadOpts { Symbology = Symbologies.Qr | Symbologies.Datamatrix, ScanBarsToRead = 2 });
+            var codes = new BarReader(image).Read(new ReadOpts { ScanBarsToRead = 2 });
             Assert.Equal(2, codes.Length);
             Assert.Contains(codes, c => c.Symbology == Symbologies.Qr && c.DataString == "QR beside");
             Assert.Contains(codes, c => c.Symbology == Symbologies.Datamatrix && c.DataString == "Matrix beside");

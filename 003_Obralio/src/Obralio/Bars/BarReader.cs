@@ -101,14 +101,6 @@ namespace Obralio.Bars
 			try
 			{
 				int[] thresholds = Thresholds(interval);
-				foreach (SymbolDecoder decoder in CreateDecoders(wanted, opts))
-				{
-					if (monitor.IsComplete() || scanArea.IsEmpty)
-					{
-						break;
-					}
-					ScanLinear(decoder, thresholds, opts.Direction, interval, monitor);
-				}
 				ArrayList symbologies2D = new ArrayList();
 				if ((wanted & Symbologies.Datamatrix) != 0)
 				{
@@ -121,6 +113,15 @@ namespace Obralio.Bars
 				if (symbologies2D.Count > 0 && !scanArea.IsEmpty)
 				{
 					new global::Barcode.Decoding2.SymbologyScanner(monitor, this, symbologies2D, thresholds, debugger, false).ScanAll();
+				}
+				// The linear decoders after the matrix codes: rows of a matrix code can look like a few bars.
+				foreach (SymbolDecoder decoder in CreateDecoders(wanted, opts))
+				{
+					if (monitor.IsComplete() || scanArea.IsEmpty)
+					{
+						break;
+					}
+					ScanLinear(decoder, thresholds, opts.Direction, interval, monitor);
 				}
 			}
 			finally
