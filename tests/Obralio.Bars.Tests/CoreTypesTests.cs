@@ -92,5 +92,14 @@ namespace Obralio.Bars.Tests
             Assert.Equal(2, first.GetRectangles().Count);
             Assert.Equal(new Rectangle(20, 10, 46, 6), first.GetBounds());
         }
+
+        /// <summary>The RSS decoders project probes onto an edge's line: one of a single scan line must not be a point.</summary>
+        [Fact]
+        public void AnEdgeOfOneLineHasALineToProjectOnto()
+        {
+            Geometry.Point2 projected = Edge(10, 10, true).GetLine().ProjectPoint(new Geometry.Point2(50, 12));
+            Assert.Equal(10, projected.GetX(), 3);
+            Assert.Equal(12, projected.GetY(), 3);
+        }
     }
 }

@@ -255,7 +255,8 @@ namespace Obralio.Bars
 				double d = n * scc - sc * sc;
 				double slope = d == 0 ? 0 : (n * sac - sa * sc) / d;
 				double intercept = (sa - slope * sc) / n;
-				double first = Across((Rectangle)rectangles[0]), last = Across(Last());
+				// An edge of one line still gets a segment of some length (a pixel across), as its callers project onto it.
+				double first = Across((Rectangle)rectangles[0]), last = Math.Max(Across(Last()), first + 1);
 				line = IsRowEdge()
 					? new LineSegment(slope * first + intercept, first, slope * last + intercept, last)
 					: new LineSegment(first, slope * first + intercept, last, slope * last + intercept);
