@@ -76,6 +76,13 @@ namespace Obralio.Bars.Tests
             Assert.Equal("Hello", ReadOne(Images.Join(mark, LinearSymbols.Telepen("Hello")), Symbologies.Telepen).DataString);
         }
 
+        /// <summary>The ampersand's pattern (ASCII 38) is 13133311, as the published table has it.</summary>
+        [Fact]
+        public void ReadsTelepenAmpersand()
+        {
+            Assert.Equal("R&D", ReadOne(LinearSymbols.Telepen("R&D"), Symbologies.Telepen).DataString);
+        }
+
         [Fact]
         public void ReadsUpceOfNumberSystemOneWithCheckDigits4And9()
         {
