@@ -83,6 +83,13 @@ namespace Obralio.Bars.Tests
             Assert.Equal("R&D", ReadOne(LinearSymbols.Telepen("R&D"), Symbologies.Telepen).DataString);
         }
 
+        /// <summary>'~' + SOH sum to 127: the check character is then NUL (127 - 0 taken mod 127).</summary>
+        [Fact]
+        public void ReadsTelepenWhoseCheckCharacterIsNul()
+        {
+            Assert.Equal("~\u0001", ReadOne(LinearSymbols.Telepen("~\u0001"), Symbologies.Telepen).DataString);
+        }
+
         [Fact]
         public void ReadsUpceOfNumberSystemOneWithCheckDigits4And9()
         {

@@ -259,7 +259,7 @@ namespace App.Barcodes.Decoding
 			for (int i = 1; i < value.Length-2; i++)
 				sum += value[i];
 
-			return (127 - sum % 127) == value[value.Length -2];
+			return (127 - sum % 127) % 127 == value[value.Length -2];
         }
 
         private int DecodeCharacter(int[] data, int offset, int length, int span)
