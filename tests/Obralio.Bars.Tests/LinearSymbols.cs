@@ -13,12 +13,12 @@ namespace Obralio.Bars.Tests
     /// </summary>
     internal static class LinearSymbols
     {
-        const int BarHeight = 60, Margin = 10, Quiet = 15;
+        const int Quiet = 15;
 
         // ---- Telepen, full ASCII mode ----
 
         /// <summary>Start '_', data, mod-127 check character, stop 'z'. Narrow 1 module, wide 3.</summary>
-        public static Bitmap Telepen(string ascii, int module = 3) => Render(TelepenWidths(ascii), true, module);
+        public static Bitmap Telepen(string ascii, int module = 3) => RssSymbols.Draw(TelepenWidths(ascii), true, module);
 
         public static int[] TelepenWidths(string ascii)
         {
@@ -56,7 +56,7 @@ namespace Obralio.Bars.Tests
         /// Patch type "1", "2", "3", "4", "6" or "T": four narrow or wide bars with narrow spaces.
         /// Narrow elements are 2 modules and wide bars 5 (0.08 in against 0.2 in printed).
         /// </summary>
-        public static Bitmap Patch(string type, int module = 3) => Render(PatchWidths(type), true, module);
+        public static Bitmap Patch(string type, int module = 3) => RssSymbols.Draw(PatchWidths(type), true, module);
 
         public static int[] PatchWidths(string type)
         {
@@ -134,20 +134,5 @@ namespace Obralio.Bars.Tests
         }
 
         static bool Dark(Color c) => c.R + c.G + c.B < 384;
-
-        // ---- Drawing ----
-
-        static Bitmap Render(int[] widths, bool firstIsBar, int module)
-        {
-            var bmp = new Bitmap((widths.Sum() + 2 * Quiet) * module, BarHeight + 2 * Margin, PixelFormat.Format24bppRgb);
-            using (var g = Graphics.FromImage(bmp))
-            {
-                g.Clear(Color.White);
-                int x = Quiet * module;
-                for (int i = 0; i < widths.Length; x += widths[i++] * module)
-                    if ((i % 2 == 0) == firstIsBar) g.FillRectangle(Brushes.Black, x, Margin, widths[i] * module, BarHeight);
-            }
-            return bmp;
-        }
     }
 }

@@ -152,7 +152,8 @@ namespace Obralio.Bars.Tests
         }
 
         /// <summary>
-        /// Draws element widths in modules. A module may be a fraction of a pixel: each element ends at the pixel
+        /// Draws element widths in modules (every linear test symbol: bars 60 px high with 10 px above and below, a
+        /// 15-module quiet zone left and right). A module may be a fraction of a pixel: each element ends at the pixel
         /// nearest its true end.
         /// </summary>
         public static Bitmap Draw(int[] widths, bool firstIsBar, double module)
