@@ -90,11 +90,6 @@ namespace Obralio.Bars
 			return threshold;
 		}
 
-		internal bool IsStartEdge()
-		{
-			return startEdge;
-		}
-
 		/// <summary>The mean pixel width of the pattern along the scan lines.</summary>
 		internal int Length()
 		{
