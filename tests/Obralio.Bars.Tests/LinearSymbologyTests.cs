@@ -26,7 +26,10 @@ namespace Obralio.Bars.Tests
         public void ReadsCode32FromItsBase32Code39()
         {
             // Pharmacode 01234567 with check digit 6 is 12345676 in base 32: 0CSSBD.
-            Assert.Equal("A012345676", ReadOne(Images.Render(BarcodeFormat.CODE_39, "0CSSBD"), Symbologies.Code32).DataString);
+            var image = Images.Render(BarcodeFormat.CODE_39, "0CSSBD");
+            Assert.Equal("A012345676", ReadOne(image, Symbologies.Code32).DataString);
+            // Every Code 32 symbol is a Code 39 symbol too: with every symbology, the Code 32 reading is the one kept.
+            Assert.Equal(new[] { "Code32: A012345676" }, Read(image, 0, codes: 2).Select(c => c.Symbology + ": " + c.DataString));
         }
 
         [Fact]

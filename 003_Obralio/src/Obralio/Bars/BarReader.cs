@@ -135,6 +135,10 @@ namespace Obralio.Bars
 		private ArrayList CreateDecoders(Symbologies wanted, ReadOpts opts)
 		{
 			ArrayList decoders = new ArrayList();
+			if ((wanted & Symbologies.Code32) != 0)
+			{
+				decoders.Add(new Barcodes.Code32Decoding.Code32Reader(debugger, QuietZoneReducer));
+			}
 			if ((wanted & Symbologies.Code39) != 0)
 			{
 				decoders.Add(new Barcodes.Code39.Code39Decoder(debugger, opts.EnforceChecksum, false, false, QuietZoneReducer, false));
@@ -152,10 +156,6 @@ namespace Obralio.Bars
 				{
 					decoders.Add(new Barcodes.BarcodeDecoder(debugger, postal, QuietZoneReducer, this, "B"));
 				}
-			}
-			if ((wanted & Symbologies.Code32) != 0)
-			{
-				decoders.Add(new Barcodes.Code32Decoding.Code32Reader(debugger, QuietZoneReducer));
 			}
 			if ((wanted & Symbologies.Code93) != 0)
 			{
