@@ -29,6 +29,19 @@ namespace Obralio.Bars.Tests
         }
 
         [Fact]
+        public void ReadsRm4sccUpsideDownWest()
+        {
+            // Upside down, the upper halves of the four-state bars are at the bottom of the image.
+            var upright = PostalSymbols.Rm4scc("LE28HS9Z");
+            var image = new System.Drawing.Bitmap(upright.Width, upright.Height);
+            for (int y = 0; y < upright.Height; ++y)
+                for (int x = 0; x < upright.Width; ++x)
+                    image.SetPixel(upright.Width - 1 - x, upright.Height - 1 - y, upright.GetPixel(x, y));
+            var codes = Images.Read(Images.To24(image), Symbologies.Rm4scc, Directions.West);
+            Assert.Equal("LE28HS9Z", Assert.Single(codes).DataString);
+        }
+
+        [Fact]
         public void ReadsAustraliaPost()
         {
             var codes = Images.Read(PostalSymbols.AustraliaPost("11", "39987520"), Symbologies.AustraliaPost);

@@ -491,7 +491,7 @@ namespace Barcodes {
 				if ( num3 == 270 ) {
 					num6 += rectangle.Width;
 				}
-				int num7 = Math.Abs( ( rectangle2.X + rectangle2.Width ) - rectangle.X ) + 2;
+				int num7 = Rectangle.Union( rectangle, rectangle2 ).Width + 2; // from the outer side of one edge to that of the other, at 90 or 270
 				sizes = new int[num7 + 1];
 				if ( fourState ) {
 					sizes2 = new int[num7 + 1];
@@ -558,7 +558,7 @@ namespace Barcodes {
 				if ( num3 == 360 ) {
 					num8 += rectangle.Height;
 				}
-				int num7 = Math.Abs( ( rectangle2.Y + rectangle2.Height ) - rectangle.Y ) + 2;
+				int num7 = Rectangle.Union( rectangle, rectangle2 ).Height + 2; // the same at 180 or 360
 				sizes = new int[num7 + 1];
 				if ( fourState ) {
 					sizes2 = new int[num7 + 1];
