@@ -109,5 +109,17 @@ namespace Obralio.Bars.Tests
             Assert.Contains(codes, c => c.Symbology == Symbologies.Qr && c.DataString == "QR beside");
             Assert.Contains(codes, c => c.Symbology == Symbologies.Datamatrix && c.DataString == "Matrix beside");
         }
+
+        [Fact]
+        public void MatrixCodesKeepToTheRectOfInterest()
+        {
+            // The rectangle holds the QR (from x 150) but not the Data Matrix; its Left and Top are not 0.
+            var image = Images.Join(DataMatrixTests.Render("Matrix outside", ZXing.Datamatrix.Encoder.SymbolShapeHint.FORCE_SQUARE, 150),
+                Qr("QR inside", ErrorCorrectionLevel.M, 2, 150));
+            var opts = new ReadOpts { Symbology = Symbologies.Qr | Symbologies.Datamatrix, ScanBarsToRead = 2, RectOfInterest = new Rectangle(155, 5, 145, 140) };
+            BarCode code = Assert.Single(new BarReader(image).Read(opts));
+            Assert.Equal("QR inside", code.DataString);
+            Assert.Equal(Assert.Single(Images.Read(image, Symbologies.Qr)).BoundingRect, code.BoundingRect);
+        }
     }
 }

@@ -17,6 +17,8 @@ namespace Obralio.Bars
 		private readonly BarImageable image;
 		private readonly Diagnostics.DecoderDebugger debugger = new Diagnostics.DecoderDebugger(System.IO.TextWriter.Null);
 		private Rectangle scanArea;
+		/// <summary>The pixels that GetSafeIntensity reads: the matrix passes see only the scan area.</summary>
+		private Rectangle visible;
 		private Symbologies addOns;
 		/// <summary>The grey-level histogram of the scan lines, filled for the thresholds.</summary>
 		private FrequencyModel frequencyModel;
@@ -97,6 +99,7 @@ namespace Obralio.Bars
 			int interval = Math.Max(1, opts.ScanInterval);
 			Symbologies wanted = opts.Symbology == 0 ? (Symbologies)(-1) : opts.Symbology;
 			addOns = wanted & (Symbologies.Plus2 | Symbologies.Plus5);
+			visible = scanArea;
 			image.Lock();
 			try
 			{
@@ -114,6 +117,7 @@ namespace Obralio.Bars
 				{
 					new global::Barcode.Decoding2.SymbologyScanner(monitor, this, symbologies2D, thresholds, debugger, false).ScanAll();
 				}
+				visible = whole;
 				// The linear decoders after the matrix codes: rows of a matrix code can look like a few bars.
 				foreach (SymbolDecoder decoder in CreateDecoders(wanted, opts))
 				{
@@ -361,10 +365,10 @@ namespace Obralio.Bars
 			new Scanners.QrScanner(image.Width, image.Height, 1, debugger).Decode(this, threshold, monitor, frequencyModel, null, 0);
 		}
 
-		/// <summary>The intensity of a pixel; off the image reads as light (255).</summary>
+		/// <summary>The intensity of a pixel; off the visible part of the image reads as light (255).</summary>
 		internal int GetSafeIntensity(int x, int y)
 		{
-			if (x < 0 || y < 0 || x >= image.Width || y >= image.Height)
+			if (!visible.Contains(x, y))
 			{
 				return 255;
 			}
@@ -374,7 +378,7 @@ namespace Obralio.Bars
 		/// <summary>
 		/// The run lengths of one scan line inside the scan area, from (x, y) in the direction's angle (90 = +x,
 		/// 180 = +y, 270 = -x, 360 = -y). runs[0] is the leading light run (0 when the line starts dark), so bars are
-		/// at odd indices.
+		/// at odd indices; the pixels from (x, y) to the scan area count in it as light.
 		/// </summary>
 		/// <returns>The number of runs</returns>
 		internal int BuildRunLengths(int x, int y, int[] runs, int threshold, int direction, int[] lineBuf)
@@ -392,7 +396,7 @@ namespace Obralio.Bars
 			int step = direction == 90 || direction == 180 ? 1 : -1;
 			int position = Math.Min(Math.Max(rows ? x : y, low), high);
 			int count = 0;
-			runs[0] = 0;
+			runs[0] = Math.Abs(position - (rows ? x : y));
 			bool dark = false;
 			for (; position >= low && position <= high; position += step)
 			{
