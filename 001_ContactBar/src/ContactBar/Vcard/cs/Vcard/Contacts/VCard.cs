@@ -285,7 +285,7 @@ namespace NORROVIO.vCard
 				b.Append("ORG:" + vcorganization + "\r\n");
                 b.Append("TITLE:" + vctitle + "\r\n");
                 b.Append("NOTE;ENCODING=QUOTED-PRINTABLE:" + vcNOTE + "\r\n");
-                b.Append("TEL;WORK;VOICE:" + vcTeleVOICE + "\r\n");
+                b.Append("TEL;VOICE:" + vcTeleVOICE + "\r\n");
                 b.Append("TEL;WORK;VOICE:" + vcTeleWORK + "\r\n");
                 b.Append("TEL;CELL;VOICE:" + vcTeleCELL + "\r\n");
                 b.Append("TEL;WORK;FAX:" + vcFAX + "\r\n");
