@@ -285,11 +285,11 @@ namespace Barcodes.Tracking
 				{
 					topEdge = (outer * (peak / 2) - inner * lowLevel) / (peak / 2 - lowLevel);
 				}
-				if (topEdge < 0)
+				if (topEdge < offsetY)
 				{
-					topEdge = 0;
+					topEdge = offsetY;
 				}
-				while (topEdge - offsetY > 0 && rowCounts[topEdge - offsetY] == 0)
+				while (topEdge - offsetY >= 0 && rowCounts[topEdge - offsetY] == 0)
 				{
 					topEdge++;
 				}

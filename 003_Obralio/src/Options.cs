@@ -49,6 +49,7 @@ namespace Barcodes.Options
 			SetShowCaption(options.GetShowCaption());
 			SetTrimQuietZone(options.GetTrimQuietZone());
 			SetUseFastPath(options.GetUseFastPath());
+			SetRegion(options.GetRegion());
 			SetTag(options.GetTag());
 			SetMaxThreads(options.GetMaxThreads());
 			SetMinRunLength(options.GetMinRunLength());

@@ -262,7 +262,7 @@ namespace RssLimitedDecoding {
 				stepX *= direction == 90 ? 1 : -1;
 				int stepY = 0;
 				int increment = toY > fromY ? 1 : -1;
-				for (int y = (int)fromY; y <= (int)toY; y += increment) {
+				for (int y = (int)fromY; y != (int)toY + increment; y += increment) {
 					int x = (int)(intercept + y * slope + 0.5);
 					int value = ReadCharacterAt(x, stepX, y, stepY, isStart, reader, edge);
 					if (value != -1) {
@@ -276,7 +276,7 @@ namespace RssLimitedDecoding {
 				stepY *= direction == 180 ? 1 : -1;
 				int stepX = 0;
 				int increment = toX > fromX ? 1 : -1;
-				for (int x = (int)fromX; x <= (int)toX; x += increment) {
+				for (int x = (int)fromX; x != (int)toX + increment; x += increment) {
 					int y = (int)(intercept + x * slope + 0.5);
 					int value = ReadCharacterAt(x, stepX, y, stepY, isStart, reader, edge);
 					if (value != -1) {

@@ -38,6 +38,10 @@ namespace Obralio.Bars.Tests
             var image = Images.Render(BarcodeFormat.CODE_93, "CODE-93");
             Assert.Equal("CODE-93", ReadOne(image, Symbologies.Code93).DataString);
             Assert.Equal("CODE-93", Read(image, Symbologies.Code93, true).Single().DataString);
+            // Ink spread on the termination bar (x 397-399) to 5 px at 3 px a module: the stop pattern reads on the second rounding.
+            image = Images.Render(BarcodeFormat.CODE_93, "CODE-93", 500);
+            using (var g = Graphics.FromImage(image)) g.FillRectangle(Brushes.Black, 400, 0, 2, image.Height);
+            Assert.Equal("CODE-93", ReadOne(image, Symbologies.Code93).DataString);
         }
 
         [Fact]

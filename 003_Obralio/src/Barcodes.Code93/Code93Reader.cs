@@ -353,7 +353,7 @@ namespace Barcodes.Code93
             {
                 int maxErrorIndex = 0;
                 int maxError = Math.Abs(this.roundingErrors[0]);
-                for (int i = 1; i < 5; i++)
+                for (int i = 1; i < length; i++)
                 {
                     if (Math.Abs(this.roundingErrors[i]) > maxError)
                     {
@@ -361,11 +361,11 @@ namespace Barcodes.Code93
                         maxErrorIndex = i;
                     }
                 }
-                for (int i = 0; i < 6; i++)
+                for (int i = 0; i < length; i++)
                 {
                     this.moduleCounts[i] = this.scaledCounters[i];
                 }
-                for (int i = 0; i < 6; i++)
+                for (int i = 0; i < length; i++)
                 {
                     int k = this.moduleCounts[i] / total;
                     int signedError = this.moduleCounts[i] % total;
@@ -447,9 +447,9 @@ namespace Barcodes.Code93
                     }
                     else
                     {
-                        int lastMaxErrorIndex = 5;
-                        int lastMaxError = Math.Abs(this.roundingErrors[5]);
-                        for (int i = 5; i > 0; i--)
+                        int lastMaxErrorIndex = length - 1;
+                        int lastMaxError = Math.Abs(this.roundingErrors[length - 1]);
+                        for (int i = length - 1; i >= 0; i--)
                         {
                             if (Math.Abs(this.roundingErrors[i]) > lastMaxError)
                             {
@@ -457,11 +457,11 @@ namespace Barcodes.Code93
                                 lastMaxErrorIndex = i;
                             }
                         }
-                        for (int i = 0; i < 6; i++)
+                        for (int i = 0; i < length; i++)
                         {
                             this.moduleCounts[i] = this.scaledCounters[i];
                         }
-                        for (int i = 5; i >= 0; i--)
+                        for (int i = length - 1; i >= 0; i--)
                         {
                             int k = this.moduleCounts[i] / total;
                             int signedError = this.moduleCounts[i] % total;

@@ -46,7 +46,7 @@ namespace Symbology {
 			int regionRows = RegionSizes[sizeIndex][0];
 			double deltaX = Math.Abs(Regions[0][0].Edges[0].GetX() - Regions[0][0].Edges[1].GetX());
 			double deltaY = Math.Abs(Regions[0][0].Edges[0].GetY() - Regions[0][0].Edges[1].GetY());
-			int moduleSize = (int)Math.Max(deltaX, deltaY) / regionColumns;
+			int moduleSize = (int)Math.Max(deltaX, deltaY) / regionRows;
 			for (int i = 0; i < Regions.Length; i++)
 			{
 				for (int j = 0; j < Regions[i].Length; j++)

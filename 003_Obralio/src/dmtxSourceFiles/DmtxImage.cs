@@ -118,12 +118,12 @@ namespace Barcodes.Localization
 
 		internal int GetWidth()
 		{
-			return maxY - minY + 1;
+			return maxX - minX + 1;
 		}
 
 		internal int GetHeight()
 		{
-			return maxX - minX + 1;
+			return maxY - minY + 1;
 		}
 
 		internal int[] GetXCoordinates()

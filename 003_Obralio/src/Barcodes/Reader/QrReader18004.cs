@@ -305,7 +305,7 @@ namespace Scanners {
 										continue;
 									}
 								}
-								catch (Exception) { continue; }
+								catch (DecodeException) { continue; }
 
 								pattern1.MarkUsed ();
 								p2.MarkUsed ();

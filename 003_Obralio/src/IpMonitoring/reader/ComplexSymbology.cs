@@ -53,6 +53,7 @@ namespace Geometry.Regions
 			array2[numbPoints - 1] |= 128;
 			GraphicsPath path = new GraphicsPath(array, array2);
 			region = new Region(path);
+			path.Dispose();
 			bounds = new Rectangle(num, num2, num3 - num, num4 - num2);
 		}
 

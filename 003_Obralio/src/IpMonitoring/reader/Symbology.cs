@@ -99,7 +99,7 @@ namespace Scanning.Shapes
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return GetBounds().GetHashCode();
         }
 
         public int GetOriginProduct()

@@ -84,7 +84,7 @@ namespace BarcodeDecoding2
         {
             if (i >= 17 && (i % 10) == 7)
             {
-                return (i - 27) / 5;
+                return (i - 7) / 5;
             }
             else
             {

@@ -288,6 +288,7 @@ namespace Obralio.Bars
 		/// <summary>Moves the edge, its lines and its line segment.</summary>
 		internal void Offset(int dx, int dy)
 		{
+			GetLine().Translate(dx, dy); // fitted first, if need be, from the lines where they are now
 			for (int i = 0; i < rectangles.Count; ++i)
 			{
 				Rectangle rect = (Rectangle)rectangles[i];
@@ -295,7 +296,6 @@ namespace Obralio.Bars
 				rectangles[i] = rect;
 			}
 			bounds.Offset(dx, dy);
-			GetLine().Translate(dx, dy);
 		}
 
 		/// <summary>

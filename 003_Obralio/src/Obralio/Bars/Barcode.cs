@@ -183,7 +183,7 @@ namespace ScanGeometry
             double exspected = System.Math.Abs(guardDistance * inFromGuard);
             if ((dataColumns == -1))
             {
-                numbCols = (int)(dist / guardDistance * inFromGuard - 0.5);
+                numbCols = (int)(dist / guardDistance / inFromGuard - 0.5);
                 if (numbCols < 1 || numbCols > 30)
                 {
                     numbCols = -1;
@@ -219,8 +219,8 @@ namespace ScanGeometry
             {
                 return false;
             }
-			if (((System.Math.Abs(guardDistance) < System.Math.Abs(guardDistance * 3 / 4)) 
-				|| ((System.Math.Abs(guardDistance) > System.Math.Abs(guardDistance * 4 / 3)))))
+			if (((System.Math.Abs(guardDistance) < System.Math.Abs(barcode.guardDistance * 3 / 4)) 
+				|| ((System.Math.Abs(guardDistance) > System.Math.Abs(barcode.guardDistance * 4 / 3)))))
 			{
 				return false;
 			}

@@ -70,7 +70,7 @@ namespace ErrorCorrection
                 maxLog = 62;
                 fieldOrder = 63;
                 fieldSize = 64;
-                matrixStride = 4;
+                matrixStride = 15; // an enhanced secondary block: 28 check words, 14 unknowns and the syndrome column
             }
 
             bufferSize = fieldSize;

@@ -296,7 +296,7 @@ namespace Rss14Decoding
 				int x = 0; // don't change y
 				int yStep = ye > ys ? 1 : -1;
 				int position = (int)ys;
-				while (position <= (int)ye) // for ys to ye, inclusive
+				while (position != (int)ye + yStep) // for ys to ye, inclusive
 				{
 					int cross = (int)(intercept + position * slp + 0.5);
 					int reading = ReadCharacterAt(cross, dx, position, x, isLeft, isFirst, reader, edge);
@@ -314,7 +314,7 @@ namespace Rss14Decoding
 				int y = 0; // don't change x
 				int xStep = xe > xs ? 1 : -1;
 				int position = (int)xs;
-				while (position <= (int)xe) // for xs to xe, inclusive
+				while (position != (int)xe + xStep) // for xs to xe, inclusive
 				{
 					int cross = (int)(intercept + position * slp + 0.5);
 

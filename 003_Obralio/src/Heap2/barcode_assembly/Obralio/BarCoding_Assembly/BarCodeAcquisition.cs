@@ -302,6 +302,7 @@ namespace Bars
 				}
 
 				ArrayList aggregations;
+				lock (datastreamHorizontalEdgesDictionary) // both tables are shared by the threads
 				if (horizontal)
 				{
 					aggregations = (ArrayList)(datastreamHorizontalEdgesDictionary[threadName]);

@@ -58,10 +58,10 @@ namespace App.Barcodes.Masks
 
                     if (end >= row.Length)
                     {
-                        end = row.Length;
+                        end = row.Length - 1;
                     }
 
-                    for (; start < end; )
+                    for (; start <= end; )
                     {
                         row[start++] = 255;
                     }
@@ -117,10 +117,10 @@ namespace App.Barcodes.Masks
 
                     if (end >= column.Length)
                     {
-                        end = column.Length;
+                        end = column.Length - 1;
                     }
 
-                    for (; start < end; )
+                    for (; start <= end; )
                     {
                         column[start++] = 255;
                     }
