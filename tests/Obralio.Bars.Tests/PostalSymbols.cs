@@ -1,6 +1,7 @@
 // Test helper: draws postal barcodes as bitmaps (Postnet can carry a wrong check digit), built from the published specifications
 // (USPS Publication 25 / USPS-B-3200, Royal Mail CBC, Australia Post Customer Barcoding).
 using System;
+using System.Linq;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Text;
@@ -104,17 +105,19 @@ namespace Obralio.Bars.Tests {
 			return sb.Append("AT").ToString();                       // stop bars "13"
 		}
 
-		// Reed-Solomon over GF(64), primitive x^6 + x + 1, g(x) = x^4 + 30x^3 + 29x^2 + 17x + 48
-		// (roots a^1..a^4; the spec lists it low to high as 48 17 29 30 1). Parity is sent highest degree first.
-		internal static int[] AusParity(int[] msg) {
+		// Reed-Solomon over GF(64), primitive x^6 + x + 1, g(x) = (x - a^1)...(x - a^checks); Australia Post's four
+		// give x^4 + 30x^3 + 29x^2 + 17x + 48 (the spec lists it low to high as 48 17 29 30 1). Parity is sent highest degree first.
+		internal static int[] AusParity(int[] msg, int checks = 4) {
 			int[] exp = new int[63], log = new int[64];
 			for (int i = 0, x = 1; i < 63; i++) { exp[i] = x; log[x] = i; x <<= 1; if (x > 63) x ^= 0x43; }
 			Func<int, int, int> mul = (a, b) => a == 0 || b == 0 ? 0 : exp[(log[a] + log[b]) % 63];
-			int[] gen = { 30, 29, 17, 48 }, r = new int[4];
+			int[] gen = { 1 }, r = new int[checks];
+			for (int k = 1; k <= checks; k++)
+				gen = gen.Concat(new[] { 0 }).Select((c, i) => c ^ (i > 0 ? mul(gen[i - 1], exp[k]) : 0)).ToArray();
 			foreach (int m in msg) {
 				int f = m ^ r[0];
-				for (int j = 0; j < 3; j++) r[j] = r[j + 1] ^ mul(f, gen[j]);
-				r[3] = mul(f, gen[3]);
+				for (int j = 0; j < checks - 1; j++) r[j] = r[j + 1] ^ mul(f, gen[j + 1]);
+				r[checks - 1] = mul(f, gen[checks]);
 			}
 			return r;
 		}

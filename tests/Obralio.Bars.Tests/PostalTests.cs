@@ -54,21 +54,9 @@ namespace Obralio.Bars.Tests
         [Fact]
         public void Gf64FieldCorrectsBlocksOfTenCheckWords()
         {
-            // The field Australia Post's four check words use, on a block of ten (as a MaxiCode primary message has).
-            int[] exp = new int[63], log = new int[64];
-            for (int i = 0, x = 1; i < 63; i++) { exp[i] = x; log[x] = i; x <<= 1; if (x > 63) x ^= 0x43; }
-            System.Func<int, int, int> mul = (a, b) => a == 0 || b == 0 ? 0 : exp[(log[a] + log[b]) % 63];
-            int[] g = { 1 };   // (x - a^1)...(x - a^10), highest degree first
-            for (int r = 1; r <= 10; r++)
-                g = g.Concat(new[] { 0 }).Select((c, i) => c ^ (i > 0 ? mul(g[i - 1], exp[r]) : 0)).ToArray();
-            int[] data = { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10 }, rem = new int[10];
-            foreach (int m in data)
-            {
-                int f = m ^ rem[0];
-                for (int j = 0; j < 9; j++) rem[j] = rem[j + 1] ^ mul(f, g[j + 1]);
-                rem[9] = mul(f, g[10]);
-            }
-            int[] sent = data.Concat(rem).ToArray(), word = (int[])sent.Clone();
+            // The field of Australia Post's four check words, on a block of ten (as a MaxiCode primary message has).
+            int[] data = { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10 };
+            int[] sent = data.Concat(PostalSymbols.AusParity(data, 10)).ToArray(), word = (int[])sent.Clone();
             word[2] ^= 5; word[5] ^= 60; word[11] ^= 33; word[17] ^= 1;
             Assert.Equal(4, new ErrorCorrection.GaloisField(Symbologies.AustraliaPost).CorrectErrorsAt(word, 10, 10));
             Assert.Equal(sent, word);
