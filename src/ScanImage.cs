@@ -3,7 +3,7 @@ using System.Resources ;
 using System.Drawing.Imaging;
 using System.Windows.Forms;
 
-using Barcodes2 ;
+using Barcodes ;
 using Diagnostics ;
 
 /// <summary>

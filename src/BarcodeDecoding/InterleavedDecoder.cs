@@ -5,7 +5,7 @@ using Obralio.Bars;
 
 #pragma warning disable 1591
 
-namespace BarcodeDecoding2 
+namespace BarcodeDecoding 
 {
     /// <summary>This class extends the <see cref="SymbolDecoder"/> class to 
     /// implement interleaved 2 of 5 decoding. </summary>

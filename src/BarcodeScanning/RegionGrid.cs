@@ -7,7 +7,7 @@ using Geometry;
 using Diagnostics;
 using Barcodes.DataMatrix;
 
-namespace BarcodeScanning2 {
+namespace BarcodeScanning {
 	class RegionGrid {
 		static int[][] regionSizeSteps = new int[6][] {
 			new int[] {8, 10, 12, 14, 16, 18, 20, 22, 24},

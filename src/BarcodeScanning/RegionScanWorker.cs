@@ -1,7 +1,7 @@
 using System.Collections;
 using System.Windows.Forms;
 
-namespace BarcodeScanning3{
+namespace BarcodeScanning{
 	internal class RegionScanWorker
 	{
 		int width;
@@ -48,7 +48,7 @@ namespace BarcodeScanning3{
 			Barcodes.Tracking.BarEdgeTracker tracker = null;
 
 			//step between the rows scanned by this thread
-			int rowStep = d.ScanConstants.RowStep;
+			int rowStep = ScanConstants.RowStep;
 			bool tolerateGaps = true;
 			if ( symbology == Obralio.Bars.Symbologies.Qr )
 			{
@@ -174,16 +174,16 @@ namespace BarcodeScanning3{
 		{
 			visited[row-startRow ][y] = 1;
 
-			int blockRow = row / d.ScanConstants.RowStep;
+			int blockRow = row / ScanConstants.RowStep;
 
 			if ( tolerateGaps )
-				while ( ( blockFlags[blockRow,y/d.ScanConstants.RowStep] != 2 ) && ( ( reader.GetSafeIntensity ( y , row )<threshold) || ( reader.GetSafeIntensity ( y+1, row)<threshold) ) )
+				while ( ( blockFlags[blockRow,y/ScanConstants.RowStep] != 2 ) && ( ( reader.GetSafeIntensity ( y , row )<threshold) || ( reader.GetSafeIntensity ( y+1, row)<threshold) ) )
 				{
 					visited[row-startRow][y] = 1;
 					locator.AddPoint ( y++ , row );
 				}
 			else
-				while ( ( blockFlags[blockRow,y/d.ScanConstants.RowStep] != 2 ) && ( reader.GetSafeIntensity ( y , row )<threshold ) )
+				while ( ( blockFlags[blockRow,y/ScanConstants.RowStep] != 2 ) && ( reader.GetSafeIntensity ( y , row )<threshold ) )
 				{
 					visited[row-startRow][y] = 1;
 					locator.AddPoint ( y++ , row );

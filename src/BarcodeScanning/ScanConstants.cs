@@ -1,4 +1,4 @@
-namespace d
+namespace BarcodeScanning
 {
 	/// <summary>
 	/// Constants of the region scan.

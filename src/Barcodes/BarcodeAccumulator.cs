@@ -1,4 +1,4 @@
-namespace Barcodes2
+namespace Barcodes
 {
     internal class BarcodeAccumulator
     {

@@ -1,4 +1,4 @@
-namespace Geometry3
+namespace Geometry
 {
 	internal class Coordinate
 	{

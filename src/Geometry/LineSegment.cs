@@ -2,7 +2,7 @@ using Geometry;
 using System;
 using System.Drawing;
 
-namespace Geometry2
+namespace Geometry
 {
     internal class LineSegment
     {

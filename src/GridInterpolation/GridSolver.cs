@@ -8,15 +8,15 @@ namespace GridInterpolation
 		int codeVersion;
 		Obralio.Bars.BarReader reader;
 		int blackThreshold;
-		e.CandidateGroup apexA;
-		e.CandidateGroup apexB;
-		e.CandidateGroup apexC;
+		Barcodes.QrCode.CandidateGroup apexA;
+		Barcodes.QrCode.CandidateGroup apexB;
+		Barcodes.QrCode.CandidateGroup apexC;
 		Detection.PointResult[,] grid;
 
 		Diagnostics.DecoderDebugger decoderDebugger;
 
 		internal GridSolver(int version, Obralio.Bars.BarReader parser, int bwBound, 
-			e.CandidateGroup apex, e.CandidateGroup bpex, e.CandidateGroup cpex, Diagnostics.DecoderDebugger debugger)
+			Barcodes.QrCode.CandidateGroup apex, Barcodes.QrCode.CandidateGroup bpex, Barcodes.QrCode.CandidateGroup cpex, Diagnostics.DecoderDebugger debugger)
 		{
 			codeVersion = version;
 			reader = parser;

@@ -1,4 +1,4 @@
-namespace Imaging2
+namespace Imaging
 {
     internal sealed class Rgb565IntensitySource : Bars.Imaging.BitmapBarImage
     {

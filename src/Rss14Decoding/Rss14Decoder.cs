@@ -4,7 +4,7 @@ using System.Text;
 using Obralio.Bars;
 using Diagnostics;
 using Bars.Scanning;
-using Geometry2;
+using Geometry;
 using Point2 = Geometry.Point2;
 using FrequencyCounter = FrequencyCounting.FrequencyCounter;
 

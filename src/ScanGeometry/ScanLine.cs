@@ -249,7 +249,7 @@ namespace ScanGeometry
         /// <param name="to">Line segment the barcode edge is written to</param>
         /// <param name="dimension">Offset added to the X coordinates</param>
         /// <param name="quadHeight">Offset added to the Y coordinates</param>
-        internal void ApplyEdgeBounds(Geometry2.LineSegment to, int dimension,
+        internal void ApplyEdgeBounds(Geometry.LineSegment to, int dimension,
             int quadHeight)
         {
             double firstCol = (0.5 - rowOffset) / rowSlope;

@@ -6,9 +6,8 @@ using Obralio.Bars;
 using Bars.Scanning;
 using Diagnostics;
 using Analysis.Histogram;
-using Barcodes2;
+using Barcodes;
 using Barcodes.QrCode;
-using e;
 
 namespace Scanners {
 

@@ -2,11 +2,11 @@ using System;
 using System.Collections;
 using Obralio.Bars;
 
-namespace Barcode.Decoding2
+namespace Barcode.Decoding
 {
 	internal class SymbologyScanner
 	{
-		private Barcodes2.BarcodeAccumulator monitor;
+		private Barcodes.BarcodeAccumulator monitor;
 
 		private BarReader barReader;
 
@@ -18,7 +18,7 @@ namespace Barcode.Decoding2
 
 		private bool embossed;
 
-		internal SymbologyScanner(Barcodes2.BarcodeAccumulator monitor, BarReader barReader, ArrayList symbologies2D, int[] bwVal, Diagnostics.DecoderDebugger debugger, bool embossed)
+		internal SymbologyScanner(Barcodes.BarcodeAccumulator monitor, BarReader barReader, ArrayList symbologies2D, int[] bwVal, Diagnostics.DecoderDebugger debugger, bool embossed)
 		{
 			this.monitor = monitor;
 			this.barReader = barReader;

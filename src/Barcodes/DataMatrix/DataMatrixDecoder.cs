@@ -5,7 +5,7 @@ using System.Text;
 
 using Obralio.Bars;
 
-using BarcodeScanning2;
+using BarcodeScanning;
 using Geometry;
 using Geometry.Regions;
 

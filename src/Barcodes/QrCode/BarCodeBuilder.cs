@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Text;
-using e;
 using ErrorCorrection;
 using GridInterpolation;
 using Obralio.Bars;

@@ -4,7 +4,7 @@ using System.Drawing;
 using Geometry;
 using Obralio.Bars;
 
-namespace e
+namespace Barcodes.QrCode
 {
 	/// <summary>
 	/// A QR finder-pattern candidate: a row edge and a column edge that cross the same 1:1:3:1:1 pattern.

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Drawing;
 using Geometry;
-using Geometry2;
 
 namespace Obralio.Bars
 {

@@ -5,7 +5,7 @@ using System.Drawing.Imaging;
 using System.Threading;
 using Analysis.Histogram;
 using Bars.Scanning;
-using Barcodes2;
+using Barcodes;
 
 namespace Obralio.Bars
 {
@@ -48,7 +48,7 @@ namespace Obralio.Bars
 			switch (bitmap.PixelFormat)
 			{
 				case PixelFormat.Format1bppIndexed:
-					return new FcPqMlbSxkxIx1sIfHP.BitmapIntensityReader(bitmap);
+					return new Pixels.OneBitPalette.BitmapIntensityReader(bitmap);
 				case PixelFormat.Format4bppIndexed:
 					return new Pixels.FourBitPalette.FourBitPaletteIntensityReader(bitmap);
 				case PixelFormat.Format8bppIndexed:
@@ -58,7 +58,7 @@ namespace Obralio.Bars
 				case PixelFormat.Format16bppRgb555:
 					return new ImageIntensity.BitmapIntensityReader(bitmap);
 				case PixelFormat.Format16bppRgb565:
-					return new Imaging2.Rgb565IntensitySource(bitmap);
+					return new Imaging.Rgb565IntensitySource(bitmap);
 				case PixelFormat.Format24bppRgb:
 					return new App.Imaging.Grayscale.GrayscaleBitmapSampler(bitmap);
 				case PixelFormat.Format32bppArgb:
@@ -115,7 +115,7 @@ namespace Obralio.Bars
 				}
 				if (symbologies2D.Count > 0 && !scanArea.IsEmpty)
 				{
-					new global::Barcode.Decoding2.SymbologyScanner(monitor, this, symbologies2D, thresholds, debugger, false).ScanAll();
+					new global::Barcode.Decoding.SymbologyScanner(monitor, this, symbologies2D, thresholds, debugger, false).ScanAll();
 				}
 				visible = whole;
 				// The linear decoders after the matrix codes: rows of a matrix code can look like a few bars.
@@ -167,7 +167,7 @@ namespace Obralio.Bars
 			}
 			if ((wanted & (Symbologies.I2of5 | Symbologies.Itf14)) != 0)
 			{
-				decoders.Add(new BarcodeDecoding2.InterleavedDecoder(debugger, opts.EnforceChecksum, (wanted & Symbologies.I2of5) != 0, (wanted & Symbologies.Itf14) != 0, QuietZoneReducer));
+				decoders.Add(new BarcodeDecoding.InterleavedDecoder(debugger, opts.EnforceChecksum, (wanted & Symbologies.I2of5) != 0, (wanted & Symbologies.Itf14) != 0, QuietZoneReducer));
 			}
 			if ((wanted & Symbologies.Patch) != 0)
 			{
@@ -460,7 +460,7 @@ namespace Obralio.Bars
 		/// </summary>
 		private void ScanDataMatrix(int threshold, BarcodeAccumulator monitor)
 		{
-			int bands = Math.Max(1, Math.Min(RegionBands, scanArea.Height / (8 * d.ScanConstants.RowStep)));
+			int bands = Math.Max(1, Math.Min(RegionBands, scanArea.Height / (8 * BarcodeScanning.ScanConstants.RowStep)));
 			int[] starts = new int[bands + 1];
 			for (int i = 0; i <= bands; ++i)
 			{
@@ -468,11 +468,11 @@ namespace Obralio.Bars
 			}
 			ArrayList regions = new ArrayList();
 			BarcodeScanning.ScanRowMerger merger = new BarcodeScanning.ScanRowMerger(image.Width, image.Height, starts, regions, debugger);
-			byte[,] blockFlags = new byte[(image.Height - 1) / d.ScanConstants.RowStep + 1, image.Width / d.ScanConstants.RowStep + 1];
+			byte[,] blockFlags = new byte[(image.Height - 1) / BarcodeScanning.ScanConstants.RowStep + 1, image.Width / BarcodeScanning.ScanConstants.RowStep + 1];
 			Thread[] threads = new Thread[bands];
 			for (int i = 0; i < bands; ++i)
 			{
-				BarcodeScanning3.RegionScanWorker worker = new BarcodeScanning3.RegionScanWorker(image.Width, image.Height, starts[i], starts[i + 1], this, threshold, i, merger, blockFlags, Symbologies.Datamatrix, regions, debugger);
+				BarcodeScanning.RegionScanWorker worker = new BarcodeScanning.RegionScanWorker(image.Width, image.Height, starts[i], starts[i + 1], this, threshold, i, merger, blockFlags, Symbologies.Datamatrix, regions, debugger);
 				threads[i] = new Thread(worker.Run) { Name = "Obralio.Bars region " + threshold + "/" + i };
 				threads[i].Start();
 			}

@@ -2,7 +2,7 @@ using System.Drawing;
 using Bars.Imaging;
 
 
-namespace FcPqMlbSxkxIx1sIfHP
+namespace Pixels.OneBitPalette
 {
 	#region __Usings__
 
