@@ -178,7 +178,7 @@ namespace Barcodes {
 			return str;
 		}
 		
-		internal override int CalculateRun( int find, int srchStart, int len, int[] runs, int runs_len, int runs_bpp ) {
+		internal override int CalculateRun( int x, int y, int runCount, int[] runs, int direction, int threshold ) {
 			int start = 1;
 			if ( runs[0] == 0 ) {
 				start = 3;
@@ -189,25 +189,25 @@ namespace Barcodes {
 				total_width += runs[start + i];
 			}
 
-			int num1 = int.MaxValue;
-			int limit = 2 * this.quietZoneReducer;
-			while ( start + 8 <= len ) {
-				if ( ( start == 1 || runs[start - 1] > total_width / limit ) && runs[start + 8] < total_width / 4 ) {
-					int val1 = this.CheckCharacter( runs, start, 8, 0 );
-					if ( val1 > 0 ) {
-						this.CreateEdge( find, srchStart, runs, start, 8, runs_len, val1, true, runs_bpp );
-						if ( total_width < num1 ) {
-							num1 = total_width / 8;
+			int elementWidth = int.MaxValue;
+			int quietZoneDivisor = 2 * this.quietZoneReducer;
+			while ( start + 8 <= runCount ) {
+				if ( ( start == 1 || runs[start - 1] > total_width / quietZoneDivisor ) && runs[start + 8] < total_width / 4 ) {
+					int edgeType = this.CheckCharacter( runs, start, 8, 0 );
+					if ( edgeType > 0 ) {
+						this.CreateEdge( x, y, runs, start, 8, direction, edgeType, true, threshold );
+						if ( total_width < elementWidth ) {
+							elementWidth = total_width / 8;
 						}
 					}
 				}
 				if ( runs[start - 1] < total_width / 4 &&
-					 ( start + 9 == len - 1 || runs[start + 9] > ( total_width + runs[start + 8] ) / limit ) ) {
-					int val2 = this.CheckCharacter( runs, start, 9, 0 );
-					if ( val2 > 0 ) {
-						this.CreateEdge( find, srchStart, runs, start, 9, runs_len, val2, false, runs_bpp );
-						if ( total_width < num1 ) {
-							num1 = total_width / 8;
+					 ( start + 9 == runCount - 1 || runs[start + 9] > ( total_width + runs[start + 8] ) / quietZoneDivisor ) ) {
+					int edgeType = this.CheckCharacter( runs, start, 9, 0 );
+					if ( edgeType > 0 ) {
+						this.CreateEdge( x, y, runs, start, 9, direction, edgeType, false, threshold );
+						if ( total_width < elementWidth ) {
+							elementWidth = total_width / 8;
 						}
 					}
 				}
@@ -215,38 +215,38 @@ namespace Barcodes {
 				start += 2;
 				total_width += ( runs[start + 8 - 2] + runs[start + 8 - 1] );
 			}
-			return num1;
+			return elementWidth;
 		}
 
-		private int CheckCharacter( int[] array1, int source, int end, int none ) {
-			int num2 = array1[source] + array1[source + 1];
-			int num4 = array1[source + 2] + array1[source + 3];
-			int num7 = array1[source + 4] + array1[source + 5];
-			int num9 = array1[source + 6] + array1[source + 7];
-			int totalWidth = num2 + num4 + num7 + num9;
+		private int CheckCharacter( int[] runs, int start, int length, int none ) {
+			int pair0 = runs[start] + runs[start + 1];
+			int pair2 = runs[start + 2] + runs[start + 3];
+			int pair4 = runs[start + 4] + runs[start + 5];
+			int pair6 = runs[start + 6] + runs[start + 7];
+			int totalWidth = pair0 + pair2 + pair4 + pair6;
 			
 			// No single bar or space may be wider than a fifth of the whole character.
-			int int_2 = source;
-			while ( int_2 < source + 8 ) {
-				if ( array1 [ int_2 ] > ( totalWidth / 5 ) ) {
+			int i = start;
+			while ( i < start + 8 ) {
+				if ( runs [ i ] > ( totalWidth / 5 ) ) {
 					return 0;
 				}
-				int_2++;
+				i++;
 			}
-			int bg = ( array1[source + 1] + array1[source + 2] );
-			int num12 = ( array1[source + 3] + array1[source + 4] );
-			int num13 = ( array1[source + 5] + array1[source + 6] );
-			int num14 = totalWidth * 7 / 32;
-			int num15 = totalWidth * 11 / 32;
+			int pair1 = ( runs[start + 1] + runs[start + 2] );
+			int pair3 = ( runs[start + 3] + runs[start + 4] );
+			int pair5 = ( runs[start + 5] + runs[start + 6] );
+			int minPair = totalWidth * 7 / 32;
+			int maxPair = totalWidth * 11 / 32;
 
 			// Every pair of neighbouring runs must lie between 7/32 and 11/32 of the character width.
-			return num2 < num15 && num2 > num14 &&
-				   num4 < num15 && num4 > num14 &&
-				   num7 < num15 && num7 > num14 &&
-				   num9 < num15 && num9 > num14 &&
-				   bg < num15 && bg > num14 &&
-				   num12 < num15 && num12 > num14 &&
-				   num13 < num15 && num13 > num14 ? 1 : 0;
+			return pair0 < maxPair && pair0 > minPair &&
+				   pair2 < maxPair && pair2 > minPair &&
+				   pair4 < maxPair && pair4 > minPair &&
+				   pair6 < maxPair && pair6 > minPair &&
+				   pair1 < maxPair && pair1 > minPair &&
+				   pair3 < maxPair && pair3 > minPair &&
+				   pair5 < maxPair && pair5 > minPair ? 1 : 0;
 		}
 
 		internal bool ScanProfiles( int find, int[] runs, BarEdge edge1, BarEdge edge2 ) {
@@ -462,11 +462,11 @@ namespace Barcodes {
 		}
 
 		internal override bool LinkEdges( int find, int[] runs, BarEdge edge1, BarEdge edge2 ) {
-			int num = edge1.GetThreshold();
-			int num2 = edge2.GetThreshold();
-			int threshold = num;
-			bool equalAddr = ( num == num2 );
-			int num3 = edge1.GetOrientation();
+			int startThreshold = edge1.GetThreshold();
+			int endThreshold = edge2.GetThreshold();
+			int threshold = startThreshold;
+			bool sameThreshold = ( startThreshold == endThreshold );
+			int orientation = edge1.GetOrientation();
 
 			Rectangle rectangle = new Rectangle( edge1.GetBounds().X,
 									   edge1.GetBounds().Y,
@@ -476,7 +476,7 @@ namespace Barcodes {
 									    edge2.GetBounds().Y,
 									    edge2.GetBounds().Width,
 									    edge2.GetBounds().Height );
-			if ( !this.ExtendBounds( ref rectangle, ref rectangle2, num3, runs, num, num2 ) ) {
+			if ( !this.ExtendBounds( ref rectangle, ref rectangle2, orientation, runs, startThreshold, endThreshold ) ) {
 				return false;
 			}
 
@@ -486,231 +486,231 @@ namespace Barcodes {
 				this.symbology == Obralio.Bars.Symbologies.AustraliaPost ||
 				this.symbology == Obralio.Bars.Symbologies.IntelligentMail;
 
-			if ( num3 == 90 || num3 == 270 ) {
-				int num6 = rectangle.X;
-				if ( num3 == 270 ) {
-					num6 += rectangle.Width;
+			if ( orientation == 90 || orientation == 270 ) {
+				int startColumn = rectangle.X;
+				if ( orientation == 270 ) {
+					startColumn += rectangle.Width;
 				}
-				int num7 = Rectangle.Union( rectangle, rectangle2 ).Width + 2; // from the outer side of one edge to that of the other, at 90 or 270
-				sizes = new int[num7 + 1];
+				int span = Rectangle.Union( rectangle, rectangle2 ).Width + 2; // from the outer side of one edge to that of the other, at 90 or 270
+				sizes = new int[span + 1];
 				if ( fourState ) {
-					sizes2 = new int[num7 + 1];
+					sizes2 = new int[span + 1];
 				}
 
-				double rnd = 0;
-				double devRnd = 0;
+				double slope = 0;
+				double intercept = 0;
 				if ( this.symbology == Obralio.Bars.Symbologies.IntelligentMail ) {
 					// Fit the centre line of the bars so slanted symbols split into halves correctly.
-					LinearRegression hasher = new LinearRegression();
-					for ( int i = 0; i < num7; i++ ) {
-						if ( !equalAddr ) {
-							threshold = num2 + ( ( num - num2 ) * ( num7 - i ) ) / num7;
+					LinearRegression centreLine = new LinearRegression();
+					for ( int i = 0; i < span; i++ ) {
+						if ( !sameThreshold ) {
+							threshold = endThreshold + ( ( startThreshold - endThreshold ) * ( span - i ) ) / span;
 						}
-						int min = rectangle2.Y + ( ( rectangle.Y - rectangle2.Y ) * ( num7 - i ) ) / num7;
+						int min = rectangle2.Y + ( ( rectangle.Y - rectangle2.Y ) * ( span - i ) ) / span;
 						int max = ( rectangle2.Y + rectangle2.Height ) + 
-							( ( rectangle.Y + rectangle.Height - rectangle2.Y - rectangle2.Height ) * ( num7 - i ) ) / num7;
+							( ( rectangle.Y + rectangle.Height - rectangle2.Y - rectangle2.Height ) * ( span - i ) ) / span;
 						for ( int j = min; j < max; j++ ) {
-							if ( this.reader.GetSafeIntensity( num6 + ( ( num3 == 90 ) ? i : -i ), j ) < threshold ) {
-								hasher.Add( i, j );
+							if ( this.reader.GetSafeIntensity( startColumn + ( ( orientation == 90 ) ? i : -i ), j ) < threshold ) {
+								centreLine.Add( i, j );
 							}
 						}
 					}
 
-					rnd = hasher.GetSlope();
-					devRnd = hasher.GetIntercept();
+					slope = centreLine.GetSlope();
+					intercept = centreLine.GetIntercept();
 				}
 
-				for ( int num9 = 0; num9 < num7; num9++ ) {
-					if ( !equalAddr ) {
-						threshold = num2 + ( ( num - num2 ) * ( num7 - num9 ) ) / num7;
+				for ( int position = 0; position < span; position++ ) {
+					if ( !sameThreshold ) {
+						threshold = endThreshold + ( ( startThreshold - endThreshold ) * ( span - position ) ) / span;
 					}
 
-					int l = rectangle2.Y + ( ( rectangle.Y - rectangle2.Y ) * ( num7 - num9 ) ) / num7;
-					int m = ( rectangle2.Y + rectangle2.Height ) +
-						( ( rectangle.Y + rectangle.Height - rectangle2.Y - rectangle2.Height ) * ( num7 - num9 ) ) / num7;
+					int min = rectangle2.Y + ( ( rectangle.Y - rectangle2.Y ) * ( span - position ) ) / span;
+					int max = ( rectangle2.Y + rectangle2.Height ) +
+						( ( rectangle.Y + rectangle.Height - rectangle2.Y - rectangle2.Height ) * ( span - position ) ) / span;
 
-					int num13 = fourState ? ( ( l + m ) / 2 ) : -0x7fffffff;
+					int middle = fourState ? ( ( min + max ) / 2 ) : -0x7fffffff;
 					if ( this.symbology == Obralio.Bars.Symbologies.IntelligentMail ) {
-						num13 = (int)( ( rnd * num9 ) + devRnd );
+						middle = (int)( ( slope * position ) + intercept );
 					}
 
-					int[] numArray3 = sizes;
-					for ( int num12 = l; num12 < m; num12++ ) {
-						if ( num12 == num13 ) {
-							numArray3 = sizes2;
+					int[] profile = sizes;
+					for ( int y = min; y < max; y++ ) {
+						if ( y == middle ) {
+							profile = sizes2;
 						}
-						if ( this.reader.GetSafeIntensity( num6 + ( ( num3 == 90 ) ? num9 : -num9 ), num12 ) < threshold ) {
-							int num14 = num9 + (int)( ( num12 - num13 ) * rnd );
-							if ( num14 >= 0 && num14 <= numArray3.Length - 1 ) {
-								numArray3[num14]++;
+						if ( this.reader.GetSafeIntensity( startColumn + ( ( orientation == 90 ) ? position : -position ), y ) < threshold ) {
+							int slot = position + (int)( ( y - middle ) * slope );
+							if ( slot >= 0 && slot <= profile.Length - 1 ) {
+								profile[slot]++;
 							}
 						}
 					}
 				}
 
-				if ( num3 == 270 && fourState ) {
-					int[] numArray2 = sizes;
+				if ( orientation == 270 && fourState ) {
+					int[] swap = sizes;
 					sizes = sizes2;
-					sizes2 = numArray2;
+					sizes2 = swap;
 				}
 			} else {
-				int num8 = rectangle.Y;
-				if ( num3 == 360 ) {
-					num8 += rectangle.Height;
+				int startRow = rectangle.Y;
+				if ( orientation == 360 ) {
+					startRow += rectangle.Height;
 				}
-				int num7 = Rectangle.Union( rectangle, rectangle2 ).Height + 2; // the same at 180 or 360
-				sizes = new int[num7 + 1];
+				int span = Rectangle.Union( rectangle, rectangle2 ).Height + 2; // the same at 180 or 360
+				sizes = new int[span + 1];
 				if ( fourState ) {
-					sizes2 = new int[num7 + 1];
+					sizes2 = new int[span + 1];
 				}
 
-				double rnd = 0;
-				double devRnd = 0;
+				double slope = 0;
+				double intercept = 0;
 				if ( this.symbology == Obralio.Bars.Symbologies.IntelligentMail ) {
 					// Fit the centre line of the bars so slanted symbols split into halves correctly.
-					LinearRegression hasher = new LinearRegression();
-					for ( int i = 0; i < num7; i++ ) {
-						if ( !equalAddr ) {
-							threshold = num2 + ( ( num - num2 ) * ( num7 - i ) ) / num7;
+					LinearRegression centreLine = new LinearRegression();
+					for ( int i = 0; i < span; i++ ) {
+						if ( !sameThreshold ) {
+							threshold = endThreshold + ( ( startThreshold - endThreshold ) * ( span - i ) ) / span;
 						}
-						int min = rectangle2.X + ( ( rectangle.X - rectangle2.X ) * ( num7 - i ) ) / num7;
+						int min = rectangle2.X + ( ( rectangle.X - rectangle2.X ) * ( span - i ) ) / span;
 						int max = ( rectangle2.X + rectangle2.Width ) + 
-							( ( rectangle.X + rectangle.Width - rectangle2.X - rectangle2.Width ) * ( num7 - i ) ) / num7;
+							( ( rectangle.X + rectangle.Width - rectangle2.X - rectangle2.Width ) * ( span - i ) ) / span;
 						for ( int j = min; j < max; j++ ) {
-							if ( this.reader.GetSafeIntensity( j, num8 + ( ( num3 == 180 ) ? i : -i ) ) < threshold ) {
-								hasher.Add( i, j );
+							if ( this.reader.GetSafeIntensity( j, startRow + ( ( orientation == 180 ) ? i : -i ) ) < threshold ) {
+								centreLine.Add( i, j );
 							}
 						}
 					}
 
-					rnd = hasher.GetSlope();
-					devRnd = hasher.GetIntercept();
+					slope = centreLine.GetSlope();
+					intercept = centreLine.GetIntercept();
 				}
 
-				for ( int num15 = 0; num15 < num7; num15++ ) {
-					if ( !equalAddr ) {
-						threshold = num2 + ( ( num - num2 ) * ( num7 - num15 ) ) / num7;
+				for ( int position = 0; position < span; position++ ) {
+					if ( !sameThreshold ) {
+						threshold = endThreshold + ( ( startThreshold - endThreshold ) * ( span - position ) ) / span;
 					}
 
-					int min = rectangle2.X + ( ( rectangle.X - rectangle2.X ) * ( num7 - num15 ) ) / num7;
+					int min = rectangle2.X + ( ( rectangle.X - rectangle2.X ) * ( span - position ) ) / span;
 					int max = ( rectangle2.X + rectangle2.Width ) + 
-							( ( rectangle.X + rectangle.Width - rectangle2.X - rectangle2.Width ) * ( num7 - num15 ) ) / num7;
+							( ( rectangle.X + rectangle.Width - rectangle2.X - rectangle2.Width ) * ( span - position ) ) / span;
 
-					int num13 = fourState ? ( ( min + max ) / 2 ) : -0x7fffffff;
+					int middle = fourState ? ( ( min + max ) / 2 ) : -0x7fffffff;
 					if ( this.symbology == Obralio.Bars.Symbologies.IntelligentMail ) {
-						num13 = (int)( ( rnd * num15 ) + devRnd );
+						middle = (int)( ( slope * position ) + intercept );
 					}
 
-					int[] numArray3 = sizes;
-					for ( int num11 = max; num11 > min; num11-- ) {
-						if ( num11 == num13 ) {
-							numArray3 = sizes2;
+					int[] profile = sizes;
+					for ( int x = max; x > min; x-- ) {
+						if ( x == middle ) {
+							profile = sizes2;
 						}
-						if ( this.reader.GetSafeIntensity( num11, num8 + ( ( num3 == 360 ) ? -num15 : num15 ) ) < threshold ) {
-							numArray3[num15]++;
+						if ( this.reader.GetSafeIntensity( x, startRow + ( ( orientation == 360 ) ? -position : position ) ) < threshold ) {
+							profile[position]++;
 						}
 					}
 				}
 
-				if ( num3 == 360 && fourState ) {
-					int[] numArray2 = sizes;
+				if ( orientation == 360 && fourState ) {
+					int[] swap = sizes;
 					sizes = sizes2;
-					sizes2 = numArray2;
+					sizes2 = swap;
 				}
 			}
 
-			int num10 = this.GetPeakCapacity();
-			int[] numArray4 = new int[num10 + 1];
-			int[] numArray5 = new int[num10 + 1];
+			int capacity = this.GetPeakCapacity();
+			int[] positions = new int[capacity + 1];
+			int[] heights = new int[capacity + 1];
 			int index;
-			if ( !this.FindPeaks( sizes, numArray4, numArray5, out index ) ) {
+			if ( !this.FindPeaks( sizes, positions, heights, out index ) ) {
 				return false;
 			}
 			if ( this.GetModuleWidth( index * 2 - 1 ) == -1 ) {
 				return false;
 			}
 
-			int[] numArray6 = null;
-			int num30 = 0;
+			int[] heights2 = null;
+			int count2 = 0;
 			if ( fourState ) {
-				int[] positions2 = new int[num10 + 1];
-				numArray6 = new int[num10 + 1];
-				if ( !this.FindPeaks( sizes2, positions2, numArray6, out num30 ) ) {
+				int[] positions2 = new int[capacity + 1];
+				heights2 = new int[capacity + 1];
+				if ( !this.FindPeaks( sizes2, positions2, heights2, out count2 ) ) {
 					return false;
 				}
-				if ( this.GetModuleWidth( num30 * 2 - 1 ) == -1 ) {
+				if ( this.GetModuleWidth( count2 * 2 - 1 ) == -1 ) {
 					return false;
 				}
 			}
 
 			StringBuilder builder1 = new StringBuilder();
 			if ( ( this.symbology == Obralio.Bars.Symbologies.Postnet ) || ( this.symbology == Obralio.Bars.Symbologies.Planet ) ) {
-				if ( !this.DecodeHeightModulated( numArray5, index, builder1 ) ) {
+				if ( !this.DecodeHeightModulated( heights, index, builder1 ) ) {
 					return false;
 				}
 			} else if ( this.symbology == Obralio.Bars.Symbologies.Rm4scc ) {
-				if ( !this.DecodeRoyalMail( numArray5, numArray6, index, builder1 ) ) {
+				if ( !this.DecodeRoyalMail( heights, heights2, index, builder1 ) ) {
 					return false;
 				}
 			} else if ( this.symbology == Obralio.Bars.Symbologies.AustraliaPost ) {
-				if ( num30 != index ) {
+				if ( count2 != index ) {
 					return false;
 				}
-				int num53 = ( numArray5[0] + numArray5[1] ) / 2;
-				int num54 = ( numArray5[index - 1] + numArray5[index - 2] ) / 2;
-				int num57 = ( numArray6[0] + numArray6[1] ) * 3 / 4;
-				int num58 = ( numArray6[index - 1] + numArray6[index - 2] ) * 3 / 4;
-				int[] numArray7 = new int[index];
-				for ( int num31 = 0; num31 < index; num31++ ) {
-					int num55 = ( ( num53 * ( index - num31 ) ) + ( num54 * num31 ) ) / index;
-					int num59 = ( ( num57 * ( index - num31 ) ) + ( num58 * num31 ) ) / index;
-					int num56 = 3;
-					if ( numArray5[num31] > num55 ) {
-						num56 -= 2;
+				int startLevel = ( heights[0] + heights[1] ) / 2;
+				int endLevel = ( heights[index - 1] + heights[index - 2] ) / 2;
+				int startLevel2 = ( heights2[0] + heights2[1] ) * 3 / 4;
+				int endLevel2 = ( heights2[index - 1] + heights2[index - 2] ) * 3 / 4;
+				int[] states = new int[index];
+				for ( int bar = 0; bar < index; bar++ ) {
+					int level = ( ( startLevel * ( index - bar ) ) + ( endLevel * bar ) ) / index;
+					int level2 = ( ( startLevel2 * ( index - bar ) ) + ( endLevel2 * bar ) ) / index;
+					int state = 3;
+					if ( heights[bar] > level ) {
+						state -= 2;
 					}
-					if ( numArray6[num31] > num59 ) {
-						num56--;
+					if ( heights2[bar] > level2 ) {
+						state--;
 					}
-					numArray7[num31] = num56;
+					states[bar] = state;
 				}
-				builder1 = this.DecodeAustraliaPost( numArray7 );
+				builder1 = this.DecodeAustraliaPost( states );
 				if ( builder1 == null ) {
 					return false;
 				}
 			} else {
-				if ( num30 != index ) {
+				if ( count2 != index ) {
 					return false;
 				}
-				int lat = 0;
-				for ( int num31 = 0; num31 < index; num31++ ) {
-					if ( numArray5[num31] > lat ) {
-						lat = numArray5[num31];
+				int cutoff = 0;
+				for ( int bar = 0; bar < index; bar++ ) {
+					if ( heights[bar] > cutoff ) {
+						cutoff = heights[bar];
 					}
 				}
-				lat = ( lat * 3 ) / 4;
-				int[] numArray8 = new int[10];
-				for ( int num31 = 0; num31 < index; num31++ ) {
-					if ( numArray5[num31] > lat ) {
-						int num60 = barMap[num31, 2] - 0x41;
-						int num61 = barMap[num31, 3];
-						numArray8[num60] |= 1 << num61;
+				cutoff = ( cutoff * 3 ) / 4;
+				int[] characters = new int[10];
+				for ( int bar = 0; bar < index; bar++ ) {
+					if ( heights[bar] > cutoff ) {
+						int character = barMap[bar, 2] - 0x41;
+						int bit = barMap[bar, 3];
+						characters[character] |= 1 << bit;
 					}
 				}
-				lat = 0;
-				for ( int num31 = 0; num31 < index; num31++ ) {
-					if ( numArray6[num31] > lat ) {
-						lat = numArray6[num31];
+				cutoff = 0;
+				for ( int bar = 0; bar < index; bar++ ) {
+					if ( heights2[bar] > cutoff ) {
+						cutoff = heights2[bar];
 					}
 				}
-				lat = ( lat * 3 ) / 4;
-				for ( int num31 = 0; num31 < index; num31++ ) {
-					if ( numArray6[num31] > lat ) {
-						int num60 = barMap[num31, 0] - 0x41;
-						int num61 = barMap[num31, 1];
-						numArray8[num60] |= 1 << num61;
+				cutoff = ( cutoff * 3 ) / 4;
+				for ( int bar = 0; bar < index; bar++ ) {
+					if ( heights2[bar] > cutoff ) {
+						int character = barMap[bar, 0] - 0x41;
+						int bit = barMap[bar, 1];
+						characters[character] |= 1 << bit;
 					}
 				}
-				builder1 = this.DecodeIntelligentMail( numArray8 );
+				builder1 = this.DecodeIntelligentMail( characters );
 				if ( builder1 == null ) {
 					return false;
 				}
@@ -721,56 +721,56 @@ namespace Barcodes {
 		}
 
 		private int GetPeakCapacity() {
-			int num10 = 0;
+			int capacity = 0;
 			if ( this.symbology == Obralio.Bars.Symbologies.Postnet ) {
-				num10 = 62;
+				capacity = 62;
 			} else if ( this.symbology == Obralio.Bars.Symbologies.Planet ) {
-				num10 = 72;
+				capacity = 72;
 			} else if ( this.symbology == Obralio.Bars.Symbologies.Rm4scc ) {
-				num10 = 42;
+				capacity = 42;
 			} else if ( this.symbology == Obralio.Bars.Symbologies.AustraliaPost ) {
-				num10 = 67;
+				capacity = 67;
 			} else if ( this.symbology == Obralio.Bars.Symbologies.IntelligentMail ) {
-				num10 = 65;
+				capacity = 65;
 			}
-			return num10;
+			return capacity;
 		}
 
 		// Reduces a profile of dark pixel counts to one peak per bar. Fails when a single
 		// column is far taller than the average, which means no bars were crossed.
 		private bool FindPeaks( int[] sizes, int[] positions, int[] heights, out int count ) {
 			count = 0;
-			int num17 = sizes[0];
-			int num19 = sizes[0];
-			int num20 = sizes.Length;
-			for ( int num21 = 1; num21 < num20; num21++ ) {
-				if ( sizes[num21] > num17 ) {
-					num17 = sizes[num21];
+			int tallest = sizes[0];
+			int average = sizes[0];
+			int length = sizes.Length;
+			for ( int i = 1; i < length; i++ ) {
+				if ( sizes[i] > tallest ) {
+					tallest = sizes[i];
 				}
-				num19 += sizes[num21];
+				average += sizes[i];
 			}
-			num19 = num19 / num20;
-			if ( num19 * 20 < num17 ) {
+			average = average / length;
+			if ( average * 20 < tallest ) {
 				return false;
 			}
 
-			int num23 = -1;
-			for ( int num21 = 0; num21 < num20 - 1; num21++ ) {
-				if ( ( num21 == 0 || sizes[num21 - 1] < num19 / 2 ) && sizes[num21] >= num19 / 2 ) {
-					num23 = num21;
+			int peakStart = -1;
+			for ( int i = 0; i < length - 1; i++ ) {
+				if ( ( i == 0 || sizes[i - 1] < average / 2 ) && sizes[i] >= average / 2 ) {
+					peakStart = i;
 				}
-				if ( ( sizes[num21] >= num19 / 2 && sizes[num21 + 1] < num19 / 2 ) ||
-					 ( num21 == num20 - 2 && sizes[num21 + 1] >= num19 / 2 ) ) {
-					int num26 = sizes[num23];
-					int num27 = num23;
-					for ( int num28 = num23; num28 <= num21; num28++ ) {
-						if ( sizes[num28] > num26 ) {
-							num27 = num28;
-							num26 = sizes[num27];
+				if ( ( sizes[i] >= average / 2 && sizes[i + 1] < average / 2 ) ||
+					 ( i == length - 2 && sizes[i + 1] >= average / 2 ) ) {
+					int peakHeight = sizes[peakStart];
+					int peakPosition = peakStart;
+					for ( int j = peakStart; j <= i; j++ ) {
+						if ( sizes[j] > peakHeight ) {
+							peakPosition = j;
+							peakHeight = sizes[peakPosition];
 						}
 					}
-					positions[count] = num27;
-					heights[count] = num26;
+					positions[count] = peakPosition;
+					heights[count] = peakHeight;
 					count++;
 					if ( count >= positions.Length ) {
 						break;
@@ -784,20 +784,20 @@ namespace Barcodes {
 		private bool PickTallestPair( int[] heights, int offset, int span, out int first, out int second ) {
 			first = 0;
 			second = 0;
-			int num38 = 0;
-			for ( int num21 = 0; num21 < span; num21++ ) {
-				if ( heights[offset + num21] > num38 ) {
-					num38 = heights[offset + ( first = num21 )];
+			int firstHeight = 0;
+			for ( int i = 0; i < span; i++ ) {
+				if ( heights[offset + i] > firstHeight ) {
+					firstHeight = heights[offset + ( first = i )];
 				}
 			}
-			int num39 = 0;
-			for ( int num21 = 0; num21 < span; num21++ ) {
-				if ( num21 != first && heights[offset + num21] > num39 ) {
-					num39 = heights[offset + ( second = num21 )];
+			int secondHeight = 0;
+			for ( int i = 0; i < span; i++ ) {
+				if ( i != first && heights[offset + i] > secondHeight ) {
+					secondHeight = heights[offset + ( second = i )];
 				}
 			}
-			for ( int num21 = 0; num21 < span; num21++ ) {
-				if ( num21 != first && num21 != second && heights[offset + second] < ( 3 * heights[offset + num21] ) / 2 ) {
+			for ( int i = 0; i < span; i++ ) {
+				if ( i != first && i != second && heights[offset + second] < ( 3 * heights[offset + i] ) / 2 ) {
 					return false;
 				}
 			}
@@ -808,20 +808,20 @@ namespace Barcodes {
 		private bool PickShortestPair( int[] heights, int offset, int span, out int first, out int second ) {
 			first = 0;
 			second = 0;
-			int num40 = 0x7fffffff;
-			for ( int num21 = 0; num21 < span; num21++ ) {
-				if ( heights[offset + num21] < num40 ) {
-					num40 = heights[offset + ( first = num21 )];
+			int firstHeight = 0x7fffffff;
+			for ( int i = 0; i < span; i++ ) {
+				if ( heights[offset + i] < firstHeight ) {
+					firstHeight = heights[offset + ( first = i )];
 				}
 			}
-			int num41 = 0x7fffffff;
-			for ( int num21 = 0; num21 < span; num21++ ) {
-				if ( num21 != first && heights[offset + num21] < num41 ) {
-					num41 = heights[offset + ( second = num21 )];
+			int secondHeight = 0x7fffffff;
+			for ( int i = 0; i < span; i++ ) {
+				if ( i != first && heights[offset + i] < secondHeight ) {
+					secondHeight = heights[offset + ( second = i )];
 				}
 			}
-			for ( int num21 = 0; num21 < span; num21++ ) {
-				if ( num21 != first && num21 != second && heights[offset + second] > ( ( 2 * heights[offset + num21] ) / 3 ) ) {
+			for ( int i = 0; i < span; i++ ) {
+				if ( i != first && i != second && heights[offset + second] > ( ( 2 * heights[offset + i] ) / 3 ) ) {
 					return false;
 				}
 			}
@@ -829,101 +829,101 @@ namespace Barcodes {
 		}
 
 		private bool DecodeHeightModulated( int[] heights, int index, StringBuilder builder2 ) {
-			int num31 = 0;
-			for ( int num32 = 1; num32 + 5 < index; num32 += 5 ) {
-				int num36;
-				int num37;
+			int sum = 0;
+			for ( int start = 1; start + 5 < index; start += 5 ) {
+				int first;
+				int second;
 				bool valid;
 				if ( this.symbology == Obralio.Bars.Symbologies.Postnet ) {
-					valid = this.PickTallestPair( heights, num32, 5, out num36, out num37 );
+					valid = this.PickTallestPair( heights, start, 5, out first, out second );
 				} else {
-					valid = this.PickShortestPair( heights, num32, 5, out num36, out num37 );
+					valid = this.PickShortestPair( heights, start, 5, out first, out second );
 				}
 				if ( !valid ) {
 					return false;
 				}
 
 				// Map bits to numbers
-				num36 = 4 - num36;
-				if ( num36 == 3 ) {
-					num36 = 4;
-				} else if ( num36 == 4 ) {
-					num36 = 7;
+				first = 4 - first;
+				if ( first == 3 ) {
+					first = 4;
+				} else if ( first == 4 ) {
+					first = 7;
 				}
-				num37 = 4 - num37;
-				if ( num37 == 3 ) {
-					num37 = 4;
-				} else if ( num37 == 4 ) {
-					num37 = 7;
+				second = 4 - second;
+				if ( second == 3 ) {
+					second = 4;
+				} else if ( second == 4 ) {
+					second = 7;
 				}
-				int num42 = num36 + num37;
-				if ( num42 == 11 ) {
-					num42 = 0;
+				int digit = first + second;
+				if ( digit == 11 ) {
+					digit = 0;
 				}
-				num31 += num42;
-				if ( num32 < index - 6 ) {
-					builder2.Append( (char) ( 0x30 + num42 ) );
+				sum += digit;
+				if ( start < index - 6 ) {
+					builder2.Append( (char) ( 0x30 + digit ) );
 				}
 			}
-			return num31 % 10 == 0;
+			return sum % 10 == 0;
 		}
 
 		private bool DecodeRoyalMail( int[] upper, int[] lower, int index, StringBuilder builder2 ) {
-			int num43 = 0;
-			int num44 = 0;
-			for ( int num32 = 1; num32 + 4 < index; num32 += 4 ) {
-				int num36;
-				int num37;
-				if ( !this.PickTallestPair( upper, num32, 4, out num36, out num37 ) ) {
+			int upperSum = 0;
+			int lowerSum = 0;
+			for ( int start = 1; start + 4 < index; start += 4 ) {
+				int upperFirst;
+				int upperSecond;
+				if ( !this.PickTallestPair( upper, start, 4, out upperFirst, out upperSecond ) ) {
 					return false;
 				}
-				num36 = 3 - num36;
-				num37 = 3 - num37;
-				if ( num36 == 3 ) {
-					num36 = 4;
+				upperFirst = 3 - upperFirst;
+				upperSecond = 3 - upperSecond;
+				if ( upperFirst == 3 ) {
+					upperFirst = 4;
 				}
-				if ( num37 == 3 ) {
-					num37 = 4;
+				if ( upperSecond == 3 ) {
+					upperSecond = 4;
 				}
-				int num47 = num36 + num37;
-				num43 += num47;
+				int row = upperFirst + upperSecond;
+				upperSum += row;
 
-				int num38;
-				int num39;
-				if ( !this.PickTallestPair( lower, num32, 4, out num38, out num39 ) ) {
+				int lowerFirst;
+				int lowerSecond;
+				if ( !this.PickTallestPair( lower, start, 4, out lowerFirst, out lowerSecond ) ) {
 					return false;
 				}
-				num38 = 3 - num38;
-				num39 = 3 - num39;
-				if ( num38 == 3 ) {
-					num38 = 4;
+				lowerFirst = 3 - lowerFirst;
+				lowerSecond = 3 - lowerSecond;
+				if ( lowerFirst == 3 ) {
+					lowerFirst = 4;
 				}
-				if ( num39 == 3 ) {
-					num39 = 4;
+				if ( lowerSecond == 3 ) {
+					lowerSecond = 4;
 				}
-				int num51 = num38 + num39;
-				num44 += num51;
-				int num52 = ( ( num47 - 1 ) * 6 ) + num51 - 1;
+				int column = lowerFirst + lowerSecond;
+				lowerSum += column;
+				int value = ( ( row - 1 ) * 6 ) + column - 1;
 				char ch;
-				if ( num52 < 10 ) {
-					ch = (char) ( 0x30 + num52 );
+				if ( value < 10 ) {
+					ch = (char) ( 0x30 + value );
 				} else {
-					ch = (char) ( ( 0x41 + num52 ) - 10 );
+					ch = (char) ( ( 0x41 + value ) - 10 );
 				}
-				if ( num32 < index - 5 ) {
+				if ( start < index - 5 ) {
 					builder2.Append( ch );
 				} else {
-					num43 -= num47;
-					num44 -= num51;
-					num43 = num43 % 6;
-					if ( num43 == 0 ) {
-						num43 = 6;
+					upperSum -= row;
+					lowerSum -= column;
+					upperSum = upperSum % 6;
+					if ( upperSum == 0 ) {
+						upperSum = 6;
 					}
-					num44 = num44 % 6;
-					if ( num44 == 0 ) {
-						num44 = 6;
+					lowerSum = lowerSum % 6;
+					if ( lowerSum == 0 ) {
+						lowerSum = 6;
 					}
-					if ( num43 != num47 || num44 != num51 ) {
+					if ( upperSum != row || lowerSum != column ) {
 						return false;
 					}
 				}
@@ -931,278 +931,278 @@ namespace Barcodes {
 			return true;
 		}
 
-		private bool ExtendBounds( ref Rectangle rectangle_1, ref Rectangle rectangle_2, int find, int[] runs, int num, int num2 ) {
-			bool flag;
+		private bool ExtendBounds( ref Rectangle rectangle_1, ref Rectangle rectangle_2, int find, int[] runs, int startThreshold, int endThreshold ) {
+			bool extended;
 			
 			if ( this.symbology == Obralio.Bars.Symbologies.IntelligentMail )
-				flag = this.ExtendIntelligentMailBounds( ref rectangle_1, ref rectangle_2, find, runs, num, num2 );
+				extended = this.ExtendIntelligentMailBounds( ref rectangle_1, ref rectangle_2, find, runs, startThreshold, endThreshold );
 			else {
 				if ( find == 90 || find == 270 ) {
-					int num_1 = 2 * rectangle_1.Height;
-					int num_2 = 2 * rectangle_2.Height;
+					int startExtension = 2 * rectangle_1.Height;
+					int endExtension = 2 * rectangle_2.Height;
 					if ( find == 90 ) {
-						rectangle_1.Y -= num_1;
-						rectangle_2.Y -= num_2;
+						rectangle_1.Y -= startExtension;
+						rectangle_2.Y -= endExtension;
 					}
-					rectangle_1.Height += num_1;
-					rectangle_2.Height += num_2;
+					rectangle_1.Height += startExtension;
+					rectangle_2.Height += endExtension;
 
 					if ( this.symbology == Obralio.Bars.Symbologies.Rm4scc ||
 						this.symbology == Obralio.Bars.Symbologies.AustraliaPost ||
 						this.symbology == Obralio.Bars.Symbologies.IntelligentMail ) {
 						
 						if ( find == 270 ) {
-							rectangle_1.Y -= num_1;
-							rectangle_2.Y -= num_2;
+							rectangle_1.Y -= startExtension;
+							rectangle_2.Y -= endExtension;
 						}
-						rectangle_1.Height += num_1;
-						rectangle_2.Height += num_2;
+						rectangle_1.Height += startExtension;
+						rectangle_2.Height += endExtension;
 					}
 				} else {
-					int num_1 = 2 * rectangle_1.Width;
-					int num_2 = 2 * rectangle_2.Width;
+					int startExtension = 2 * rectangle_1.Width;
+					int endExtension = 2 * rectangle_2.Width;
 					if ( find == 360 ) {
-						rectangle_1.X -= num_1;
-						rectangle_2.X -= num_2;
+						rectangle_1.X -= startExtension;
+						rectangle_2.X -= endExtension;
 					}
-					rectangle_1.Width += num_1;
-					rectangle_2.Width += num_2;
+					rectangle_1.Width += startExtension;
+					rectangle_2.Width += endExtension;
 
 					if ( this.symbology == Obralio.Bars.Symbologies.Rm4scc ||
 						this.symbology == Obralio.Bars.Symbologies.AustraliaPost ||
 						this.symbology == Obralio.Bars.Symbologies.IntelligentMail ) {
 						
 						if ( find == 180 ) {
-							rectangle_1.X -= num_1;
-							rectangle_2.X -= num_2;
+							rectangle_1.X -= startExtension;
+							rectangle_2.X -= endExtension;
 						}
-						rectangle_1.Width += num_1;
-						rectangle_2.Width += num_2;
+						rectangle_1.Width += startExtension;
+						rectangle_2.Width += endExtension;
 					}
 				}
 	
-				flag = true;
+				extended = true;
 			}
 			
-			return flag;
+			return extended;
 		}
 
-		private bool ExtendIntelligentMailBounds( ref Rectangle rectangle_1, ref Rectangle rectangle_2, int find, int[] runs, int num, int num2 ) {
+		private bool ExtendIntelligentMailBounds( ref Rectangle rectangle_1, ref Rectangle rectangle_2, int find, int[] runs, int startThreshold, int endThreshold ) {
 			if ( find == 90 || find == 270 ) {
-				int num5 = Math.Abs( ( rectangle_2.Left + rectangle_2.Width ) - rectangle_1.Left ) * 9 / 129;
-				int num7 = ( num5 / 10 ) + 1;
+				int limit = Math.Abs( ( rectangle_2.Left + rectangle_2.Width ) - rectangle_1.Left ) * 9 / 129;
+				int step = ( limit / 10 ) + 1;
 				
-				int num9 = 0;
-				int num12;
+				int above = 0;
+				int runCount;
 				do {
-					num9 += num7;
-					num12 = this.reader.TraceLine( rectangle_1.Left, rectangle_1.Top - num9, rectangle_2.Left + rectangle_2.Width, rectangle_2.Top - num9, runs, num, num2 );
-				} while ( num12 >= 8 && num9 < num5 );
+					above += step;
+					runCount = this.reader.TraceLine( rectangle_1.Left, rectangle_1.Top - above, rectangle_2.Left + rectangle_2.Width, rectangle_2.Top - above, runs, startThreshold, endThreshold );
+				} while ( runCount >= 8 && above < limit );
 
-				if ( num9 >= num5 ) {
+				if ( above >= limit ) {
 					return false;
 				}
 
-				int num11 = 0;
+				int below = 0;
 				do {
-					num11 += num7;
-					num12 = this.reader.TraceLine( rectangle_1.Left, ( rectangle_1.Top + rectangle_1.Height ) + num11, rectangle_2.Left + rectangle_2.Width, ( rectangle_2.Top + rectangle_2.Height ) + num11, runs, num, num2 );
-				} while ( num12 >= 8 && num11 < num5 );
+					below += step;
+					runCount = this.reader.TraceLine( rectangle_1.Left, ( rectangle_1.Top + rectangle_1.Height ) + below, rectangle_2.Left + rectangle_2.Width, ( rectangle_2.Top + rectangle_2.Height ) + below, runs, startThreshold, endThreshold );
+				} while ( runCount >= 8 && below < limit );
 
-				if ( num11 >= num5 ) {
+				if ( below >= limit ) {
 					return false;
 				}
 
-				rectangle_1.Height += num9 + num11;
-				rectangle_2.Height += num9 + num11;
-				rectangle_1.Y -= num9;
-				rectangle_2.Y -= num9;
+				rectangle_1.Height += above + below;
+				rectangle_2.Height += above + below;
+				rectangle_1.Y -= above;
+				rectangle_2.Y -= above;
 			} else {
-				int num5 = Math.Abs( ( rectangle_2.Top + rectangle_2.Height ) - rectangle_1.Top ) * 9 / 129;
-				int num7 = ( num5 / 10 ) + 1;
+				int limit = Math.Abs( ( rectangle_2.Top + rectangle_2.Height ) - rectangle_1.Top ) * 9 / 129;
+				int step = ( limit / 10 ) + 1;
 				
-				int num9 = 0;
-				int num12;
+				int right = 0;
+				int runCount;
 				do {
-					num9 += num7;
-					num12 = this.reader.TraceLine( ( rectangle_1.Left + rectangle_1.Width ) + num9, rectangle_1.Top, ( rectangle_2.Left + rectangle_2.Width ) + num9, rectangle_2.Top + rectangle_2.Height, runs, num, num2 );
-				} while ( num12 >= 8 && num9 < num5 );
+					right += step;
+					runCount = this.reader.TraceLine( ( rectangle_1.Left + rectangle_1.Width ) + right, rectangle_1.Top, ( rectangle_2.Left + rectangle_2.Width ) + right, rectangle_2.Top + rectangle_2.Height, runs, startThreshold, endThreshold );
+				} while ( runCount >= 8 && right < limit );
 
-				if ( num9 >= num5 ) {
+				if ( right >= limit ) {
 					return false;
 				}
 
-				int num11 = 0;
+				int left = 0;
 				do {
-					num11 += num7;
-					num12 = this.reader.TraceLine( rectangle_1.Left - num11, rectangle_1.Top, rectangle_2.Left - num11, rectangle_2.Top + rectangle_2.Height, runs, num, num2 );
-				} while ( num12 >= 8 && num11 < num5 );
+					left += step;
+					runCount = this.reader.TraceLine( rectangle_1.Left - left, rectangle_1.Top, rectangle_2.Left - left, rectangle_2.Top + rectangle_2.Height, runs, startThreshold, endThreshold );
+				} while ( runCount >= 8 && left < limit );
 
-				if ( num11 >= num5 ) {
+				if ( left >= limit ) {
 					return false;
 				}
 
-				rectangle_1.Width += num9 + num11;
-				rectangle_2.Width += num9 + num11;
-				rectangle_1.X -= num11;
-				rectangle_2.X -= num11;
+				rectangle_1.Width += right + left;
+				rectangle_2.Width += right + left;
+				rectangle_1.X -= left;
+				rectangle_2.X -= left;
 			}
 			return true;
 		}
 
-		private StringBuilder DecodeAustraliaPost( int[] array1 ) {
-			int low = ( ( array1.Length - 4 ) / 3 );
-			int[] local_1 = new int[low];
-			int num2 = 0;
-			while ( num2 < low ) {
-				local_1[num2] = ( ( array1[num2 * 3 + 2] << 4 ) + ( array1[num2 * 3 + 3] << 2 ) ) + array1[num2 * 3 + 4];
-				num2++;
+		private StringBuilder DecodeAustraliaPost( int[] states ) {
+			int symbolCount = ( ( states.Length - 4 ) / 3 );
+			int[] symbols = new int[symbolCount];
+			int i = 0;
+			while ( i < symbolCount ) {
+				symbols[i] = ( ( states[i * 3 + 2] << 4 ) + ( states[i * 3 + 3] << 2 ) ) + states[i * 3 + 4];
+				i++;
 			}
-			ErrorCorrection.GaloisField local_2 = new ErrorCorrection.GaloisField( Obralio.Bars.Symbologies.AustraliaPost );
-			int num3 = local_2.CorrectErrorsAt( local_1, low - 4, 4 );
-			if ( num3 < 0 ) {
+			ErrorCorrection.GaloisField field = new ErrorCorrection.GaloisField( Obralio.Bars.Symbologies.AustraliaPost );
+			int corrected = field.CorrectErrorsAt( symbols, symbolCount - 4, 4 );
+			if ( corrected < 0 ) {
 				return null;
 			}
-			if ( num3 > 0 ) {
-				num2 = 0;
-				while ( num2 < low ) {
-					array1[num2 * 3 + 2] = local_1[num2] >> 4;
-					array1[num2 * 3 + 3] = ( local_1[num2] >> 2 ) & 3;
-					array1[num2 * 3 + 4] = local_1[num2] & 3;
-					num2++;
+			if ( corrected > 0 ) {
+				i = 0;
+				while ( i < symbolCount ) {
+					states[i * 3 + 2] = symbols[i] >> 4;
+					states[i * 3 + 3] = ( symbols[i] >> 2 ) & 3;
+					states[i * 3 + 4] = symbols[i] & 3;
+					i++;
 				}
 			}
 			StringBuilder builder1 = new StringBuilder();
-			int num4 = ( array1[2] * 3 ) + array1[3];
-			int num5 = ( array1[4] * 3 ) + array1[5];
-			builder1.Append( num4 );
-			builder1.Append( num5 );
+			int fccTens = ( states[2] * 3 ) + states[3];
+			int fccUnits = ( states[4] * 3 ) + states[5];
+			builder1.Append( fccTens );
+			builder1.Append( fccUnits );
 			builder1.Append( " " );
-			int num6 = ( num4 * 10 ) + num5;
-			int num7 = -1;
-			int num8 = -1;
-			if ( ( num6 == 11 ) || ( num6 == 87 ) || ( num6 == 45 ) || ( num6 == 92 ) || ( num6 == 44 ) ) {
-				num7 = 23;
-				num8 = 37;
-			} else if ( num6 == 59 ) {
-				num7 = 38;
-				num8 = 52;
-			} else if ( num6 == 62 ) {
-				num7 = 53;
-				num8 = 67;
+			int fcc = ( fccTens * 10 ) + fccUnits;
+			int parityStart = -1;
+			int barCount = -1;
+			if ( ( fcc == 11 ) || ( fcc == 87 ) || ( fcc == 45 ) || ( fcc == 92 ) || ( fcc == 44 ) ) {
+				parityStart = 23;
+				barCount = 37;
+			} else if ( fcc == 59 ) {
+				parityStart = 38;
+				barCount = 52;
+			} else if ( fcc == 62 ) {
+				parityStart = 53;
+				barCount = 67;
 			}
-			if ( ( num7 == -1 ) || ( array1.Length != num8 ) ) {
+			if ( ( parityStart == -1 ) || ( states.Length != barCount ) ) {
 				return null;
 			}
-			num2 = 0;
-			while ( num2 < 8 ) {
-				int num9 = ( array1[6 + ( num2 * 2 )] * 3 ) + array1[7 + ( num2 * 2 )];
-				builder1.Append( num9 );
-				num2++;
+			i = 0;
+			while ( i < 8 ) {
+				int digit = ( states[6 + ( i * 2 )] * 3 ) + states[7 + ( i * 2 )];
+				builder1.Append( digit );
+				i++;
 			}
 			builder1.Append( " " );
-			if ( ( num8 == 52 ) || ( num8 == 67 ) ) {
+			if ( ( barCount == 52 ) || ( barCount == 67 ) ) {
 				if ( customerTable.Equals( TextHelpers.DecodeBase64Text( "QgA=" ) ) ) {
-					int num10 = ( num8 == 52 ) ? 16 : 31;
-					num2 = 0;
-					while ( num2 < num10 ) {
-						builder1.Append( array1[22 + num2] );
-						num2++;
+					int customerLength = ( barCount == 52 ) ? 16 : 31;
+					i = 0;
+					while ( i < customerLength ) {
+						builder1.Append( states[22 + i] );
+						i++;
 					}
 				} else if ( customerTable.Equals( TextHelpers.DecodeBase64Text( "TgA=" ) ) ) {
-					int num10 = ( num8 == 52 ) ? 8 : 15;
-					num2 = 0;
-					while ( num2 < num10 ) {
-						int num11 = ( array1[22 + ( num2 * 2 )] * 3 ) + array1[23 + ( num2 * 2 )];
-						if ( num11 > 9 ) {
+					int customerLength = ( barCount == 52 ) ? 8 : 15;
+					i = 0;
+					while ( i < customerLength ) {
+						int value = ( states[22 + ( i * 2 )] * 3 ) + states[23 + ( i * 2 )];
+						if ( value > 9 ) {
 							break;
 						}
-						builder1.Append( num11 );
-						num2++;
+						builder1.Append( value );
+						i++;
 					}
 				} else if ( customerTable.Equals( TextHelpers.DecodeBase64Text( "QwA=" ) ) ) {
-					int num10 = ( num8 == 52 ) ? 5 : 10;
-					num2 = 0;
-					while ( num2 < num10 ) {
-						int num11 = ( ( array1[22 + ( num2 * 3 )] * 16 ) + ( array1[23 + ( num2 * 3 )] * 4 ) ) + array1[24 + ( num2 * 3 )];
-						builder1.Append( customerChars[num11] );
-						num2++;
+					int customerLength = ( barCount == 52 ) ? 5 : 10;
+					i = 0;
+					while ( i < customerLength ) {
+						int value = ( ( states[22 + ( i * 3 )] * 16 ) + ( states[23 + ( i * 3 )] * 4 ) ) + states[24 + ( i * 3 )];
+						builder1.Append( customerChars[value] );
+						i++;
 					}
 				}
 				builder1.Append( " " );
 			}
-			num2 = 0;
-			while ( num2 < 4 ) {
-				int num12 = ( ( array1[num7 + ( num2 * 3 )] * 16 ) + ( array1[num7 + 1 + ( num2 * 3 )] * 4 ) ) + array1[num7 + 2 + ( num2 * 3 )];
-				if ( num12 < 10 ) {
+			i = 0;
+			while ( i < 4 ) {
+				int parity = ( ( states[parityStart + ( i * 3 )] * 16 ) + ( states[parityStart + 1 + ( i * 3 )] * 4 ) ) + states[parityStart + 2 + ( i * 3 )];
+				if ( parity < 10 ) {
 					builder1.Append( "0" );
 				}
-				builder1.Append( num12 );
-				num2++;
+				builder1.Append( parity );
+				i++;
 			}
 			return builder1;
 		}
 
-		private StringBuilder DecodeIntelligentMail( int[] array1 ) {
+		private StringBuilder DecodeIntelligentMail( int[] characters ) {
 			int[] values = new int[10];
-			int num = 0;
-			int num2 = 1;
+			int fcs = 0;
+			int fcsBit = 1;
 			int index = 0;
 			while ( index < 10 ) {
-				int num4 = 1;
+				int mask = 1;
 				int bitCount = 0;
 				for ( int i = 0; i < 13; i++ ) {
-					if ( ( array1[index] & num4 ) != 0 ) {
+					if ( ( characters[index] & mask ) != 0 ) {
 						bitCount++;
 					}
-					num4 = num4 << 1;
+					mask = mask << 1;
 				}
 				if ( bitCount == 8 ) {
-					array1[index] ^= 0x1fff;
-					num |= num2;
+					characters[index] ^= 0x1fff;
+					fcs |= fcsBit;
 					bitCount = 13 - bitCount;
 				} else if ( ( bitCount != 5 ) && ( bitCount != 2 ) ) {
 					return null;
 				}
-				num2 = num2 << 1;
-				values[index] = LookupCodeword( array1[index], bitCount );
+				fcsBit = fcsBit << 1;
+				values[index] = LookupCodeword( characters[index], bitCount );
 				index++;
 			}
 			if ( values[0] >= 659 ) {
 				values[0] = values[0] - 659;
-				num |= 0x400;
+				fcs |= 0x400;
 			}
 			values[9] = values[9] / 2;
 			 
 			BinaryPolynomial sum = new BinaryPolynomial( values[0] );
 			BinaryPolynomial den = new BinaryPolynomial( 1365 );
-			int num6 = 1;
-			while ( num6 < 9 ) {
+			int k = 1;
+			while ( k < 9 ) {
 				sum = sum.Multiply( den );
-				sum = sum.AddShifted( new BinaryPolynomial( values[num6] ), 0 );
-				num6++;
+				sum = sum.AddShifted( new BinaryPolynomial( values[k] ), 0 );
+				k++;
 			}
 			sum = sum.Multiply( new BinaryPolynomial( 636 ) );
 			sum = sum.AddShifted( new BinaryPolynomial( values[9] ), 0 );
-			if ( !sum.CheckCrc( num ) ) {
+			if ( !sum.CheckCrc( fcs ) ) {
 				return null;
 			}
-			char[] chArray = new char[20];
-			num6 = 0;
-			while ( num6 < 20 ) {
-				chArray[num6] = '0';
-				num6++;
+			char[] digits = new char[20];
+			k = 0;
+			while ( k < 20 ) {
+				digits[k] = '0';
+				k++;
 			}
 			BinaryPolynomial[] parts = new BinaryPolynomial[2];
 			parts[0] = sum;
-			for ( num6 = 0; num6 < 18; num6++ ) {
+			for ( k = 0; k < 18; k++ ) {
 				parts = parts[0].Split( 10 );
-				chArray[19 - num6] = (char) ( 0x30 + parts[1].ToNibble() );
+				digits[19 - k] = (char) ( 0x30 + parts[1].ToNibble() );
 			}
 			parts = parts[0].Split( 5 );
-			chArray[1] = (char) ( 0x30 + parts[1].ToNibble() );
+			digits[1] = (char) ( 0x30 + parts[1].ToNibble() );
 			parts = parts[0].Split( 10 );
-			chArray[0] = (char) ( 0x30 + parts[1].ToNibble() );
+			digits[0] = (char) ( 0x30 + parts[1].ToNibble() );
 			long routing = parts[0].ToLong();
 			int exponent;
 			if ( routing >= 1000100001L ) {
@@ -1218,28 +1218,28 @@ namespace Barcodes {
 				routing = 0L;
 				exponent = 0;
 			}
-			char[] newchars = new char[20 + exponent];
-			num6 = 0;
-			while ( num6 < newchars.Length ) {
-				newchars[num6] = '0';
-				num6++;
+			char[] output = new char[20 + exponent];
+			k = 0;
+			while ( k < output.Length ) {
+				output[k] = '0';
+				k++;
 			}
-			for ( num6 = 0; num6 < 20; num6++ ) {
-				newchars[num6] = chArray[num6];
+			for ( k = 0; k < 20; k++ ) {
+				output[k] = digits[k];
 			}
-			string sb = string.Concat( "", routing );
+			string routingText = string.Concat( "", routing );
 			if ( exponent > 0 ) {
-				num6 = 0;
-				while ( num6 < sb.Length ) {
-					newchars[( newchars.Length - 1 ) - num6] = sb[( sb.Length - 1 ) - num6];
-					num6++;
+				k = 0;
+				while ( k < routingText.Length ) {
+					output[( output.Length - 1 ) - k] = routingText[( routingText.Length - 1 ) - k];
+					k++;
 				}
 			}
 			StringBuilder builder1 = new StringBuilder();
-			num6 = 0;
-			while ( num6 < newchars.Length ) {
-				builder1.Append( newchars[num6] ); 
-				num6++;
+			k = 0;
+			while ( k < output.Length ) {
+				builder1.Append( output[k] ); 
+				k++;
 			}
 			return builder1;
 		}
@@ -1249,29 +1249,29 @@ namespace Barcodes {
 			int palindromeIndex = bits == 2 ? 77 : 1286;
 			int offset = bits == 2 ? 1287 : 0;
 			for ( int i = 0; i < 8192; i++ ) {
-				int num3 = 0;
-				int num4 = 1;
-				for ( int num5 = 0; num5 < 13; num5++ ) {
-					if ( ( i & num4 ) != 0 ) {
-						num3++;
+				int ones = 0;
+				int mask = 1;
+				for ( int bit = 0; bit < 13; bit++ ) {
+					if ( ( i & mask ) != 0 ) {
+						ones++;
 					}
-					num4 = num4 << 1;
+					mask = mask << 1;
 				}
-				if ( num3 != bits ) {
+				if ( ones != bits ) {
 					continue;
 				}
-				int num6 = 0;
-				int num7 = i;
+				int reversed = 0;
+				int remaining = i;
 				for ( int k = 0; k < 16; k++ ) {
-					num6 = num6 << 1;
-					num6 = num6 | ( num7 & 1 );
-					num7 = num7 >> 1;
+					reversed = reversed << 1;
+					reversed = reversed | ( remaining & 1 );
+					remaining = remaining >> 1;
 				}
-				num6 = num6 >> 3;
-				if ( num6 < i ) {
+				reversed = reversed >> 3;
+				if ( reversed < i ) {
 					continue;
 				}
-				if ( i == num6 ) {
+				if ( i == reversed ) {
 					if ( i == input ) {
 						return palindromeIndex + offset;
 					}
@@ -1282,7 +1282,7 @@ namespace Barcodes {
 					return pairIndex + offset;
 				}
 				pairIndex++;
-				if ( num6 == input ) {
+				if ( reversed == input ) {
 					return pairIndex + offset;
 				}
 				pairIndex++;
