@@ -529,7 +529,7 @@ namespace Barcodes {
 					int max = ( rectangle2.Y + rectangle2.Height ) +
 						( ( rectangle.Y + rectangle.Height - rectangle2.Y - rectangle2.Height ) * ( span - position ) ) / span;
 
-					int middle = fourState ? ( ( min + max ) / 2 ) : -0x7fffffff;
+					int middle = fourState ? ( ( min + max ) / 2 ) : -int.MaxValue;
 					if ( this.symbology == Obralio.Bars.Symbologies.IntelligentMail ) {
 						middle = (int)( ( slope * position ) + intercept );
 					}
@@ -596,7 +596,7 @@ namespace Barcodes {
 					int max = ( rectangle2.X + rectangle2.Width ) + 
 							( ( rectangle.X + rectangle.Width - rectangle2.X - rectangle2.Width ) * ( span - position ) ) / span;
 
-					int middle = fourState ? ( ( min + max ) / 2 ) : -0x7fffffff;
+					int middle = fourState ? ( ( min + max ) / 2 ) : -int.MaxValue;
 					if ( this.symbology == Obralio.Bars.Symbologies.IntelligentMail ) {
 						middle = (int)( ( slope * position ) + intercept );
 					}
@@ -715,8 +715,7 @@ namespace Barcodes {
 					return false;
 				}
 			}
-			ArrayList array1 = this.GetBarCodes();
-			array1.Add( new Obralio.Bars.BarCode( builder1.ToString(), -1, -1, edge1, edge2, this.GetSymbology(), this.Diagnostics ) );
+			this.GetBarCodes().Add( new Obralio.Bars.BarCode( builder1.ToString(), -1, -1, edge1, edge2, this.GetSymbology(), this.Diagnostics ) );
 			return true;
 		}
 
@@ -808,13 +807,13 @@ namespace Barcodes {
 		private bool PickShortestPair( int[] heights, int offset, int span, out int first, out int second ) {
 			first = 0;
 			second = 0;
-			int firstHeight = 0x7fffffff;
+			int firstHeight = int.MaxValue;
 			for ( int i = 0; i < span; i++ ) {
 				if ( heights[offset + i] < firstHeight ) {
 					firstHeight = heights[offset + ( first = i )];
 				}
 			}
-			int secondHeight = 0x7fffffff;
+			int secondHeight = int.MaxValue;
 			for ( int i = 0; i < span; i++ ) {
 				if ( i != first && heights[offset + i] < secondHeight ) {
 					secondHeight = heights[offset + ( second = i )];
