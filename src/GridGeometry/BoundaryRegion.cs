@@ -20,19 +20,19 @@ namespace GridGeometry
 
 		private System.Drawing.Point[] columnBoundary = null;
 
-		internal BoundaryRegion(Symbology.MatrixSymbolDecoder symbol, Geometry.Point2[] blob, System.Drawing.Size regionsMatrix, int wInRegionsMatrix, int hInRegionsMatrix)
+		internal BoundaryRegion(Symbology.MatrixSymbolDecoder symbol, Geometry.Point2[] corners, System.Drawing.Size gridSize, int gridColumn, int gridRow)
 		{
 			this.decoder = symbol;
 			this.bounds = symbol.Bounds;
 			this.pixels = symbol.Pixels;
-			this.Edges = new Geometry.Point2[blob.Length];
-			for (int i = 0; i < blob.Length; i++)
+			this.Edges = new Geometry.Point2[corners.Length];
+			for (int i = 0; i < corners.Length; i++)
 			{
-				this.Edges[i] = new Geometry.Point2(blob[i].X, blob[i].GetY());
+				this.Edges[i] = new Geometry.Point2(corners[i].X, corners[i].GetY());
 			}
-			this.gridSize = regionsMatrix;
-			this.gridColumn = wInRegionsMatrix;
-			this.gridRow = hInRegionsMatrix;
+			this.gridSize = gridSize;
+			this.gridColumn = gridColumn;
+			this.gridRow = gridRow;
 		}
 
 		internal void Reset()
@@ -42,63 +42,63 @@ namespace GridGeometry
 			this.Edges = null;
 		}
 
-		private System.Drawing.Point GetModulePosition(int column, int row, int rowCount, int columnCount, bool useBoundaries)
+		private System.Drawing.Point GetModulePosition(int row, int column, int columnCount, int rowCount, bool useBoundaries)
 		{
-			double num = this.Edges[0].GetX() + (this.Edges[1].GetX() - this.Edges[0].GetX()) * (double)(column + 1) / (double)(columnCount + 2);
-			double num2 = this.Edges[0].GetY() + (this.Edges[1].GetY() - this.Edges[0].GetY()) * (double)(column + 1) / (double)(columnCount + 2);
-			double num3 = this.Edges[3].GetX() + (this.Edges[2].GetX() - this.Edges[3].GetX()) * (double)(column + 1) / (double)(columnCount + 2);
-			double num4 = this.Edges[3].GetY() + (this.Edges[2].GetY() - this.Edges[3].GetY()) * (double)(column + 1) / (double)(columnCount + 2);
-			double num5 = this.Edges[0].GetX() + (this.Edges[3].GetX() - this.Edges[0].GetX()) * (double)(row + 1) / (double)(rowCount + 2);
-			double num6 = this.Edges[0].GetY() + (this.Edges[3].GetY() - this.Edges[0].GetY()) * (double)(row + 1) / (double)(rowCount + 2);
-			double num7 = this.Edges[1].GetX() + (this.Edges[2].GetX() - this.Edges[1].GetX()) * (double)(row + 1) / (double)(rowCount + 2);
-			double num8 = this.Edges[1].GetY() + (this.Edges[2].GetY() - this.Edges[1].GetY()) * (double)(row + 1) / (double)(rowCount + 2);
+			double leftX = this.Edges[0].GetX() + (this.Edges[1].GetX() - this.Edges[0].GetX()) * (double)(row + 1) / (double)(rowCount + 2);
+			double leftY = this.Edges[0].GetY() + (this.Edges[1].GetY() - this.Edges[0].GetY()) * (double)(row + 1) / (double)(rowCount + 2);
+			double rightX = this.Edges[3].GetX() + (this.Edges[2].GetX() - this.Edges[3].GetX()) * (double)(row + 1) / (double)(rowCount + 2);
+			double rightY = this.Edges[3].GetY() + (this.Edges[2].GetY() - this.Edges[3].GetY()) * (double)(row + 1) / (double)(rowCount + 2);
+			double topX = this.Edges[0].GetX() + (this.Edges[3].GetX() - this.Edges[0].GetX()) * (double)(column + 1) / (double)(columnCount + 2);
+			double topY = this.Edges[0].GetY() + (this.Edges[3].GetY() - this.Edges[0].GetY()) * (double)(column + 1) / (double)(columnCount + 2);
+			double bottomX = this.Edges[1].GetX() + (this.Edges[2].GetX() - this.Edges[1].GetX()) * (double)(column + 1) / (double)(columnCount + 2);
+			double bottomY = this.Edges[1].GetY() + (this.Edges[2].GetY() - this.Edges[1].GetY()) * (double)(column + 1) / (double)(columnCount + 2);
 			if (useBoundaries)
 			{
 				if (this.rowBoundary != null)
 				{
-					num7 = (double)this.rowBoundary[row].X;
-					num8 = (double)this.rowBoundary[row].Y;
+					bottomX = (double)this.rowBoundary[column].X;
+					bottomY = (double)this.rowBoundary[column].Y;
 				}
 				if (this.gridRow > 0)
 				{
 					BoundaryRegion boundaryRegion = this.decoder.Regions[this.gridColumn][this.gridRow - 1];
 					if (boundaryRegion.rowBoundary != null)
 					{
-						num5 = (double)boundaryRegion.rowBoundary[row].X;
-						num6 = (double)boundaryRegion.rowBoundary[row].Y;
+						topX = (double)boundaryRegion.rowBoundary[column].X;
+						topY = (double)boundaryRegion.rowBoundary[column].Y;
 					}
 				}
 				if (this.columnBoundary != null)
 				{
-					num3 = (double)this.columnBoundary[column].X;
-					num4 = (double)this.columnBoundary[column].Y;
+					rightX = (double)this.columnBoundary[row].X;
+					rightY = (double)this.columnBoundary[row].Y;
 				}
 				if (this.gridColumn > 0)
 				{
 					BoundaryRegion boundaryRegion = this.decoder.Regions[this.gridColumn - 1][this.gridRow];
 					if (boundaryRegion.columnBoundary != null)
 					{
-						num = (double)boundaryRegion.columnBoundary[column].X;
-						num2 = (double)boundaryRegion.columnBoundary[column].Y;
+						leftX = (double)boundaryRegion.columnBoundary[row].X;
+						leftY = (double)boundaryRegion.columnBoundary[row].Y;
 					}
 				}
 			}
-			Geometry.Point2 point = this.IntersectLines(num, num2, num3, num4, num5, num6, num7, num8);
-			int num9 = (int)(point.GetX() + 0.5) - this.bounds.X;
-			int num10 = (int)(point.GetY() + 0.5) - this.bounds.Y;
-			return new System.Drawing.Point(num9, num10);
+			Geometry.Point2 point = this.IntersectLines(leftX, leftY, rightX, rightY, topX, topY, bottomX, bottomY);
+			int x = (int)(point.GetX() + 0.5) - this.bounds.X;
+			int y = (int)(point.GetY() + 0.5) - this.bounds.Y;
+			return new System.Drawing.Point(x, y);
 		}
 
-		internal int IsCellFree(int column, int row, int rowCount, int columnCount, bool useBoundaries)
+		internal int ReadModule(int row, int column, int columnCount, int rowCount, bool useBoundaries)
 		{
-			System.Drawing.Point point = this.GetModulePosition(column, row, rowCount, columnCount, useBoundaries);
-			int x2 = point.X;
+			System.Drawing.Point point = this.GetModulePosition(row, column, columnCount, rowCount, useBoundaries);
+			int x = point.X;
 			int y = point.Y;
 			int result;
-			if (x2 >= 0 && x2 < this.pixels.Length && y >= 0 && y < this.pixels[0].Length)
+			if (x >= 0 && x < this.pixels.Length && y >= 0 && y < this.pixels[0].Length)
 			{
-				bool flag = this.pixels[x2][y] == 0;
-				result = (flag ? 1 : 0);
+				bool isDark = this.pixels[x][y] == 0;
+				result = (isDark ? 1 : 0);
 			}
 			else
 			{
@@ -109,12 +109,12 @@ namespace GridGeometry
 
 		private Geometry.Point2 IntersectLines(double x1, double y1, double x2, double y2, double x3, double y3, double x4, double y4)
 		{
-			double num = (x2 - x1) * (x3 * y4 - x4 * y3) - (x4 - x3) * (x1 * y2 - x2 * y1);
-			double num2 = (y3 - y4) * (x1 * y2 - x2 * y1) - (y1 - y2) * (x3 * y4 - x4 * y3);
-			double num3 = (x1 - x2) * (y3 - y4) - (y1 - y2) * (x3 - x4);
-			num /= num3;
-			num2 /= num3;
-			return new Geometry.Point2(num, num2);
+			double x = (x2 - x1) * (x3 * y4 - x4 * y3) - (x4 - x3) * (x1 * y2 - x2 * y1);
+			double y = (y3 - y4) * (x1 * y2 - x2 * y1) - (y1 - y2) * (x3 * y4 - x4 * y3);
+			double denominator = (x1 - x2) * (y3 - y4) - (y1 - y2) * (x3 - x4);
+			x /= denominator;
+			y /= denominator;
+			return new Geometry.Point2(x, y);
 		}
 
 		private int MeasureTimingScore(int horizontalCount, int verticalCount)
@@ -124,314 +124,314 @@ namespace GridGeometry
 
 		private int MeasureTimingScore(int horizontalCount, int verticalCount, int attempt)
 		{
-			double num = this.Edges[0].GetX();
-			double num2 = this.Edges[0].GetY();
-			double num3 = this.Edges[1].GetX();
-			double num4 = this.Edges[1].GetY();
-			double num5 = this.Edges[2].GetX();
-			double num6 = this.Edges[2].GetY();
-			double num7 = this.Edges[3].GetX();
-			double num8 = this.Edges[3].GetY();
-			double num9 = num3 + (num7 - num3) / (double)(horizontalCount + 2);
-			double num10 = num4 + (num8 - num4) / (double)(verticalCount + 2);
-			double num11 = num5 - (num5 - num) / (double)(horizontalCount + 2);
-			double num12 = num6 - (num6 - num2) / (double)(verticalCount + 2);
-			int num13 = 0;
+			double x0 = this.Edges[0].GetX();
+			double y0 = this.Edges[0].GetY();
+			double x1 = this.Edges[1].GetX();
+			double y1 = this.Edges[1].GetY();
+			double x2 = this.Edges[2].GetX();
+			double y2 = this.Edges[2].GetY();
+			double x3 = this.Edges[3].GetX();
+			double y3 = this.Edges[3].GetY();
+			double startX = x1 + (x3 - x1) / (double)(horizontalCount + 2);
+			double startY = y1 + (y3 - y1) / (double)(verticalCount + 2);
+			double endX = x2 - (x2 - x0) / (double)(horizontalCount + 2);
+			double endY = y2 - (y2 - y0) / (double)(verticalCount + 2);
+			int score = 0;
 			for (int j = 0; j <= horizontalCount; j++)
 			{
-				double num14 = num9 + (num11 - num9) * (double)j / (double)horizontalCount;
-				double num15 = num10 + (num12 - num10) * (double)j / (double)horizontalCount;
-				int num16 = (int)(num14 + 0.5) - this.bounds.X;
-				int num17 = (int)(num15 + 0.5) - this.bounds.Y;
-				if (num16 >= 0 && num16 < this.pixels.Length && num17 >= 0 && num17 < this.pixels[0].Length)
+				double sampleX = startX + (endX - startX) * (double)j / (double)horizontalCount;
+				double sampleY = startY + (endY - startY) * (double)j / (double)horizontalCount;
+				int x = (int)(sampleX + 0.5) - this.bounds.X;
+				int y = (int)(sampleY + 0.5) - this.bounds.Y;
+				if (x >= 0 && x < this.pixels.Length && y >= 0 && y < this.pixels[0].Length)
 				{
-					bool flag = this.pixels[num16][num17] == 0;
-					if (j % 2 == 0 && !flag)
+					bool isDark = this.pixels[x][y] == 0;
+					if (j % 2 == 0 && !isDark)
 					{
-						num13++;
+						score++;
 					}
 					else
 					{
-						if (j % 2 != 0 && flag)
+						if (j % 2 != 0 && isDark)
 						{
-							num13++;
+							score++;
 						}
 					}
 				}
 			}
-			num9 = num11;
-			num10 = num12;
-			num11 = num7 - (num7 - num3) / (double)(horizontalCount + 2);
-			num12 = num8 - (num8 - num4) / (double)(verticalCount + 2);
+			startX = endX;
+			startY = endY;
+			endX = x3 - (x3 - x1) / (double)(horizontalCount + 2);
+			endY = y3 - (y3 - y1) / (double)(verticalCount + 2);
 			for (int j = 0; j <= verticalCount; j++)
 			{
-				double num14 = num9 + (num11 - num9) * (double)j / (double)verticalCount;
-				double num15 = num10 + (num12 - num10) * (double)j / (double)verticalCount;
-				int num16 = (int)(num14 + 0.5) - this.bounds.X;
-				int num17 = (int)(num15 + 0.5) - this.bounds.Y;
-				if (num16 >= 0 && num16 < this.pixels.Length && num17 >= 0 && num17 < this.pixels[0].Length)
+				double sampleX = startX + (endX - startX) * (double)j / (double)verticalCount;
+				double sampleY = startY + (endY - startY) * (double)j / (double)verticalCount;
+				int x = (int)(sampleX + 0.5) - this.bounds.X;
+				int y = (int)(sampleY + 0.5) - this.bounds.Y;
+				if (x >= 0 && x < this.pixels.Length && y >= 0 && y < this.pixels[0].Length)
 				{
-					bool flag = this.pixels[num16][num17] == 0;
-					if (j % 2 == 0 && !flag)
+					bool isDark = this.pixels[x][y] == 0;
+					if (j % 2 == 0 && !isDark)
 					{
-						num13++;
+						score++;
 					}
 					else
 					{
-						if (j % 2 != 0 && flag)
+						if (j % 2 != 0 && isDark)
 						{
-							num13++;
+							score++;
 						}
 					}
 				}
 			}
-			num13 *= 100;
-			num13 /= horizontalCount + verticalCount;
-			return num13;
+			score *= 100;
+			score /= horizontalCount + verticalCount;
+			return score;
 		}
 
 		internal void OptimizeEdges(int horizontalCount, int verticalCount, int radius)
 		{
-			int num = this.MeasureTimingScore(horizontalCount, verticalCount);
-			Geometry.Point2[] array = this.Edges;
-			double x = array[2].GetX();
-			double y = array[2].GetY();
-			double num2 = 0.0;
-			double num3 = 0.0;
+			int score = this.MeasureTimingScore(horizontalCount, verticalCount);
+			Geometry.Point2[] corners = this.Edges;
+			double corner2X = corners[2].GetX();
+			double corner2Y = corners[2].GetY();
+			double corner1X = 0.0;
+			double corner1Y = 0.0;
 			if (this.gridColumn == 0)
 			{
-				num2 = array[1].GetX();
-				num3 = array[1].GetY();
+				corner1X = corners[1].GetX();
+				corner1Y = corners[1].GetY();
 			}
-			double num4 = 0.0;
-			double num5 = 0.0;
+			double corner3X = 0.0;
+			double corner3Y = 0.0;
 			if (this.gridRow == 0)
 			{
-				num4 = array[3].GetX();
-				num5 = array[3].GetY();
+				corner3X = corners[3].GetX();
+				corner3Y = corners[3].GetY();
 			}
-			int num6 = -2147483647;
-			int num7 = -1;
-			int num8 = -1;
-			int num9 = -1;
-			int num10 = -1;
+			int bestScore = -2147483647;
+			int minBestDx = -1;
+			int maxBestDx = -1;
+			int minBestDy = -1;
+			int maxBestDy = -1;
 			for (int i = -radius; i <= radius; i++)
 			{
 				for (int j = -radius; j <= radius; j++)
 				{
-					array[2].SetX((float)x + (float)j);
-					array[2].SetY((float)y + (float)i);
+					corners[2].SetX((float)corner2X + (float)j);
+					corners[2].SetY((float)corner2Y + (float)i);
 					if (this.gridColumn == 0 && this.gridRow < this.gridSize.Height - 1)
 					{
-						array[1].SetX((float)num2 + (float)j);
-						array[1].SetY((float)num3 + (float)i);
+						corners[1].SetX((float)corner1X + (float)j);
+						corners[1].SetY((float)corner1Y + (float)i);
 					}
 					if (this.gridRow == 0 && this.gridColumn < this.gridSize.Width - 1)
 					{
-						array[3].SetX((float)num4 + (float)j);
-						array[3].SetY((float)num5 + (float)i);
+						corners[3].SetX((float)corner3X + (float)j);
+						corners[3].SetY((float)corner3Y + (float)i);
 					}
-					int h2 = 0;
+					int atCentre = 0;
 					if (j == 0 && i == 0)
 					{
-						h2 = 1;
+						atCentre = 1;
 					}
-					num = this.MeasureTimingScore(horizontalCount, verticalCount, h2);
-					if (num > num6)
+					score = this.MeasureTimingScore(horizontalCount, verticalCount, atCentre);
+					if (score > bestScore)
 					{
-						num6 = num;
-						num7 = (num8 = j);
-						num9 = (num10 = i);
+						bestScore = score;
+						minBestDx = (maxBestDx = j);
+						minBestDy = (maxBestDy = i);
 					}
 					else
 					{
-						if (num == num6)
+						if (score == bestScore)
 						{
-							if (j < num7)
+							if (j < minBestDx)
 							{
-								num7 = j;
+								minBestDx = j;
 							}
 							else
 							{
-								if (j > num8)
+								if (j > maxBestDx)
 								{
-									num8 = j;
+									maxBestDx = j;
 								}
 							}
-							if (i < num9)
+							if (i < minBestDy)
 							{
-								num9 = i;
+								minBestDy = i;
 							}
 							else
 							{
-								if (i > num10)
+								if (i > maxBestDy)
 								{
-									num10 = i;
+									maxBestDy = i;
 								}
 							}
 						}
 					}
 				}
 			}
-			int num11 = (num7 + num8) / 2;
-			int num12 = (num9 + num10) / 2;
-			array[2].SetX((float)x + (float)num11);
-			array[2].SetY((float)y + (float)num12);
+			int bestDx = (minBestDx + maxBestDx) / 2;
+			int bestDy = (minBestDy + maxBestDy) / 2;
+			corners[2].SetX((float)corner2X + (float)bestDx);
+			corners[2].SetY((float)corner2Y + (float)bestDy);
 			if (this.gridColumn == 0 && this.gridRow < this.gridSize.Height - 1)
 			{
-				array[1].SetX((float)num2 + (float)num11);
-				array[1].SetY((float)num3 + (float)num12);
+				corners[1].SetX((float)corner1X + (float)bestDx);
+				corners[1].SetY((float)corner1Y + (float)bestDy);
 			}
 			if (this.gridRow == 0 && this.gridColumn < this.gridSize.Width - 1)
 			{
-				array[3].SetX((float)num4 + (float)num11);
-				array[3].SetY((float)num5 + (float)num12);
+				corners[3].SetX((float)corner3X + (float)bestDx);
+				corners[3].SetY((float)corner3Y + (float)bestDy);
 			}
 		}
 
-		internal void TraceBoundary(bool columns, int rowCount, int columnCount)
+		internal void TraceBoundary(bool columns, int columnCount, int rowCount)
 		{
-			System.Drawing.Point point;
-			System.Drawing.Point point2;
+			System.Drawing.Point start;
+			System.Drawing.Point end;
 			if (columns)
 			{
-				point = this.GetModulePosition(-1, rowCount, rowCount, columnCount, false);
-				point2 = this.GetModulePosition(columnCount, rowCount, rowCount, columnCount, false);
+				start = this.GetModulePosition(-1, columnCount, columnCount, rowCount, false);
+				end = this.GetModulePosition(rowCount, columnCount, columnCount, rowCount, false);
 			}
 			else
 			{
-				point = this.GetModulePosition(columnCount, -1, rowCount, columnCount, false);
-				point2 = this.GetModulePosition(columnCount, rowCount, rowCount, columnCount, false);
+				start = this.GetModulePosition(rowCount, -1, columnCount, rowCount, false);
+				end = this.GetModulePosition(rowCount, columnCount, columnCount, rowCount, false);
 			}
-			int x2 = point.X;
-			int y = point.Y;
-			int x3 = point2.X;
-			int y2 = point2.Y;
-			int num = System.Math.Abs(x3 - x2);
-			int num2 = System.Math.Abs(y2 - y);
-			bool flag = num > num2;
-			int num3;
-			int num4;
-			if (flag)
+			int startX = start.X;
+			int startY = start.Y;
+			int endX = end.X;
+			int endY = end.Y;
+			int dx = System.Math.Abs(endX - startX);
+			int dy = System.Math.Abs(endY - startY);
+			bool xMajor = dx > dy;
+			int majorDelta;
+			int minorDelta;
+			if (xMajor)
 			{
-				num3 = num;
-				num4 = num2;
+				majorDelta = dx;
+				minorDelta = dy;
 			}
 			else
 			{
-				num3 = num2;
-				num4 = num;
+				majorDelta = dy;
+				minorDelta = dx;
 			}
-			int num5 = num3 / 2;
-			int num6 = System.Math.Max(num, num2) + 1;
-			int[] array = new int[num6];
-			System.Drawing.Point[] linePoints = new System.Drawing.Point[num6];
-			int num7 = x2;
-			int num8 = y;
-			for (int i = 0; i < num6; i++)
+			int error = majorDelta / 2;
+			int pointCount = System.Math.Max(dx, dy) + 1;
+			int[] samples = new int[pointCount];
+			System.Drawing.Point[] linePoints = new System.Drawing.Point[pointCount];
+			int x = startX;
+			int y = startY;
+			for (int i = 0; i < pointCount; i++)
 			{
-				linePoints[i] = new System.Drawing.Point(num7, num8);
-				if (num7 < 0 || num7 >= this.pixels.Length || num8 < 0 || num8 >= this.pixels[0].Length)
+				linePoints[i] = new System.Drawing.Point(x, y);
+				if (x < 0 || x >= this.pixels.Length || y < 0 || y >= this.pixels[0].Length)
 				{
-					array[i] = 1;
+					samples[i] = 1;
 				}
 				else
 				{
-					array[i] = (int)this.pixels[num7][num8];
+					samples[i] = (int)this.pixels[x][y];
 				}
-				num5 -= num4;
-				bool flag2 = false;
-				if (num5 < 0)
+				error -= minorDelta;
+				bool stepMinor = false;
+				if (error < 0)
 				{
-					flag2 = true;
-					num5 += num3;
+					stepMinor = true;
+					error += majorDelta;
 				}
-				if (flag)
+				if (xMajor)
 				{
-					if (num7 == x3)
+					if (x == endX)
 					{
 						break;
 					}
-					if (x3 > x2)
+					if (endX > startX)
 					{
-						num7++;
+						x++;
 					}
 					else
 					{
-						num7--;
+						x--;
 					}
-					if (flag2)
+					if (stepMinor)
 					{
-						if (y2 > y)
+						if (endY > startY)
 						{
-							num8++;
+							y++;
 						}
 						else
 						{
-							num8--;
+							y--;
 						}
 					}
 				}
 				else
 				{
-					if (num8 == y2)
+					if (y == endY)
 					{
 						break;
 					}
-					if (y2 > y)
+					if (endY > startY)
 					{
-						num8++;
+						y++;
 					}
 					else
 					{
-						num8--;
+						y--;
 					}
-					if (flag2)
+					if (stepMinor)
 					{
-						if (x3 > x2)
+						if (endX > startX)
 						{
-							num7++;
+							x++;
 						}
 						else
 						{
-							num7--;
+							x--;
 						}
 					}
 				}
 			}
-			int num9 = 1;
-			int num10 = array[0];
-			int num11 = 0;
-			int[] array2 = new int[System.Math.Max(columnCount, rowCount) + 3];
-			for (int i = 1; i < num6; i++)
+			int runCount = 1;
+			int runValue = samples[0];
+			int runStart = 0;
+			int[] runCentres = new int[System.Math.Max(rowCount, columnCount) + 3];
+			for (int i = 1; i < pointCount; i++)
 			{
-				if (array[i] != num10)
+				if (samples[i] != runValue)
 				{
-					num9++;
-					num10 = array[i];
-					int num12 = (num11 + i) / 2;
-					if (num9 < array2.Length)
+					runCount++;
+					runValue = samples[i];
+					int runCentre = (runStart + i) / 2;
+					if (runCount < runCentres.Length)
 					{
-						array2[num9] = num12;
+						runCentres[runCount] = runCentre;
 					}
-					num11 = i;
+					runStart = i;
 				}
 			}
-			if (columns && num9 == columnCount + 2 && array[0] == 0)
+			if (columns && runCount == rowCount + 2 && samples[0] == 0)
 			{
-				this.columnBoundary = new System.Drawing.Point[columnCount];
-				for (int i = 0; i < columnCount; i++)
+				this.columnBoundary = new System.Drawing.Point[rowCount];
+				for (int i = 0; i < rowCount; i++)
 				{
-					this.columnBoundary[i] = new System.Drawing.Point(linePoints[array2[i + 3]].X + this.bounds.X, linePoints[array2[i + 3]].Y + this.bounds.Y);
+					this.columnBoundary[i] = new System.Drawing.Point(linePoints[runCentres[i + 3]].X + this.bounds.X, linePoints[runCentres[i + 3]].Y + this.bounds.Y);
 				}
 				return;
 			}
-			if (!columns && num9 == rowCount + 2 && array[0] == 0)
+			if (!columns && runCount == columnCount + 2 && samples[0] == 0)
 			{
-				this.rowBoundary = new System.Drawing.Point[rowCount];
-				for (int i = 0; i < rowCount; i++)
+				this.rowBoundary = new System.Drawing.Point[columnCount];
+				for (int i = 0; i < columnCount; i++)
 				{
-					this.rowBoundary[i] = new System.Drawing.Point(linePoints[array2[i + 3]].X + this.bounds.X, linePoints[array2[i + 3]].Y + this.bounds.Y);
+					this.rowBoundary[i] = new System.Drawing.Point(linePoints[runCentres[i + 3]].X + this.bounds.X, linePoints[runCentres[i + 3]].Y + this.bounds.Y);
 				}
 			}
 		}

@@ -121,7 +121,7 @@ namespace Symbology {
 			return true;
 		}
 
-		private int[] ReadCodewords(int sizeIndex, int regionColumns, int regionRows, bool flippedValues)
+		private int[] ReadCodewords(int sizeIndex, int regionColumns, int regionRows, bool useBoundaries)
 		{
 			int[] codewords = new int[CodewordCounts[sizeIndex]];
 			for (int row = 0; row < mappingRows; row++)
@@ -133,7 +133,7 @@ namespace Symbology {
 					{
 						int codewordIndex = placement / 10;
 						int bit = placement % 10;
-						int module = Regions[column / regionColumns][row / regionRows].IsCellFree(row % regionRows, column % regionColumns, regionColumns, regionRows, flippedValues);
+						int module = Regions[column / regionColumns][row / regionRows].ReadModule(row % regionRows, column % regionColumns, regionColumns, regionRows, useBoundaries);
 						if (module == 1)
 						{
 							codewords[codewordIndex - 1] |= 256 >> bit;
