@@ -96,8 +96,6 @@ namespace Symbology {
 					region.TraceBoundary(false, regionColumns, regionRows);
 				}
 			}
-			this.mappingColumns = SymbolSizes[sizeIndex][1];
-			this.mappingRows = SymbolSizes[sizeIndex][0];
 			if (PlacementMaps[sizeIndex] == null)
 			{
 				BuildPlacementMap(sizeIndex);
@@ -719,8 +717,7 @@ namespace Symbology {
 			}
 			int deltaX = polygon.XCoords[startCorner] - polygon.XCoords[endCorner];
 			int deltaY = polygon.YCoords[startCorner] - polygon.YCoords[endCorner];
-			int length = (int)Math.Sqrt((double)(deltaX * deltaX + deltaY * deltaY));
-			return length;
+			return (int)Math.Sqrt((double)(deltaX * deltaX + deltaY * deltaY));
 		}
 
 		private int LocateGrid()
