@@ -34,8 +34,7 @@ namespace Barcodes.DataMatrix
 
 			public int CompareTo(object obj)
 			{
-				int result = ((DataMatrixDecoder.SymbolCandidate)obj).score - score;
-				return result;
+				return ((DataMatrixDecoder.SymbolCandidate)obj).score - score;
 			}
 		};
 
@@ -266,13 +265,13 @@ namespace Barcodes.DataMatrix
 
 		internal bool TryDecodeNextSymbol()
 		{
-			var cl = CompleteSymbolIndices();
-			foreach (var bestFit in cl)
+			var candidates = CompleteSymbolIndices();
+			foreach (var bestFit in candidates)
 			{
 				CurrentApex = bestFit.Apex;
-				var c = MakeCells(bestFit);
-				CellMatrix = c;
-				if (CheckSymbol(bestFit, c))
+				var cells = MakeCells(bestFit);
+				CellMatrix = cells;
+				if (CheckSymbol(bestFit, cells))
 				{
 					return true;
 				}
@@ -291,13 +290,13 @@ namespace Barcodes.DataMatrix
 				double diagonalLength1 = Math.Abs(c[0][0].Corners[0].X - c[0][0].Corners[1].X);
 				double diagonalLength2 = Math.Abs(c[0][0].Corners[0].Y - c[0][0].Corners[1].Y);
 
-				int squareness = (int)Math.Max(diagonalLength1, diagonalLength2) / size1;
+				int moduleSize = (int)Math.Max(diagonalLength1, diagonalLength2) / size1;
 				for (int j = 0; j < c.Length; j++)
 				{
 					for (int i = 0; i < c[0].Length; i++)
 					{
 						RegionGrid here = c[j][i];
-						here.AdjustCorners(size1, size2, squareness);
+						here.AdjustCorners(size1, size2, moduleSize);
 						if (i < c[0].Length - 1 && j < c.Length - 1)
 						{
 							RegionGrid diag0 = c[j + 1][i + 1];
@@ -356,13 +355,13 @@ namespace Barcodes.DataMatrix
 				eccDecoder = new ErrorCorrection.GaloisField(Obralio.Bars.Symbologies.Datamatrix);
 			}
 
-			int[] cod = GetSquareCodewords(bestFit.SymbolIndex, size1, size2, false);
-			int eccResult = eccDecoder.Decode(cod, bestFit.SymbolIndex);
+			int[] codewords = GetSquareCodewords(bestFit.SymbolIndex, size1, size2, false);
+			int eccResult = eccDecoder.Decode(codewords, bestFit.SymbolIndex);
 
 			if (eccResult < 0)	// if unsuccessful, try with x-view instead of y-view
 			{
-				cod = GetSquareCodewords(bestFit.SymbolIndex, size1, size2, true);
-				eccResult = eccDecoder.Decode(cod, bestFit.SymbolIndex);
+				codewords = GetSquareCodewords(bestFit.SymbolIndex, size1, size2, true);
+				eccResult = eccDecoder.Decode(codewords, bestFit.SymbolIndex);
 				if (eccResult < 0)
 				{
 					return false;
@@ -370,7 +369,7 @@ namespace Barcodes.DataMatrix
 			}
 
 			MatchedSymbolIndex = bestFit.SymbolIndex;
-			Decode(bestFit.SymbolIndex, cod); // Sets DecodedText
+			Decode(bestFit.SymbolIndex, codewords); // Sets DecodedText
 
 			return true;
 		}
@@ -382,17 +381,17 @@ namespace Barcodes.DataMatrix
 			{
 				for (int i = 0; i < nRows; i++)
 				{
-					int k = symbolCells[symbolIdx][nCols - j - 1][i];
-					if (k == EMPTY || k == FOUND)
+					int cell = symbolCells[symbolIdx][nCols - j - 1][i];
+					if (cell == EMPTY || cell == FOUND)
 					{
 						continue;
 					}
-					int l = (k / 10);
-					int i1 = k % 10;	// bit number
-					int test = CellMatrix[i / size1][j / size2].ReadModule(j % size2, i % size1, size1, size2, reversed);
-					if (test == 1)
+					int codewordNumber = (cell / 10);
+					int bit = cell % 10;	// bit number
+					int module = CellMatrix[i / size1][j / size2].ReadModule(j % size2, i % size1, size1, size2, reversed);
+					if (module == 1)
 					{
-						codewords[l - 1] |= 256 >> i1;		// mask = 2^(8-i1)
+						codewords[codewordNumber - 1] |= 256 >> bit;		// mask = 2^(8-bit)
 					}
 				}
 			}
@@ -401,11 +400,10 @@ namespace Barcodes.DataMatrix
 
 		private int Codeword(int i, int[] codewords)
 		{
-			int next = codewords[i];
-			return next;
+			return codewords[i];
 		}
 
-		private void Decode(int m, int[] codewords)
+		private void Decode(int symbolIndex, int[] codewords)
 		{
 			if (debug)
 			{
@@ -422,8 +420,8 @@ namespace Barcodes.DataMatrix
 			int macroType = 0;
 			StringBuilder result = new StringBuilder();
 
-			int limit = codewordsPerBlock[m] * blockCounts[m];
-			if (m == Symbol144Index)
+			int limit = codewordsPerBlock[symbolIndex] * blockCounts[symbolIndex];
+			if (symbolIndex == Symbol144Index)
 				limit -= 2;
 			for (int i = 0; i < limit; i++)
 			{
@@ -725,19 +723,19 @@ namespace Barcodes.DataMatrix
 				}
 				else if (mode == modeBase256)
 				{
-					int codeword2 = codeword;
+					int fieldLength = codeword;
 					int d = 149 * (i + 1) % 255 + 1;
-					codeword2 = codeword2 - d;
-					if (codeword2 < 0)
+					fieldLength = fieldLength - d;
+					if (fieldLength < 0)
 					{
-						codeword2 = codeword2 + 256;
+						fieldLength = fieldLength + 256;
 					}
 
-					if (codeword2 == 0)	// Process rest of codewords as ASCII
+					if (fieldLength == 0)	// Process rest of codewords as ASCII
 					{
-						codeword2 = limit - i - 1;
+						fieldLength = limit - i - 1;
 					}
-					else if (codeword2 >= 250)	// Split codeword into two
+					else if (fieldLength >= 250)	// Split codeword into two
 					{
 						int j = Codeword(++i, codewords);
 						d = 149 * (i + 1) % 255 + 1;
@@ -746,9 +744,9 @@ namespace Barcodes.DataMatrix
 						{
 							j = j + 256;
 						}
-						codeword2 = (codeword2 - 249) * 250 + j;
+						fieldLength = (fieldLength - 249) * 250 + j;
 					}
-					for (int m2 = 0; m2 < codeword2; m2++)	// Copy substring of codewords as ASCII
+					for (int k = 0; k < fieldLength; k++)	// Copy substring of codewords as ASCII
 					{
 						int n = Codeword(++i, codewords);
 						d = 149 * (i + 1) % 255 + 1;
@@ -1077,11 +1075,11 @@ namespace Barcodes.DataMatrix
 			}
 			else
 			{
-				int i0 = ApproximateLength(0, 1);
-				int i1 = ApproximateLength(1, 2);
+				int side01 = ApproximateLength(0, 1);
+				int side12 = ApproximateLength(1, 2);
 
 				int offset;
-				if (i0 < i1)
+				if (side01 < side12)
 				{
 					offset = 1;
 					score[0] = ScoreEqualSubdivisions(0, 1, rectangularLengths);
@@ -1294,7 +1292,7 @@ namespace Barcodes.DataMatrix
 			{
 				cells[i] = new RegionGrid[rows];
 			}
-			var tgle = new System.Drawing.Size(cols, rows);
+			var gridSize = new System.Drawing.Size(cols, rows);
 			var fourCrnrs = new Point2[cols + 1][];	// quadcorners
 
 			for (int i = 0; i < fourCrnrs.Length; i++)
@@ -1333,7 +1331,7 @@ namespace Barcodes.DataMatrix
 						fourCrnrs[i + 1][j + 1],
 						fourCrnrs[i + 1][j]
 					};
-					cells[i][j] = new RegionGrid(this, reader, bwBound, corners, tgle, i, j);
+					cells[i][j] = new RegionGrid(this, reader, bwBound, corners, gridSize, i, j);
 				}
 			}
 			return cells;
