@@ -42,19 +42,19 @@ namespace BarcodeScanning {
 		Point[] rightEdgePoints = null;
 		Point[] bottomEdgePoints = null;
 
-		internal RegionGrid(DataMatrixDecoder symbol, BarReader parser, int bwBound, Point2[] blob, Size regionsMatrix, int wInRegionsMatrix, int hInRegionsMatrix) {
-			decoder = symbol;
-			bounds = symbol.ImageBounds;
-			reader = parser;
+		internal RegionGrid(DataMatrixDecoder owner, BarReader barReader, int bwBound, Point2[] cornerPoints, Size cellGrid, int column, int row) {
+			decoder = owner;
+			bounds = owner.ImageBounds;
+			reader = barReader;
 			threshold = bwBound;
-			Corners = new Point2[blob.Length];
-			for (int i = 0; i < blob.Length; i++)
-				Corners[i] = new Point2(blob[i].X, blob[i].GetY());
-			gridSize = regionsMatrix;
-			regionX = wInRegionsMatrix;
-			regionY = hInRegionsMatrix;
-			isSkewed = symbol.IsSkewed;
-			debugger = symbol.Logger;
+			Corners = new Point2[cornerPoints.Length];
+			for (int i = 0; i < cornerPoints.Length; i++)
+				Corners[i] = new Point2(cornerPoints[i].X, cornerPoints[i].GetY());
+			gridSize = cellGrid;
+			regionX = column;
+			regionY = row;
+			isSkewed = owner.IsSkewed;
+			debugger = owner.Logger;
 		}
 		internal void Clear() {
 			bounds = Rectangle.Empty;
@@ -76,10 +76,10 @@ namespace BarcodeScanning {
 					rightY = rightEdgePoints[row].Y;
 				}
 				if (regionY > 0) {
-					RegionGrid e = decoder.CellMatrix[regionX][regionY - 1];
-					if (e.rightEdgePoints != null) {
-						leftX = e.rightEdgePoints[row].X;
-						leftY = e.rightEdgePoints[row].Y;
+					RegionGrid neighbour = decoder.CellMatrix[regionX][regionY - 1];
+					if (neighbour.rightEdgePoints != null) {
+						leftX = neighbour.rightEdgePoints[row].X;
+						leftY = neighbour.rightEdgePoints[row].Y;
 					}
 				}
 				if (bottomEdgePoints != null) {
@@ -87,10 +87,10 @@ namespace BarcodeScanning {
 					bottomY = bottomEdgePoints[col].Y;
 				}
 				if (regionX > 0) {
-					RegionGrid e = decoder.CellMatrix[regionX - 1][regionY];
-					if (e.bottomEdgePoints != null) {
-						topX = e.bottomEdgePoints[col].X;
-						topY = e.bottomEdgePoints[col].Y;
+					RegionGrid neighbour = decoder.CellMatrix[regionX - 1][regionY];
+					if (neighbour.bottomEdgePoints != null) {
+						topX = neighbour.bottomEdgePoints[col].X;
+						topY = neighbour.bottomEdgePoints[col].Y;
 					}
 				}
 			}
