@@ -19,19 +19,19 @@ namespace BarcodeScanning{
 		Diagnostics.DecoderDebugger debugger = null;
 		//used to hold edge detection points before we are sure we have a barcode
 		Stack pendingPoints = null;
-		internal RegionScanWorker ( int xWidth, int xHeight, int yStartRow, int yEndRow, Obralio.Bars.BarReader parser, int bwBound, int threadNumber, BarcodeScanning.ScanRowMerger collider, byte[,] blackFlag, Obralio.Bars.Symbologies symbology, ArrayList roiSettee, Diagnostics.DecoderDebugger debugger )
+		internal RegionScanWorker ( int xWidth, int xHeight, int yStartRow, int yEndRow, Obralio.Bars.BarReader reader, int bwBound, int threadNumber, BarcodeScanning.ScanRowMerger merger, byte[,] blockFlags, Obralio.Bars.Symbologies symbology, ArrayList regions, Diagnostics.DecoderDebugger debugger )
 		{
 			width = xWidth;
 			height = xHeight;
 			startRow = yStartRow;
 			endRow = yEndRow;
-			reader = parser;
+			this.reader = reader;
 			threshold = bwBound;
 			this.threadNumber = threadNumber;
-			merger = collider;
-			blockFlags = blackFlag;
+			this.merger = merger;
+			this.blockFlags = blockFlags;
 			this.symbology = symbology;
-			regions = roiSettee;
+			this.regions = regions;
 			this.debugger = debugger;
 
 			pendingPoints = new Stack ();
@@ -83,12 +83,12 @@ namespace BarcodeScanning{
 						//from the edge detect point, flood fill outwards iteratively
 						while ( pendingPoints.Count > 0 )
 						{
-							int a = (int) pendingPoints.Pop ();
+							int packed = (int) pendingPoints.Pop ();
 
-							int pPoint = a >> 16;
-							int qPoint = a & 0xffff;
+							int column = packed >> 16;
+							int row = packed & 0xffff;
 
-							FloodFillRun (  pPoint , qPoint , locator , tolerateGaps );
+							FloodFillRun (  column , row , locator , tolerateGaps );
 						}
 
 						if ( locator.GetMinWidth () > 1 && locator.GetMinHeight () > 1 )
