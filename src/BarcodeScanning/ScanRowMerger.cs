@@ -92,7 +92,7 @@ namespace BarcodeScanning
 		/// <summary>Whether a piece above a band border and a piece below it reach the border in one column.</summary>
 		private static bool Meet(SymbolLocator above, SymbolLocator below, int border)
 		{
-			int[] lowest = above.GetXCoordinates(), highest = below.GetYCoordinates();
+			int[] lowest = above.GetColumnMaxY(), highest = below.GetColumnMinY();
 			for (int x = 0; x < lowest.Length; ++x)
 			{
 				// The workers bridge a gap of one row, so the pieces may stop a row short of the border.

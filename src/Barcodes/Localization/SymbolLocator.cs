@@ -38,9 +38,9 @@ namespace Barcodes.Localization
 
 		private Barcodes.Tracking.BarEdgeTracker edgeTracker;
 
-		internal SymbolLocator(Barcodes.Tracking.BarEdgeTracker roiFill, Diagnostics.DecoderDebugger debugger)
+		internal SymbolLocator(Barcodes.Tracking.BarEdgeTracker tracker, Diagnostics.DecoderDebugger debugger)
 		{
-			edgeTracker = roiFill;
+			edgeTracker = tracker;
 			this.debugger = debugger;
 
 			Initialize();
@@ -89,10 +89,10 @@ namespace Barcodes.Localization
 			return minHeight;
 		}
 
-		private double ComputeAspectRatio(int xx, int yy, int ww, int hh)
+		private double ComputeAspectRatio(int x1, int y1, int x2, int y2)
 		{
-			int deltaX = System.Math.Abs(xx - ww);
-			int deltaY = System.Math.Abs(yy - hh);
+			int deltaX = System.Math.Abs(x1 - x2);
+			int deltaY = System.Math.Abs(y1 - y2);
 
 			int min = System.Math.Min(deltaX, deltaY);
 			int max = System.Math.Max(deltaX, deltaY);
@@ -113,7 +113,7 @@ namespace Barcodes.Localization
 
 		internal Point2 GetCenter()
 		{
-			return new Point2((minX + maxX + 1) / (double)2.0, (minY + maxY + 1) / (double)2.0);
+			return new Point2((minX + maxX + 1) / 2.0, (minY + maxY + 1) / 2.0);
 		}
 
 		internal int GetWidth()
@@ -126,12 +126,12 @@ namespace Barcodes.Localization
 			return maxY - minY + 1;
 		}
 
-		internal int[] GetXCoordinates()
+		internal int[] GetColumnMaxY()
 		{
 			return edgeTracker.GetColumnMaxY();
 		}
 
-		internal int[] GetYCoordinates()
+		internal int[] GetColumnMinY()
 		{
 			return edgeTracker.GetColumnMinY();
 		}
@@ -426,15 +426,15 @@ namespace Barcodes.Localization
 			return corners;
 		}
 
-		internal void AddPoint(int h, int n)
+		internal void AddPoint(int x, int y)
 		{
 			if (edgeTracker != null)
 			{
-				edgeTracker.AddPoint(h, n);
+				edgeTracker.AddPoint(x, y);
 			}
 			else
 			{
-				UpdateExtremes(h, n, pointCount);
+				UpdateExtremes(x, y, pointCount);
 				pointCount++;
 			}
 		}
@@ -496,15 +496,15 @@ namespace Barcodes.Localization
 			}
 		}
 
-		internal void Merge(SymbolLocator h)
+		internal void Merge(SymbolLocator other)
 		{
-			pointCount += h.pointCount;
-			edgeTracker.MergeFrom(h.edgeTracker);
+			pointCount += other.pointCount;
+			edgeTracker.MergeFrom(other.edgeTracker);
 		}
 
 		internal bool TryAddCandidates(Obralio.Bars.Symbologies symbology, System.Collections.ArrayList candidates)
 		{
-			bool ok = edgeTracker.TryDecodeFinder(symbology, this);
+			bool ok = edgeTracker.TryAcceptBlob(symbology, this);
 
 			if (ok)
 			{
@@ -526,11 +526,11 @@ namespace Barcodes.Localization
 
 				if (corners[1] != null)
 				{
-					SymbolLocator rltt = (SymbolLocator)MemberwiseClone();
-					rltt.candidate = corners[1];
+					SymbolLocator copy = (SymbolLocator)MemberwiseClone();
+					copy.candidate = corners[1];
 					lock (candidates)
 					{
-						candidates.Add(rltt);
+						candidates.Add(copy);
 					}
 				}
 			}

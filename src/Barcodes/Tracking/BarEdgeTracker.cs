@@ -133,7 +133,7 @@ namespace Barcodes.Tracking
 				}
 			}
 		}
-		internal bool TryDecodeFinder(Symbologies symbology, SymbolLocator locator)
+		internal bool TryAcceptBlob(Symbologies symbology, SymbolLocator locator)
 		{ int i;
 			int minPoints; int minSize; int lowDensity; int highDensity;
 			double maxAspect;
