@@ -66,16 +66,15 @@ namespace Geometry
             Rectangle w = new Rectangle(h, n, p, s);
             return w;
         }
-        internal Point2 ProjectPoint(Point2 h)
+        internal Point2 ProjectPoint(Point2 point)
         {
-            double n = start.GetX() - end.GetX();
-            double p = start.GetY() - end.GetY();
-            double s = n * n;
-            double w = p * p;
-            double x = (w * start.GetX() + s * h.GetX() + n * p * (h.GetY() - start.GetY())) / (s + w);
-            double y = (s * start.GetY() + w * h.GetY() + n * p * (h.GetX() - start.GetX())) / (s + w);
-            Point2 z = new Point2(x, y);
-            return z;
+            double dx = start.GetX() - end.GetX();
+            double dy = start.GetY() - end.GetY();
+            double dx2 = dx * dx;
+            double dy2 = dy * dy;
+            double x = (dy2 * start.GetX() + dx2 * point.GetX() + dx * dy * (point.GetY() - start.GetY())) / (dx2 + dy2);
+            double y = (dx2 * start.GetY() + dy2 * point.GetY() + dx * dy * (point.GetX() - start.GetX())) / (dx2 + dy2);
+            return new Point2(x, y);
         }
         internal double DistanceTo(Point2 h)
         {
@@ -99,28 +98,28 @@ namespace Geometry
             ExtendToPoint(h.StartPoint());
             ExtendToPoint(h.EndPoint());
         }
-        private void ExtendToPoint(Point2 h)
+        private void ExtendToPoint(Point2 point)
         {
-            Point2 n = ProjectPoint(h);
-            double p = n.DistanceTo(start);
-            double s = n.DistanceTo(end);
-            double w = start.DistanceTo(end);
+            Point2 projected = ProjectPoint(point);
+            double toStart = projected.DistanceTo(start);
+            double toEnd = projected.DistanceTo(end);
+            double length = start.DistanceTo(end);
             
-            bool x = !(p > w) || !(p > s);
+            bool inRange = !(toStart > length) || !(toStart > toEnd);
             
-            if (!x)
+            if (!inRange)
             {
-                end.SetX(n.GetX());
-                end.SetY(n.GetY());
+                end.SetX(projected.GetX());
+                end.SetY(projected.GetY());
             }
             else
             {
-                x = !(s > w) || !(s > p);
+                inRange = !(toEnd > length) || !(toEnd > toStart);
                 
-                if (!x)
+                if (!inRange)
                 {
-                    start.SetX(n.GetX());
-                    start.SetY(n.GetY());
+                    start.SetX(projected.GetX());
+                    start.SetY(projected.GetY());
                 }
             }
         }
