@@ -17,44 +17,44 @@ namespace Geometry.Regions
 
 		internal PolygonRegion(int[] xPoints, int[] yPoints, int numbPoints)
 		{
-			int num = 2147483647;
-			int num2 = 2147483647;
-			int num3 = -2147483648;
-			int num4 = -2147483648;
+			int minX = int.MaxValue;
+			int minY = int.MaxValue;
+			int maxX = int.MinValue;
+			int maxY = int.MinValue;
 			PointCount = numbPoints;
-			Point[] array = new Point[numbPoints];
-			byte[] array2 = new byte[numbPoints];
+			Point[] points = new Point[numbPoints];
+			byte[] types = new byte[numbPoints];
 			XCoords = new int[numbPoints];
 			YCoords = new int[numbPoints];
 			for (int i = 0; i < numbPoints; i++)
 			{
-				array[i] = new Point(xPoints[i], yPoints[i]);
-				array2[i] = 1;
-				if (xPoints[i] < num)
+				points[i] = new Point(xPoints[i], yPoints[i]);
+				types[i] = (byte)PathPointType.Line;
+				if (xPoints[i] < minX)
 				{
-					num = xPoints[i];
+					minX = xPoints[i];
 				}
-				if (yPoints[i] < num2)
+				if (yPoints[i] < minY)
 				{
-					num2 = yPoints[i];
+					minY = yPoints[i];
 				}
-				if (xPoints[i] > num3)
+				if (xPoints[i] > maxX)
 				{
-					num3 = xPoints[i];
+					maxX = xPoints[i];
 				}
-				if (yPoints[i] > num4)
+				if (yPoints[i] > maxY)
 				{
-					num4 = yPoints[i];
+					maxY = yPoints[i];
 				}
 				XCoords[i] = xPoints[i];
 				YCoords[i] = yPoints[i];
 			}
-			array2[0] = 0;
-			array2[numbPoints - 1] |= 128;
-			GraphicsPath path = new GraphicsPath(array, array2);
+			types[0] = (byte)PathPointType.Start;
+			types[numbPoints - 1] |= (byte)PathPointType.CloseSubpath;
+			GraphicsPath path = new GraphicsPath(points, types);
 			region = new Region(path);
 			path.Dispose();
-			bounds = new Rectangle(num, num2, num3 - num, num4 - num2);
+			bounds = new Rectangle(minX, minY, maxX - minX, maxY - minY);
 		}
 
 		internal Rectangle GetBounds()
