@@ -9,19 +9,19 @@ namespace Scanning.Shapes
 
         internal bool Overlaps(PolygonShape h)
         {
-            int num = 0;
+            int i = 0;
             if (GetBounds().IntersectsWith(h.GetBounds()))
             {
-                for (num = 0; num < PointCount; num++)
+                for (i = 0; i < PointCount; i++)
                 {
-                    if (h.IsPointVisible(XCoords[num], YCoords[num]))
+                    if (h.IsPointVisible(XCoords[i], YCoords[i]))
                     {
                         return true;
                     }
                 }
-                for (num = 0; num < h.PointCount; num++)
+                for (i = 0; i < h.PointCount; i++)
                 {
-                    if (IsPointVisible(h.XCoords[num], h.YCoords[num]))
+                    if (IsPointVisible(h.XCoords[i], h.YCoords[i]))
                     {
                         return true;
                     }
@@ -68,12 +68,12 @@ namespace Scanning.Shapes
             int j;
             for (j = 1; j < PointCount; j++)
             {
-                int num = i + j;
-                if (num >= PointCount)
+                int shapeIndex = i + j;
+                if (shapeIndex >= PointCount)
                 {
-                    num -= PointCount;
+                    shapeIndex -= PointCount;
                 }
-                if (shape.XCoords[num] != XCoords[j] || shape.YCoords[num] != YCoords[j])
+                if (shape.XCoords[shapeIndex] != XCoords[j] || shape.YCoords[shapeIndex] != YCoords[j])
                 {
                     break;
                 }
@@ -84,12 +84,12 @@ namespace Scanning.Shapes
             }
             for (j = PointCount - 1; j >= 0; j--)
             {
-                int num2 = i - j;
-                if (num2 < 0)
+                int shapeIndex = i - j;
+                if (shapeIndex < 0)
                 {
-                    num2 += PointCount;
+                    shapeIndex += PointCount;
                 }
-                if (shape.XCoords[num2] != XCoords[j] || shape.YCoords[num2] != YCoords[j])
+                if (shape.XCoords[shapeIndex] != XCoords[j] || shape.YCoords[shapeIndex] != YCoords[j])
                 {
                     return false;
                 }
