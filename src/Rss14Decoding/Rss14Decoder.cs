@@ -100,10 +100,10 @@ namespace Rss14Decoding
 						(runs[start] + runs[start + 1]);
 					if (ratio >= 4 && ratio <= 9)
 					{
-						int transY = ParseFinderPattern(runs, start + 2, false);
-						if (transY >= 0)
+						int finderValue = ParseFinderPattern(runs, start + 2, false);
+						if (finderValue >= 0)
 						{
-							CreateEdge(x, y, runs, start, 5, direction, transY, false, threshold);
+							CreateEdge(x, y, runs, start, 5, direction, finderValue, false, threshold);
 							if (runSum < smallestError)
 								smallestError = runSum;
 						}
@@ -116,7 +116,7 @@ namespace Rss14Decoding
 			return smallestError;
 		}
 
-		internal override bool LinkEdges(int direction, int[] errorL, BarEdge leftEdge, BarEdge rightEdge)
+		internal override bool LinkEdges(int count, int[] runs, BarEdge leftEdge, BarEdge rightEdge)
 		{
 			int sum = leftEdge.Value % 100 + rightEdge.Value % 100;
 			sum %= 79;
@@ -162,7 +162,7 @@ namespace Rss14Decoding
 		{
 			double slope = edge.GetSlope();
 			int offset = edge.Length() * 20 / 15;
-			int unknown1 = edge.GetOrientation();
+			int orientation = edge.GetOrientation();
 
 			// Unit vector perpendicular to slope of the barcode row
 			double perpSlope = Math.Sqrt(slope * slope + 1);
@@ -171,7 +171,7 @@ namespace Rss14Decoding
 
 			int dx = (int)(offset * cosine * cosine);
 			int dy = (int)(offset * cosine * sine);
-			switch (unknown1)
+			switch (orientation)
 			{
 				case 90:
 					dy = -dy;
@@ -230,28 +230,28 @@ namespace Rss14Decoding
 			Point2 startPoint = edge.GetLine().StartPoint();
 			Point2 endPoint = edge.GetLine().EndPoint();
 
-			double ypoints1 = startPoint.GetX(), xpoints1 = startPoint.GetY();
-			double ypoints2 = endPoint.GetX(), xpoints2 = endPoint.GetY();
+			double startX = startPoint.GetX(), startY = startPoint.GetY();
+			double endX = endPoint.GetX(), endY = endPoint.GetY();
 
 			Point2 probeStart = null;
 			Point2 probeEnd = null;
 			switch (angle)
 			{
 				case 90:
-					probeStart = new Point2(ypoints1 + distance, xpoints1);
-					probeEnd = new Point2(ypoints2 + distance, xpoints2);
+					probeStart = new Point2(startX + distance, startY);
+					probeEnd = new Point2(endX + distance, endY);
 					break;
 				case 270:
-					probeStart = new Point2(ypoints1 - distance, xpoints1);
-					probeEnd = new Point2(ypoints2 - distance, xpoints2);
+					probeStart = new Point2(startX - distance, startY);
+					probeEnd = new Point2(endX - distance, endY);
 					break;
 				case 180:
-					probeStart = new Point2(ypoints1, xpoints1 + distance);
-					probeEnd = new Point2(ypoints2, xpoints2 + distance);
+					probeStart = new Point2(startX, startY + distance);
+					probeEnd = new Point2(endX, endY + distance);
 					break;
 				case 360:
-					probeStart = new Point2(ypoints1, xpoints1 - distance);
-					probeEnd = new Point2(ypoints2, xpoints2 - distance);
+					probeStart = new Point2(startX, startY - distance);
+					probeEnd = new Point2(endX, endY - distance);
 					break;
 			}
 			Point2 projectedStart = edge.GetLine().ProjectPoint(probeStart);
@@ -293,13 +293,13 @@ namespace Rss14Decoding
 				int dx = isLeft ? -1 : 1;
 				dx *= angle == 90 ? 1 : -1;
 				dx *= isFirst ? 1 : -1;
-				int x = 0; // don't change y
+				int dy = 0; // don't change y
 				int yStep = ye > ys ? 1 : -1;
 				int position = (int)ys;
 				while (position != (int)ye + yStep) // for ys to ye, inclusive
 				{
 					int cross = (int)(intercept + position * slp + 0.5);
-					int reading = ReadCharacterAt(cross, dx, position, x, isLeft, isFirst, reader, edge);
+					int reading = ReadCharacterAt(cross, dx, position, dy, isLeft, isFirst, reader, edge);
 					if (reading != -1)
 						counter.Increment(reading);
 					position += yStep;
@@ -311,14 +311,14 @@ namespace Rss14Decoding
 				int dy = isLeft ? -1 : 1;
 				dy *= angle == 180 ? 1 : -1;
 				dy *= isFirst ? 1 : -1;
-				int y = 0; // don't change x
+				int dx = 0; // don't change x
 				int xStep = xe > xs ? 1 : -1;
 				int position = (int)xs;
 				while (position != (int)xe + xStep) // for xs to xe, inclusive
 				{
 					int cross = (int)(intercept + position * slp + 0.5);
 
-					int reading = ReadCharacterAt(position, y, cross, dy, isLeft, isFirst, reader, edge);
+					int reading = ReadCharacterAt(position, dx, cross, dy, isLeft, isFirst, reader, edge);
 					if (reading != -1)
 						counter.Increment(reading);
 					position += xStep;
@@ -573,7 +573,7 @@ namespace Rss14Decoding
 			}
 		}
 
-		private int GetRssValue(int[] widths, int count, int numchars, int rightGuard)
+		private int GetRssValue(int[] widths, int count, int maxWidth, int noNarrow)
 		{
 			int result = 0;
 			int sum = 0;
@@ -587,17 +587,17 @@ namespace Rss14Decoding
 				while (elementWidth < widths[i])
 				{
 					int subValue = Combinations(sum - elementWidth - 1, count - i - 2);
-					if (rightGuard == 0 && narrowMask == 0 && sum - elementWidth - (count - i - 1) >= count - i - 1)
+					if (noNarrow == 0 && narrowMask == 0 && sum - elementWidth - (count - i - 1) >= count - i - 1)
 						subValue -= Combinations(sum - elementWidth - (count - i), count - i - 2);
 					if (count - i - 1 > 1)
 					{
 						int lessValue = 0;
 						for (int j = sum - elementWidth - (count - i - 2);
-							j > numchars; j--)
+							j > maxWidth; j--)
 							lessValue += Combinations(sum - elementWidth - j - 1, count - i - 3);
 						subValue -= lessValue * (count - 1 - i);
 					}
-					else if (sum - elementWidth > numchars)
+					else if (sum - elementWidth > maxWidth)
 						subValue--;
 					result += subValue;
 					elementWidth++;
@@ -720,14 +720,13 @@ namespace Rss14Decoding
 
 			if (!outside)
 			{
-				int result = 0, modier = -1;
+				int result = 0;
 				for (int i = 0; i < ElementCount; i++)
 					result = result * 10 + finderWidths[i];
-				object obj = finderPatternIndex[result];
-				if (obj != null)
+				object index = finderPatternIndex[result];
+				if (index != null)
 				{
-					modier = (int)obj;
-					return modier;
+					return (int)index;
 				}
 			}
 			return -1;
