@@ -80,7 +80,7 @@ namespace RssLimitedDecoding {
 		internal void ClearState(int value) {
 		}
 
-		internal override int CalculateRun(int line, int position, int count, int[] runs, int threshold, int direction) {
+		internal override int CalculateRun(int x, int y, int count, int[] runs, int direction, int threshold) {
 			int start = 0;
 			if (runs[0] == 0) {
 				start = 2;
@@ -96,8 +96,8 @@ namespace RssLimitedDecoding {
 				if (!guardTooWide) {
 					int guard = MatchGuardPattern(runs, start);
 					if (guard >= 0) {
-						BarEdge startEdge = CreateEdge(line, position, runs, start, 14, threshold, guard, true, direction);
-						BarEdge endEdge = CreateEdge(line, position, runs, start, 14, threshold, guard, false, direction);
+						BarEdge startEdge = CreateEdge(x, y, runs, start, 14, direction, guard, true, threshold);
+						BarEdge endEdge = CreateEdge(x, y, runs, start, 14, direction, guard, false, threshold);
 						if (!(startEdge.GetLinkedEdges() != null && startEdge.GetLinkedEdges().Contains(endEdge))) {
 							startEdge.AddLinkedEdge(endEdge);
 						}
@@ -118,7 +118,7 @@ namespace RssLimitedDecoding {
 			return minTotal;
 		}
 
-		internal override bool LinkEdges(int line, int[] runs, BarEdge left, BarEdge right) {
+		internal override bool LinkEdges(int count, int[] runs, BarEdge left, BarEdge right) {
 			int check = left.Value % 100 + right.Value % 100;
 			check %= 89;
 			if (check != left.Function() || check != right.Function()) {
