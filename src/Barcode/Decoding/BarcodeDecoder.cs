@@ -45,13 +45,13 @@ namespace Barcode.Decoding
       digitCount = supplemental;
     }
 
-    internal override int CalculateRun(int x, int y, int index, int[] runs, int first, int last)
+    internal override int CalculateRun(int x, int y, int count, int[] runs, int direction, int threshold)
     {
       int result = System.Int32.MaxValue;
       return result;
     }
 
-    internal override bool LinkEdges(int index, int[] runs, Obralio.Bars.BarEdge first, Obralio.Bars.BarEdge second)
+    internal override bool LinkEdges(int count, int[] runs, Obralio.Bars.BarEdge first, Obralio.Bars.BarEdge second)
     {
       bool linked = false;
       return linked;
