@@ -7,12 +7,12 @@ namespace Barcodes.Code32Decoding
 	internal class Code32Reader : SymbolDecoder
 	{
 		private int quietZoneReducer;
-		private ArrayList _LookUp;
+		private ArrayList characters;
 
 		const int IC_BARCODE_12_DIGITS = 10;
 		const int IC_BARCODE_WIDTH = 32;
 
-		static int [] CODABLOCKF_STARTELEMENT = {111221211, 211211112, 112211112, 212211111, 111221112, 211221111, 112221111,
+		static int [] patterns = {111221211, 211211112, 112211112, 212211111, 111221112, 211221111, 112221111,
 			111211212, 211211211, 112211211, 112112112, 212112111, 111122112, 112122111, 111112212, 211112211, 111122211, 211111122, 112111122, 212111121, 111121122,
 			112121121, 111111222, 211111221, 112111221, 111121221, 221111112, 122111112, 222111111, 121121112, 221121111, 122121111, 121121211};
 
@@ -26,8 +26,8 @@ namespace Barcodes.Code32Decoding
 
 			codingTable = new Hashtable();
 
-			for (int i = 0; i < CODABLOCKF_STARTELEMENT.Length; i++)
-				codingTable[CODABLOCKF_STARTELEMENT[i]] = i;
+			for (int i = 0; i < patterns.Length; i++)
+				codingTable[patterns[i]] = i;
 
 		}
 
@@ -35,7 +35,7 @@ namespace Barcodes.Code32Decoding
 		// Constructor
 		internal Code32Reader(Diagnostics.DecoderDebugger debugger, int quietZoneReducer) : base (debugger)
 		{
-			_LookUp = new ArrayList();
+			characters = new ArrayList();
 			this.quietZoneReducer = quietZoneReducer;
 
 		}
@@ -69,7 +69,7 @@ namespace Barcodes.Code32Decoding
 		}
 
 
-		internal override int CalculateRun(int index, int next, int length, int [] widths, int total, int flags)
+		internal override int CalculateRun(int x, int y, int length, int [] widths, int direction, int threshold)
 		{
 			int	start = 0;
 
@@ -87,10 +87,10 @@ namespace Barcodes.Code32Decoding
 			{
 				if ((start == 1 || widths[start-1] > workout_total / divisions) && (widths[start + 9] < (workout_total / 2)))
 				{  // Normal start character
-					int	startCode = GStartCode(widths, start, 9, 12);
+					int	startCode = DecodeCharacter(widths, start, 9, 12);
 					if (startCode == IC_BARCODE_WIDTH)
 					{
-						CreateEdge(index, next, widths, start, 9, total, startCode, true, flags);
+						CreateEdge(x, y, widths, start, 9, direction, startCode, true, threshold);
 						if (workout_total < min)
 							min = workout_total;
 					}
@@ -99,10 +99,10 @@ namespace Barcodes.Code32Decoding
 				{
 					if ((widths[start-1] < workout_total / 2) && (start+9 == length-1 || widths[start+9] > workout_total / divisions))
 					{  // Upside down start character
-						int startCode = GStartCode(widths, start, 9, 12);
+						int startCode = DecodeCharacter(widths, start, 9, 12);
 						if (startCode == IC_BARCODE_WIDTH)
 						{
-							CreateEdge(index, next, widths, start, 9, total, startCode, false, flags);
+							CreateEdge(x, y, widths, start, 9, direction, startCode, false, threshold);
 							if (workout_total < min)
 								min = workout_total;
 						}
@@ -118,7 +118,7 @@ namespace Barcodes.Code32Decoding
 		}
 
 
-		internal override bool LinkEdges(int barEnd, int [] widths, Obralio.Bars.BarEdge errorColumn, Obralio.Bars.BarEdge intBarCode)
+		internal override bool LinkEdges(int barEnd, int [] widths, Obralio.Bars.BarEdge startEdge, Obralio.Bars.BarEdge endEdge)
 		{
 			int	start = 0;
 			int	stop;
@@ -150,14 +150,14 @@ namespace Barcodes.Code32Decoding
 			{
 				if (lengthCheck == 0)
 				{  // Get the start character
-					stop = GStartCode(widths, start, 9, 12);
+					stop = DecodeCharacter(widths, start, 9, 12);
 					start += IC_BARCODE_12_DIGITS;
 
 					lengthCheck = 1;
 					if (stop == IC_BARCODE_WIDTH)
 					{
-						_LookUp.Clear();
-						_LookUp.Add(stop);
+						characters.Clear();
+						characters.Add(stop);
 					}
 					else
 						return false;
@@ -166,27 +166,27 @@ namespace Barcodes.Code32Decoding
 				{
 					if (barEnd - start > 9)
 					{  // Not yet finished
-						stop = GStartCode(widths, start, 9, 12);
+						stop = DecodeCharacter(widths, start, 9, 12);
 						if (stop == IC_BARCODE_WIDTH)
 							return false;
 						if ((stop >= 0 && stop <= 43) || (stop == 65535))
 						{
 							start += IC_BARCODE_12_DIGITS;
 							lengthCheck++;
-							_LookUp.Add(stop);
+							characters.Add(stop);
 						}
 						else
 							return false;
 					}
 					else
 					{  // End character
-						stop = GStartCode(widths, start, 9, 12);
+						stop = DecodeCharacter(widths, start, 9, 12);
 						if (stop == IC_BARCODE_WIDTH)
 						{
-							_LookUp.Add(stop);
+							characters.Add(stop);
 							if (start != barEnd - 9)
 								return false;
-							AddBarCode(_LookUp, -1, -1, errorColumn, intBarCode);
+							AddBarCode(characters, -1, -1, startEdge, endEdge);
 							return true;
 						}
 						else
@@ -201,20 +201,20 @@ namespace Barcodes.Code32Decoding
 		private bool CheckSum(string decoded)
 		{
 
-			int firstSum = 2 * (decoded[1] - '0');
+			int doubledFirst = 2 * (decoded[1] - '0');
 
-			int As1 = firstSum / IC_BARCODE_12_DIGITS + 2 * (decoded[3] - '0') / IC_BARCODE_12_DIGITS + 2 * (decoded[5] - '0') / IC_BARCODE_12_DIGITS + 2 * (decoded[7] - '0') / IC_BARCODE_12_DIGITS +
+			int doubledSum = doubledFirst / IC_BARCODE_12_DIGITS + 2 * (decoded[3] - '0') / IC_BARCODE_12_DIGITS + 2 * (decoded[5] - '0') / IC_BARCODE_12_DIGITS + 2 * (decoded[7] - '0') / IC_BARCODE_12_DIGITS +
 				2 * (decoded[1] - '0') % IC_BARCODE_12_DIGITS + 2 * (decoded[3] - '0') % IC_BARCODE_12_DIGITS + 2 * (decoded[5] - '0') % IC_BARCODE_12_DIGITS + 2 * (decoded[7] - '0') % IC_BARCODE_12_DIGITS;
 
-			int As2 = decoded[0]	- '0'	+ decoded[2]	- '0'	+ decoded[4]	- '0'	+ decoded[6]	- '0';
+			int plainSum = decoded[0]	- '0'	+ decoded[2]	- '0'	+ decoded[4]	- '0'	+ decoded[6]	- '0';
 
-			int check = (As1		+ As2) % IC_BARCODE_12_DIGITS;
+			int check = (doubledSum		+ plainSum) % IC_BARCODE_12_DIGITS;
 
 			return check == decoded[8]	- '0';
 		}
 
 
-		private int GStartCode(int [] widths, int start, int length, int accuracy)
+		private int DecodeCharacter(int [] widths, int start, int length, int accuracy)
 		{
 			int workout;
 			int total = 0;
@@ -294,27 +294,26 @@ namespace Barcodes.Code32Decoding
 
 		internal override string ConvertText(string decoded)
 		{
-			int storage = decoded[decoded.Length-2];
+			int value = decoded[decoded.Length-2];
 			int count = IC_BARCODE_WIDTH;
 
 			for (int workout = decoded.Length-3; workout >= 1; workout--)
 			{
-				int numberSixChars = decoded[workout];
-				storage += numberSixChars * count;
+				int digit = decoded[workout];
+				value += digit * count;
 				count = count * IC_BARCODE_WIDTH;
 			}
 
-			string full = "" + storage;
+			string full = "" + value;
 
 			while (full.Length < 9)
 				full = "0" + full;
 
 
-			if (CheckSum(full) == false)
+			if (!CheckSum(full))
 				return null;
 
-			string result = "A" + full;
-			return result;
+			return "A" + full;
 
 		}
 	}
