@@ -333,7 +333,7 @@ namespace Barcodes.Code39
 		}
 
 		private int DecodeCharacter( int[] numbers,
-				int startAddress, bool useSkinnyWideInnerQuietZone)
+				int startAddress, bool isGuard)
 		{
 			int sum = 0; 
 			int min = int.MaxValue;
@@ -366,23 +366,23 @@ namespace Barcodes.Code39
 			}
 
 			// find the narrowest space
-			int reservedEnumerativeState = int.MaxValue;
-			int reservedEnumerativeLocation = -1;
+			int extremeWidth = int.MaxValue;
+			int narrowestSpacePosition = -1;
 			int i;
 
 			for ( i = 1; i < 9; i += 2 )
 			{
-				if ( bars[i] < reservedEnumerativeState )
+				if ( bars[i] < extremeWidth )
 				{
-					reservedEnumerativeState = bars[i];
-					reservedEnumerativeLocation = i;
+					extremeWidth = bars[i];
+					narrowestSpacePosition = i;
 				}
 			}
 
 			// look for another space that is not wider than every bar
 			for ( i = 1; i < 9; i += 2 )
 			{
-				if ( i != reservedEnumerativeLocation )
+				if ( i != narrowestSpacePosition )
 				{
 					int j;
 					for ( j = 0; j < 9; j += 2 )
@@ -421,7 +421,7 @@ namespace Barcodes.Code39
 					}
 				}
 
-				if ( !extraWide && !( useSkinnyWideInnerQuietZone && leftPosition == 1 ) )
+				if ( !extraWide && !( isGuard && leftPosition == 1 ) )
 				{
 					if ( tracing )
 					{
@@ -444,18 +444,18 @@ namespace Barcodes.Code39
 				bars[widestBarPosition] = int.MinValue + 1;
 
 				// find the second widest bar, which must be unique
-				reservedEnumerativeState = int.MinValue + 1;
+				extremeWidth = int.MinValue + 1;
 				int rightPosition = -1;
 				bool secondUnique = false;
 				for ( int j = 0; j < 9; j += 2 )
 				{
-					if ( bars[j] > reservedEnumerativeState )
+					if ( bars[j] > extremeWidth )
 					{
-						reservedEnumerativeState = bars[j];
+						extremeWidth = bars[j];
 						rightPosition = j;
 						secondUnique = true;
 					}
-					else if ( bars[j] == reservedEnumerativeState )
+					else if ( bars[j] == extremeWidth )
 					{
 						secondUnique = false;
 					}
@@ -488,13 +488,13 @@ namespace Barcodes.Code39
 
 				for ( int j = 1; j < 9; j += 2 )
 				{
-					if ( j == reservedEnumerativeLocation )
+					if ( j == narrowestSpacePosition )
 					{
 						bars[j] = 1;
 					}
 					else
 					{
-						if ( bars[j] == reservedEnumerativeState )
+						if ( bars[j] == extremeWidth )
 						{
 							if ( tracing )
 							{
