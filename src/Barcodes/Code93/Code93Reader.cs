@@ -10,7 +10,6 @@ namespace Barcodes.Code93
 	#region __Usings__
 	
 	using Debugger = Diagnostics.DecoderDebugger;
-	using MiscUtils = Obralio.Bars;
 	
 	#endregion
 	
@@ -147,8 +146,8 @@ namespace Barcodes.Code93
                 int row,
                 int rowWidth,
                 int[] counters,
-                int whiteRunStart,
-                int mode)
+                int direction,
+                int threshold)
         {
 			int i;
 			int start;
@@ -173,13 +172,13 @@ namespace Barcodes.Code93
 				if ((start == 1 || counters[start-1] > total/divisor)
 					&& counters[start+PatternLength] < total/2)
 				{
-					int countersValue =
+					int code =
 					  MatchPattern(counters, start, PatternLength, 9,
 					             StartCode, StartCode);
-					if (countersValue == StartCode)
+					if (code == StartCode)
 					{
 						CreateEdge(width,row,counters,
-								start,PatternLength,whiteRunStart,countersValue,true,mode);
+								start,PatternLength,direction,code,true,threshold);
 						if (total < smallestModuleWidth)
 							smallestModuleWidth=total;
 					} 
@@ -187,13 +186,13 @@ namespace Barcodes.Code93
 				else if (counters[start-1] < total/2
 					&& (start+7 == rowWidth-1 || counters[start+7] > total/divisor))
 				{
-					int bothCountersValue =
+					int code =
 								MatchPattern(counters, start, 7, 10,
 										  StopCode, StopCode);
-					if (bothCountersValue == StopCode)
+					if (code == StopCode)
 					{
 						CreateEdge(width,row,counters,
-						             start,7,whiteRunStart,bothCountersValue,false,mode);
+						             start,7,direction,code,false,threshold);
 						if (total < smallestModuleWidth)
 							smallestModuleWidth=total;
 					}
@@ -209,8 +208,8 @@ namespace Barcodes.Code93
         internal override bool LinkEdges(
                 int rowWidth,
                 int[] counters,
-                MiscUtils.BarEdge firstEdge,
-                MiscUtils.BarEdge secondEdge)
+                BarEdge firstEdge,
+                BarEdge secondEdge)
         {
             int nextStart = 0;
             int countersValue;
