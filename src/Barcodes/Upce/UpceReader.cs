@@ -136,7 +136,7 @@ namespace Barcodes.Upce
             return 3.923076923076923;
         }
 
-        internal override int CalculateRun(int scale, int line, int runCount, int[] runs, int origin, int extent)
+        internal override int CalculateRun(int x, int y, int runCount, int[] runs, int direction, int threshold)
         {
             int sum = 0;  //sum
             int guardSum = 0; //new sum
@@ -175,7 +175,7 @@ namespace Barcodes.Upce
                     leftValue = MatchDigitPattern(runs, position, 7, 10, 20, 39);
                     if (leftValue >= 0)
                     {
-                        CreateEdge(scale, line, runs, position, 7, origin, leftValue, true, extent);
+                        CreateEdge(x, y, runs, position, 7, direction, leftValue, true, threshold);
                         if (sum < zMinValue)
                             zMinValue = sum;
                     }
@@ -186,7 +186,7 @@ namespace Barcodes.Upce
                     rightValue = MatchDigitPattern(runs, position - 3, 10, 13, 40, 59);
                     if (rightValue >= 0)
                     {
-                        CreateEdge(scale, line, runs, position - 3, 10, origin, rightValue, false, extent);
+                        CreateEdge(x, y, runs, position - 3, 10, direction, rightValue, false, threshold);
 
                         if (sum < zMinValue)
                             zMinValue = sum;
@@ -297,13 +297,13 @@ namespace Barcodes.Upce
                 sb.Append(intTemp);
             }
 
-            object intOddEvenLeft = _htblParity[sbOrder.ToString()];
-            if (intOddEvenLeft == null)
+            object parityEntry = _htblParity[sbOrder.ToString()];
+            if (parityEntry == null)
                 return null;
-            int HasOnlyLeftSymbol = (int)intOddEvenLeft;
+            int systemAndCheckDigit = (int)parityEntry;
 
             StringBuilder sb_ = new StringBuilder();
-            sb_.Append(HasOnlyLeftSymbol / 10);
+            sb_.Append(systemAndCheckDigit / 10);
             sb_.Append(sb[0]);
             sb_.Append(sb[1]);
 
@@ -339,7 +339,7 @@ namespace Barcodes.Upce
                 sb_.Append(cTemp);
             }
 
-            sb_.Append(HasOnlyLeftSymbol % 10); //tack on last digit
+            sb_.Append(systemAndCheckDigit % 10); //tack on last digit
 
             string sRtn = sb_.ToString();
             return VerifyCheckDigit(sRtn) ? sRtn : null;
