@@ -16,7 +16,7 @@ namespace Barcodes.Patch
 														1121211,
 														1111212,
 														1121112 } ;
-		private static System.Collections.Hashtable isPatchCodeHash = null ;
+		private static System.Collections.Hashtable patchCodeIndex = null ;
 
 		// The bars beside the reading window are compared with the window's
 		// total width divided by twice this value.
@@ -34,9 +34,9 @@ namespace Barcodes.Patch
 
 		static PatchReader()
 		{
-			isPatchCodeHash = new System.Collections.Hashtable() ;
+			patchCodeIndex = new System.Collections.Hashtable() ;
 			for (int i = 0 ; i < kPatchCodes.Length ; i++)
-				PatchReader.isPatchCodeHash[PatchReader.kPatchCodes[i]] = i ;
+				PatchReader.patchCodeIndex[PatchReader.kPatchCodes[i]] = i ;
 		}
 
 		// ----------------------------------------------------------------
@@ -76,7 +76,7 @@ namespace Barcodes.Patch
 		internal override int CalculateRun(
 			int			xOffset, 				int		yOffset, 
 			int			barCount,				int[]	barWidths,
-			int			magnificationFactor,	int		fingerprintIndex)
+			int			direction,				int		threshold)
 		{
 			int maxElement = 0 ;
 			int lastElement ;
@@ -111,14 +111,14 @@ namespace Barcodes.Patch
 						this.CreateEdge(
 							xOffset, yOffset,
 							barWidths, i, kMaxPatchHeight,
-							magnificationFactor, charCode, true, fingerprintIndex ) ;
+							direction, charCode, true, threshold ) ;
 						if (maxElement < maxBarWidth)
 							maxBarWidth = maxElement ;
 						
 						this.CreateEdge(
 							xOffset, yOffset,
 							barWidths, i, kMaxPatchHeight,
-							magnificationFactor, charCode, false, fingerprintIndex ) ;	
+							direction, charCode, false, threshold ) ;	
 						if (maxElement < maxBarWidth)
 							maxBarWidth = maxElement ;
 					}
@@ -153,7 +153,7 @@ namespace Barcodes.Patch
 		/// <summary>
 		/// Converts the bar pattern into a numeric code by assigning 1 to narrow
 		/// elements and 2 to wide ones; elements far too narrow or too wide give -1.
-		/// The code is then looked up in the Hashtable isPatchCodeHash, and the
+		/// The code is then looked up in the Hashtable patchCodeIndex, and the
 		/// value -1 is returned if it was not found.
 		/// </summary>
 		private int ToNumeric( int[] barWidths, int startIndex, int span, int fingerprintIndex )
@@ -179,7 +179,7 @@ namespace Barcodes.Patch
 						return -1 ;
 				}
 
-				object patchCode = PatchReader.isPatchCodeHash[result] ;
+				object patchCode = PatchReader.patchCodeIndex[result] ;
 				if (patchCode == null)
 					return -1 ;
 				return (int) patchCode ;
@@ -189,9 +189,9 @@ namespace Barcodes.Patch
 
 		// ----------------------------------------------------------------
 
-		internal override string ConvertText( string dotLessData )
+		internal override string ConvertText( string text )
 		{
-			return TextHelpers.DecodeBase64Text("UABhAHQAYwBoACAA") + TextHelpers.DecodeBase64Text("MQAyADMANAA2AFQA")[dotLessData[0]] ;
+			return TextHelpers.DecodeBase64Text("UABhAHQAYwBoACAA") + TextHelpers.DecodeBase64Text("MQAyADMANAA2AFQA")[text[0]] ;
 		}
 
 		// ----------------------------------------------------------------
