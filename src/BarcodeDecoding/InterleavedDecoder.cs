@@ -282,23 +282,22 @@ namespace BarcodeDecoding
         private bool IsChecksumValid(string g)
         {
             // Check checksum
-            int A = 0;
-            int B = 0;
-            int cValue = g[g.Length - 1];
+            int oddSum = 0;
+            int evenSum = 0;
+            int checkDigit = g[g.Length - 1];
             int j = (g.Length - 2);
             while ((j >= 0))
             {
-                A += g[j];
+                oddSum += g[j];
                 j -= 2;
             }
             j = (g.Length - 3);
             while ((j >= 0))
             {
-                B += g[j];
+                evenSum += g[j];
                 j -= 2;
             }
-            bool L = (((A * 3 + B + cValue) % 10) == 0);
-            return L;
+            return (((oddSum * 3 + evenSum + checkDigit) % 10) == 0);
         }
 
         /// <summary>Decode interleaved bars and spaces as a pair of decimal digits in 2 of 5 code.</summary>
@@ -316,8 +315,8 @@ namespace BarcodeDecoding
             int average;
             int max = 0;
             int which = -1;
-            bool flag = false;
-            bool flag1 = false;
+            bool barsTied = false;
+            bool spacesTied = false;
 
             // Compute narrow energy if not supplied
             if (narrowEnergy == -1)
@@ -331,11 +330,11 @@ namespace BarcodeDecoding
             // Validate that min and max widths are correct
             for (i = 0; (i < inLen); ++i)
             {
-                int tmp = bars[(offset + i)];
-                if ((tmp < (average / 3)))
+                int width = bars[(offset + i)];
+                if ((width < (average / 3)))
                     return -1;
 
-                if ((tmp > (average * 4)))
+                if ((width > (average * 4)))
                     return -1;
             }
 
@@ -366,7 +365,7 @@ namespace BarcodeDecoding
             for (i = 0; (i < inLen); i += 2)
             {
                 if (widths[i] == max)
-                    flag = true;
+                    barsTied = true;
             }
             nbBars = 0;
             while ((nbBars < 2))
@@ -388,7 +387,7 @@ namespace BarcodeDecoding
             for (i = 1; (i < inLen); i += 2)
             {
                 if (widths[i] == max)
-                    flag1 = true;
+                    spacesTied = true;
             }
 
             // Make sure that with 14 elements the first 4 are all narrow
@@ -421,7 +420,7 @@ namespace BarcodeDecoding
             object objectEven;
             int oddValue;
             int evenValue;
-            if (flag)
+            if (barsTied)
             {
                 oddValue = 10;
             }
@@ -431,7 +430,7 @@ namespace BarcodeDecoding
                 if (objectOdd == null) return -1;
                 oddValue = (int) objectOdd;
             }
-            if (flag1)
+            if (spacesTied)
             {
                 evenValue = 10;
             }
