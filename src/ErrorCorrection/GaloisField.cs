@@ -172,23 +172,23 @@ namespace ErrorCorrection
 
         private int DecodeBlocks(int[] codewords, int sizeIndex)
         {
-            int i, l, m, is_sub_h;
+            int i, l, m, blockData;
             int data_cw = dataCodewords[sizeIndex];
             int ecc_cw = eccCodewords[sizeIndex];
             int num_blocks = blockCounts[sizeIndex];
             int status = 0;
             int ret;
 
-            is_sub_h = data_cw;
+            blockData = data_cw;
 
             for (m = 0; m < num_blocks; m++)
             {
                 if (m == 8)
                 {
-                    is_sub_h--;
+                    blockData--;
                 }
 
-                blockLength = is_sub_h + ecc_cw;
+                blockLength = blockData + ecc_cw;
 
                 ComputeSyndromes(codewords, blockLength, ecc_cw / 2, num_blocks, m);
 
@@ -238,23 +238,23 @@ namespace ErrorCorrection
 
         internal int CorrectErrorsAt(int[] codewords, int dataCount, int eccCount)
         {
-            int s = 1;
+            int blocks = 1;
             int i, m, l, ret;
 
-            int is_sub_h = dataCount;
+            int blockData = dataCount;
 
             int status = 0;
 
-            for (m = 0; m < s; m++)
+            for (m = 0; m < blocks; m++)
             {
                 if (m == 8)
                 {
-                    is_sub_h--;
+                    blockData--;
                 }
 
-                blockLength = is_sub_h + eccCount;
+                blockLength = blockData + eccCount;
 
-                ComputeSyndromes(codewords, blockLength, eccCount / 2, s, m);
+                ComputeSyndromes(codewords, blockLength, eccCount / 2, blocks, m);
 
                 l = Eliminate(eccCount / 2);
 
@@ -287,7 +287,7 @@ namespace ErrorCorrection
 
                     for (i = 0; i < l; i++)
                     {
-                        codewords[m + ((blockLength - (errorLocations[i] == 0 ? fieldOrder : errorLocations[i])) * s)] ^= errorValues[i];
+                        codewords[m + ((blockLength - (errorLocations[i] == 0 ? fieldOrder : errorLocations[i])) * blocks)] ^= errorValues[i];
                     } // i
 
                 } // l > 0
@@ -408,36 +408,36 @@ namespace ErrorCorrection
 
         private int FindErrorLocations(int count)
         {
-            int i, j, l;
+            int i, j, sum;
             int errors = 0;
-            int[] ext_syn = new int[matrixStride];
+            int[] termLogs = new int[matrixStride];
 
             for (i = 0; i < count; i++)
             {
-                ext_syn[i] = errorValues[count - 1 - i] == 0 ? fieldOrder : indexOf[errorValues[count - 1 - i]];
+                termLogs[i] = errorValues[count - 1 - i] == 0 ? fieldOrder : indexOf[errorValues[count - 1 - i]];
             } // i
 
             for (i = 1; i <= blockLength; i++)
             {
-                l = 1;
+                sum = 1;
 
                 for (j = 0; j < count; j++)
                 {
-                    if (ext_syn[j] == fieldOrder)
+                    if (termLogs[j] == fieldOrder)
                     {
                         continue;
                     }
-                    ext_syn[j] -= (j + 1);
+                    termLogs[j] -= (j + 1);
 
-                    if (ext_syn[j] < 0)
+                    if (termLogs[j] < 0)
                     {
-                        ext_syn[j] += fieldOrder;
+                        termLogs[j] += fieldOrder;
                     }
 
-                    l ^= alphaTo[ext_syn[j]];
+                    sum ^= alphaTo[termLogs[j]];
                 } // j
 
-                if (l == 0)
+                if (sum == 0)
                 {
                     errorLocations[errors] = (i < fieldOrder ? i : 0);
                     errors++;
@@ -455,25 +455,25 @@ namespace ErrorCorrection
         private void BuildValueMatrix(int count)
         {
             int i, j;
-            int[] elp_x = new int[matrixStride];
-            int[] elp_stop = new int[matrixStride];
+            int[] steps = new int[matrixStride];
+            int[] powers = new int[matrixStride];
 
             for (i = 0; i < count; i++)
             {
-                elp_x[i] = errorLocations[i];
-                elp_stop[i] = errorLocations[i] * firstRoot;
+                steps[i] = errorLocations[i];
+                powers[i] = errorLocations[i] * firstRoot;
             } // i
 
             for (j = 0; j < count; j++)
             {
                 for (i = 0; i < count; i++)
                 {
-                    matrix[i + (matrixStride * j)] = alphaTo[elp_stop[i]];
-                    elp_stop[i] = elp_stop[i] + elp_x[i];
+                    matrix[i + (matrixStride * j)] = alphaTo[powers[i]];
+                    powers[i] = powers[i] + steps[i];
 
-                    if (elp_stop[i] > maxLog)
+                    if (powers[i] > maxLog)
                     {
-                        elp_stop[i] -= fieldOrder;
+                        powers[i] -= fieldOrder;
                     }
                 }
 
