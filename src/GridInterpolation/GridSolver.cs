@@ -15,15 +15,15 @@ namespace GridInterpolation
 
 		Diagnostics.DecoderDebugger decoderDebugger;
 
-		internal GridSolver(int version, Obralio.Bars.BarReader parser, int bwBound, 
-			Barcodes.QrCode.CandidateGroup apex, Barcodes.QrCode.CandidateGroup bpex, Barcodes.QrCode.CandidateGroup cpex, Diagnostics.DecoderDebugger debugger)
+		internal GridSolver(int version, Obralio.Bars.BarReader barReader, int threshold, 
+			Barcodes.QrCode.CandidateGroup a, Barcodes.QrCode.CandidateGroup b, Barcodes.QrCode.CandidateGroup c, Diagnostics.DecoderDebugger debugger)
 		{
 			codeVersion = version;
-			reader = parser;
-			blackThreshold = bwBound;
-			apexA = apex;
-			apexB = bpex;
-			apexC = cpex;
+			reader = barReader;
+			blackThreshold = threshold;
+			apexA = a;
+			apexB = b;
+			apexC = c;
 			decoderDebugger = debugger;
 			if (version == 1)
 			{
@@ -41,9 +41,9 @@ namespace GridInterpolation
 			grid[0, 0] = new Detection.PointResult( Barcodes.QrCode.QrMatrixBuilder.GetPatternOrigin(version, 0, 0) );
 			grid[0, count - 1] = new Detection.PointResult( Barcodes.QrCode.QrMatrixBuilder.GetPatternOrigin(version, count - 1, 0) );
 			grid[count - 1, 0] = new Detection.PointResult( Barcodes.QrCode.QrMatrixBuilder.GetPatternOrigin(version, 0, count - 1) );
-			grid[0, 0].SetBar(apex.GetCenter());
-			grid[0, count - 1].SetBar(bpex.GetCenter());
-			grid[count - 1, 0].SetBar(cpex.GetCenter());
+			grid[0, 0].SetBar(a.GetCenter());
+			grid[0, count - 1].SetBar(b.GetCenter());
+			grid[count - 1, 0].SetBar(c.GetCenter());
 			if (version < 7)
 			{
 				Interpolate(grid[1, 1], grid[0, 0], grid[0, 1], grid[1, 0], true);
