@@ -94,9 +94,9 @@ namespace Scanners {
 					&& i + 5 != n - 1 && data [i + 5] < size / 7)) {
                 
 					// Check the QR code proportions
-					int dsize;
-					if ((dsize = CheckFinderPattern (data, i, 5, 7)) == finderMatch) {
-						CreateEdge (x, y, data, i, 5, dir, dsize,
+					int match;
+					if ((match = CheckFinderPattern (data, i, 5, 7)) == finderMatch) {
+						CreateEdge (x, y, data, i, 5, dir, match,
 							   dir == 90, thresh);
                         
 						// Remember the smallest pattern size
@@ -125,15 +125,15 @@ namespace Scanners {
 		// -----------------------------------------------------------------------
 		// Main QR code recognition routine
 		internal void Decode (BarReader readerObject, int thresh,
-				      BarcodeAccumulator checker, FrequencyModel imgUtils, string pattern, int minBarLen) {
+				      BarcodeAccumulator checker, FrequencyModel histogram, string pattern, int minBarLen) {
 			int[] data = new int [width + height > 100
 					     ? width + height : 100];
-			int[] b = new int [Math.Max (width, height)];
+			int[] lineBuffer = new int [Math.Max (width, height)];
 
 			int y = 0;
 			while (y < height) {
 				// Scan line from left to right
-				int n = readerObject.BuildRunLengths (0, y, data, thresh, 90, b);
+				int n = readerObject.BuildRunLengths (0, y, data, thresh, 90, lineBuffer);
 				int size = CalculateRun (0, y, n, data, 90, thresh);
 
 				// Update edges of this line
@@ -146,12 +146,12 @@ namespace Scanners {
 				y ++;
 			}
 
-			if (!imgUtils.IsAnalyzed ()) {
-				imgUtils.Analyze ();
-				if (imgUtils.HasTwoSymbols () && imgUtils.NarrowToMidpoint (thresh) != thresh) {
-					thresh = imgUtils.NarrowToMidpoint (thresh);
+			if (!histogram.IsAnalyzed ()) {
+				histogram.Analyze ();
+				if (histogram.HasTwoLevels () && histogram.NarrowToMidpoint (thresh) != thresh) {
+					thresh = histogram.NarrowToMidpoint (thresh);
 					for (y = 0; y < height; y++) {
-						int n = readerObject.BuildRunLengths (0, y, data, thresh, 90, b);
+						int n = readerObject.BuildRunLengths (0, y, data, thresh, 90, lineBuffer);
 						int size = CalculateRun (0, y, n, data, 90, thresh);
 						RemoveEdges (y, true);
 					}
@@ -188,7 +188,7 @@ namespace Scanners {
 			// Now look into X direction
 			for (int x = 0; x < width; x++) {
 				// Scan column from top to bottom
-				int n = readerObject.BuildRunLengths (x, 0, data, thresh, 180, b);
+				int n = readerObject.BuildRunLengths (x, 0, data, thresh, 180, lineBuffer);
 				int size = CalculateRun (x, 0, n, data, 180, thresh);
 
 				// Update edges of this column
@@ -289,17 +289,17 @@ namespace Scanners {
 								(CandidateGroup)cand [i3];
 							if (p3.IsUsed ())
 								 continue;
-							int ver = pattern1.FormsTriple (p2, p3);
-							if (ver != 1)
+							int triple = pattern1.FormsTriple (p2, p3);
+							if (triple != 1)
 								continue;
 							try {
-								BarCodeBuilder m =
+								BarCodeBuilder builder =
 										new BarCodeBuilder (readerObject,
 													thresh, pattern1, p2, p3,
 													Diagnostics);
 								try {
 									if (pattern != null && pattern.Length > 0
-										&& !System.Text.RegularExpressions.Regex.IsMatch(m.GetBarCode().DataString, pattern))
+										&& !System.Text.RegularExpressions.Regex.IsMatch(builder.GetBarCode().DataString, pattern))
 									{
 										continue;
 									}
@@ -310,7 +310,7 @@ namespace Scanners {
 								p2.MarkUsed ();
 								p3.MarkUsed ();
 
-								BarCode symbol = m.GetBarCode ();
+								BarCode symbol = builder.GetBarCode ();
 
 								if (checker.TryAddBar (symbol))
 									readerObject.ReadListener (symbol);
@@ -331,33 +331,33 @@ namespace Scanners {
 		}
 
 		// -----------------------------------------------------------------------
-		int CheckFinderPattern (int[] h, int n, int p, int s) {
-			int w = 0;
-			for (int X = 0; X < 5; X ++) {
-				history [X] = h [n + X];
-				w += h [n + X];
+		int CheckFinderPattern (int[] runs, int start, int count, int modules) {
+			int total = 0;
+			for (int k = 0; k < 5; k ++) {
+				history [k] = runs [start + k];
+				total += runs [start + k];
 			}
 
-			int t = 0;
+			int widest = 0;
 			for (int pass = 0; pass < 4; pass++) {
 				for (int x = 1; x < 9; x++) {
-					if (history [x] > history [t])
-						t = x;
+					if (history [x] > history [widest])
+						widest = x;
 				}
 			}
 
-			int nc;
-			int wide = w * 2 / 7, narrow = w / 14;
-			if (t != 2 || history [2] < wide || history [2] > wide * 2
+			int result;
+			int wide = total * 2 / 7, narrow = total / 14;
+			if (widest != 2 || history [2] < wide || history [2] > wide * 2
 				|| (history [0] > wide || history [1] > wide
 				|| history [3] > wide || history [4] > wide)
 				|| (history [0] < narrow || history [1] < narrow
 				|| history [3] < narrow || history [4] < narrow)) {
-				nc = -1;
+				result = -1;
 			} else {
-				nc = finderMatch;
+				result = finderMatch;
 			}
-			return nc;
+			return result;
 		}
 	}
 }

@@ -8,15 +8,15 @@ namespace Analysis.Histogram
         private bool analyzed = false;
         internal long[] Counts = new long[256];
         private long peakCount;
-        private int symbolCount = 0;
+        private int levelCount = 0;
 
         //bi-modal thresholds;
-        private int firstSymbol = 0;
+        private int lowestLevel = 0;
 
-        private int secondSymbol = 0;
+        private int secondLevel = 0;
 
         //single threshold (the original)
-        private int meanSymbol = 128;
+        private int meanLevel = 128;
 
         internal DecoderDebugger Owner;
 
@@ -29,21 +29,21 @@ namespace Analysis.Histogram
             return analyzed;
         }
 
-        internal bool HasTwoSymbols()
+        internal bool HasTwoLevels()
         {
-            return (analyzed && (symbolCount == 2));
+            return (analyzed && (levelCount == 2));
         }
 
         internal int NarrowToMidpoint(int value)
         {
-            return (HasTwoSymbols()) ? (value > firstSymbol && value < secondSymbol) ? value : (firstSymbol + secondSymbol) / 2 : value;
+            return (HasTwoLevels()) ? (value > lowestLevel && value < secondLevel) ? value : (lowestLevel + secondLevel) / 2 : value;
         }
 
         internal void Analyze()
         {
             if (!analyzed)
             {
-                symbolCount = 0;
+                levelCount = 0;
 
                 peakCount = -1;
                 long weightedSum = 0;
@@ -53,16 +53,16 @@ namespace Analysis.Histogram
                 {
                     if (Counts[level] != 0)
                     {
-                        if (symbolCount == 0)
+                        if (levelCount == 0)
                         {
-                            firstSymbol = level;
+                            lowestLevel = level;
                         }
 
-                        if (symbolCount == 1)
+                        if (levelCount == 1)
                         {
-                            secondSymbol = level;
+                            secondLevel = level;
                         }
-                        symbolCount++;
+                        levelCount++;
 
                         if (Counts[level] > peakCount)
                         {
@@ -76,21 +76,21 @@ namespace Analysis.Histogram
 
                 if (total > 0)
                 {
-                    meanSymbol = (int) (weightedSum / total);
+                    meanLevel = (int) (weightedSum / total);
                 }
 
                 analyzed = true;
             }
         }
 
-        internal int GetMeanSymbol()
+        internal int GetMeanLevel()
         {
             if (!analyzed)
             {
                 Analyze();
             }
 
-            return meanSymbol;
+            return meanLevel;
         }
 
         private bool HasPeakBetween(int target, int start, long minimum)
@@ -131,9 +131,9 @@ namespace Analysis.Histogram
             //adding the single threshold
             int step = 16;
 
-            if (HasPeakBetween(meanSymbol, 128, minimum))
+            if (HasPeakBetween(meanLevel, 128, minimum))
             {
-                candidates.Add(meanSymbol);
+                candidates.Add(meanLevel);
             }
 
             int[] upper = new int[(128 / step)];
