@@ -43,8 +43,7 @@ namespace FrequencyCounting
 					bestValue = key;
 				}
 			}
-			int result = bestValue;
-			return result;
+			return bestValue;
 		} 
 	}
 }
