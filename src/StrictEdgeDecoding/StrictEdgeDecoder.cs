@@ -27,13 +27,13 @@ namespace StrictEdgeDecoding
 
         /// <summary>Determine the quality of this edge.</summary>
         /// <returns>Quality measurement for this edge</returns>
-        /// <param name="narrow">Narrow bar length</param>
-        /// <param name="wide">Wide bar length</param>
-        /// <param name="position">Position of data to match on</param>
+        /// <param name="x">X coordinate of the scan line</param>
+        /// <param name="y">Y coordinate of the scan line</param>
+        /// <param name="runCount">Number of run widths in bars</param>
         /// <param name="bars">Bars to measure</param>
-        /// <param name="narrBars">NarrowBars count</param>
-        /// <param name="quietZone">Number of units in quietzone</param>
-        internal override int FindBestMatch(int narrow, int wide, int position, int[] bars, int narrBars, int quietZone)
+        /// <param name="orientation">Direction of the scan line in degrees</param>
+        /// <param name="threshold">Threshold the runs were measured with</param>
+        internal override int FindBestMatch(int x, int y, int runCount, int[] bars, int orientation, int threshold)
         {
             int runningEnergy, pos;
             int bar;
@@ -52,16 +52,16 @@ namespace StrictEdgeDecoding
             }
             int bestEnergy = int.MaxValue;
             int doubleQuietZone = 2 * quietZoneReducer;
-            while ((bar + 6) <= position)
+            while ((bar + 6) <= runCount)
             {
                 if ((((bar == 1) || (bars[(bar - 1)] > (runningEnergy / doubleQuietZone))) && (bars[(bar + 6)] < (runningEnergy / 2))))
                 {
                     int digit = DecodeSymbol(bars, bar, 6, 11, ChecksumDecoderBase.StartCodeA, ChecksumDecoderBase.StartCodeC, 0);
                     if ((digit >= ChecksumDecoderBase.StartCodeA) && (digit <= ChecksumDecoderBase.StartCodeC))
                     {
-                        if ((((bar + 12) <= position) && (DecodeSymbol(bars, (bar + 6), 6, 11, ChecksumDecoderBase.Fnc1, ChecksumDecoderBase.Fnc1, 0) == ChecksumDecoderBase.Fnc1)))
+                        if ((((bar + 12) <= runCount) && (DecodeSymbol(bars, (bar + 6), 6, 11, ChecksumDecoderBase.Fnc1, ChecksumDecoderBase.Fnc1, 0) == ChecksumDecoderBase.Fnc1)))
                         {
-                            CreateEdge(narrow, wide, bars, bar, 6, narrBars, digit, true, quietZone);
+                            CreateEdge(x, y, bars, bar, 6, orientation, digit, true, threshold);
                             if ((runningEnergy < bestEnergy))
                             {
                                 bestEnergy = runningEnergy;
@@ -69,12 +69,12 @@ namespace StrictEdgeDecoding
                         }
                     }
                 }
-                if (((bars[(bar - 1)] < runningEnergy) && (((bar + 7) == (position - 1)) || (bars[(bar + 7)] > ((runningEnergy + bars[(bar + 6)]) / doubleQuietZone)))))
+                if (((bars[(bar - 1)] < runningEnergy) && (((bar + 7) == (runCount - 1)) || (bars[(bar + 7)] > ((runningEnergy + bars[(bar + 6)]) / doubleQuietZone)))))
                 {
                     int digit = DecodeSymbol(bars, bar, 7, 13, ChecksumDecoderBase.StopCode, ChecksumDecoderBase.StopCode, 0);
                     if ((digit == ChecksumDecoderBase.StopCode))
                     {
-                        CreateEdge(narrow, wide, bars, bar, 7, narrBars, digit, false, quietZone);
+                        CreateEdge(x, y, bars, bar, 7, orientation, digit, false, threshold);
                         if ((runningEnergy < bestEnergy))
                         {
                             bestEnergy = runningEnergy;
