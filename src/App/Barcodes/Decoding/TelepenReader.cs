@@ -107,14 +107,14 @@ namespace App.Barcodes.Decoding
 		/// creates an edge for each one found. Returns the smallest sum of the 
 		/// nine runs in front of a found character.
 		/// </summary>
-		/// <param name="line"></param>
-		/// <param name="position"></param>
-		/// <param name="length"></param>
+		/// <param name="x"></param>
+		/// <param name="y"></param>
+		/// <param name="runCount"></param>
 		/// <param name="peaks"></param>
-		/// <param name="maxMargin"></param>
-		/// <param name="limit"></param>
+		/// <param name="direction"></param>
+		/// <param name="threshold"></param>
 		/// <returns></returns>
-        internal override int CalculateRun(int line, int position, int length, int[] peaks, int maxMargin, int limit)
+        internal override int CalculateRun(int x, int y, int runCount, int[] peaks, int direction, int threshold)
 		{
 			int start;
 			if(peaks[0] == 0)
@@ -129,34 +129,34 @@ namespace App.Barcodes.Decoding
 			}
 
 			// best so far row
-			int maxReturnValue = int.MaxValue;
+			int smallestSum = int.MaxValue;
 
-			int max = 2 * quietZoneReducer;
+			int quietZoneDivisor = 2 * quietZoneReducer;
 
-            while (start + 9 <= length)
+            while (start + 9 <= runCount)
             {
                 // this is CASE 1
-                if ((start == 1 || peaks[start - 1] > windowSum / max) && peaks[start + 9] < windowSum / 2)
+                if ((start == 1 || peaks[start - 1] > windowSum / quietZoneDivisor) && peaks[start + 9] < windowSum / 2)
                 {
-                    int stopAdjustment = DecodeCharacter(peaks, start, 12, 16) % 256;
-                    if (stopAdjustment == StartPattern)
+                    int character = DecodeCharacter(peaks, start, 12, 16) % 256;
+                    if (character == StartPattern)
                     {
-                        CreateEdge(line, position, peaks, start, 12, maxMargin, stopAdjustment, true, limit);
-                        if (windowSum < maxReturnValue)
+                        CreateEdge(x, y, peaks, start, 12, direction, character, true, threshold);
+                        if (windowSum < smallestSum)
                         {
-                            maxReturnValue = windowSum;
+                            smallestSum = windowSum;
                         }
                     }
                 }
-                else if (peaks[start - 1] < windowSum / 2 && (start + 11 == length - 1 || peaks[start + 11] > windowSum / max))
+                else if (peaks[start - 1] < windowSum / 2 && (start + 11 == runCount - 1 || peaks[start + 11] > windowSum / quietZoneDivisor))
                 { // this is CASE 2
-                    int stopAdjustment = DecodeCharacter(peaks, start, 11, 15) % 256;
-                    if (stopAdjustment == StopPattern)
+                    int character = DecodeCharacter(peaks, start, 11, 15) % 256;
+                    if (character == StopPattern)
                     {
-                        CreateEdge(line, position, peaks, start, 11, maxMargin, stopAdjustment, false, limit);
-                        if (windowSum < maxReturnValue)
+                        CreateEdge(x, y, peaks, start, 11, direction, character, false, threshold);
+                        if (windowSum < smallestSum)
                         {
-                            maxReturnValue = windowSum;
+                            smallestSum = windowSum;
                         }
                     }				
                 }
@@ -166,7 +166,7 @@ namespace App.Barcodes.Decoding
                 windowSum += (peaks[start + 7] + peaks[start + 8]);
             }
 
-			return maxReturnValue;
+			return smallestSum;
 		}
 
         internal override bool LinkEdges(int length,
@@ -175,28 +175,28 @@ namespace App.Barcodes.Decoding
 										BarEdge results)
 		{
 			int index = 0;
-			int stopVal;
-			int minMarin = scanData.Length();
+			int decoded;
+			int startWidth = scanData.Length();
 
 			while(true)
 			{
 				if(index == 0) 
 				{
-					stopVal = DecodeCharacter(row, index, 12, 16);
-					stopVal %= 256;
+					decoded = DecodeCharacter(row, index, 12, 16);
+					decoded %= 256;
 					
 					index += 12;
 
-					if(stopVal == StartPattern)
+					if(decoded == StartPattern)
 					{
 						characters.Clear();
-						characters.Add(stopVal);
+						characters.Add(decoded);
 
-						minMarin = 0;
+						startWidth = 0;
 						
 						for (int i = 0; i < 12; i += 1)
 						{
-							minMarin += row[i];
+							startWidth += row[i];
 						}
 					}
 					else 
@@ -213,12 +213,12 @@ namespace App.Barcodes.Decoding
 							return false;
 						}
 
-						stopVal = DecodeCharacter(row, index, 11, 15);
-						stopVal %= 256;
+						decoded = DecodeCharacter(row, index, 11, 15);
+						decoded %= 256;
 						
-						if(stopVal == StopPattern)
+						if(decoded == StopPattern)
 						{
-							characters.Add(stopVal);
+							characters.Add(decoded);
 							AddBarCode(characters, -1, -1, scanData, results);
 							return true;
 						}
@@ -229,17 +229,17 @@ namespace App.Barcodes.Decoding
 					}
 					else // in the normal body of a barcode
 					{
-						stopVal = DecodeCharacter(row, index, -minMarin, 16);
+						decoded = DecodeCharacter(row, index, -startWidth, 16);
 						
-						if(stopVal == -1)
+						if(decoded == -1)
 						{
 							return false;
 						}
 						else 
 						{
-							index += stopVal/256;
+							index += decoded/256;
 
-							characters.Add(stopVal % 256);
+							characters.Add(decoded % 256);
 						}
 					}
 				}
