@@ -19,13 +19,13 @@ namespace App.Barcodes.Masks
         {
             for (int i = 0; i < barCodes.Count; i++)
             {
-                BarCode currBubble = (BarCode)barCodes[i];
+                BarCode barCode = (BarCode)barCodes[i];
 
-                Rectangle b = currBubble.BoundingRect;
+                Rectangle b = barCode.BoundingRect;
 
                 if (y >= b.Y && y < b.Y + b.Height)
                 {
-                    PolygonShape area = currBubble.GetPolygon();
+                    PolygonShape area = barCode.GetPolygon();
 
                     int start = b.X;
 
@@ -77,14 +77,14 @@ namespace App.Barcodes.Masks
         {
             for (int i = 0; i < barCodes.Count; i++)
             {
-                BarCode currBubble = (BarCode) barCodes[i];
+                BarCode barCode = (BarCode) barCodes[i];
 
-                Rectangle b = currBubble.BoundingRect;
+                Rectangle b = barCode.BoundingRect;
 
                 if (x >= b.X && x < b.X + b.Width)
                 {
 
-                    PolygonShape area = currBubble.GetPolygon();
+                    PolygonShape area = barCode.GetPolygon();
 
                     int start = b.Y;
 
@@ -134,9 +134,9 @@ namespace App.Barcodes.Masks
         {			
             for(int i = 0; i < barCodes.Count; i++)
             {
-                BarCode currBubble = (BarCode) barCodes[i];
+                BarCode barCode = (BarCode) barCodes[i];
 
-                PolygonShape area = currBubble.GetPolygon();
+                PolygonShape area = barCode.GetPolygon();
 
                 ArrayList v = scanData.GetRectangles();
 
@@ -146,7 +146,7 @@ namespace App.Barcodes.Masks
                 {
                     Rectangle currRect = (Rectangle) ienum.Current;
 
-                    if (((PolygonRegion) area).IsRectangleVisible(currRect))
+                    if (area.IsRectangleVisible(currRect))
                     {
                         return true;
                     }
