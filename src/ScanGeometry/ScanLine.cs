@@ -177,13 +177,13 @@ namespace ScanGeometry
             double dist = p1.DistanceTo(p2);
 
             double denom = System.Math.Sqrt(edgeSlope * edgeSlope + 1);
-            double inFromGuard = 1.0 / denom; // to compute cosine
+            double cosine = 1.0 / denom;
 			int numbCols = 0;
 
-            double exspected = System.Math.Abs(guardDistance * inFromGuard);
+            double exspected = System.Math.Abs(guardDistance * cosine);
             if ((dataColumns == -1))
             {
-                numbCols = (int)(dist / guardDistance / inFromGuard - 0.5);
+                numbCols = (int)(dist / guardDistance / cosine - 0.5);
                 if (numbCols < 1 || numbCols > 30)
                 {
                     numbCols = -1;
