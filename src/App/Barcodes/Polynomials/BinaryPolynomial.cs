@@ -226,21 +226,21 @@ namespace App.Barcodes.Polynomials
 
 			int p = 0;
 
-			for(int s = bitCount; s > 0; s -= 8)
+			for(int end = bitCount; end > 0; end -= 8)
 			{
-				int w = 0, x = 1;
+				int value = 0, weight = 1;
 
-				for(int y = 0; y < 8; y++)
+				for(int bit = 0; bit < 8; bit++)
 				{
-					if(bits[s-8 + y] != 0)
+					if(bits[end-8 + bit] != 0)
 					{
-						w += x;
+						value += weight;
 					}
 					
-					x <<= 1;
+					weight <<= 1;
 				}
 
-				bytes[p++] = w;
+				bytes[p++] = value;
 			}
 
 			int crc = 0x7FF;
@@ -286,9 +286,7 @@ namespace App.Barcodes.Polynomials
 				}
 			}
 
-			bool matches = crc == expected;
-
-			return matches;
+			return crc == expected;
 		}
 
 		/// <summary>
@@ -311,9 +309,7 @@ namespace App.Barcodes.Polynomials
 				str.Append((char)(v > 9 ? 'A' + v - 10 : '0' + v));
 			}
 
-			String s = str.ToString();
-
-			return s;
+			return str.ToString();
 		}
 	}
 }
