@@ -17,8 +17,7 @@ namespace Barcodes
         System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         internal bool IsComplete()
         {
-            bool result = complete;
-            return result;
+            return complete;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(
@@ -58,8 +57,7 @@ namespace Barcodes
                 SetComplete(true);
             }
 
-            bool result = added;
-            return result;
+            return added;
         }
     }
 }
