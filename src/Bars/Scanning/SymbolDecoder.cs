@@ -15,15 +15,15 @@ namespace Bars
 		{
 			internal abstract bool HasQuietZone();
 
-			internal abstract int CalculateRun(int position, int limit, int threshold, int[] runs, int offset, int count);
+			internal abstract int CalculateRun(int x, int y, int count, int[] runs, int direction, int threshold);
 
-			internal abstract bool LinkEdges(int type, int[] runs, BarEdge first, BarEdge second);
+			internal abstract bool LinkEdges(int runCount, int[] runs, BarEdge first, BarEdge second);
 
 			internal abstract string ConvertText(string text);
 
 			internal abstract Symbologies GetSymbology();
 
-			internal abstract int GetModuleWidth(int index);
+			internal abstract int GetModuleWidth(int runCount);
 
 			internal abstract double GetBarUnit();
 
@@ -96,12 +96,12 @@ namespace Bars
 			{
 				int result = NoIndex;
 
-				int lsv = -Int32.MaxValue;
+				int max = -Int32.MaxValue;
 				for (int index = 0; index < buffer.Length; ++index)
 				{
-					if (buffer[index] > lsv)
+					if (buffer[index] > max)
 					{
-						lsv = buffer[index];
+						max = buffer[index];
 						result = index;
 					}
 				}
@@ -113,8 +113,7 @@ namespace Bars
 			/// </summary>
 			internal virtual bool AllowsOverlap()
 			{
-				bool result = false;
-				return result;
+				return false;
 			}
 
 			/// <summary>
@@ -122,8 +121,7 @@ namespace Bars
 			/// </summary>
 			internal virtual bool IsStrictEdges()
 			{
-				bool result = strictEdges;
-				return result;
+				return strictEdges;
 			}
 
 			/// <summary>
@@ -132,8 +130,7 @@ namespace Bars
 			/// <returns>The primary edges.</returns>
 			internal ArrayList GetEdges()
 			{
-				ArrayList result = Edges;
-				return result;
+				return Edges;
 			}
 
 			/// <summary>
@@ -142,8 +139,7 @@ namespace Bars
 			/// <returns>The other edges.</returns>
 			internal ArrayList GetOtherEdges()
 			{
-				ArrayList result = OtherEdges;
-				return result;
+				return OtherEdges;
 			}
 
 			/// <summary>
@@ -152,8 +148,7 @@ namespace Bars
 			/// <returns>The codes.</returns>
 			internal ArrayList GetBarCodes()
 			{
-				ArrayList result = potentialCodes;
-				return result;
+				return potentialCodes;
 			}
 
 			internal void ClearBarCodes()
@@ -248,15 +243,15 @@ namespace Bars
 				return result;
 			}
 
-			internal void RemoveEdges(int threshold, bool horizontal)
+			internal void RemoveEdges(int scanLine, bool horizontal)
 			{
 				ArrayList prunedAggregations = horizontal ? EdgeIndex : OtherEdgeIndex;
 
 				int idx = 0;
 				while (idx < prunedAggregations.Count)
 				{
-					BarEdge comparator = (BarEdge)(prunedAggregations[idx]);
-					if ((comparator != null) && !comparator.IsEarlierThanBy(threshold))
+					BarEdge edge = (BarEdge)(prunedAggregations[idx]);
+					if ((edge != null) && !edge.IsOpenAt(scanLine))
 					{
 						prunedAggregations.RemoveAt(idx--);
 					}

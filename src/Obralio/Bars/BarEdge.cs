@@ -37,15 +37,15 @@ namespace Obralio.Bars
 		/// <param name="orientation">Scan angle: 90 (+x), 180 (+y), 270 (-x), 360 (-y)</param>
 		/// <param name="type">The pattern value the decoder matched</param>
 		/// <param name="first">The pattern's pixels on the first line</param>
-		/// <param name="horizontal">True for a start edge, false for an end edge</param>
+		/// <param name="isStart">True for a start edge, false for an end edge</param>
 		/// <param name="unit">The decoder's bar or space unit</param>
 		/// <param name="elementCount">The number of runs in the pattern</param>
 		/// <param name="threshold">The grey threshold of the pass</param>
-		internal BarEdge(int orientation, int type, Rectangle first, bool horizontal, double unit, int elementCount, int threshold, Diagnostics.DecoderDebugger debugger)
+		internal BarEdge(int orientation, int type, Rectangle first, bool isStart, double unit, int elementCount, int threshold, Diagnostics.DecoderDebugger debugger)
 		{
 			this.orientation = orientation;
 			this.type = type;
-			this.startEdge = horizontal;
+			this.startEdge = isStart;
 			this.unit = unit;
 			this.elementCount = elementCount;
 			this.threshold = threshold;
@@ -155,7 +155,7 @@ namespace Obralio.Bars
 		}
 
 		/// <summary>Whether the edge is still open at the given line: its last line is at most a pattern width before it.</summary>
-		internal bool IsEarlierThanBy(int scanLine)
+		internal bool IsOpenAt(int scanLine)
 		{
 			return scanLine - Across(Last()) <= Length();
 		}
