@@ -42,17 +42,17 @@ namespace Obralio.Bars
 
         void SkipWidth(int n)
         {
-            int f = 0, specifiedLetterWidth = 0;
+            int runs = 0, skippedWidth = 0;
             do
             {
-                specifiedLetterWidth += barWidths[position + f];
-                f++;
-            } while (specifiedLetterWidth < n);
-            if (f % 2 == 0) 
-                f += 2;
+                skippedWidth += barWidths[position + runs];
+                runs++;
+            } while (skippedWidth < n);
+            if (runs % 2 == 0) 
+                runs += 2;
             else
-                f++;
-            position += f;
+                runs++;
+            position += runs;
         }
         Diagnostics.DecoderDebugger log;
         BarGroup[] barGroups;
