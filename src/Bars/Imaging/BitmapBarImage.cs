@@ -52,8 +52,7 @@ namespace Bars
 			{
 				get
 				{
-					int result = Source.Height;
-					return result;
+					return Source.Height;
 				}
 			}
 
@@ -64,8 +63,7 @@ namespace Bars
 			{
 				get
 				{
-					int result = Source.Width;
-					return result;
+					return Source.Width;
 				}
 			}
 
@@ -89,12 +87,12 @@ namespace Bars
 			/// <summary>
 			/// Retrieves the intensity for a series of pixels.
 			/// </summary>
-			public virtual void GetColumnIntensities(int verticalLength, int[] intensities)
+			public virtual void GetColumnIntensities(int column, int[] intensities)
 			{
 				int length = Height;
 				for (int row = 0; row < length; ++row)
 				{
-					intensities[row] = GetIntensity(verticalLength, row);
+					intensities[row] = GetIntensity(column, row);
 				}
 			}        
 
