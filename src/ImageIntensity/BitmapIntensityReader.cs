@@ -13,7 +13,7 @@ namespace ImageIntensity {
 			green = (pixel & 31) << 3;
 			pixel = pixel >> 5;
 			red = (pixel & 31) << 3;
-			int intensity = (blue + green + red) / 3; return intensity;
+			return (blue + green + red) / 3;
 		}
 		public override unsafe void GetRowIntensities(int y, int[] values) {
 			int width = Width;

@@ -21,8 +21,7 @@ namespace PaletteImaging
 		public unsafe override int GetIntensity(int x, int y) 
 		{
 			byte* pixel = (byte*) (BaseAddress + y * Stride + x);
-			int value = brightness[*pixel];
-			return value;
+			return brightness[*pixel];
 		}
 
 		public unsafe override void GetRowIntensities(int row, int[] values) 

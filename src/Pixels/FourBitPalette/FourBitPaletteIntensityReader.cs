@@ -15,21 +15,20 @@ namespace Pixels.FourBitPalette {
 
 		public override unsafe int GetIntensity( int x, int y ) {
 			int index;
-			byte* pixel = ( byte* ) ( ( long ) BaseAddress + ( long ) y * Stride + ( x >> 1 ) );
+			byte* pixel = ( byte* ) ( BaseAddress + ( long ) y * Stride + ( x >> 1 ) );
 			byte value = *pixel;
 			if( ( x & 1 ) == 0 ) {
 				index = value >> 4;
 			} else {
 				index = value & 15;
 			}
-			int intensity = paletteIntensities[ index ];
-			return intensity;
+			return paletteIntensities[ index ];
 		}
 
 		public override unsafe void GetRowIntensities( int y, int[] intensities ) {
 			int width = Width;
 			int index;
-			byte* row = ( byte* ) ( ( long ) BaseAddress + ( long ) y * Stride );
+			byte* row = ( byte* ) ( BaseAddress + ( long ) y * Stride );
 			for( int x = 0; x < width; ++x ) {
 				byte value = *(byte*) ( ( long ) row + ( x >> 1 ) );
 				if( ( x & 1 ) == 0 ) {
@@ -44,7 +43,7 @@ namespace Pixels.FourBitPalette {
 		public override unsafe void GetColumnIntensities( int x, int[] intensities ) {
 			int height = Height;
 			int index;
-			byte* pixel = ( byte* ) ( long ) BaseAddress + ( x >> 1 );
+			byte* pixel = ( byte* ) BaseAddress + ( x >> 1 );
 			bool highNibble = ( x & 1 ) == 0;
 			for( int y = 0; y < height; ++y ) {
 				byte value = *pixel;

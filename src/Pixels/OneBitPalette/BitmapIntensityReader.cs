@@ -29,8 +29,8 @@ namespace Pixels.OneBitPalette
 		internal BitmapIntensityReader (Bitmap img)
 			:base (img)
 		{
-			ColorPalette cp = img.Palette;
-			Color[] entries = cp.Entries;
+			ColorPalette palette = img.Palette;
+			Color[] entries = palette.Entries;
 			int len = entries.Length;
 			//get the Brightness of each of the color table entries
 			this.brightness = new int[len];
@@ -40,11 +40,11 @@ namespace Pixels.OneBitPalette
 							(int) (entries[i].GetBrightness () * 255);
 			}
 			this.bitMasks = new byte[8];
-			byte b = 0x80;
+			byte mask = 0x80;
 			for (int i = 0; i < 8; i++)
 			{
-				this.bitMasks[i] = b;
-				b = (byte) (b / 2);
+				this.bitMasks[i] = mask;
+				mask = (byte) (mask / 2);
 			}
 			//build the look-up array
 			this.intensityLookup = new int[2048];
@@ -70,9 +70,7 @@ namespace Pixels.OneBitPalette
     {
       byte* colordata = (byte*) ((this.BaseAddress + (
                   y * this.Stride)) + (x >> 3));
-      int intensity =
-              this.intensityLookup[(*colordata << 3) | (x & 7)];
-      return intensity;
+      return this.intensityLookup[(*colordata << 3) | (x & 7)];
     }
 
     public unsafe override void GetRowIntensities (int y, int[] intensities)
