@@ -66,9 +66,9 @@ internal sealed class BitmapIntensityImage : BitmapBarImage
 		for (int i = 0; i < h; i++)
 		{
 			byte blue, green, red ;
-			red = *p ;
+			blue = *p ;
 			green = *(p + 1) ;
-			blue = *(p + 2) ;
+			red = *(p + 2) ;
 			intensities[i] = (red + green + blue) / 3 ;
 			p += Stride ;
 		}

@@ -55,7 +55,7 @@ internal class ScanImage : Obralio.Bars.BarImageable
 			}
 		}
 
-		int averageWindowIntensityDiv16 = (2 * window + 1) * 4 ;
+		int windowSampleCount = (2 * window + 1) * 4 ;
 
 		// Scan the input image again and this time compare the original data against the neighbour
 		// values to produce the binarized output.
@@ -67,7 +67,7 @@ internal class ScanImage : Obralio.Bars.BarImageable
 			for (int y = 0 ; y < imageHeight ; y++)
 			{
 				int pixelIntensity = parser.GetSafeIntensity( x, y ) ;
-				int localIntensityMean = (int) ((cumulativeSums[y + window, offsetX]) / averageWindowIntensityDiv16) ;
+				int localIntensityMean = (cumulativeSums[y + window, offsetX]) / windowSampleCount ;
 
 				if (pixelIntensity >= localIntensityMean)			
 					data[y, x] = 15 ;
