@@ -255,8 +255,8 @@ namespace NORROVIO.vCard
 
 		public void Generate(string filePath, FileMode mode)
 		{
-			FileStream o = new FileStream(filePath, mode);
-			Generate(o);
+			FileStream stream = new FileStream(filePath, mode);
+			Generate(stream);
 		}
 
 		public void Generate(Stream outputStream)
