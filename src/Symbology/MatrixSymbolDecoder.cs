@@ -96,6 +96,8 @@ namespace Symbology {
 					region.TraceBoundary(false, regionColumns, regionRows);
 				}
 			}
+			this.mappingColumns = SymbolSizes[sizeIndex][1];
+			this.mappingRows = SymbolSizes[sizeIndex][0];
 			if (PlacementMaps[sizeIndex] == null)
 			{
 				BuildPlacementMap(sizeIndex);
