@@ -124,7 +124,7 @@ namespace Rss14Decoding
 				sum++;
 			if (sum >= 72)
 				sum++;
-			if (sum / 9 != leftEdge.Function() || sum % 9 != rightEdge.Function())
+			if (sum / 9 != leftEdge.GetPatternValue() || sum % 9 != rightEdge.GetPatternValue())
 				return false;
 
 			long leftValue = leftEdge.Value / 100;

@@ -121,7 +121,7 @@ namespace RssLimitedDecoding {
 		internal override bool LinkEdges(int count, int[] runs, BarEdge left, BarEdge right) {
 			int check = left.Value % 100 + right.Value % 100;
 			check %= 89;
-			if (check != left.Function() || check != right.Function()) {
+			if (check != left.GetPatternValue() || check != right.GetPatternValue()) {
 				return false;
 			}
 			long leftValue = left.Value / 100;

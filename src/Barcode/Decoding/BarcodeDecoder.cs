@@ -390,7 +390,7 @@ namespace Barcode.Decoding
       bestEdge.GetLine();
       bestEdge.Retrace(reader, runs, false, debugger);
       Obralio.Bars.BarEdge endEdge = new Obralio.Bars.BarEdge(digitCount, bestEdge);
-      string text = ConvertText("" + bestEdge.Function());
+      string text = ConvertText("" + bestEdge.GetPatternValue());
       Obralio.Bars.BarCode supplement = new Obralio.Bars.BarCode(text, -1, -1, bestEdge, endEdge, GetSymbology(), debugger);
       supplement.SetDataString(text);
       supplement.SetEntryCount(maxCount);

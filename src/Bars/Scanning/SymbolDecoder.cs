@@ -220,7 +220,7 @@ namespace Bars
 					result = (BarEdge)scopedAggregations[edgeMinIdx];
 
 					if ((result.GetOrientation() == orientation) &&
-					   (result.Function() == type) &&
+					   (result.GetPatternValue() == type) &&
 					   (result.GetThreshold() == threshold) &&
 					   (result.Length() > totalIntensity * rectMaxima/ rectMinima) &&
 					   (result.Length() < totalIntensity * rectMinima/ rectMaxima) &&
@@ -327,7 +327,7 @@ namespace Bars
 					result = (BarEdge)aggregations[edgeMinIdx];
 
 					if ((result.GetOrientation() == orientation) &&
-						(result.Function() == type) &&
+						(result.GetPatternValue() == type) &&
 						(result.GetThreshold() == threshold) &&
 						(result.Length() > totalIntensity * 2/ 3) &&
 						(result.Length() < totalIntensity * 3/ 2) &&

@@ -79,7 +79,7 @@ namespace Obralio.Bars
 		}
 
 		/// <summary>The pattern value the decoder matched.</summary>
-		internal int Function()
+		internal int GetPatternValue()
 		{
 			return type;
 		}
