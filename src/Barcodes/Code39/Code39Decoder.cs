@@ -113,8 +113,8 @@ namespace Barcodes.Code39
 			return 0.0;
 		}
 
-		internal override int CalculateRun(int lineIndex, int lineStart, int elementCount, int[] elements,
-				int offset, int scanId)
+		internal override int CalculateRun(int x, int y, int elementCount, int[] elements,
+				int direction, int threshold)
 		{
 			int lineSegmentLength;
 
@@ -152,9 +152,9 @@ namespace Barcodes.Code39
 						noGuard && character >= 0 && character <= (
 						noGuardFirstAndFinalNotExtended ? 0x26 : 0x2B ) ) )
 					{
-						CreateEdge(lineIndex, lineStart, elements, startIndex,
-								9, offset, character, true,
-								scanId);
+						CreateEdge(x, y, elements, startIndex,
+								9, direction, character, true,
+								threshold);
 					
 						if ( lineSegmentLength < minLineSegmentLength )
 						{
@@ -173,8 +173,8 @@ namespace Barcodes.Code39
 						noGuard && character >= 0 && character <= (
 						noGuardFirstAndFinalNotExtended ? 0x26 : 0x2B ) ) )
 					{
-						CreateEdge(lineIndex, lineStart, elements, startIndex,
-								9, offset, character, false, scanId);
+						CreateEdge(x, y, elements, startIndex,
+								9, direction, character, false, threshold);
 					
 						if ( lineSegmentLength < minLineSegmentLength )
 						{
