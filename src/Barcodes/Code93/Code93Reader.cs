@@ -142,9 +142,9 @@ namespace Barcodes.Code93
 		}
 		
 		internal override int CalculateRun(
-                int width,
-                int row,
-                int rowWidth,
+                int x,
+                int y,
+                int runCount,
                 int[] counters,
                 int direction,
                 int threshold)
@@ -167,7 +167,7 @@ namespace Barcodes.Code93
 
 			int smallestModuleWidth = int.MaxValue;
 			int divisor = 2*this.quietZoneReducer;
-			for(; start+PatternLength <= rowWidth;)
+			for(; start+PatternLength <= runCount;)
 			{
 				if ((start == 1 || counters[start-1] > total/divisor)
 					&& counters[start+PatternLength] < total/2)
@@ -177,21 +177,21 @@ namespace Barcodes.Code93
 					             StartCode, StartCode);
 					if (code == StartCode)
 					{
-						CreateEdge(width,row,counters,
+						CreateEdge(x,y,counters,
 								start,PatternLength,direction,code,true,threshold);
 						if (total < smallestModuleWidth)
 							smallestModuleWidth=total;
 					} 
 				}
 				else if (counters[start-1] < total/2
-					&& (start+7 == rowWidth-1 || counters[start+7] > total/divisor))
+					&& (start+7 == runCount-1 || counters[start+7] > total/divisor))
 				{
 					int code =
 								MatchPattern(counters, start, 7, 10,
 										  StopCode, StopCode);
 					if (code == StopCode)
 					{
-						CreateEdge(width,row,counters,
+						CreateEdge(x,y,counters,
 						             start,7,direction,code,false,threshold);
 						if (total < smallestModuleWidth)
 							smallestModuleWidth=total;
@@ -206,7 +206,7 @@ namespace Barcodes.Code93
 		}
 
         internal override bool LinkEdges(
-                int rowWidth,
+                int runCount,
                 int[] counters,
                 BarEdge firstEdge,
                 BarEdge secondEdge)
@@ -229,7 +229,7 @@ namespace Barcodes.Code93
                         continue;
                     }
                 }
-                else if (rowWidth - nextStart > 7)
+                else if (runCount - nextStart > 7)
                 {
                     countersValue = MatchPattern(counters,
                         nextStart, 6, 9, 0, 46);
@@ -254,7 +254,7 @@ namespace Barcodes.Code93
                     if (countersValue == StopCode)
                     {
                         this.codes.Add(countersValue);
-                        if (nextStart == rowWidth - 7)
+                        if (nextStart == runCount - 7)
                         {
                             this.AddBarCode(this.codes, -1, -1, firstEdge, secondEdge);
                             return true;
