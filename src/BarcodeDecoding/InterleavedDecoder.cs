@@ -78,13 +78,13 @@ namespace BarcodeDecoding
         }
 
         /// <summary>Get the number of digits a run of the given length is expected to represent.</summary>
-        /// <param name="i">Run length</param>
+        /// <param name="elementCount">Number of elements (bars and spaces) in the run</param>
         /// <returns>Number of digits the run represents</returns>
-        internal override int GetModuleWidth(int i)
+        internal override int GetModuleWidth(int elementCount)
         {
-            if (i >= 17 && (i % 10) == 7)
+            if (elementCount >= 17 && (elementCount % 10) == 7)
             {
-                return (i - 7) / 5;
+                return (elementCount - 7) / 5;
             }
             else
             {
@@ -117,13 +117,13 @@ namespace BarcodeDecoding
 
         /// <summary>Determine minimum allowable energy between dark bar patterns.</summary>
         /// <returns>Minimum allowable energy between dark barss</returns>
-        /// <param name="narrow">Narrow bar length</param>
-        /// <param name="wide">Wide bar length</param>
-        /// <param name="position">Position of bar</param>
+        /// <param name="x">X coordinate of the scan line</param>
+        /// <param name="y">Y coordinate of the scan line</param>
+        /// <param name="runCount">Number of run widths in bars</param>
         /// <param name="bars">Bars to check</param>
-        /// <param name="narrBars">NarrowBars count</param>
-        /// <param name="quietZone">Number of units in quietzone</param>
-        internal override int CalculateRun(int narrow, int wide, int position, int[] bars, int narrBars, int quietZone)
+        /// <param name="direction">Direction of the scan line in degrees</param>
+        /// <param name="threshold">Threshold the runs were measured with</param>
+        internal override int CalculateRun(int x, int y, int runCount, int[] bars, int direction, int threshold)
         {
             int runningEnergy, pos;
             int bar;
@@ -141,10 +141,10 @@ namespace BarcodeDecoding
             }
             int minEnergy = int.MaxValue;
             int doubleQuietZone = 2 * quietZoneReduction;
-            while ((bar + 13) < position)
+            while ((bar + 13) < runCount)
             {
                 int barDiff = (runningEnergy - bars[(bar + 13)]);
-                if ((((bar + 14) < position) && ((bar == 1) || (bars[(bar - 1)] > (runningEnergy / doubleQuietZone))) && (bars[(bar + 14)] < (runningEnergy / 2))))
+                if ((((bar + 14) < runCount) && ((bar == 1) || (bars[(bar - 1)] > (runningEnergy / doubleQuietZone))) && (bars[(bar + 14)] < (runningEnergy / 2))))
                 {
                     int digit = DecodeDigitPair(bars, bar, 14, 18, runningEnergy, 256, 511);
                     if ((digit != -1))
@@ -153,7 +153,7 @@ namespace BarcodeDecoding
                         digit /= 16;
                         if ((digit < 10))
                         {
-                            CreateEdge(narrow, wide, bars, bar, 14, narrBars, digit, true, quietZone);
+                            CreateEdge(x, y, bars, bar, 14, direction, digit, true, threshold);
                             if ((runningEnergy < minEnergy))
                             {
                                 minEnergy = runningEnergy;
@@ -161,7 +161,7 @@ namespace BarcodeDecoding
                         }
                     }
                 }
-                else if (((bars[(bar - 1)] < (barDiff / 2)) && (((bar + 13) == (position - 1)) || (bars[(bar + 13)] > (barDiff / doubleQuietZone)))))
+                else if (((bars[(bar - 1)] < (barDiff / 2)) && (((bar + 13) == (runCount - 1)) || (bars[(bar + 13)] > (barDiff / doubleQuietZone)))))
                 {
                     int digit = DecodeDigitPair(bars, bar, 13, 18, barDiff, 512, 767);
                     if ((digit != -1))
@@ -170,7 +170,7 @@ namespace BarcodeDecoding
                         digit %= 16;
                         if ((digit < 10))
                         {
-                            CreateEdge(narrow, wide, bars, bar, 13, narrBars, digit, false, quietZone);
+                            CreateEdge(x, y, bars, bar, 13, direction, digit, false, threshold);
                             if ((runningEnergy < minEnergy))
                             {
                                 minEnergy = runningEnergy;
@@ -188,11 +188,11 @@ namespace BarcodeDecoding
 
         /// <summary>Decode a run of bars as interleaved 2 of 5 digit pairs.</summary>
         /// <returns>True is decoding is successful</returns>
-        /// <param name="barCount">Number of bars</param>
+        /// <param name="runCount">Number of run widths in bars</param>
         /// <param name="bars">Bars to be decoded</param>
         /// <param name="strictStart">Edge at the start</param>
         /// <param name="strictEnd">Edge at the end</param>
-        internal override bool LinkEdges(int barCount, int[] bars, BarEdge strictStart, BarEdge strictEnd)
+        internal override bool LinkEdges(int runCount, int[] bars, BarEdge strictStart, BarEdge strictEnd)
         {
             int digit;
             int esdigit;
@@ -225,7 +225,7 @@ namespace BarcodeDecoding
                 } 
                 else
                 {
-                    if ((((pos + 12) == (barCount - 1))))
+                    if ((((pos + 12) == (runCount - 1))))
                     {
                         // Last digit pair, followed by the stop pattern
                         digit = DecodeDigitPair(bars, pos, 13, 18, -1, 512, 767);
@@ -250,7 +250,7 @@ namespace BarcodeDecoding
                         AddBarCode(digits, expectChecksum, -1, strictStart, strictEnd);
                         return true;
                     }
-                    if ((((pos + 12) > (barCount - 1))))
+                    if ((((pos + 12) > (runCount - 1))))
                     {
                         break;
                     }
