@@ -461,7 +461,7 @@ namespace Barcodes {
 			return true;
 		}
 
-		internal override bool LinkEdges( int find, int[] runs, BarEdge edge1, BarEdge edge2 ) {
+		internal override bool LinkEdges( int runCount, int[] runs, BarEdge edge1, BarEdge edge2 ) {
 			int startThreshold = edge1.GetThreshold();
 			int endThreshold = edge2.GetThreshold();
 			int threshold = startThreshold;

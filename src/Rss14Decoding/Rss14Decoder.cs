@@ -69,7 +69,7 @@ namespace Rss14Decoding
 			return 0;
 		}
 
-		internal override int CalculateRun(int x, int y, int width, int[] runs, int direction, int threshold)
+		internal override int CalculateRun(int x, int y, int runCount, int[] runs, int direction, int threshold)
 		{
 			int start = 0;
 			if (runs[0] == 0)
@@ -78,7 +78,7 @@ namespace Rss14Decoding
 			for (int i = 1; i < 5; i++)
 				runSum += runs[start + i];
 			int smallestError = int.MaxValue;
-			while (start + 5 <= width)
+			while (start + 5 <= runCount)
 			{
 				if (start % 2 == 0)
 				{

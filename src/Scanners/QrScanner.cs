@@ -116,8 +116,8 @@ namespace Scanners {
 
 		// -----------------------------------------------------------------------
 		// No edge linking for this symbology
-		internal override bool LinkEdges (int flags, int[] line, BarEdge data,
-						BarEdge results) {
+		internal override bool LinkEdges (int runCount, int[] runs, BarEdge startEdge,
+						BarEdge endEdge) {
 			return false;
 		}
 

@@ -69,7 +69,7 @@ namespace Barcodes.Code32Decoding
 		}
 
 
-		internal override int CalculateRun(int x, int y, int length, int [] widths, int direction, int threshold)
+		internal override int CalculateRun(int x, int y, int runCount, int [] widths, int direction, int threshold)
 		{
 			int	start = 0;
 
@@ -83,7 +83,7 @@ namespace Barcodes.Code32Decoding
 				workout_total += widths[start + workout];
 			int min = int.MaxValue;
 			int divisions = 4 * quietZoneReducer;
-			while (start + 9 <= length)
+			while (start + 9 <= runCount)
 			{
 				if ((start == 1 || widths[start-1] > workout_total / divisions) && (widths[start + 9] < (workout_total / 2)))
 				{  // Normal start character
@@ -97,7 +97,7 @@ namespace Barcodes.Code32Decoding
 				}
 				else
 				{
-					if ((widths[start-1] < workout_total / 2) && (start+9 == length-1 || widths[start+9] > workout_total / divisions))
+					if ((widths[start-1] < workout_total / 2) && (start+9 == runCount-1 || widths[start+9] > workout_total / divisions))
 					{  // Upside down start character
 						int startCode = DecodeCharacter(widths, start, 9, 12);
 						if (startCode == IC_BARCODE_WIDTH)
@@ -118,16 +118,16 @@ namespace Barcodes.Code32Decoding
 		}
 
 
-		internal override bool LinkEdges(int barEnd, int [] widths, Obralio.Bars.BarEdge startEdge, Obralio.Bars.BarEdge endEdge)
+		internal override bool LinkEdges(int runCount, int [] widths, Obralio.Bars.BarEdge startEdge, Obralio.Bars.BarEdge endEdge)
 		{
 			int	start = 0;
 			int	stop;
 			int	lengthCheck = 0;
 
-			int length = GetModuleWidth(barEnd);
+			int length = GetModuleWidth(runCount);
 
 			int sum = 0;
-			for (int workout = 0; workout < barEnd; workout++)
+			for (int workout = 0; workout < runCount; workout++)
 				sum += widths[workout];
 			int avgCharWidth = sum / length;
 
@@ -164,7 +164,7 @@ namespace Barcodes.Code32Decoding
 				}
 				else
 				{
-					if (barEnd - start > 9)
+					if (runCount - start > 9)
 					{  // Not yet finished
 						stop = DecodeCharacter(widths, start, 9, 12);
 						if (stop == IC_BARCODE_WIDTH)
@@ -184,7 +184,7 @@ namespace Barcodes.Code32Decoding
 						if (stop == IC_BARCODE_WIDTH)
 						{
 							characters.Add(stop);
-							if (start != barEnd - 9)
+							if (start != runCount - 9)
 								return false;
 							AddBarCode(characters, -1, -1, startEdge, endEdge);
 							return true;

@@ -75,7 +75,7 @@ namespace Barcodes.Patch
 
 		internal override int CalculateRun(
 			int			xOffset, 				int		yOffset, 
-			int			barCount,				int[]	barWidths,
+			int			runCount,				int[]	barWidths,
 			int			direction,				int		threshold)
 		{
 			int maxElement = 0 ;
@@ -94,14 +94,14 @@ namespace Barcodes.Patch
 			int quietZoneCheck = 2 * this.quietZoneReducer ;
 
 			for (i = lastElement ;
-				i + kMaxPatchHeight <= barCount ;
+				i + kMaxPatchHeight <= runCount ;
 				i += 2,
 				maxElement += barWidths[i + 5] + barWidths[i + 6]
 				)
 			{
 				if (
 					(i == 1 || barWidths[i - 1] > maxElement / quietZoneCheck) &&
-					(i + kMaxPatchHeight == barCount - 1 || barWidths[i + kMaxPatchHeight] > maxElement / quietZoneCheck)
+					(i + kMaxPatchHeight == runCount - 1 || barWidths[i + kMaxPatchHeight] > maxElement / quietZoneCheck)
 					)
 				{
 					int charCode = this.ToNumeric( barWidths, i, kMaxPatchHeight, kMaxPatchHeight + 5 ) ;
@@ -132,7 +132,7 @@ namespace Barcodes.Patch
 		// ----------------------------------------------------------------
 
 		internal override bool LinkEdges(
-			int					rowIndex,
+			int					runCount,
 			int[]				barWidths,
 			BarEdge				leftCandidate,
 			BarEdge				rightCandidate )

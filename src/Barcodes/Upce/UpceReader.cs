@@ -207,7 +207,7 @@ namespace Barcodes.Upce
         /// <summary>
         /// Reads the starting sequence, the middle digits and the ending sequence and adds the barcode when all of them were found.
         /// </summary>
-        internal override bool LinkEdges(int index, int[] runs, Obralio.Bars.BarEdge startEdge, Obralio.Bars.BarEdge endEdge)
+        internal override bool LinkEdges(int runCount, int[] runs, Obralio.Bars.BarEdge startEdge, Obralio.Bars.BarEdge endEdge)
         {
             int position = 0;
             int value;
