@@ -69,7 +69,7 @@ namespace Barcodes.Code32Decoding
 		}
 
 
-		internal override int CalculateRun(int x, int y, int runCount, int [] widths, int direction, int threshold)
+		internal override int CalculateRun(int x, int y, int length, int [] widths, int direction, int threshold)
 		{
 			int	start = 0;
 
@@ -83,7 +83,7 @@ namespace Barcodes.Code32Decoding
 				workout_total += widths[start + workout];
 			int min = int.MaxValue;
 			int divisions = 4 * quietZoneReducer;
-			while (start + 9 <= runCount)
+			while (start + 9 <= length)
 			{
 				if ((start == 1 || widths[start-1] > workout_total / divisions) && (widths[start + 9] < (workout_total / 2)))
 				{  // Normal start character
@@ -97,7 +97,7 @@ namespace Barcodes.Code32Decoding
 				}
 				else
 				{
-					if ((widths[start-1] < workout_total / 2) && (start+9 == runCount-1 || widths[start+9] > workout_total / divisions))
+					if ((widths[start-1] < workout_total / 2) && (start+9 == length-1 || widths[start+9] > workout_total / divisions))
 					{  // Upside down start character
 						int startCode = DecodeCharacter(widths, start, 9, 12);
 						if (startCode == IC_BARCODE_WIDTH)
