@@ -159,9 +159,9 @@ namespace Bars
 			/// <summary>
 			/// Merges a run of bars into an existing edge, or creates a new edge for it.
 			/// </summary>
-			/// <param name="horizontalDimension">The horizontal position of the run</param>
-			/// <param name="verticalDimension">The vertical position of the run</param>
-			/// <param name="horizontalIntensities">The widths that make up the run</param>
+			/// <param name="x">The horizontal position of the run</param>
+			/// <param name="y">The vertical position of the run</param>
+			/// <param name="runs">The widths that make up the run</param>
 			/// <param name="offset">The index of the first width of this run</param>
 			/// <param name="length">The number of widths in the run</param>
 			/// <param name="orientation">The orientation by which this edge should be examined</param>
@@ -169,12 +169,12 @@ namespace Bars
 			/// <param name="horizontal">True for the primary edge collections</param>
 			/// <param name="threshold">The threshold by which the pixel width should be calculated</param>
 			/// <returns>The edge to which the run belongs</returns>
-			internal BarEdge CreateEdge(int horizontalDimension, int verticalDimension, int[] horizontalIntensities, int offset, int length, int orientation, int type, bool horizontal, int threshold)
+			internal BarEdge CreateEdge(int x, int y, int[] runs, int offset, int length, int orientation, int type, bool horizontal, int threshold)
 			{
-				int totalIntensity = 0;
+				int totalWidth = 0;
 				for (int pixIdxOffset = 0; pixIdxOffset < length; ++pixIdxOffset)
 				{
-					totalIntensity += horizontalIntensities[offset + pixIdxOffset];
+					totalWidth += runs[offset + pixIdxOffset];
 				}
 				int beginningOffset = 0;
 				
@@ -182,25 +182,25 @@ namespace Bars
 				{
 					for (int pixIdxOffset = 0; pixIdxOffset < offset; ++pixIdxOffset)
 					{
-						beginningOffset += horizontalIntensities[pixIdxOffset];
+						beginningOffset += runs[pixIdxOffset];
 					}
 				}
 
-				Rectangle parameter;
+				Rectangle rect;
 				switch (orientation)
 				{
 					case 360:
-						parameter = new Rectangle(horizontalDimension, verticalDimension - (beginningOffset + totalIntensity) + 1, 1, totalIntensity);
+						rect = new Rectangle(x, y - (beginningOffset + totalWidth) + 1, 1, totalWidth);
 						break;
 					case  90:
-						parameter = new Rectangle(horizontalDimension + beginningOffset, verticalDimension, totalIntensity, 1);
+						rect = new Rectangle(x + beginningOffset, y, totalWidth, 1);
 						break;
 					case 180:
-						parameter = new Rectangle(horizontalDimension, verticalDimension + beginningOffset, 1, totalIntensity);
+						rect = new Rectangle(x, y + beginningOffset, 1, totalWidth);
 						break;
 					case 270:
 					default:
-						parameter = new Rectangle(horizontalDimension - (beginningOffset + totalIntensity) + 1, verticalDimension, totalIntensity, 1);
+						rect = new Rectangle(x - (beginningOffset + totalWidth) + 1, y, totalWidth, 1);
 						break;
 				}
 
@@ -211,8 +211,8 @@ namespace Bars
 
 				bool existingEdgeApplied = false;
 
-				int rectMaxima = (IsStrictEdges() ? 4 : 2);
-				int rectMinima = (IsStrictEdges() ? 5 : 3);
+				int ratioNumerator = (IsStrictEdges() ? 4 : 2);
+				int ratioDenominator = (IsStrictEdges() ? 5 : 3);
 
 				int edgeMinIdx = scopedAggregations.Count - 1;
 				while (edgeMinIdx >= 0)
@@ -222,11 +222,11 @@ namespace Bars
 					if ((result.GetOrientation() == orientation) &&
 					   (result.GetPatternValue() == type) &&
 					   (result.GetThreshold() == threshold) &&
-					   (result.Length() > totalIntensity * rectMaxima/ rectMinima) &&
-					   (result.Length() < totalIntensity * rectMinima/ rectMaxima) &&
-					   (this.GetSymbology() == Symbologies.Plus2 || this.GetSymbology() == Symbologies.Plus5 || result.ConsolidatesWith(parameter, IsStrictEdges())))//Preserve the product codes exceptionally.
+					   (result.Length() > totalWidth * ratioNumerator/ ratioDenominator) &&
+					   (result.Length() < totalWidth * ratioDenominator/ ratioNumerator) &&
+					   (this.GetSymbology() == Symbologies.Plus2 || this.GetSymbology() == Symbologies.Plus5 || result.ConsolidatesWith(rect, IsStrictEdges())))//Preserve the product codes exceptionally.
 					{
-						result.ApplyConsolidationWith(parameter);
+						result.ApplyConsolidationWith(rect);
 						existingEdgeApplied = true;
 						break;
 					}
@@ -236,7 +236,7 @@ namespace Bars
 
 				if (!existingEdgeApplied)
 				{
-					result = new BarEdge(orientation, type, parameter, horizontal, horizontal ? GetBarUnit() : GetSpaceUnit(), length, threshold, Diagnostics);
+					result = new BarEdge(orientation, type, rect, horizontal, horizontal ? GetBarUnit() : GetSpaceUnit(), length, threshold, Diagnostics);
 					aggregations.Add(result);
 					scopedAggregations.Add(result);
 				}
@@ -259,14 +259,14 @@ namespace Bars
 				}
 			}
 
-			internal BarEdge CreateThreadEdge(int horizontalDimension, int verticalDimension, int[] horizontalIntensities, int offset, int length, int orientation, int type, bool horizontal, int threshold)
+			internal BarEdge CreateThreadEdge(int x, int y, int[] runs, int offset, int length, int orientation, int type, bool horizontal, int threshold)
 			{
 				string threadName = Thread.CurrentThread.Name;
 
-				int totalIntensity = 0;
+				int totalWidth = 0;
 				for (int pixIdxOffset = 0; pixIdxOffset < length; ++pixIdxOffset)
 				{
-					totalIntensity += horizontalIntensities[offset + pixIdxOffset];
+					totalWidth += runs[offset + pixIdxOffset];
 				}
 				int beginningOffset = 0;
 
@@ -274,25 +274,25 @@ namespace Bars
 				{
 					for (int pixIdxOffset = 0; pixIdxOffset < offset; ++pixIdxOffset)
 					{
-						beginningOffset += horizontalIntensities[pixIdxOffset];
+						beginningOffset += runs[pixIdxOffset];
 					}
 				}
 
-				Rectangle parameter;
+				Rectangle rect;
 				switch (orientation)
 				{
 					case 360:
-						parameter = new Rectangle(horizontalDimension, verticalDimension - (beginningOffset + totalIntensity) + 1, 1, totalIntensity);
+						rect = new Rectangle(x, y - (beginningOffset + totalWidth) + 1, 1, totalWidth);
 						break;
 					case  90:
-						parameter = new Rectangle(horizontalDimension + beginningOffset, verticalDimension, totalIntensity, 1);
+						rect = new Rectangle(x + beginningOffset, y, totalWidth, 1);
 						break;
 					case 180:
-						parameter = new Rectangle(horizontalDimension, verticalDimension + beginningOffset, 1, totalIntensity);
+						rect = new Rectangle(x, y + beginningOffset, 1, totalWidth);
 						break;
 					case 270:
 					default:
-						parameter = new Rectangle(horizontalDimension - (beginningOffset + totalIntensity) + 1, verticalDimension, totalIntensity, 1);
+						rect = new Rectangle(x - (beginningOffset + totalWidth) + 1, y, totalWidth, 1);
 						break;
 				}
 
@@ -329,11 +329,11 @@ namespace Bars
 					if ((result.GetOrientation() == orientation) &&
 						(result.GetPatternValue() == type) &&
 						(result.GetThreshold() == threshold) &&
-						(result.Length() > totalIntensity * 2/ 3) &&
-						(result.Length() < totalIntensity * 3/ 2) &&
-						(this.GetSymbology() == Symbologies.Plus2 || this.GetSymbology() == Symbologies.Plus5 || result.ConsolidatesWith(parameter, IsStrictEdges())))//Preserve the product codes exceptionally.
+						(result.Length() > totalWidth * 2/ 3) &&
+						(result.Length() < totalWidth * 3/ 2) &&
+						(this.GetSymbology() == Symbologies.Plus2 || this.GetSymbology() == Symbologies.Plus5 || result.ConsolidatesWith(rect, IsStrictEdges())))//Preserve the product codes exceptionally.
 					{
-						result.ApplyConsolidationWith(parameter);
+						result.ApplyConsolidationWith(rect);
 						existingEdgeApplied = true;
 						break;
 					}
@@ -343,7 +343,7 @@ namespace Bars
 
 				if (!existingEdgeApplied)
 				{
-					result = new BarEdge(orientation, type, parameter, horizontal, horizontal ? GetBarUnit() : GetSpaceUnit(), length, threshold, Diagnostics);
+					result = new BarEdge(orientation, type, rect, horizontal, horizontal ? GetBarUnit() : GetSpaceUnit(), length, threshold, Diagnostics);
 					aggregations.Add(result);
 				}
 				return result;
