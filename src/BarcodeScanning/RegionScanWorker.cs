@@ -119,83 +119,83 @@ namespace BarcodeScanning{
 			}
 		}
 
-		void FloodFillRun (int y, int x, Barcodes.Localization.SymbolLocator scan, bool tolerateGaps)
+		void FloodFillRun (int column, int row, Barcodes.Localization.SymbolLocator locator, bool tolerateGaps)
 		{
 			//check that this pixel is not visited already
-			if ( visited[x-startRow][y] != 0 )
+			if ( visited[row-startRow][column] != 0 )
 				return;
 
 			//mark this black run as visited and find where it ends
-			int runEnd = MarkRun ( y, x, scan , tolerateGaps);
+			int runEnd = MarkRun ( column, row, locator , tolerateGaps);
 
 			//now collect the black runs on the line above
-			if ( x > startRow )
+			if ( row > startRow )
 			{
-				int foundAbove = CollectNeighbourRow (y, runEnd, x - 1 , tolerateGaps );
+				int foundAbove = CollectNeighbourRow (column, runEnd, row - 1 , tolerateGaps );
 				//nothing found directly above, so look one line further
 				if ( ( foundAbove == 0 ) && ( tolerateGaps ) )
 				{
-					if ( x > startRow + 1 )
-						CollectNeighbourRow ( y, runEnd, x - 2, tolerateGaps );
+					if ( row > startRow + 1 )
+						CollectNeighbourRow ( column, runEnd, row - 2, tolerateGaps );
 					else
 						//we reached the end of a barcode at the top edge
-						scan.SetMinWidth(1);
+						locator.SetMinWidth(1);
 				}
 			}
 			else
 			{
 				//we reached the end of a barcode at the top edge
-				if ( x > 0 )
-					scan.SetMinWidth(0);
+				if ( row > 0 )
+					locator.SetMinWidth(0);
 			}
 
-			if ( x < endRow-1 )
+			if ( row < endRow-1 )
 			{
-				int foundBelow = CollectNeighbourRow ( y, runEnd, x + 1 , tolerateGaps );
+				int foundBelow = CollectNeighbourRow ( column, runEnd, row + 1 , tolerateGaps );
 				//nothing found directly below, so look one line further
 				if ( ( foundBelow == 0 ) && ( tolerateGaps ) )
 				{
-					if ( x < endRow-2 )
-						CollectNeighbourRow ( y , runEnd, x + 2 , tolerateGaps );
+					if ( row < endRow-2 )
+						CollectNeighbourRow ( column , runEnd, row + 2 , tolerateGaps );
 					else
 						//we reached the end of a barcode at the bottom edge
-						scan.SetMinHeight(1);
+						locator.SetMinHeight(1);
 				}
 			}
 			else
 			{
 				//we reached the end of a barcode at the bottom edge
-				if ( x < height - 1 )
-					scan.SetMinHeight(0);
+				if ( row < height - 1 )
+					locator.SetMinHeight(0);
 			}
 		}
 
-		int MarkRun ( int y, int row, Barcodes.Localization.SymbolLocator locator, bool tolerateGaps )
+		int MarkRun ( int column, int row, Barcodes.Localization.SymbolLocator locator, bool tolerateGaps )
 		{
-			visited[row-startRow ][y] = 1;
+			visited[row-startRow ][column] = 1;
 
 			int blockRow = row / ScanConstants.RowStep;
 
 			if ( tolerateGaps )
-				while ( ( blockFlags[blockRow,y/ScanConstants.RowStep] != 2 ) && ( ( reader.GetSafeIntensity ( y , row )<threshold) || ( reader.GetSafeIntensity ( y+1, row)<threshold) ) )
+				while ( ( blockFlags[blockRow,column/ScanConstants.RowStep] != 2 ) && ( ( reader.GetSafeIntensity ( column , row )<threshold) || ( reader.GetSafeIntensity ( column+1, row)<threshold) ) )
 				{
-					visited[row-startRow][y] = 1;
-					locator.AddPoint ( y++ , row );
+					visited[row-startRow][column] = 1;
+					locator.AddPoint ( column++ , row );
 				}
 			else
-				while ( ( blockFlags[blockRow,y/ScanConstants.RowStep] != 2 ) && ( reader.GetSafeIntensity ( y , row )<threshold ) )
+				while ( ( blockFlags[blockRow,column/ScanConstants.RowStep] != 2 ) && ( reader.GetSafeIntensity ( column , row )<threshold ) )
 				{
-					visited[row-startRow][y] = 1;
-					locator.AddPoint ( y++ , row );
+					visited[row-startRow][column] = 1;
+					locator.AddPoint ( column++ , row );
 				}
-			return (y-1);  //last black pixel of the run
+			return (column-1);  //last black pixel of the run
 		}
 
 		//collect the unvisited black run starts on a neighbouring row and count them
-		int CollectNeighbourRow ( int y, int runEnd, int x, bool tolerateGaps )
+		int CollectNeighbourRow ( int column, int runEnd, int row, bool tolerateGaps )
 		{
 			//if we would go outside the current row bounds
-			if ( ( x < startRow ) || ( x >= endRow ) )
+			if ( ( row < startRow ) || ( row >= endRow ) )
 				return -1;
 
 			else
@@ -205,45 +205,45 @@ namespace BarcodeScanning{
 
 				//move left to the start of the black run
 				if ( tolerateGaps )
-					while ( ( reader.GetSafeIntensity(y - 1,x) < threshold ) || ( reader.GetSafeIntensity(y - 2,x) < threshold ) )
-						y--;
+					while ( ( reader.GetSafeIntensity(column - 1,row) < threshold ) || ( reader.GetSafeIntensity(column - 2,row) < threshold ) )
+						column--;
 				else
-					while ( reader.GetSafeIntensity(y - 1,x) < threshold )
-						y--;
+					while ( reader.GetSafeIntensity(column - 1,row) < threshold )
+						column--;
 
 				if ( tolerateGaps )
 				{
-					while ( y <= runEnd )
+					while ( column <= runEnd )
 					{
 						//we only want black with white to the left of it
-						if ( ( reader.GetSafeIntensity(y - 2,x) >= threshold ) && ( reader.GetSafeIntensity(y - 1,x) >= threshold ) && ( reader.GetSafeIntensity(y,x) < threshold ) )
+						if ( ( reader.GetSafeIntensity(column - 2,row) >= threshold ) && ( reader.GetSafeIntensity(column - 1,row) >= threshold ) && ( reader.GetSafeIntensity(column,row) < threshold ) )
 						{
-							if ( visited[x-startRow][y] == 0 )
-								pendingPoints.Push ( (y<<16) | x );
+							if ( visited[row-startRow][column] == 0 )
+								pendingPoints.Push ( (column<<16) | row );
 
 							//count the colour because it is a correct colour that should
 							//be collected
 							count++;
 						}
 						//move to the next pixel
-						y++;
+						column++;
 					}
 				}
 				else
 				{
-					while ( y <= runEnd )
+					while ( column <= runEnd )
 					{
 						//we only want black with white to the left of it
-						if ( ( reader.GetSafeIntensity(y - 1,x) >= threshold ) && ( reader.GetSafeIntensity(y,x) < threshold ) )
+						if ( ( reader.GetSafeIntensity(column - 1,row) >= threshold ) && ( reader.GetSafeIntensity(column,row) < threshold ) )
 						{
-							if ( visited[x-startRow][y] == 0 )
-								pendingPoints.Push ( (y<<16) | x );
+							if ( visited[row-startRow][column] == 0 )
+								pendingPoints.Push ( (column<<16) | row );
 							//count the colour because it is a correct colour that should
 							//be collected
 							count++;
 							}
 						//move to the next pixel
-						y++;
+						column++;
 					}
 				}
 				//return the number of run starts we collected
