@@ -439,60 +439,60 @@ namespace Barcodes.Localization
 			}
 		}
 
-		internal void UpdateExtremes(int h, int n, int p)
+		internal void UpdateExtremes(int x, int y, int pointIndex)
 		{
-			if (p == 0)
+			if (pointIndex == 0)
 			{
-				topX = bottomX = minX = maxX = topRightX = bottomRightX = bottomLeftX = topLeftX = h;
-				minY = maxY = leftY = rightY = topRightY = bottomRightY = bottomLeftY = topLeftY = n;
+				topX = bottomX = minX = maxX = topRightX = bottomRightX = bottomLeftX = topLeftX = x;
+				minY = maxY = leftY = rightY = topRightY = bottomRightY = bottomLeftY = topLeftY = y;
 			}
 
-			if (n < minY)
+			if (y < minY)
 			{
-				minY = n;
-				topX = h;
+				minY = y;
+				topX = x;
 			}
 
-			if (n > maxY)
+			if (y > maxY)
 			{
-				maxY = n;
-				bottomX = h;
+				maxY = y;
+				bottomX = x;
 			}
 
-			if (h < minX)
+			if (x < minX)
 			{
-				minX = h;
-				leftY = n;
+				minX = x;
+				leftY = y;
 			}
 
-			if (h > maxX)
+			if (x > maxX)
 			{
-				maxX = h;
-				rightY = n;
+				maxX = x;
+				rightY = y;
 			}
 
-			if (h + n <= topLeftX + topLeftY)
+			if (x + y <= topLeftX + topLeftY)
 			{
-				topLeftX = h;
-				topLeftY = n;
+				topLeftX = x;
+				topLeftY = y;
 			}
 
-			if (h + n >= bottomRightX + bottomRightY)
+			if (x + y >= bottomRightX + bottomRightY)
 			{
-				bottomRightX = h;
-				bottomRightY = n;
+				bottomRightX = x;
+				bottomRightY = y;
 			}
 
-			if (h - n <= bottomLeftX - bottomLeftY)
+			if (x - y <= bottomLeftX - bottomLeftY)
 			{
-				bottomLeftX = h;
-				bottomLeftY = n;
+				bottomLeftX = x;
+				bottomLeftY = y;
 			}
 
-			if (h - n >= topRightX - topRightY)
+			if (x - y >= topRightX - topRightY)
 			{
-				topRightX = h;
-				topRightY = n;
+				topRightX = x;
+				topRightY = y;
 			}
 		}
 
