@@ -196,51 +196,51 @@ namespace Scanners {
 			}
 
 			rawPatterns = new ArrayList ();
-			foreach (BarEdge pattern1 in GetOtherEdges ()) {
-				int size = pattern1.Length (), rows = pattern1.GetRectangles () == null
-								 ? 0 : pattern1.GetRectangles ().Count;
+			foreach (BarEdge columnEdge in GetOtherEdges ()) {
+				int size = columnEdge.Length (), rows = columnEdge.GetRectangles () == null
+								 ? 0 : columnEdge.GetRectangles ().Count;
 
 				// Reject anything not within the proportions and
 				// blink filter
 				if (rows < size / 7 || rows > size * 5 / 7) {
-					pattern1.ClearLinks ();
+					columnEdge.ClearLinks ();
 					continue;
 				}
 
 				// Find concurrences within found Y points
 				ArrayList matches = new ArrayList ();
-				Rectangle roi = pattern1.GetBounds ();
+				Rectangle roi = columnEdge.GetBounds ();
 				for (int yI = roi.Y; yI < roi.Y + roi.Height; yI++) {
 					if (lut [yI] == null)
 						continue;
-					foreach (BarEdge pattern2 in
+					foreach (BarEdge rowEdge in
 						lut [yI]) {
 						// Skip already checked ones
-						if (matches.Contains (pattern2))
+						if (matches.Contains (rowEdge))
 							continue;
-						matches.Add (pattern2);
+						matches.Add (rowEdge);
                         
-						Rectangle proi = pattern2.GetBounds ();
-						int osize = pattern2.Length ();
-						if (Math.Abs (osize - size) >=
-							(osize + size) / 8
-							|| !proi.IntersectsWith (roi))
+						Rectangle rowRoi = rowEdge.GetBounds ();
+						int rowSize = rowEdge.Length ();
+						if (Math.Abs (rowSize - size) >=
+							(rowSize + size) / 8
+							|| !rowRoi.IntersectsWith (roi))
 							continue;
                         
 						Rectangle inter =
-							Rectangle.Intersect (proi, roi);
-						int interlvl = inter.Width *
+							Rectangle.Intersect (rowRoi, roi);
+						int sixfoldOverlap = inter.Width *
 								  inter.Height * 6;
-						int rarea = roi.Width * roi.Height;
-						int parea = proi.Width * proi.Height;
+						int roiArea = roi.Width * roi.Height;
+						int rowRoiArea = rowRoi.Width * rowRoi.Height;
 
-						if ((interlvl > rarea && interlvl > parea)) {
+						if ((sixfoldOverlap > roiArea && sixfoldOverlap > rowRoiArea)) {
 							// Stick to this pattern
-							pattern1.AddLinkedEdge (pattern2);
+							columnEdge.AddLinkedEdge (rowEdge);
 
 							// And add to the lineset
-							if (!rawPatterns.Contains (pattern1))
-								rawPatterns.Add (pattern1);
+							if (!rawPatterns.Contains (columnEdge))
+								rawPatterns.Add (columnEdge);
 						}
 					}
 				}
@@ -250,52 +250,52 @@ namespace Scanners {
 			// Now find the arrangements of finder patterns possible
 			// Do a flat search, and try to find a fit by elimination
 			ArrayList cand = new ArrayList ();
-			foreach (BarEdge pattern1 in GetOtherEdges ()) {
-				ArrayList centers = pattern1.GetLinkedEdges ();
+			foreach (BarEdge columnEdge in GetOtherEdges ()) {
+				ArrayList rowEdges = columnEdge.GetLinkedEdges ();
 
-				foreach (BarEdge point1 in centers) {
-					cand.Add (new CandidateGroup (point1,
-									   pattern1, Diagnostics));
+				foreach (BarEdge rowEdge in rowEdges) {
+					cand.Add (new CandidateGroup (rowEdge,
+									   columnEdge, Diagnostics));
 				}
 			}
 
 			int candCount = cand.Count;
 			if (candCount >= 3) {
-				for (int i1 = 0; i1 < candCount; i1++) {
-					CandidateGroup pattern1 =
-						(CandidateGroup)cand [i1];
-					if (pattern1.IsUsed ())
+				for (int topLeftIndex = 0; topLeftIndex < candCount; topLeftIndex++) {
+					CandidateGroup topLeft =
+						(CandidateGroup)cand [topLeftIndex];
+					if (topLeft.IsUsed ())
 						continue;
 
 					// Now try to find a sqare triplet out of
 					// components
-					for (int i2 = 0; i2 < candCount; i2++) {
-						if (i1 == i2)
+					for (int topRightIndex = 0; topRightIndex < candCount; topRightIndex++) {
+						if (topLeftIndex == topRightIndex)
 							continue;
-						CandidateGroup p2 =
-							(CandidateGroup)cand [i2];
-						if (p2.IsUsed ())
-							continue;
-
-						if (candCount > 64 && !pattern1.MayPairWith (p2, cand))
+						CandidateGroup topRight =
+							(CandidateGroup)cand [topRightIndex];
+						if (topRight.IsUsed ())
 							continue;
 
-						int i3;
-						for (i3 = 0; i3 < candCount; i3++)
+						if (candCount > 64 && !topLeft.MayPairWith (topRight, cand))
+							continue;
+
+						int bottomLeftIndex;
+						for (bottomLeftIndex = 0; bottomLeftIndex < candCount; bottomLeftIndex++)
 						{
-							if (i1 == i3 || i2 == i3)
+							if (topLeftIndex == bottomLeftIndex || topRightIndex == bottomLeftIndex)
 								continue;
-							CandidateGroup p3 =
-								(CandidateGroup)cand [i3];
-							if (p3.IsUsed ())
+							CandidateGroup bottomLeft =
+								(CandidateGroup)cand [bottomLeftIndex];
+							if (bottomLeft.IsUsed ())
 								 continue;
-							int triple = pattern1.FormsTriple (p2, p3);
+							int triple = topLeft.FormsTriple (topRight, bottomLeft);
 							if (triple != 1)
 								continue;
 							try {
 								BarCodeBuilder builder =
 										new BarCodeBuilder (readerObject,
-													thresh, pattern1, p2, p3,
+													thresh, topLeft, topRight, bottomLeft,
 													Diagnostics);
 								try {
 									if (pattern != null && pattern.Length > 0
@@ -306,9 +306,9 @@ namespace Scanners {
 								}
 								catch (DecodeException) { continue; }
 
-								pattern1.MarkUsed ();
-								p2.MarkUsed ();
-								p3.MarkUsed ();
+								topLeft.MarkUsed ();
+								topRight.MarkUsed ();
+								bottomLeft.MarkUsed ();
 
 								BarCode symbol = builder.GetBarCode ();
 
@@ -321,7 +321,7 @@ namespace Scanners {
 						}
 
 						// Triplet found, go on with the next candidate
-						if (i3 < candCount)
+						if (bottomLeftIndex < candCount)
 							break;
 					}
 				}
