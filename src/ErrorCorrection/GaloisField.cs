@@ -109,8 +109,7 @@ namespace ErrorCorrection
 
             p = DecodeBlocks(codewords, sizeIndex);
 
-            int s = p;
-            return s;
+            return p;
         }
 
         private int Multiply(int left, int right)
