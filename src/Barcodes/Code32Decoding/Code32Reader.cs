@@ -47,9 +47,9 @@ namespace Barcodes.Code32Decoding
 		}
 
 
-		internal override int GetModuleWidth(int numberOfChars)
+		internal override int GetModuleWidth(int runCount)
 		{
-			return numberOfChars == 79 ? 8 : -1;
+			return runCount == 79 ? 8 : -1;
 		}
 
 

@@ -48,9 +48,9 @@ namespace Barcodes.Patch
 
 		// ----------------------------------------------------------------
 
-		internal override int GetModuleWidth( int barCountIndex )
+		internal override int GetModuleWidth( int runCount )
 		{
-			return (barCountIndex != kMaxPatchHeight) ? -1 : 1 ;
+			return (runCount != kMaxPatchHeight) ? -1 : 1 ;
 		}
 
 		// ----------------------------------------------------------------

@@ -113,9 +113,9 @@ namespace Barcodes.Upce
             return Obralio.Bars.Symbologies.Upce;
         }
 
-        internal override int GetModuleWidth(int i)
+        internal override int GetModuleWidth(int runCount)
         {
-            if (i == 33)
+            if (runCount == 33)
                 return 33;
             else
                 return -1;

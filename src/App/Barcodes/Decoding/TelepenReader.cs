@@ -86,9 +86,9 @@ namespace App.Barcodes.Decoding
             return Symbologies.Telepen;
 		}
 
-        internal override int GetModuleWidth(int mult)
+        internal override int GetModuleWidth(int runCount)
 		{
-			if(mult < 35)
+			if(runCount < 35)
 			{
 				return -1;
 			}
