@@ -58,7 +58,7 @@ namespace Scanners {
 
 		// -----------------------------------------------------------------------
 		// No fixed module width
-		internal override int GetModuleWidth (int p) {
+		internal override int GetModuleWidth (int runCount) {
 			return -1;
 		}
 
@@ -124,7 +124,7 @@ namespace Scanners {
 
 		// -----------------------------------------------------------------------
 		// Main QR code recognition routine
-		internal void Decode (BarReader readerObject, int thresh,
+		internal void Decode (BarReader reader, int thresh,
 				      BarcodeAccumulator checker, FrequencyModel histogram, string pattern, int minBarLen) {
 			int[] data = new int [width + height > 100
 					     ? width + height : 100];
@@ -133,7 +133,7 @@ namespace Scanners {
 			int y = 0;
 			while (y < height) {
 				// Scan line from left to right
-				int n = readerObject.BuildRunLengths (0, y, data, thresh, 90, lineBuffer);
+				int n = reader.BuildRunLengths (0, y, data, thresh, 90, lineBuffer);
 				int size = CalculateRun (0, y, n, data, 90, thresh);
 
 				// Update edges of this line
@@ -151,7 +151,7 @@ namespace Scanners {
 				if (histogram.HasTwoLevels () && histogram.NarrowToMidpoint (thresh) != thresh) {
 					thresh = histogram.NarrowToMidpoint (thresh);
 					for (y = 0; y < height; y++) {
-						int n = readerObject.BuildRunLengths (0, y, data, thresh, 90, lineBuffer);
+						int n = reader.BuildRunLengths (0, y, data, thresh, 90, lineBuffer);
 						int size = CalculateRun (0, y, n, data, 90, thresh);
 						RemoveEdges (y, true);
 					}
@@ -163,24 +163,24 @@ namespace Scanners {
 			ArrayList rawPatterns = new ArrayList ();
             
 			// Load up lookup table
-			foreach (BarEdge pattern1 in GetEdges ()) {
-				int size = pattern1.Length (), rows = pattern1.GetRectangles () == null
-								 ? 0 : pattern1.GetRectangles ().Count;
+			foreach (BarEdge rowEdge in GetEdges ()) {
+				int size = rowEdge.Length (), rows = rowEdge.GetRectangles () == null
+								 ? 0 : rowEdge.GetRectangles ().Count;
 
 				// Reject anything not within the proportions and
 				// blink filter
 				if (rows < size / 7 || rows > size * 5 / 7) {
-					pattern1.ClearLinks (); // Discard lists as a whole
+					rowEdge.ClearLinks (); // Discard lists as a whole
 					continue;
 				}
 
-				rawPatterns.Add (pattern1);
-				Rectangle roi = pattern1.GetBounds ();
+				rawPatterns.Add (rowEdge);
+				Rectangle roi = rowEdge.GetBounds ();
 				for (int i = 0; i < roi.Height; i++) {
 					int yI = roi.Y + i;
 					if (lut [yI] == null)
 						lut [yI] = new ArrayList ();
-					lut [yI].Add (pattern1);
+					lut [yI].Add (rowEdge);
 				}
 			}
 			Edges = rawPatterns;
@@ -188,7 +188,7 @@ namespace Scanners {
 			// Now look into X direction
 			for (int x = 0; x < width; x++) {
 				// Scan column from top to bottom
-				int n = readerObject.BuildRunLengths (x, 0, data, thresh, 180, lineBuffer);
+				int n = reader.BuildRunLengths (x, 0, data, thresh, 180, lineBuffer);
 				int size = CalculateRun (x, 0, n, data, 180, thresh);
 
 				// Update edges of this column
@@ -294,7 +294,7 @@ namespace Scanners {
 								continue;
 							try {
 								BarCodeBuilder builder =
-										new BarCodeBuilder (readerObject,
+										new BarCodeBuilder (reader,
 													thresh, topLeft, topRight, bottomLeft,
 													Diagnostics);
 								try {
@@ -313,7 +313,7 @@ namespace Scanners {
 								BarCode symbol = builder.GetBarCode ();
 
 								if (checker.TryAddBar (symbol))
-									readerObject.ReadListener (symbol);
+									reader.ReadListener (symbol);
 							} catch (DecodeException) {
 								continue;
 							}
