@@ -200,8 +200,8 @@ namespace Barcodes.Tracking
 					rejectColor = Color.Orange;
 				}
 			}
-			int centerXEdgeStart = -1;
-			int centerXEdgeEnd = -1;
+			int leftEdge = -1;
+			int rightEdge = -1;
 			int topEdge = -1;
 			int bottomEdge = -1;
 			if (accepted)
@@ -226,19 +226,19 @@ namespace Barcodes.Tracking
 				}
 				if (peak / 2 == lowLevel)
 				{
-					centerXEdgeStart = outer;
+					leftEdge = outer;
 				}
 				else
 				{
-					centerXEdgeStart = (outer * (peak / 2) - inner * lowLevel) / (peak / 2 - lowLevel);
+					leftEdge = (outer * (peak / 2) - inner * lowLevel) / (peak / 2 - lowLevel);
 				}
-				if (centerXEdgeStart < 0)
+				if (leftEdge < 0)
 				{
-					centerXEdgeStart = 0;
+					leftEdge = 0;
 				}
-				while (columnCounts[centerXEdgeStart] == 0)
+				while (columnCounts[leftEdge] == 0)
 				{
-					centerXEdgeStart++;
+					leftEdge++;
 				}
 				for (outer = maxX; columnCounts[outer] < lowLevel; outer--)
 				{
@@ -248,19 +248,19 @@ namespace Barcodes.Tracking
 				}
 				if (peak / 2 == lowLevel)
 				{
-					centerXEdgeEnd = outer;
+					rightEdge = outer;
 				}
 				else
 				{
-					centerXEdgeEnd = (outer * (peak / 2) - inner * lowLevel) / (peak / 2 - lowLevel);
+					rightEdge = (outer * (peak / 2) - inner * lowLevel) / (peak / 2 - lowLevel);
 				}
-				if (centerXEdgeEnd >= columnCounts.Length)
+				if (rightEdge >= columnCounts.Length)
 				{
-					centerXEdgeEnd = columnCounts.Length - 1;
+					rightEdge = columnCounts.Length - 1;
 				}
-				while (centerXEdgeEnd > 0 && columnCounts[centerXEdgeEnd] == 0)
+				while (rightEdge > 0 && columnCounts[rightEdge] == 0)
 				{
-					centerXEdgeEnd--;
+					rightEdge--;
 				}
 				peak = 0;
 				for (i = minY; i <= maxY; i++)
@@ -316,7 +316,7 @@ namespace Barcodes.Tracking
 					bottomEdge--;
 				}
 				int width;
-				width = centerXEdgeEnd - centerXEdgeStart + 1;
+				width = rightEdge - leftEdge + 1;
 				int height = bottomEdge - topEdge + 1; double aspect = (double)Math.Max(width, height) / (double)Math.Min(width, height);
 				if (aspect > maxAspect)
 				{
@@ -327,7 +327,7 @@ namespace Barcodes.Tracking
 			if (accepted)
 			{
 				int index = 0;
-				for (i = centerXEdgeStart; i <= centerXEdgeEnd; i++)
+				for (i = leftEdge; i <= rightEdge; i++)
 				{
 					if (columnMinY[i] != int.MaxValue && columnMinY[i] >= topEdge && columnMinY[i] <= bottomEdge)
 					{
@@ -349,11 +349,11 @@ namespace Barcodes.Tracking
 					{
 						break;
 					}
-					if (rowMinX[outer - offsetY] != int.MaxValue && rowMinX[outer - offsetY] >= centerXEdgeStart && rowMinX[outer - offsetY] <= centerXEdgeEnd)
+					if (rowMinX[outer - offsetY] != int.MaxValue && rowMinX[outer - offsetY] >= leftEdge && rowMinX[outer - offsetY] <= rightEdge)
 					{
 						locator.UpdateExtremes(rowMinX[outer - offsetY], outer, index++);
 					}
-					if (rowMaxX[outer - offsetY] != -2147483647 && rowMaxX[outer - offsetY] >= centerXEdgeStart && rowMaxX[outer - offsetY] <= centerXEdgeEnd)
+					if (rowMaxX[outer - offsetY] != -2147483647 && rowMaxX[outer - offsetY] >= leftEdge && rowMaxX[outer - offsetY] <= rightEdge)
 					{
 						locator.UpdateExtremes(rowMaxX[outer - offsetY], outer, index++);
 					}
